@@ -1,0 +1,9 @@
+namespace SelroFen.Progression
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public static class FeralisManagerTransaction
+    {
+    }
+}
