@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using SelroFen.Feralis;
+using SelroFen.Visuals;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
 using UnityEngine.Serialization;

@@ -12,6 +12,7 @@ using SelroFen.Missions;
 using SelroFen.Networking;
 using SelroFen.Progression;
 using SelroFen.UI;
+using SelroFen.Visuals;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.EventSystems;
@@ -23,9 +24,6 @@ namespace SelroFen
 {
     public sealed partial class PlayerShardController : NetworkBehaviour, IShardEntity
     {
-        private float _nextItemPickupTime;
-        private float _nextInventoryActionTime;
-
         /// <summary>
         /// BufferLast makes late-joining observers receive the most recent companion snapshot
         /// instead of waiting for the next send.
@@ -131,14 +129,14 @@ namespace SelroFen
         }
 
         [ServerRpc]
-        private void RequestChannelSwitchServerRpc(int channel)
+        public void RequestChannelSwitchServerRpc(int channel)
         {
             _server ??= ServerBootstrap.Instance;
             _server?.TrySwitchChannel(Owner, channel);
         }
 
         [ServerRpc]
-        private void RequestAreaTransferServerRpc(string area, int channel)
+        public void RequestAreaTransferServerRpc(string area, int channel)
         {
             _server ??= ServerBootstrap.Instance;
             _server?.TryTransferArea(Owner, area, channel);
@@ -206,21 +204,6 @@ namespace SelroFen
                 revision,
                 success,
                 message
-            );
-        }
-
-        [TargetRpc]
-        private void TargetConfirmInitialWorldSync(
-            NetworkConnection connection,
-            int totalEnemies,
-            int visibleEnemies,
-            int resentEnemies
-        )
-        {
-            Debug.Log(
-                $"[EnemySync][Client] Reconciliation acknowledged: totalEnemies={totalEnemies}, "
-                    + $"visibleEnemies={visibleEnemies}, resentEnemies={resentEnemies}.",
-                this
             );
         }
 

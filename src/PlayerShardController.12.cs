@@ -34,8 +34,9 @@ namespace SelroFen
         /// Components are fetched and added here so the views and input actions exist before any
         /// network callback can reach them.
         /// </summary>
-        private void Awake()
+        public override void Awake()
         {
+            base.Awake();
             _navMeshAgent = GetComponent<NavMeshAgent>();
             _networkTransform = GetComponent<NetworkTransform>();
 
@@ -132,7 +133,7 @@ namespace SelroFen
             /// Id is a 32-character hex Guid ("N" format, no dashes), fixed when the duel object is
             /// created.
             /// </summary>
-            public readonly string Id = Guid.NewGuid().ToString("N");
+            public string Id = Guid.NewGuid().ToString("N");
         }
 
         private sealed class Meal

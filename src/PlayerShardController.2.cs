@@ -848,8 +848,6 @@ namespace SelroFen
             }
         }
         public void RequestDomain(string id, bool leave) { if (IsOwner && IsClientInitialized) DomainServerRpc(id, leave); }
-        [ServerRpc]
-        private void DomainServerRpc(string id, bool leave) { RpcWriter___Server_DomainServerRpc___310431262(id, leave); }
 
         public DomainRun.Fighter PrepareDomain(DomainRun run, Vector3 trainer, Vector3 animal)
         {
@@ -899,8 +897,6 @@ namespace SelroFen
                 }
             }
         }
-        [ObserversRpc]
-        private void ResetDomainVisualObserversRpc() { RpcWriter___Observers_ResetDomainVisualObserversRpc___2166136261(); }
 
         private bool TickServerDomainCompanion(NavMeshAgent agent)
         {

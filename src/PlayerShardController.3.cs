@@ -37,27 +37,18 @@ namespace SelroFen
         }
         public void DomainVictory() => PlayTamerGestureObserversRpc(true, transform.position);
         public void DomainKnockout() => DomainKnockoutObserversRpc();
-        [ObserversRpc]
-        private void DomainKnockoutObserversRpc() { }
         public void DomainAttack(PlayerShardController other, Vector3 position, float duration, bool skill) =>
             DomainAttackObserversRpc(other != null ? other.NetworkObject : null, position, duration, skill,
                 _duelDefinition.id, _domainFighter.Level, _duelDefinition.evolutionStage);
-        [ObserversRpc]
-        private void DomainAttackObserversRpc(FishNet.Object.NetworkObject target, Vector3 position, float duration,
-            bool skill, int species, int level, int stage) { }
         public void SendDomain(DomainSnapshot snapshot)
         {
             if (IsServerInitialized && Owner != null && Owner.IsActive) TargetDomain(Owner, snapshot);
         }
-        [TargetRpc]
-        private void TargetDomain(FishNet.Connection.NetworkConnection connection, DomainSnapshot snapshot) { }
         public void SendDomainNotice(string spanish, string english)
         {
             if (IsServerInitialized && Owner != null && Owner.IsActive)
                 TargetDomainNotice(Owner, spanish, english);
         }
-        [TargetRpc]
-        private void TargetDomainNotice(FishNet.Connection.NetworkConnection connection, string spanish, string english) { }
 
         public void RequestDuel(int opponentObjectId)
         {
@@ -104,7 +95,7 @@ namespace SelroFen
                     return false;
                 // A pending duel gets a 15 second window to be answered; both players share the
                 // same Duel instance, which is how later checks compare membership.
-                _serverDuel = new Duel { Id = id, A = this, B = target, StartsAt = Time.unscaledTime + 15f };
+                _serverDuel = new Duel { Id = id, A = this, B = target, Deadline = Time.unscaledTime + 15f };
                 target._serverDuel = _serverDuel;
                 _duelSkillSlot = -1;
                 // The skill gate opens at once; it is only armed when a skill is actually used.
@@ -135,32 +126,6 @@ namespace SelroFen
             Shard.Equals(other.Shard) &&
             Vector3.Distance(transform.position, other.transform.position) <= 20f;
 
-        [ServerRpc]
-        private void AnswerDuelServerRpc(string invitationId, bool accept)
-        {
-            // Only the invited side (B) may answer, and only for the current, still pending
-            // invitation id; stale or repeated answers are ignored.
-            if (_serverDuel == null || _serverDuel.Accepted || _serverDuel.Id != invitationId || _serverDuel.B != this)
-                return;
-            // Accepting while not ready counts as a decline and cancels the duel.
-            if (accept && DuelReady())
-            {
-                _serverDuel.Accepted = true;
-                // After acceptance there is a 3 second countdown, and the deadline is 93 seconds
-                // out, which gives 90 seconds of fighting.
-                _serverDuel.StartsAt = Time.unscaledTime + 3f;
-                _serverDuel.Deadline = Time.unscaledTime + 93f;
-                // Zero forces a state snapshot on the next update.
-                _serverDuel.NextSnapshot = 0f;
-                PrepareDuelFeralis(_serverDuel.A);
-                PrepareDuelFeralis(_serverDuel.B);
-            }
-            else
-            {
-                FinishDuel(_serverDuel, null, PlayerDuelResult.Cancelled);
-            }
-        }
-
         /// <summary>
         /// Duel health starts at the maximum from the combatant stats, independent of the
         /// companion's stored health, so duel damage never touches saved health.
@@ -187,16 +152,6 @@ namespace SelroFen
                 FinishDuel(_serverDuel,
                     _serverDuel.Accepted ? Opponent(_serverDuel, this) : null,
                     PlayerDuelResult.Cancelled);
-        }
-
-        [ServerRpc]
-        private void DuelSkillServerRpc(int slot)
-        {
-            // This only records the requested slot; the companion tick consumes it on its next
-            // attack.
-            if (_serverDuel?.Accepted == true && Time.time >= _nextDuelSkill &&
-                (_serverDuel.A == this || _serverDuel.B == this))
-                _duelSkillSlot = slot;
         }
 
         private static PlayerShardController Opponent(Duel duel, PlayerShardController p) => duel.A == p ? duel.B : duel.A;
@@ -405,11 +360,6 @@ namespace SelroFen
                 if (winner == p && p.IsServerInitialized) p.PlayTamerGestureObserversRpc(true, p.transform.position);
             }
         }
-
-        [ObserversRpc(BufferLast = true)]
-        private void PublicInfoObserversRpc(PlayerPublicInfo info) => PublicInfo = info;
-        [TargetRpc] private void TargetDuel(FishNet.Connection.NetworkConnection connection, PlayerDuelSnapshot snapshot) { ClientDuel = snapshot; DuelChanged?.Invoke(snapshot); }
-        [ObserversRpc] private void DuelAttackObserversRpc(FishNet.Object.NetworkObject target, float duration, bool skill, int definition, int level, int stage) { }
 
         /// <summary>
         /// Static state is cleared on load so nothing carries over when domain reload is turned off

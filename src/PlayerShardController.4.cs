@@ -142,48 +142,6 @@ namespace SelroFen
                 _meal.ItemId, _meal.Position, _meal.Origin, _meal.Progress.Bitten);
 
         /// <summary>
-        /// BufferLast replays the latest snapshot to new observers, so a late joiner still sees
-        /// food that is on the ground.
-        /// </summary>
-        [ObserversRpc(BufferLast = true)]
-        private void ApplyFoodSnapshotObserversRpc(bool visible,
-                string itemId, Vector3 position, Vector3 origin, bool bitten)
-        {
-            // Every observer receives this, but only the local player's own instance drives its
-            // companion view.
-            if (_isLocalPlayer is false) return;
-            var feeding = EnsureCompanionView().Feeding;
-            if (visible)
-            {
-                // An item id that is not in the catalog shows nothing. The hide branch needs no
-                // definition.
-                var definition = FeralisFeedingCatalog.Find(itemId);
-                if (definition != null) feeding.BeginServerCommand(definition.Id,
-                        position, origin, definition.BiteCount,
-                        FeralisEmoticonKind.FoodRequest, bitten);
-            }
-            else
-            {
-                feeding.FinishServerCommand();
-            }
-        }
-
-        [TargetRpc]
-        private void TargetFeedingNotice(NetworkConnection connection,
-                string message)
-        {
-            // The displayed name falls back to the raw pending item id when the catalog has no
-            // entry. The message goes to the current meal target's view if one is set, and to this
-            // player's own companion view otherwise.
-            if (IsOwner is false) return;
-            var item = FeralisFeedingCatalog.Find(_pendingOwnerMealItemId);
-            (_ownerMealTarget != null
-                    ? _ownerMealTarget.Feeding : EnsureCompanionView().Feeding)
-                    .ShowOwnerMessage(item != null
-                    ? item.DisplayName : _pendingOwnerMealItemId, message);
-        }
-
-        /// <summary>
         /// Losing focus means key-up events can be missed. The cursor is released and a forced stop
         /// is sent so the character does not keep walking on a held key.
         /// </summary>
@@ -446,27 +404,6 @@ namespace SelroFen
             }
         }
 
-        [ServerRpc]
-        private void ManagerServerRpc(int requestId, int page, string search,
-                bool favorites, int sort, FeralisManagerAction action,
-                string instanceId, string nickname,
-                bool favorite, long revision, long inventoryRevision)
-        {
-            FeralisManagerPage response = FeralisManagerService.Handle(this,
-                    requestId, page, search, favorites, sort,
-                    action, instanceId, nickname, favorite,
-                    revision, inventoryRevision);
-            // The answer goes to this object's owner, whichever connection sent the RPC.
-            TargetManagerResponse(base.Owner, response);
-        }
-
-        [TargetRpc]
-        private void TargetManagerResponse(NetworkConnection connection,
-                FeralisManagerPage response)
-        {
-            ManagerResponse?.Invoke(response);
-        }
-
         /// <summary>Server's answer to RequestMarket, for the local
         /// player.</summary>
         public static event Action<MarketSnapshot> MarketResponse;
@@ -491,26 +428,6 @@ namespace SelroFen
             }
         }
 
-        [ServerRpc]
-        private void MarketServerRpc(int request, string npc,
-                MarketAction action, string id, string give,
-                long giveCount, string want, long wantCount,
-                long inventoryRevision, long walletRevision,
-                int page, bool mine, string filter)
-        {
-            TargetMarketResponse(base.Owner, MarketService.Handle(this,
-                    request, npc, action, id, give, giveCount, want,
-                    wantCount, inventoryRevision, walletRevision,
-                    page, mine, filter));
-        }
-
-        [TargetRpc]
-        private void TargetMarketResponse(NetworkConnection connection,
-                MarketSnapshot snapshot)
-        {
-            MarketResponse?.Invoke(snapshot);
-        }
-
         public NotificationSummary Notifications { get; private set; }
         private void UpdateNotificationSummary()
         {
@@ -530,14 +447,6 @@ namespace SelroFen
             TargetNotificationSummary(Owner, summary);
         }
 
-        [TargetRpc]
-        private void TargetNotificationSummary(NetworkConnection connection,
-                NotificationSummary summary)
-        {
-            Notifications = summary;
-            NotificationsService.Publish();
-        }
-
         /// <summary>Set on the server while a portal travel is under
         /// way.</summary>
         public bool ServerPortalPending { get; private set; }
@@ -549,13 +458,6 @@ namespace SelroFen
             {
                 RequestPortalTravelServerRpc(portalId);
             }
-        }
-
-        [ServerRpc]
-        private void RequestPortalTravelServerRpc(string portalId)
-        {
-            PlayerProgressionService.Instance?.TryBeginPortalTravel(
-                    this, portalId);
         }
 
         /// <summary>
@@ -593,23 +495,6 @@ namespace SelroFen
                 return;
             }
             ResetServerMovementAfterLifeStateChange();
-        }
-
-        /// <summary>Travel outcome for the local player: the screen is
-        /// held (fading) while pending, and released with a message if
-        /// the server could not honour the request.</summary>
-        [TargetRpc]
-        public void TargetPortalTravelState(NetworkConnection connection,
-                bool pending, bool success, string messageKey)
-        {
-            if (IsOwner is false) return;
-            ScreenEffects.Instance?.SetPerceptionBlackout(pending);
-            // The toast is shown only for a finished failure that has a message key. A success, or
-            // a failure with no key, only lifts the blackout.
-            if (pending is false && success is false && string.IsNullOrEmpty(
-                    messageKey) is false) ChatService.Instance?.ShowToast(
-                Strings.T(messageKey, "That portal did not answer.")
-            );
         }
 
         private void ClearLocalIndicators()
@@ -772,19 +657,6 @@ namespace SelroFen
             }
         }
 
-        [ServerRpc]
-        private void RewardsServerRpc(int request, int page,
-                RewardTrack track, RewardAction action, string id,
-                long revision)
-        {
-            TargetRewardsResponse(base.Owner, RewardsService.Handle(this,
-                    request, page, track, action, id, revision));
-        }
-
-        [TargetRpc]
-        private void TargetRewardsResponse(NetworkConnection player,
-                RewardPageSnapshot response) => RewardsResponse?.Invoke(response);
-
         /// <summary>Server's answer to RequestSocial, for the local
         /// player.</summary>
         public static event Action<SocialSnapshot> SocialReceived;
@@ -812,20 +684,6 @@ namespace SelroFen
             }
         }
 
-        [ServerRpc]
-        private void SocialServerRpc(int request, SocialAction action, int code)
-        {
-            // There is no direct reply here. The service answers through TargetSocial.
-            SocialService.Handle(this, request, action, code);
-        }
-
-        [TargetRpc]
-        public void TargetSocial(NetworkConnection owner, SocialSnapshot response)
-        {
-            if (IsOwner is false) return;
-            SocialReceived?.Invoke(response);
-        }
-
         public void RequestSocialChat(int recipient, bool party,
                 string message)
         {
@@ -833,48 +691,6 @@ namespace SelroFen
             {
                 SocialChatServerRpc(recipient, party, message);
             }
-        }
-
-        [ServerRpc]
-        private void SocialChatServerRpc(int recipient, bool party,
-                string message)
-        {
-            SocialService.HandleChat(this, recipient, party, message);
-        }
-
-        [TargetRpc]
-        public void TargetSocialChat(NetworkConnection owner,
-                SocialChat message)
-        {
-            if (IsOwner is false || message == null) return;
-            // Messages recognised by IsAttempt go to letter history with a UTC tick stamp and skip
-            // the chat metrics. Other lines are raised only if the metrics check accepts their
-            // UTF-8 byte size.
-            if (SocialPanel.IsAttempt(message.Message))
-            {
-                LetterHistory.OfOwner(base.Owner).Incoming(message,
-                        DateTime.UtcNow.Ticks);
-                LetterHistoryPanel.Changed();
-            }
-            else if (Metrics.TryRecord(MetricsCategory.Chat,
-                    System.Text.Encoding.UTF8.GetByteCount(
-                            message.Message ?? string.Empty), 1))
-            {
-                SocialChatReceived?.Invoke(message);
-            }
-        }
-
-        [TargetRpc]
-        public void TargetPartyExperience(NetworkConnection owner,
-                string feralisName, long amount)
-        {
-            if (IsOwner is false) return;
-            // Party experience reuses the chat event and carries only the Feralis name and the
-            // amount.
-            SocialChatReceived?.Invoke(new SocialChat
-            {
-                Feralis = feralisName, Amount = amount
-            });
         }
 
         /// <summary>Server's answer to RequestTamer, for the local
@@ -899,47 +715,10 @@ namespace SelroFen
             }
         }
 
-        [ServerRpc]
-        private void TamerServerRpc(int request, bool save,
-                TamerAppearance appearance, bool purchase, long revision,
-                int price)
-        {
-            TargetTamerResponse(base.Owner, TamerService.Handle(this,
-                    request, save, appearance, purchase, revision, price));
-        }
-
-        [TargetRpc]
-        private void TargetTamerResponse(NetworkConnection connection,
-                TamerResponse response)
-        {
-            TamerResponseReceived?.Invoke(response);
-        }
-
         [Server]
         public void ServerSetTamer(TamerAppearance appearance)
         {
             ObserversTamer(appearance);
-        }
-
-        /// <summary>
-        /// Every observer applies the latest appearance, including late joiners through BufferLast.
-        /// </summary>
-        [ObserversRpc(BufferLast = true)]
-        private void ObserversTamer(TamerAppearance appearance)
-        {
-            _appearance = appearance;
-            // This is captured before EnsureTamerView. Only a view that was created in this call
-            // is enabled later, by the coroutine.
-            bool missingVisual = _tamerView == null;
-            if (missingVisual) EnsureTamerView();
-
-            // The geometry is held hidden before the appearance is applied, so partly applied
-            // parts do not flash.
-            _tamerView.Presentation.HoldAlphaHiddenGlyphGeometry();
-            _tamerView.Presentation.Apply(appearance);
-
-            _destinationRenderingReady = false;
-            if (missingVisual) StartCoroutine(EnableTamerAfterFullRolls());
         }
 
         /// <summary>

@@ -74,11 +74,6 @@ namespace SelroFen {
         }
 
 
-        public override void Awake()
-        {
-            base.Awake();
-            _navMeshAgent = GetComponent<NavMeshAgent>();
-        }
         private void Update()
         {
             UpdateLocalInput();
@@ -287,28 +282,6 @@ namespace SelroFen {
             return true;
         }
 
-        [ServerRpc]
-        private void RequestCompanionRunOrderServerRpc()
-        {
-            PlayerProgressionService.Instance?.RequestTamerRunCompanion(this);
-        }
-
-        [ServerRpc]
-        private void RequestBasicAttackServerRpc(int targetObjectId)
-        {
-            _serverAttackCommandTargetId = targetObjectId;
-            _serverQueuedSkillSlot = -1;
-            TryServerAutoAttack();
-        }
-
-        [ServerRpc]
-        private void RequestSkillAttackServerRpc(int targetObjectId, int slotIndex)
-        {
-            _serverAttackCommandTargetId = targetObjectId;
-            _serverQueuedSkillSlot = slotIndex;
-            TryServerQueuedAttack();
-        }
-
         public void ServerCelebrateMission()
         {
             if (!IsServerInitialized) { return; }
@@ -321,24 +294,12 @@ namespace SelroFen {
             }
         }
 
-        [ObserversRpc]
-        private void PlayTamerGestureObserversRpc(bool victory, Vector3 target)
-        {
-            _tamerView?.PlayVictory(victory, target);
-        }
-
         public void CancelAutomatedMovement()
         {
             if (!_isLocalPlayer || !base.IsClientInitialized) { return; }
             ClearClickDestinationMarker();
             ClearAttackCommandRoute();
             CancelAutomatedMovementServerRpc();
-        }
-
-        [ServerRpc]
-        private void CancelAutomatedMovementServerRpc()
-        {
-            StopServerMovement();
         }
 
         public bool TryStartClickMovement(Camera targetCamera, Vector2 screenPosition)
@@ -399,149 +360,6 @@ namespace SelroFen {
             return true;
         }
 
-        [ServerRpc]
-        private void RequestClickMovementServerRpc(Vector3 requestedDestination)
-        {
-            // The server re-checks everything the client checked, because an RPC can arrive from
-            // any state.
-            if (PlayerProgressionService.Instance?.IsActiveFeralisDefeated(Owner) == true
-                || ServerPortalPending) { return; }
-            if (!_navMeshAgent || !_navMeshAgent.enabled || !_navMeshAgent.isOnNavMesh) { return; }
-            int mask = _navMeshAgent.areaMask;
-            // The server uses a fixed 4-unit sample radius, not the client's navMeshSampleRadius.
-            // The two can disagree on whether a point is reachable.
-            if (!NavMesh.SamplePosition(requestedDestination, out NavMeshHit hit, 4f, mask))
-            {
-                TargetConfirmClickMovement(Owner, false, Vector3.zero); return;
-            }
-            NavMeshPath path = new NavMeshPath();
-            bool calculated = _navMeshAgent.CalculatePath(hit.position, path)
-                && path.status == NavMeshPathStatus.PathComplete;
-            if (!calculated
-                || DomainArenaBoundary.BlocksPath(this, path.corners, true))
-            {
-                TargetConfirmClickMovement(Owner, false, Vector3.zero); return;
-            }
-            // Manual and attack movement are stopped without notifying, then the click destination
-            // replaces them.
-            StopServerMovement(false);
-            _serverClickMoveDestination = hit.position;
-            _serverClickMoveActive = true;
-            _navMeshAgent.isStopped = false;
-            // This stopping distance holds only for the click move. CancelServerClickMovement
-            // restores 0.05.
-            _navMeshAgent.stoppingDistance = clickMoveStoppingDistance;
-            _navMeshAgent.SetDestination(hit.position);
-            TargetConfirmClickMovement(Owner, true, hit.position);
-        }
-
-        [TargetRpc]
-        private void TargetConfirmClickMovement(NetworkConnection connection, bool accepted, Vector3 destination)
-        {
-            if (!_isLocalPlayer) { return; }
-            if (!accepted) { ClearClickDestinationMarker(); }
-        }
-
-        [TargetRpc]
-        private void TargetClickMovementEnded(NetworkConnection connection)
-        {
-            if (_isLocalPlayer) { ClearClickDestinationMarker(); }
-        }
-
-        [TargetRpc]
-        private void TargetSelectAttackerIfEmpty(NetworkConnection connection, int attackerObjectId)
-        {
-            TargetBattleSelection.SelectIfEmpty(attackerObjectId);
-        }
-
-        [TargetRpc]
-        private void TargetReportDamageReceived(
-            NetworkConnection connection,
-            int enemyObjectId,
-            string monbudName,
-            string enemyName,
-            int damage)
-        {
-            ChatService.CombatHeard(
-                $"Monbud {monbudName}: {enemyName} went after your " +
-                $"Feralis and inflicted {damage} damage.",
-                $"Monbud {monbudName}: {enemyName} initiated an attack " +
-                $"against your Feralis and caused {damage} damage.");
-        }
-
-        [TargetRpc]
-        private void TargetReportPlayerAttack(
-            NetworkConnection connection,
-            int enemyObjectId,
-            string monbudName,
-            string enemyName,
-            int damage,
-            bool usedSkill,
-            string skillNameSpanish,
-            string skillNameEnglish,
-            bool defeated,
-            long experienceReward,
-            bool experienceBlockedByLevelGap,
-            int experienceLevelGap)
-        {
-            string action = usedSkill
-                ? $"used {skillNameEnglish} against {enemyName}"
-                : $"attacked {enemyName}";
-            string accion = usedSkill
-                ? $"usó {skillNameSpanish} contra {enemyName}"
-                : $"atacó a {enemyName}";
-            // The English and Spanish texts are built side by side and passed as a pair, Spanish
-            // first.
-            string result = defeated ? " End the fight." : string.Empty;
-            string resultEs = defeated ? " Terminas el combate." : string.Empty;
-            string rewardEn = defeated && experienceReward > 0L
-                ? $" Experience +{experienceReward}."
-                : defeated && experienceBlockedByLevelGap
-                    ? $" The ideal level with this enemy is " +
-                    $"{Progression.ClientSettings.Get().reward_minimum_gain_level}; " +
-                    $"your {Mathf.Max(1, experienceLevelGap)}-level gap applied " +
-                    "x0.0 experience."
-                    : string.Empty;
-            string rewardMsg = defeated && experienceReward > 0L
-                ? $" Experiencia +{experienceReward}."
-                : defeated && experienceBlockedByLevelGap
-                    ? $" El nivel ideal contra este enemigo es " +
-                    $"{Progression.ClientSettings.Get().reward_minimum_gain_level}; " +
-                    $"tu diferencia de {Mathf.Max(1, experienceLevelGap)} niveles aplica " +
-                    "x0.0 experiencia."
-                    : string.Empty;
-            string englishMessage =
-                $"Monbud {monbudName}: Your Feralis {action}. " +
-                $"It inflicted {damage} damage.{result}{rewardEn}";
-            string spanishMessage =
-                $"Monbud {monbudName}: Tu Feralis {accion}. " +
-                $"Infligió {damage} de daño.{resultEs}{rewardMsg}";
-            ChatService.CombatHeard(
-                spanishMessage,
-                englishMessage);
-            if (defeated) { NotificationFeedUI.CelebrateVictory(); }
-        }
-
-        [ObserversRpc]
-        private void PlayBasicAttackObserversRpc(
-            float attackDurationSeconds,
-            NetworkObject targetObject,
-            Vector3 impactPoint)
-        {
-            _companionView?.PlayBasicAttack(attackDurationSeconds);
-            _companionView?.PlaySkillImpact(
-                targetObject,
-                impactPoint,
-                true,
-                6f);
-            _tamerView?.PointAt(impactPoint);
-            UpdateCombatAudio(
-                targetObject != null
-                    ? targetObject.ObjectId
-                    : -1,
-                true);
-        }
-
         private void UpdateCombatAudio(
             int enemyObjectId,
             bool magicalImpact)
@@ -572,63 +390,6 @@ namespace SelroFen {
             }
         }
 
-        [ObserversRpc]
-        private void PlayCompanionHitObserversRpc()
-        {
-            _tamerView?.PlayHit();
-        }
-
-        [ObserversRpc]
-        private void PlaySkillAttackObserversRpc(
-            int definitionId,
-            int level,
-            int evolutionStage,
-            NetworkObject targetObject,
-            Vector3 impactWorldPoint,
-            float attackDurationSeconds)
-        {
-            FeralisDefinition skill = FeralisCatalog.Get().Find(definitionId);
-            _companionView?.PlaySpecialAttack(
-                skill,
-                level,
-                evolutionStage);
-            // An unknown skill id falls back to the companion's default weaponless check.
-            bool unarmed = skill == null
-                ? _companionView?.UsesWeaponlessCombatPose == true
-                : _companionView?.UsesWeaponlessCombatPoseFor(skill) == true;
-            _companionView?.PlaySkillImpact(
-                targetObject,
-                impactWorldPoint,
-                unarmed,
-                Mathf.Max(0.35f, attackDurationSeconds));
-            _tamerView?.PointAt(impactWorldPoint);
-            UpdateCombatAudio(
-                targetObject != null
-                    ? targetObject.ObjectId
-                    : -1,
-                true);
-        }
-
-        [ObserversRpc]
-        private void PlayDeathObserversRpc()
-        {
-            _companionView?.PlayDeath();
-        }
-
-        [ServerRpc]
-        private void MoveServerRpc(Vector2 input)
-        {
-            if (PlayerProgressionService.Instance?.IsActiveFeralisDefeated(Owner) == true) { return; }
-            if (ServerPortalPending) { return; }
-            // Any non-zero manual input cancels click or automated movement. A zero input keeps
-            // them running.
-            if (input.magnitude > 0f) { StopServerMovement(false); }
-            // Input is clamped to unit length, so a larger vector never exceeds ServerMoveSpeed.
-            _serverMoveInput = Vector2.ClampMagnitude(input, 1f);
-            // This timestamp feeds the timeout in UpdateServerManualMovement. Input that stops
-            // arriving lets the player halt instead of drifting forever.
-            _lastServerMoveInputTime = Time.time;
-        }
         private void TimeManager_OnTick()
         {
             if (ServerPortalPending) { return; }
@@ -731,105 +492,10 @@ namespace SelroFen {
             }
         }
 
-        /// <summary>
-        /// BufferLast lets late-joining observers receive the latest companion snapshot
-        /// immediately.
-        /// </summary>
-        [ObserversRpc(BufferLast = true)]
-        private void ApplyCompanionSnapshotObserversRpc(Vector3 position, Vector3 movementDirection,
-            FeralisCompanionOrder order, bool moving, bool tamerDefeated, float mealElapsed,
-            float mealDuration)
-        {
-            _serverCompanionView?.ApplySnapshot(position, movementDirection, order, moving, tamerDefeated,
-                mealElapsed, mealDuration);
-        }
-
-        [ServerRpc]
-        public void RequestChannelSwitchServerRpc(int channel)
-        {
-            // A pending duel is cancelled before any channel or area move, so it never spans two
-            // shards.
-            FinishDuel(_serverDuel, null, PlayerDuelResult.Cancelled);
-            ChannelSwitchService.Instance?.RequestByPlayer(this, channel);
-        }
-
-        [ServerRpc]
-        public void RequestAreaTransferServerRpc(string area, int channel)
-        {
-            FinishDuel(_serverDuel, null, PlayerDuelResult.Cancelled);
-            AreaTransferService.Instance?.RequestTransferByPlayer(this, area, channel);
-        }
-
-        [ServerRpc]
-        private void RequestInitialWorldSyncServerRpc(int[] knownEnemyObjectIds)
-        {
-            // The sync is skipped when the shard is not ready or the companion is defeated. With
-            // no server reference, the check passes.
-            if ((!_server?.IsShardReady(Shard) ?? false) ||
-                PlayerProgressionService.Instance?.IsActiveFeralisDefeated(
-                    Owner) == true)
-            {
-                return;
-            }
-            int total = EnemyRegistry.Server.Ids.Count;
-            // Radius stays 0 when the interest payload is off, and then every enemy in the shard
-            // is replayed without a distance check.
-            float radius = DdolTileResampler.InterestPayloadEnabled()
-                ? ClientSettings.Get().interest_radius
-                : 0f;
-            int resent = 0;
-            // The ids are copied with ToArray because resetting replication could change the
-            // registry while it is being iterated.
-            foreach (int enemyObjectId in EnemyRegistry.Server.Ids.ToArray())
-            {
-                NetworkEnemyController enemy =
-                    EnemyRegistry.Server.Find(enemyObjectId);
-                if (!enemy || enemy.IsRemoved ||
-                    !enemy.Shard.Equals(Shard) ||
-                    (radius > 0f &&
-                    !InterestRelevance.Covers(this, enemy.transform.position))) { continue; }
-                EnemyRegistry.Server.ServerResetReplication(enemyObjectId);
-                resent++;
-            }
-            // If no enemy of a tier matching this player is left in the shard, the shard is
-            // populated again.
-            bool anyMonbudStillOpenThisArea = false;
-            foreach (NetworkEnemyController enemy in UnityEngine.Object.FindObjectsByType<
-                NetworkEnemyController>(FindObjectsInactive.Include))
-            {
-                if (!enemy || enemy.IsRemoved ||
-                    !enemy.Shard.Equals(Shard) ||
-                    !EnemyTierRelevance.MatchesPlayer(enemy.Tier, this)) { continue; }
-                anyMonbudStillOpenThisArea = true;
-                break;
-            }
-            if (!anyMonbudStillOpenThisArea &&
-                _server != null)
-            {
-                _server.SpawnEnemiesForShard(Shard);
-            }
-            Debug.Log(
-                $"[EnemySync][Server] World reconciliation for {Username}: " +
-                $"total={total}, visibleClientReference={knownEnemyObjectIds.Length}, " +
-                $"replayed={resent}.",
-                this);
-            TargetConfirmInitialWorldSync(
-                Owner,
-                total,
-                knownEnemyObjectIds.Length,
-                resent);
-        }
-
         public void RequestWorldItemPickup(string spawnId)
         {
             if (!_isLocalPlayer || string.IsNullOrWhiteSpace(spawnId)) { return; }
             RequestWorldItemPickupServerRpc(spawnId);
-        }
-
-        [ServerRpc]
-        private void RequestWorldItemPickupServerRpc(string spawnId)
-        {
-            PlayerProgressionService.Instance?.RequestWorldItemPickup(this, spawnId);
         }
 
         public void RequestInventoryAction(
@@ -846,80 +512,6 @@ namespace SelroFen {
                     revision,
                     use);
             }
-        }
-
-        [ServerRpc]
-        private void RequestInventoryActionServerRpc(
-            string itemId,
-            long quantity,
-            long revision,
-            bool use)
-        {
-            PlayerProgressionService service =
-                PlayerProgressionService.Instance;
-            if (service == null)
-            {
-                TargetInventoryActionResult(
-                    Owner,
-                    revision,
-                    false,
-                    string.Empty);
-                return;
-            }
-            string message;
-            int caught = 0;
-            int spent = 0;
-            int seconds = 0;
-            float before = 0f;
-            float after = 0f;
-            bool result = use
-                ? service.RequestUseCatalogItem(
-                    this,
-                    itemId,
-                    quantity,
-                    out message,
-                    out caught,
-                    out spent,
-                    out seconds,
-                    out before,
-                    out after)
-                : service.RequestSellCatalogItem(
-                    this,
-                    itemId,
-                    quantity,
-                    out message);
-            // A capture ball spawns only when a use succeeds and catches something. Sells never
-            // spawn one.
-            if (use && result && caught > 0)
-            {
-                _server?.SpawnChallengeCaptureBall(
-                    this,
-                    caught,
-                    seconds,
-                    before,
-                    after);
-            }
-            // The client's revision is echoed back so the inventory UI can match the result to its
-            // request.
-            TargetInventoryActionResult(
-                Owner,
-                revision,
-                result,
-                message);
-        }
-
-        [TargetRpc]
-        private void TargetInventoryActionResult(
-            NetworkConnection connection,
-            long revision,
-            bool success,
-            string message)
-        {
-            new InventoryActionResultPayload(
-                revision,
-                success,
-                message)
-                .ApplyTo(Inventory.InventoryMenuUI.Instance);
         }
 
         [FishNet.Object.TargetRpc]
@@ -974,54 +566,12 @@ namespace SelroFen {
             TargetApplyShard(Owner, shard.Area, shard.Channel);
         }
 
-        [FishNet.Object.TargetRpc]
-        private void TargetResetNavigationAfterPlacement(
-            NetworkConnection connection,
-            Vector3 authoritativePosition,
-            Quaternion authoritativeRotation)
-        {
-            SubmitMoveInput(Vector2.zero, true);
-            if (_navMeshAgent == null) { return; }
-            _navMeshAgent.isStopped = true;
-            _navMeshAgent.ResetPath();
-            // The client mirrors the server placement. A detached agent is toggled off and on
-            // around the transform change so it does not drag the player back.
-            if (_navMeshAgent.enabled && _navMeshAgent.isOnNavMesh)
-            {
-                _navMeshAgent.Warp(authoritativePosition);
-            }
-            else
-            {
-                _navMeshAgent.enabled = false;
-                transform.SetPositionAndRotation(
-                    authoritativePosition,
-                    authoritativeRotation);
-                _navMeshAgent.enabled = true;
-            }
-            SynchronizeAgentAfterPlacement();
-            // The server placement path sets _serverAwaitingNeutralMoveInput, while the client
-            // clears its own neutral wait. Held input can therefore resume locally at once.
-            _awaitingNeutralMoveInput = false;
-        }
-
-        [FishNet.Object.ServerRpc]
-        private void RequestRespawnServerRpc()
-        {
-            PlayerProgressionService.Instance?.RequestRespawn(this);
-        }
-
         public void RequestRespawn()
         {
             if (_isLocalPlayer && base.IsClientInitialized)
             {
                 RequestRespawnServerRpc();
             }
-        }
-
-        [FishNet.Object.ObserversRpc]
-        private void PlayRespawnObserversRpc()
-        {
-            _companionView?.PlayRespawn();
         }
 
         private void ResetLocalMovementAfterLifeStateChange()

@@ -90,7 +90,7 @@ namespace SelroFen
             {
                 CancelServerAttackCommand();
             }
-            CancelServerClickMovement();
+            CancelServerClickMovement(true);
 
             // The input and click state is cleared first, so it resets even when the agent is
             // disabled or off the mesh; agent calls after this check require a placed, enabled
@@ -171,35 +171,6 @@ namespace SelroFen
             }
         }
 
-        [ServerRpc]
-        private void RequestNpcTalkServerRpc(string npcId)
-        {
-            if (TryResolveNpcInteraction(npcId, out MissionNpcTarget npc))
-            {
-                npc.TalkFrom(this);
-            }
-        }
-
-        [ServerRpc]
-        private void RequestNpcMissionAcceptServerRpc(string npcId, string missionId)
-        {
-            if (MissionProgressService.Instance != null &&
-                TryResolveNpcInteraction(npcId, out MissionNpcTarget npc))
-            {
-                MissionProgressService.Instance.AcceptFromNpc(npc, this, missionId);
-            }
-        }
-
-        [ServerRpc]
-        private void RequestNpcMissionCompletionServerRpc(string npcId, string missionId)
-        {
-            if (MissionProgressService.Instance != null &&
-                TryResolveNpcInteraction(npcId, out MissionNpcTarget npc))
-            {
-                MissionProgressService.Instance.CompleteFromNpc(npc, this, missionId);
-            }
-        }
-
         private bool TryResolveNpcInteraction(string npcId, out MissionNpcTarget npc)
         {
             npc = null;
@@ -238,35 +209,11 @@ namespace SelroFen
             }
         }
 
-        [ServerRpc]
-        private void RequestActiveMonbudServerRpc(int rosterIndex)
-        {
-            var tamer = PlayerTamerService.Instance;
-            // The observers RPC fires only when the tamer service accepts the index, so an invalid
-            // roster index from the client changes nothing.
-            if (tamer != null && tamer.TrySetActiveMonbud(this, rosterIndex, out var definition, out var activeIndex, out var appearance))
-            {
-                ApplyActiveMonbudObserversRpc(definition.id, activeIndex, appearance);
-            }
-        }
-
         public void RequestFeralisNickname(string instanceId, string nickname)
         {
             if (_isLocalPlayer && !string.IsNullOrWhiteSpace(instanceId))
             {
                 RequestMonbudNicknameServerRpc(instanceId, nickname);
-            }
-        }
-
-        [ServerRpc]
-        private void RequestMonbudNicknameServerRpc(string instanceId, string nickname)
-        {
-            var tamer = PlayerTamerService.Instance;
-            if (tamer != null && tamer.TryUpdateNickname(this, instanceId, nickname, out _, out _))
-            {
-                // On success the owner receives the full collection snapshot rather than just the
-                // renamed entry.
-                TargetTamerResponse(Owner, tamer.ClientCollectionSnapshot(OwnerId));
             }
         }
 
@@ -278,58 +225,6 @@ namespace SelroFen
         {
             CancelServerFeeding();
             ApplyActiveMonbudObserversRpc(definitionId, rosterIndex, appearance);
-        }
-
-        /// <summary>
-        /// BufferLast makes late-joining observers receive the most recent active companion
-        /// selection when they spawn this player.
-        /// </summary>
-        [ObserversRpc(BufferLast = true)]
-        private void ApplyActiveMonbudObserversRpc(int definitionId, int rosterIndex, FeralisAppearanceData appearance)
-        {
-            var visual = GetComponent<MonbudVisualSelectionHandler>();
-            if (visual != null)
-            {
-                // A non-default appearance takes precedence over the definition id; a definition
-                // id of zero or less with default appearance clears the companion visual.
-                if (!appearance.IsDefault)
-                {
-                    visual.ApplyAppearance(appearance.Decode());
-                }
-                else if (definitionId > 0)
-                {
-                    visual.Apply(definitionId);
-                }
-                else
-                {
-                    visual.ClearVisual();
-                }
-            }
-
-            // Only the owning client raises the change event; other observers only update the
-            // visual.
-            if (_isLocalPlayer)
-            {
-                ActiveMonbudChanged?.Invoke(definitionId, rosterIndex);
-            }
-        }
-
-        [TargetRpc]
-        public void TargetApplyShard(NetworkConnection conn, string area, int channel)
-        {
-            // These targeted RPCs raise their events only on the owning instance.
-            if (IsOwner)
-            {
-                LocalAreaApplied?.Invoke(area, channel);
-            }
-        }
-        [TargetRpc]
-        public void TargetApplyShardPopulation(NetworkConnection conn, int playerCount, int maximumPlayers)
-        {
-            if (IsOwner)
-            {
-                LocalShardPopulationChanged?.Invoke(playerCount, maximumPlayers);
-            }
         }
 
         [ServerRpc]

@@ -337,13 +337,5 @@ namespace SelroFen
             // The notice stays visible for six seconds of unscaled time.
             DomainNoticeUntil = Time.unscaledTime + 6f;
         }
-
-        [ServerRpc]
-        private void InviteDuelServerRpc(int opponentObjectId)
-        {
-            SendDomainNotice(
-                "Los retos se juegan en la Zona de Dominio.",
-                "Challenges take place in the Domain Arena.");
-        }
     }
 }

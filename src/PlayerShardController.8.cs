@@ -73,15 +73,6 @@ namespace SelroFen
         }
 
         [ServerRpc]
-        private void CancelDuelServerRpc()
-        {
-            // A cancel before acceptance names no opponent; after acceptance the other player is
-            // passed to FinishDuel.
-            if (_serverDuel != null)
-                FinishDuel(_serverDuel, _serverDuel.Accepted ? Opponent(_serverDuel, this) : null, PlayerDuelResult.Cancelled);
-        }
-
-        [ServerRpc]
         private void DuelSkillServerRpc(int slot)
         {
             // Inside a domain, skill requests go to the domain fighter and never reach duel

@@ -65,7 +65,7 @@ namespace SelroFen
         }
 
         [TargetRpc]
-        private void TargetPortalTravelState(NetworkConnection connection, bool pending, bool success, string messageKey)
+        public void TargetPortalTravelState(NetworkConnection connection, bool pending, bool success, string messageKey)
         {
             if (!_isLocalPlayer) return;
             // The sound follows the state: entering while pending, arriving on success, error
@@ -149,13 +149,13 @@ namespace SelroFen
         }
 
         [TargetRpc]
-        private void TargetSocialChat(NetworkConnection owner, SocialChat message)
+        public void TargetSocialChat(NetworkConnection owner, SocialChat message)
         {
             if (_isLocalPlayer && !Application.isBatchMode) SocialChatReceived?.Invoke(message);
         }
 
         [TargetRpc]
-        private void TargetPartyExperience(NetworkConnection owner, string feralisName, long amount)
+        public void TargetPartyExperience(NetworkConnection owner, string feralisName, long amount)
         {
             if (_isLocalPlayer && !Application.isBatchMode && amount > 0) ChatService.ReportExperience(feralisName, amount);
         }

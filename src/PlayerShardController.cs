@@ -123,18 +123,6 @@ namespace SelroFen
             if (_isLocalPlayer) AchievementsServerRpc(request, action, id, revision);
         }
 
-        [ServerRpc]
-        void AchievementsServerRpc(int request, AchievementAction action, string id, long revision)
-        {
-            TargetAchievements(Owner, Progression.AchievementManager.Instance.Handle(Owner, request, action, id, revision, Progression.PlayerProgressionService.Instance));
-        }
-
-        [TargetRpc]
-        void TargetAchievements(NetworkConnection connection, AchievementSnapshot response)
-        {
-            AchievementsResponse?.Invoke(response);
-        }
-
         public static event Action<ChallengeSnapshot> ChallengeResponse;
 
         float _nextConversionRequest;
@@ -148,25 +136,6 @@ namespace SelroFen
             if (_isLocalPlayer) ConverterServerRpc(npcId, requestId, page, definitionId, reserveInstanceId, InventoryState.Revision, collectionRevision);
         }
 
-        [ServerRpc]
-        void ConverterServerRpc(string npcId, int requestId, int page, int definitionId, string reserveInstanceId, long inventoryRevision, long collectionRevision)
-        {
-            // A missing bootstrap or config drops the request silently, so the client gets no
-            // response event at all for this request id.
-            AreaDefinition[] areas = ServerBootstrap.Instance?.Config?.areas;
-            if (areas == null) return;
-            foreach (AreaDefinition definition in areas)
-                if (string.Equals(definition.id, Shard.Area, StringComparison.Ordinal) && (!TryResolveNpcInteraction(npcId, out MissionNpcTarget npc) || !(npc is FeralisConverterNpc converter) || !string.Equals(definition.sceneName, npc.gameObject.scene.name, StringComparison.Ordinal)))
-                {
-                    TargetConverterResponse(Owner, FeralisReservePage.Fail(requestId, page, InventoryState.Revision));
-                    return;
-                }
-            // The client-supplied inventory and collection revisions are forwarded so the
-            // progression service can compare them against the server's current state.
-            TargetConverterResponse(Owner, PlayerProgressionService.Instance.RequestReserve(
-                Owner, definitionId, reserveInstanceId, requestId, page, inventoryRevision, collectionRevision));
-        }
-
         bool NpcInCurrentArea(MissionNpcTarget npc)
         {
             AreaDefinition[] areas = ServerBootstrap.Instance?.Config?.areas;
@@ -177,20 +146,6 @@ namespace SelroFen
                 if (string.Equals(definition.id, Shard.Area, StringComparison.OrdinalIgnoreCase))
                     return string.Equals(definition.sceneName, npc.gameObject.scene.name, StringComparison.Ordinal);
             return false;
-        }
-
-        [TargetRpc]
-        void TargetConverterResponse(NetworkConnection connection, FeralisReservePage result)
-        {
-            ConverterResponse?.Invoke(result);
-        }
-
-        [TargetRpc]
-        public void TargetFeralisDataDrop(NetworkConnection connection, string itemId, int quantity)
-        {
-            // Ignored on any instance other than the local player, even though the call was
-            // targeted.
-            if (_isLocalPlayer) NotificationHub.Notify(LanguageManager.Instance.Translate("feralis.data_drop_overflow", ItemDatabase.ResolveName(itemId), quantity));
         }
 
         public string AtlasTravelBlockReason {
@@ -213,31 +168,6 @@ namespace SelroFen
         public void RequestMapTravel(string area, Vector3 position)
         {
             if (_isLocalPlayer && IsClientInitialized) MapTravelServerRpc(area, position);
-        }
-        [ServerRpc]
-        void MapTravelServerRpc(string area, Vector3 position)
-        {
-            // The requested position must lie within 3 units of the map plane, otherwise the
-            // request is ignored.
-            if (ValidateAtlasArea(area) == null || !MapDatabase.TryGet(area, out MapAreaDefinition map) || DistanceFromMapPlane(position, map.plane) > 3f) return;
-            // These checks mirror AtlasTravelBlockReason and are repeated on the server because
-            // the client-side check cannot be relied on. Blocked requests are dropped without any
-            // reply.
-            if (ServerInDuel || ServerInDomain || _serverAttackCommandTargetId >= 0 || _pendingCompanionAttack != null || Time.time < _feedingCombatUntil ||
-                _serverTamerDefeated || PlayerProgressionService.Instance?.IsActiveFeralisDefeated(Owner) == true) return;
-            Teleport(position, NetworkManager.TimeManager.Tick);
-        }
-        [ServerRpc]
-        void AtlasTravelServerRpc(string area, string pointId)
-        {
-            if (!IsServerInitialized) return;
-            AreaDefinition definition = ValidateAtlasArea(area);
-            if (definition == null || ServerInDuel || ServerInDomain || _serverAttackCommandTargetId >= 0 || _pendingCompanionAttack != null ||
-                Time.time < _feedingCombatUntil || _serverTamerDefeated || PlayerProgressionService.Instance?.IsActiveFeralisDefeated(Owner) == true)
-                return;
-            // Falls back to the area's landing position when the map has no point with this id.
-            Vector3 destination = MapDatabase.Point(definition.id, pointId, ResolveLanding(definition).position);
-            Teleport(destination, NetworkManager.TimeManager.Tick);
         }
         public void GetClientCameraSubjectBounds(out Bounds tamer, out Bounds companion, out bool hasCompanion)
         {
@@ -387,13 +317,6 @@ namespace SelroFen
             if (_isLocalPlayer) ChallengeServerRpc(request, npcId, action, token, revision, card);
         }
 
-        [ServerRpc]
-        void ChallengeServerRpc(int request, string npcId, ChallengeAction action, string token, int revision, int card)
-        {
-            ChallengeSnapshot response = HandleChallenge(npcId, action, token, revision, card);
-            TargetChallengeResponse(Owner, response);
-        }
-
         ChallengeSnapshot HandleChallenge(string npcId, ChallengeAction action, string token, int revision, int card)
         {
             var unavailable = new ChallengeSnapshot { Status = ChallengeStatus.Unavailable, Visible = Array.Empty<int>(), Matched = Array.Empty<bool>() };
@@ -449,9 +372,6 @@ namespace SelroFen
             }
             return snapshot;
         }
-
-        [TargetRpc]
-        void TargetChallengeResponse(NetworkConnection player, ChallengeSnapshot response) => ChallengeResponse?.Invoke(response);
 
         void BeginServerAttackCommand(int targetObjectId, int queuedSkillSlot)
         {

@@ -166,7 +166,7 @@ namespace SelroFen.Audio
         /// </summary>
         static bool IsWorldSelection => !PlayerShardController.LocalInstance
             && (!LocalGameSession.Instance
-                || (LocalGameSession.Instance.State == LocalGameSessionState.Idle && !LocalGameSession.Instance.SceneQueueBusy));
+                || (LocalGameSession.Instance.State == LocalGameState.Idle && !LocalGameSession.Instance.SceneQueueBusy));
 
         public void RequestQuit()
         {
@@ -277,7 +277,7 @@ namespace SelroFen.Audio
             {
                 var session = LocalGameSession.Instance;
                 // Three cases: host in session, guest in session, or no active session.
-                quitDescription.text = session && session.State != LocalGameSessionState.Idle
+                quitDescription.text = session && session.State != LocalGameState.Idle
                     ? session.IsHost
                         ? LocalizationService.Select("Se guardara tu mundo y se cerrara la partida para todos los jugadores. Tu sesion de cuenta tambien se cerrara.",
                             "Your world will be saved and the session will close for every player. Your account will also be signed out.")

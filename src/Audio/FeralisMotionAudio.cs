@@ -1,4 +1,3 @@
-using SelroFen.Combat;
 using SelroFen.Visuals;
 using UnityEngine;
 

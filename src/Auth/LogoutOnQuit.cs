@@ -83,7 +83,7 @@ namespace SelroFen.Auth
                 LocalGameSession.Instance.Leave();
                 // Waits every frame until the session is back in the world menu, so logout starts
                 // only after the game is left.
-                while (LocalGameSession.Instance.State != LocalGameState.WorldMenu)
+                while (LocalGameSession.Instance.State != LocalGameState.Idle)
                 {
                     yield return null;
                 }

@@ -119,7 +119,7 @@ namespace SelroFen.Enemies
                 {
                     // Only unfinished defeat-monster missions count; the first matching one is
                     // enough to highlight.
-                    if (mission.Completed || mission.ObjectiveType != MissionObjectiveType.DefeatMonsters) continue;
+                    if (mission.Completed || mission.ObjectiveType != MissionObjectiveType.DefeatMonbud) continue;
                     if (!MissionDefeatTarget.Matches(mission.TargetId, mission.DefeatVariant,
                         _habitatId, _definitionId, _temperament)) continue;
                     highlighted = true;

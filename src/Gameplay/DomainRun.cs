@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SelroFen.Feralis;
-using SelroFen.Network;
 using SelroFen.Progression;
 using SelroFen.Skills;
 using FishNet.Connection;

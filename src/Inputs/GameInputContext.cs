@@ -87,9 +87,9 @@ namespace SelroFen.Inputs
             SelroFen.UI.AchievementView.Instance?.Close();
             SelroFen.UI.SocialView.Instance?.Close();
             SelroFen.UI.PlayerInteractionView.Instance?.ResetView();
-            SelroFen.UI.AdventureGlossaryView.Instance?.Close(immediate: false);
+            SelroFen.UI.AdventureGlossaryView.Instance?.Close(false);
             SelroFen.UI.TutorialCoordinator.Instance?.Close();
-            SelroFen.UI.NpcChallengeView.Instance?.ForceClose(immediate: true);
+            SelroFen.UI.NpcChallengeView.Instance?.ForceClose();
             SelroFen.UI.TamerSelectionView.Instance?.ForceClose();
             SelroFen.UI.ProgressRewardsView.Instance?.Close();
             RequestSettingsClose();

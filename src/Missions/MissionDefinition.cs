@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using SelroFen.Feralis;
-using SelroFen.Inventory;
 using UnityEngine;
 
 namespace SelroFen.Missions
@@ -157,7 +156,7 @@ namespace SelroFen.Missions
             // Completed, which falls back to acceptance text and then to the caller's fallback.
             return state switch
             {
-                MissionState.InProgress or MissionState.ReadyToComplete when !string.IsNullOrWhiteSpace(accepted) => accepted,
+                MissionState.Available or MissionState.Active when !string.IsNullOrWhiteSpace(accepted) => accepted,
                 MissionState.Completed when !string.IsNullOrWhiteSpace(completed) => completed,
                 MissionState.Completed when !string.IsNullOrWhiteSpace(accepted) => accepted,
                 _ => fallbackDialogue

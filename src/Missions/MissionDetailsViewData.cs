@@ -1,5 +1,4 @@
 using System;
-using SelroFen.Inventory;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -115,7 +115,7 @@ namespace SelroFen.Missions
 
             var progressState = service.GetClientMissionState(missionId);
             // Missions that are not started or already claimed get no guidance route.
-            if (progressState == MissionState.NotStarted || progressState == MissionState.Claimed)
+            if (progressState == MissionState.Locked || progressState == MissionState.Claimed)
                 return false;
 
             // Incomplete missions the client already knows about keep their live snapshot, so the
@@ -1219,7 +1219,7 @@ namespace SelroFen.Missions
             Button button = target.gameObject.AddComponent<Button>();
             button.targetGraphic = target.GetComponent<Graphic>();
             button.transition = Selectable.Transition.None;
-            button.navigation = new Navigation { mode = Navigation.Mode.None };
+            button.navigation = new UnityEngine.UI.Navigation { mode = UnityEngine.UI.Navigation.Mode.None };
             return button;
         }
 

@@ -1,6 +1,5 @@
 using System;
 using SelroFen.UI;
-using SelroFen.Utility.Helper;
 using FishNet;
 using FishNet.Connection;
 using FishNet.Managing.Server;

@@ -282,7 +282,7 @@ namespace SelroFen.Networking
             FishNetTransportConfigurator.Configure(
                 _config.bindAddress,
                 _config.port,
-                ownsChannels: true);
+                true);
         }
 
         private static void DisablePresentationInBatchMode()

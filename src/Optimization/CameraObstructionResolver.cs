@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using SelroFen.Player;
 using SelroFen.UI;
 
 namespace SelroFen.Optimization

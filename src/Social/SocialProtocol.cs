@@ -9,6 +9,7 @@ namespace SelroFen.Social
 {
     public enum SocialAction
     {
+        Read,
         AddFriend,
         AcceptFriend,
         DeclineFriend,
@@ -24,6 +25,7 @@ namespace SelroFen.Social
 
     public enum SocialStatus
     {
+        None,
         Done,
         Full,
         Pending,
@@ -34,7 +36,9 @@ namespace SelroFen.Social
         NotFound,
         Invalid,
         MuteActive,
-        NotLeader
+        NotLeader,
+        Wait,
+        Unavailable
     }
 
 

@@ -1199,7 +1199,7 @@ namespace SelroFen.UI
             // With no transition and no navigation, tabs have no hover tint and cannot be reached
             // by keyboard or gamepad navigation.
             button.transition = Selectable.Transition.None;
-            button.navigation = new Navigation { mode = Navigation.Mode.None };
+            button.navigation = new UnityEngine.UI.Navigation { mode = UnityEngine.UI.Navigation.Mode.None };
             return button;
         }
 

@@ -55,7 +55,7 @@ namespace SelroFen.UI
                 else if (ReadPort(out ushort p) && ReadCapacity(out int c))
                 {
                     _session.SetPlayerName(nameValue);
-                    _session.Create(worldValue, p, allowGuests.isOn, c);
+                    _session.Host(_session.CreateWorld(worldValue, allowGuests.isOn, c, p).id);
                 }
             }));
             join.onClick.AddListener(() => Run(() =>
@@ -215,7 +215,7 @@ namespace SelroFen.UI
 
         private void Draw()
         {
-            bool menu = _session.State == SelroFen.Networking.LocalGameState.Menu;
+            bool menu = _session.State == SelroFen.Networking.LocalGameState.Idle;
             // Ceiling division with at least one page, e.g. 7 worlds and 3 rows give 3 pages; 0
             // worlds still give 1.
             int pages = Mathf.Max(1, (_worlds.Count + worldRows.Length - 1) / worldRows.Length);

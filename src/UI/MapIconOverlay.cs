@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using SelroFen.Gameplay;
-using SelroFen.MissionSystem;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

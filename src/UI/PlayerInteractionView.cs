@@ -5,7 +5,6 @@ using SelroFen.Inputs;
 using SelroFen.Localization;
 using SelroFen.Skills;
 using SelroFen.Visuals;
-using Feralis.Domain.Content;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

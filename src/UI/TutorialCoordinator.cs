@@ -119,7 +119,7 @@ namespace SelroFen.UI
             // The guide may open from the login state or from gameplay input, but never during
             // loads or while another view blocks it.
             if (!AuthState.IsLoggedIn || _session == null || _session.SceneQueueBusy || (LoadingScreenController.Instance != null && LoadingScreenController.Instance.IsLoading)) return false;
-            if (_session.State == LocalGameState.Login) return true;
+            if (_session.State == LocalGameState.Idle) return true;
             return _session.State == LocalGameState.Playing && GameInputContext.Current == GameInputProfile.Gameplay;
         }
 
@@ -134,7 +134,7 @@ namespace SelroFen.UI
         void SessionChanged()
         {
             // Any state other than Playing or Login closes the guide.
-            if (_session.State != LocalGameState.Playing && _session.State != LocalGameState.Login) Close();
+            if (_session.State != LocalGameState.Playing && _session.State != LocalGameState.Idle) Close();
         }
 
         public void OpenHelp()

@@ -42,7 +42,7 @@ namespace SelroFen.Visuals {
             if (_source != null && _profile != null) _source.volume = _profile.volume * FeralisAudioService.Gain(FeralisAudioBus.Voices);
             if (_profile == null || Time.time < _nextIdle) return;
             ScheduleIdle();
-            if (_model != null && _model.State == FeralisAnimationState.Idle) Play(_profile.idle, false);
+            if (_model != null && _model.State == FeralisVisualState.Idle) Play(_profile.idle, false);
         }
         /// <summary>
         /// Idle calls wait at least 10 seconds; with a range of 28 to 50 the wait is random between

@@ -1,0 +1,12 @@
+namespace SelroFen.Challenges
+{
+    public enum ChallengeAction : byte
+    {
+        Browse,
+        Begin,
+        Flip,
+        Choose,
+        Collect,
+        Cancel
+    }
+}

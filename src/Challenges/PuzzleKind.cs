@@ -1,0 +1,11 @@
+namespace SelroFen.Challenges
+{
+    public enum PuzzleKind
+    {
+        Echo,
+        Intruder,
+        Census,
+        Treasure,
+        Beacons
+    }
+}

@@ -1,0 +1,7 @@
+namespace SelroFen.Enemies
+{
+    public enum EnemyHealthBarVisibility
+    {
+        AfterDamage
+    }
+}

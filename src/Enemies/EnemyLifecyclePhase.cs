@@ -1,0 +1,9 @@
+namespace SelroFen.Enemies
+{
+    public enum EnemyLifecyclePhase : byte
+    {
+        Appearing,
+        Alive,
+        Dying
+    }
+}

@@ -1,0 +1,8 @@
+namespace SelroFen.Enemies
+{
+    public enum EnemyTemperament
+    {
+        Passive,
+        Aggressive
+    }
+}

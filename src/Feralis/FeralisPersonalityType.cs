@@ -1,0 +1,14 @@
+namespace SelroFen.Feralis
+{
+    public enum FeralisPersonalityType : byte
+    {
+        General,
+        Warrior,
+        Protector,
+        Berserker,
+        Gladiator,
+        Paladin,
+        Assasin,
+        Explorer
+    }
+}

@@ -1,0 +1,7 @@
+namespace SelroFen.Feralis
+{
+    public interface IFeralisDefinitionProvider
+    {
+        FeralisDefinition LoadById(int id);
+    }
+}

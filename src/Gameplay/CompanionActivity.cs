@@ -1,0 +1,12 @@
+namespace SelroFen.Gameplay
+{
+    public enum CompanionActivity
+    {
+        Defeated,
+        Combat,
+        Recall,
+        Eat,
+        Follow,
+        Idle
+    }
+}

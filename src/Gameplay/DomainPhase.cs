@@ -1,0 +1,13 @@
+namespace SelroFen.Gameplay
+{
+    public enum DomainPhase : byte
+    {
+        Idle,
+        Closed,
+        Vacant,
+        Rest,
+        Countdown,
+        Fighting,
+        Result
+    }
+}

@@ -1,0 +1,11 @@
+namespace SelroFen.Gameplay
+{
+    public enum DomainRole : byte
+    {
+        None,
+        Visitor,
+        Queued,
+        Challenger,
+        Defender
+    }
+}

@@ -1,0 +1,12 @@
+namespace SelroFen.Gameplay
+{
+    public enum FeralisCompanionOrder : byte
+    {
+        Follow,
+        Run,
+        Chase,
+        Attack,
+        Eat,
+        Defeated
+    }
+}

@@ -1,0 +1,10 @@
+namespace SelroFen.Items
+{
+    public enum AdventureStat
+    {
+        Attack,
+        Defense,
+        MaximumHealth,
+        Speed
+    }
+}

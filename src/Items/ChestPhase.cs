@@ -1,0 +1,9 @@
+namespace SelroFen.Items
+{
+    public enum ChestPhase
+    {
+        Available,
+        Open,
+        Hidden
+    }
+}

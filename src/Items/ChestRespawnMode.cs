@@ -1,0 +1,6 @@
+namespace SelroFen.Items
+{
+    public enum ChestRespawnMode
+    {
+    }
+}

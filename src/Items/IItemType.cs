@@ -1,0 +1,8 @@
+namespace SelroFen.Items
+{
+    public interface IItemType
+    {
+        ItemCategory Category { get; }
+        bool AllowsDiscard { get; }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace SelroFen.Items
+{
+    [Serializable]
+    public struct InventoryEntrySnapshot
+    {
+        public string ItemId;
+        public long Quantity;
+    }
+}

@@ -1,0 +1,9 @@
+namespace SelroFen.Items
+{
+    public enum MovementEffectTarget
+    {
+        Player,
+        ActiveAnimal,
+        Feralis
+    }
+}

@@ -1,0 +1,10 @@
+namespace SelroFen.Missions
+{
+    public enum MissionCategory : byte
+    {
+        Main,
+        Side,
+        Event,
+        Daily
+    }
+}

@@ -1,0 +1,9 @@
+namespace SelroFen.Missions
+{
+    public enum MissionEnemyVariant : byte
+    {
+        Any,
+        Passive,
+        Aggressive
+    }
+}

@@ -1,0 +1,9 @@
+namespace SelroFen.Missions
+{
+    public enum MissionObjectiveType : byte
+    {
+        DefeatMonbud,
+        VisitLocation,
+        TalkToNpc
+    }
+}

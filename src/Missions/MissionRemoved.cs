@@ -1,0 +1,11 @@
+using System;
+using FishNet.Broadcast;
+
+namespace SelroFen.Missions
+{
+    [Serializable]
+    public struct MissionRemoved : IBroadcast
+    {
+        public string MissionId;
+    }
+}

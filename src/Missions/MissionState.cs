@@ -1,0 +1,11 @@
+namespace SelroFen.Missions
+{
+    public enum MissionState
+    {
+        Locked,
+        Available,
+        Active,
+        Completed,
+        Claimed
+    }
+}

@@ -1,0 +1,10 @@
+namespace SelroFen.Networking
+{
+    public enum LocalGameState
+    {
+        Idle,
+        Starting,
+        Playing,
+        Stopping
+    }
+}

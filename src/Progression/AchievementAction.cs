@@ -1,0 +1,11 @@
+namespace SelroFen.Progression
+{
+    public enum AchievementAction : byte
+    {
+        None,
+        Browse,
+        Claim,
+        ClaimAll,
+        Equip
+    }
+}

@@ -1,0 +1,17 @@
+namespace SelroFen.Progression
+{
+    public enum FeralisConversionStatus : byte
+    {
+        None,
+        Ready,
+        Created,
+        Withdrawn,
+        Busy,
+        Stale,
+        InsufficientData,
+        ReserveFull,
+        OutOfRange,
+        InvalidRequest,
+        SaveFailed
+    }
+}

@@ -1,0 +1,12 @@
+namespace SelroFen.Progression
+{
+    public enum FeralisManagerAction : byte
+    {
+        Browse,
+        Summon,
+        Favorite,
+        Rename,
+        Feed,
+        Awaken
+    }
+}

@@ -1,0 +1,11 @@
+namespace SelroFen.Progression
+{
+    public enum RewardAction : byte
+    {
+        Ready,
+        Browse,
+        Claim,
+        ClaimAll,
+        Unlock
+    }
+}

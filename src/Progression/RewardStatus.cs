@@ -1,0 +1,17 @@
+namespace SelroFen.Progression
+{
+    public enum RewardStatus : byte
+    {
+        Accepted,
+        Claimed,
+        Unlocked,
+        AlreadyClaimed,
+        Locked,
+        NothingAvailable,
+        NotEnoughGems,
+        Expired,
+        Stale,
+        Invalid,
+        SaveFailed
+    }
+}

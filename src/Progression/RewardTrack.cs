@@ -1,0 +1,9 @@
+namespace SelroFen.Progression
+{
+    public enum RewardTrack : byte
+    {
+        Character,
+        Feralis,
+        Season
+    }
+}

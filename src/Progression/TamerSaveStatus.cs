@@ -1,0 +1,15 @@
+namespace SelroFen.Progression
+{
+    public enum TamerSaveStatus : byte
+    {
+        None,
+        Ready,
+        Saved,
+        Busy,
+        Stale,
+        Locked,
+        NotEnoughGems,
+        Invalid,
+        SaveFailed
+    }
+}

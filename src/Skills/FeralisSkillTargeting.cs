@@ -1,0 +1,6 @@
+namespace SelroFen.Skills
+{
+    public enum FeralisSkillTargeting
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace SelroFen.Skills
+{
+    public enum SkillVfxMotion3D
+    {
+        TravelToImpact,
+        Source
+    }
+}

@@ -1,0 +1,15 @@
+namespace SelroFen.Trading
+{
+    public enum MarketStatus : byte
+    {
+        None,
+        Ready,
+        Done,
+        Changed,
+        Insufficient,
+        Limit,
+        Wait,
+        Unavailable,
+        Invalid
+    }
+}

@@ -1,0 +1,15 @@
+namespace SelroFen.UI
+{
+    public enum ChatMessageType : byte
+    {
+        Shout,
+        System,
+        BattleVictory,
+        BattleDamageReceived,
+        BattleDamageDealt,
+        BattleReward,
+        Chest,
+        Friend,
+        Party
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+using FishNet.Broadcast;
+
+namespace SelroFen.UI
+{
+    [Serializable]
+    public struct ChatRequest : IBroadcast
+    {
+        public string Message;
+    }
+}

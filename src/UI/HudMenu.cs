@@ -1,0 +1,11 @@
+namespace SelroFen.UI
+{
+    public enum HudMenu
+    {
+        None,
+        Inventory,
+        Feralis,
+        Map,
+        Missions
+    }
+}

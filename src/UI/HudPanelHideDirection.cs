@@ -1,0 +1,10 @@
+namespace SelroFen.UI
+{
+    public enum HudPanelHideDirection
+    {
+        Left,
+        Right,
+        Up,
+        Down
+    }
+}

@@ -1,0 +1,13 @@
+namespace SelroFen.UI
+{
+    public enum MinimapIconKind
+    {
+        Player,
+        Npc,
+        Mission,
+        Portal,
+        Shop,
+        Enemy,
+        Healing
+    }
+}

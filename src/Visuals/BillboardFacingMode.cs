@@ -1,0 +1,8 @@
+namespace SelroFen.Visuals
+{
+    public enum BillboardFacingMode
+    {
+        YAxisOnly,
+        FullCamera
+    }
+}

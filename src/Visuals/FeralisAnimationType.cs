@@ -1,0 +1,12 @@
+namespace SelroFen.Visuals
+{
+    public enum FeralisAnimationType
+    {
+        Idle,
+        Walk,
+        Run,
+        Attack,
+        Hit,
+        Dead
+    }
+}

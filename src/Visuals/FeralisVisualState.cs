@@ -1,0 +1,14 @@
+namespace SelroFen.Visuals
+{
+    public enum FeralisVisualState
+    {
+        Idle,
+        Walk,
+        Run,
+        Attack,
+        Hit,
+        Death,
+        Activity,
+        Eating
+    }
+}
