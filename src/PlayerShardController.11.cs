@@ -3,7 +3,6 @@ using FishNet.Connection;
 using FishNet.Object;
 using FishNet.Transporting;
 using SelroFen.Audio;
-using SelroFen.Combat;
 using SelroFen.Enemies;
 using SelroFen.Gameplay;
 using SelroFen.Interest;

@@ -6,22 +6,13 @@ using FishNet.Object.Synchronizing;
 using UnityEngine;
 using UnityEngine.AI;
 using SelroFen.Auth;
-using SelroFen.Combat;
-using SelroFen.Database;
 using SelroFen.Enemies;
 using SelroFen.Feralis;
 using SelroFen.Gameplay;
 using SelroFen.Interest;
 using SelroFen.Localization;
-using SelroFen.Mounts;
-using SelroFen.Multiplayer;
 using SelroFen.Progression;
-using SelroFen.Quests;
 using SelroFen.Skills;
-using SelroFen.Store;
-using SelroFen.Tamers;
-using SelroFen.Translation;
-using SelroFen.World;
 
 namespace SelroFen
 {

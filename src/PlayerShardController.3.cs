@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
+using FishNet;
 using FishNet.Object;
 using UnityEngine;
 using UnityEngine.AI;
 using SelroFen.Core;
 using SelroFen.Interest;
 using SelroFen.Items;
-using SelroFen.Persistence;
 using SelroFen.Feralis;
 using SelroFen.Skills;
 using SelroFen.Challenges;
@@ -75,21 +75,21 @@ namespace SelroFen
             if (!TryGetComponent(out FishNet.Object.NetworkObject networkObject)) return;
             // No new invitation while either kind of fight (accepted duel or dungeon domain) is
             // active, or while any duel record, even pending, exists.
-            if (!IsSocialActor(this) || ServerInDuel || _serverDuel != null) return;
+            if (!DuelReady() || ServerInDuel || _serverDuel != null) return;
 
-            if (!IServerNetworkWorld.Instance.Objects.TryGetValue(opponentObjectId, out FishNet.Object.NetworkObject targetObject) ||
+            if (!InstanceFinder.ServerManager.Objects.Spawned.TryGetValue(opponentObjectId, out FishNet.Object.NetworkObject targetObject) ||
                 targetObject == null || targetObject == networkObject ||
-                !targetObject.TryGetComponent(out PlayerShardController target) || !IsSocialActor(target) ||
+                !targetObject.TryGetComponent(out PlayerShardController target) || !target.DuelReady() ||
                 target.ServerInDuel || target._serverDuel != null ||
                 !Shard.Equals(target.Shard) ||
                 Vector3.Distance(transform.position, target.transform.position) > 20f)
                 return;
 
-            // The callback runs later, when the invitation is answered, so every check above is
-            // repeated inside it against the current state.
-            SocialGameCoordinator.Instance.BeginInvitation(_session, target._session, SocialPairingKind.Duel, id =>
+            // The pending duel is created under a new invitation id; the invitee answers it with
+            // AnswerDuelServerRpc.
+            new Func<string, bool>(id =>
             {
-                if (this == null || target == null || !IsSocialActor(this) || !IsSocialActor(target) ||
+                if (this == null || target == null || !DuelReady() || !target.DuelReady() ||
                     ServerInDuel || target.ServerInDuel || _serverDuel != null || target._serverDuel != null ||
                     !Shard.Equals(target.Shard) || Vector3.Distance(transform.position, target.transform.position) > 20f)
                     return false;
@@ -101,7 +101,7 @@ namespace SelroFen
                 // The skill gate opens at once; it is only armed when a skill is actually used.
                 _nextDuelSkill = Time.time;
                 return true;
-            });
+            })(Guid.NewGuid().ToString("N"));
         }
 
         /// <summary>

@@ -1,10 +1,8 @@
 using System;
 using SelroFen.Core;
-using SelroFen.Dialogue;
 using SelroFen.Gameplay;
 using SelroFen.Interest;
 using SelroFen.Missions;
-using SelroFen.Monitoring;
 using SelroFen.Progression;
 using SelroFen.Skills;
 using SelroFen.Trading;

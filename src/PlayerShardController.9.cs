@@ -1,20 +1,12 @@
 using System;
-using SelroFen.Characters;
-using SelroFen.Client;
-using SelroFen.Data;
 using SelroFen.Enemies;
-using SelroFen.FeralisCore;
 using SelroFen.Interest;
-using SelroFen.Inventory;
 using SelroFen.Networking;
 using FishNet.Connection;
 using FishNet.Object;
 using UnityEngine;
 using UnityEngine.AI;
 using SelroFen.Audio;
-using SelroFen.Combat;
-using SelroFen.Environment;
-using SelroFen.Platform;
 using SelroFen.Progression;
 using SelroFen.Trading;
 using SelroFen.UI;
@@ -22,9 +14,7 @@ using SelroFen.Social;
 using SelroFen.Visuals;
 using TMPro;
 using SelroFen.Inputs;
-using SelroFen.Life;
 using Random = UnityEngine.Random;
-using SelroFen.Simulation;
 
 namespace SelroFen
 {
