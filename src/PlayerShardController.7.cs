@@ -72,7 +72,7 @@ namespace SelroFen
             }
             else
             {
-                recipes = converter.RecipeCatalog;
+                recipes = converter.RecipeCatalog != null ? converter.RecipeCatalog : Resources.Load<FeralisAcquisitionCatalog>(FeralisAcquisitionCatalog.ResourcePath);
                 if (feedDefinitionId != 0 || withdrawInstanceId.Length != 0)
                 {
                     // Feeding or withdrawing is refused while an attack command is active, a

@@ -3,7 +3,7 @@ namespace SelroFen.Gameplay
     public enum DomainRole : byte
     {
         None,
-        Visitor,
+        Visitor = None,
         Queued,
         Challenger,
         Defender

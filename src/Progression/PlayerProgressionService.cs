@@ -1049,8 +1049,8 @@ namespace SelroFen.Progression
             if (!TryGetState(connection, out PlayerState state) || recipes == null || !recipes.TryGet(definitionId, out FeralisDataRecipe recipe))
                 return FeralisConversionStatus.InvalidRequest;
             FeralisConversionStatus status = FeralisAcquisitionTransaction.Convert(state.Profile, recipe,
-                FeralisCatalog.LoadDefault()?.LoadById(definitionId), inventoryRevision, collectionRevision, recipes.reserveCapacity,
-                () => recipes.RollAppearance(RandomNumberGenerator.GetInt32), Save, out created);
+                FeralisCatalog.LoadDefault()?.LoadById(definitionId), inventoryRevision, collectionRevision, _acquisition.reserveCapacity,
+                () => _acquisition.RollAppearance(RandomNumberGenerator.GetInt32), Save, out created);
             if (status == FeralisConversionStatus.Created) SendInventory(state);
             return status;
         }
@@ -1074,7 +1074,7 @@ namespace SelroFen.Progression
             FeralisCatalog catalog = FeralisCatalog.LoadDefault();
             result.TotalCount = reserve.Count;
             result.Page = Math.Clamp(page, 0, Math.Max(0, (reserve.Count - 1) / ManagerPageSize));
-            result.Capacity = recipes != null ? recipes.reserveCapacity : 0;
+            result.Capacity = _acquisition != null ? _acquisition.reserveCapacity : 0;
             result.Revision = state.Profile.collectionRevision;
             result.Members = reserve.Skip(result.Page * ManagerPageSize).Take(ManagerPageSize).Select(m => MemberSnapshot(m, -1)).ToArray();
             if (recipes != null)
@@ -1100,9 +1100,7 @@ namespace SelroFen.Progression
             try
             {
                 MarketTransactions.Merchant(_market, _marketRules, _items, now, () => RandomNumberGenerator.GetInt32(int.MaxValue) / (double)int.MaxValue);
-                response.Status = action == MarketAction.Browse
-                    ? MarketStatus.Ready
-                    : MarketTransactions.Apply(_market, profile, _marketRules, _items, action, id, give, want,
+                response.Status = MarketTransactions.Apply(_market, profile, _marketRules, _items, action, id, give, want,
                         inventoryRevision, walletRevision, now, Save);
             }
             catch (Exception exception)

@@ -3,7 +3,7 @@ namespace SelroFen.Trading
     public enum MarketAction : byte
     {
         Browse,
-        Query,
+        Query = Browse,
         Publish,
         Buy,
         Cancel,
