@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using FishNet.Managing;
 using SelroFen.Config;
@@ -66,13 +67,15 @@ namespace SelroFen.Host
 
         /// <summary>
         /// Runs frames in real time (Application.targetFrameRate, else 60 per second) until
-        /// Application.Quit has gone through or Ctrl+C asked for it. The first Ctrl+C asks the
-        /// game to quit (it may first log out); a second one ends the process at once.
+        /// Application.Quit has gone through or Ctrl+C (or SIGTERM, as the player takes it) asked
+        /// for it. The first Ctrl+C asks the game to quit (it may first log out); a second one
+        /// ends the process at once.
         /// </summary>
         public static void Run()
         {
             Interlocked.Exchange(ref s_QuitAsked, 0);
             Console.CancelKeyPress += OnCancelKeyPress;
+            using PosixSignalRegistration terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, OnTerminate);
             try
             {
                 Stopwatch clock = Stopwatch.StartNew();
@@ -112,6 +115,12 @@ namespace SelroFen.Host
             // A second Ctrl+C while the first is still pending is not held back.
             if (Interlocked.Exchange(ref s_QuitAsked, 1) == 0)
                 e.Cancel = true;
+        }
+
+        private static void OnTerminate(PosixSignalContext context)
+        {
+            if (Interlocked.Exchange(ref s_QuitAsked, 1) == 0)
+                context.Cancel = true;
         }
 
         /// <summary>

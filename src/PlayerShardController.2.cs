@@ -97,7 +97,6 @@ namespace SelroFen
                 companionWalkSpeed * ServerCompanionSpeedMultiplier,
                 Time.time))
             {
-                Debug.Log($"DBGCOMBAT comp spacing t={Time.time} pos={companionAgent.transform.position}"); //DBGCOMBAT
                 SetServerCompanionMotion(
                     FeralisCompanionOrder.Attack,
                     true,
@@ -109,7 +108,6 @@ namespace SelroFen
             // pathing instead of attacking through an obstacle.
             if (sqrDistance > maximumSkillDistance * maximumSkillDistance || !hasApproach)
             {
-                Debug.Log($"DBGCOMBAT comp chase t={Time.time} pos={companionAgent.transform.position} d={Mathf.Sqrt(sqrDistance)} max={maximumSkillDistance} app={hasApproach}"); //DBGCOMBAT
                 companionAgent.speed = companionAttackChaseSpeed * ServerCompanionSpeedMultiplier;
                 // The approach point sits on the horizontal line from target to companion,
                 // targetDistance short of the target.

@@ -65,6 +65,15 @@ namespace SelroFen.Auth
             _worldMenu = transform.Find("LocalWorldMenu")?.gameObject;
             _localGame.Changed += RefreshGameFlow;
             logoutButton?.onClick.AddListener(_localGame.Leave);
+            feedback?.Initialize(usernameInput, passwordInput);
+            LoadRememberedUsername();
+            loginButton?.onClick.AddListener(Login);
+            passwordInput?.onSubmit.AddListener(OnPasswordSubmitted);
+            usernameInput?.onValueChanged.AddListener(OnUsernameEdited);
+            passwordInput?.onValueChanged.AddListener(OnPasswordEdited);
+            usernameInput?.onEndEdit.AddListener(OnUsernameEditFinished);
+            rememberToggle?.onValueChanged.AddListener(OnRememberChanged);
+            LocalizationService.LanguageChanged += RefreshLocalizedStatus;
             AuthState.SessionChanged += OnSessionChanged;
             // Sets the initial visibility of panel, HUD and world menu before any session event
             // fires.

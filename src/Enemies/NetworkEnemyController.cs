@@ -642,7 +642,6 @@ namespace SelroFen.Enemies
                 return;
             }
 
-            Debug.Log($"DBGCOMBAT swing t={Time.time} me={transform.position} tgt={_target.ServerCombatPosition} dist={Vector3.Distance(transform.position, _target.ServerCombatPosition)}"); //DBGCOMBAT
             FeralisStats attackerStats = _combatStats;
             float elemental = FeralisElementChart.GetDamageMultiplier(_definition.elementType, defensiveDefinition.elementType);
             int damage = CalculateDamage(attackerStats.Attack, defenderStats.Defense, _settings.attackPower, elemental);
@@ -679,7 +678,6 @@ namespace SelroFen.Enemies
             // Every check is repeated after the wait: a state change, a new target, or a cancel
             // that bumped the combat generation or cleared the sequence during the swing drops the
             // hit instead of landing it late.
-            Debug.Log($"DBGCOMBAT resolve me={transform.position} tgt={target.ServerCombatPosition} alive={IsAlive} tgt={_target == target} valid={IsValidTarget(target)} gen={_combatGeneration == combatGeneration} seq={_pendingAttackSequence == attackSequence} pt={_pendingAttackTarget == target} t={Time.time} ends={_pendingAttackEndsAt} dist={Vector3.Distance(transform.position, target.ServerCombatPosition)} contact={AttackContactDistance(target)} clear={FeralisCombatGeometry.HasClearApproach(_agent, target.ServerCombatPosition)}"); //DBGCOMBAT
             if (!IsAlive || _target != target || !IsValidTarget(target) || _combatGeneration != combatGeneration ||
                 _pendingAttackSequence != attackSequence || _pendingAttackTarget != target)
             {
@@ -747,7 +745,6 @@ namespace SelroFen.Enemies
 
         private void CancelPendingAttack()
         {
-            if (_pendingAttackRoutine != null) Debug.Log("DBGCOMBAT cancel " + System.Environment.StackTrace.Split('\n')[2]); //DBGCOMBAT
             if (_pendingAttackRoutine != null)
                 StopCoroutine(_pendingAttackRoutine);
             _pendingAttackRoutine = null;

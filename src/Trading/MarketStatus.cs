@@ -3,7 +3,7 @@ namespace SelroFen.Trading
     public enum MarketStatus : byte
     {
         None,
-        Ready,
+        Ready = None,
         Done,
         Changed,
         Insufficient,

@@ -1,94 +1,314 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
-using FishNet;
-using SelroFen.AccountServer;
+using FishNet.Object;
+using SelroFen.Enemies;
+using SelroFen.Feralis;
+using SelroFen.Host;
+using SelroFen.Items;
 using SelroFen.Progression;
+using SelroFen.UI;
+using TMPro;
 using UnityEngine;
+using UnityEngine.AI;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace SelroFen.Tests
 {
+    /// <summary>Issue 14, jobs 7-9: fight enemies, die and respawn, heal, and the companion.</summary>
     public sealed class CombatAndCompanionTests
     {
-        readonly ITestOutputHelper _out;
-        public CombatAndCompanionTests(ITestOutputHelper o) { _out = o; }
+        // ---- Scene pieces, placed as the scenes hold them ----
 
-        static bool Wait(Func<bool> done, double seconds = 10)
+        static GameObject Ui(Transform parent, string name)
         {
-            var until = DateTime.UtcNow.AddSeconds(seconds);
-            while (DateTime.UtcNow < until) { if (done()) return true; PlayerLoop.Frame(); System.Threading.Thread.Sleep(2); }
-            return done();
+            var go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(parent, false);
+            return go;
         }
 
-        static SelroFen.Enemies.EnemySpawnArea PlaceEnemy(string sceneName, int definitionId, SelroFen.Enemies.EnemyTemperament temperament, int level, Vector3 center, Vector3 size)
+        static T Ui<T>(Transform parent, string name) where T : Component => Ui(parent, name).AddComponent<T>();
+
+        /// <summary>The HUD's level banner with the fields its inspector sets.</summary>
+        static LevelUpCelebration LevelUpBanner(Transform hud)
+        {
+            GameObject root = Ui(hud, "LevelUp");
+            root.SetActive(false);
+            var banner = root.AddComponent<LevelUpCelebration>();
+            GameObject panel = Ui(root.transform, "Panel");
+            banner.panel = (RectTransform)panel.transform;
+            banner.group = panel.AddComponent<CanvasGroup>();
+            banner.heading = Ui<TextMeshProUGUI>(panel.transform, "Heading");
+            banner.level = Ui<TextMeshProUGUI>(panel.transform, "Level");
+            banner.hint = Ui<TextMeshProUGUI>(panel.transform, "Hint");
+            root.SetActive(true);
+            return banner;
+        }
+
+        /// <summary>A model for the species (art the content leaves out), so it has bounds on screen.</summary>
+        static void GiveModel(int definitionId)
+        {
+            FeralisDefinition definition = FeralisCatalog.LoadDefault().LoadById(definitionId);
+            if (definition.worldModelPrefab != null) return;
+            GameObject model = PlayerLoop.CreatePrefab("Model_" + definitionId);
+            model.AddComponent<MeshRenderer>();
+            definition.worldModelPrefab = model;
+        }
+
+        /// <summary>
+        /// An enemy spawn volume in the area scene with its serialized fields, and the networked
+        /// enemy prefab it spawns.
+        /// </summary>
+        static EnemySpawnArea PlaceEnemyArea(string scene, Vector3 center, float size, EnemySpawnSettings settings)
         {
             GameObject prefab = PlayerLoop.CreatePrefab("NetworkEnemy");
-            prefab.AddComponent<FishNet.Object.NetworkObject>();
-            prefab.AddComponent<UnityEngine.AI.NavMeshAgent>();
-            var enemyPrefab = prefab.AddComponent<SelroFen.Enemies.NetworkEnemyController>();
-            var go = new GameObject("EnemyArea");
+            prefab.AddComponent<NetworkObject>();
+            prefab.AddComponent<NavMeshAgent>();
+            var enemyPrefab = prefab.AddComponent<NetworkEnemyController>();
+
+            var go = new GameObject("EnemySpawnArea");
             go.SetActive(false);
             go.transform.position = center;
-            go.AddComponent<BoxCollider>().size = size;
-            var area = go.AddComponent<SelroFen.Enemies.EnemySpawnArea>();
-            SelroFen.Host.SerializedFields.Set(area, "definitionId", definitionId);
-            SelroFen.Host.SerializedFields.Set(area, "enemyPrefab", enemyPrefab);
-            SelroFen.Host.SerializedFields.Set(area, "area", "town");
-            SelroFen.Host.SerializedFields.Set(area, "channels", new[] { 0 });
-            SelroFen.Host.SerializedFields.Set(area, "enemies", new[] { new SelroFen.Enemies.EnemySpawnSettings { label = "foe", definitionId = definitionId, level = level, temperament = temperament, count = 1 } });
-            UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(go, UnityEngine.SceneManagement.SceneManager.GetSceneByName(sceneName));
+            go.AddComponent<BoxCollider>().size = new Vector3(size, 2f, size);
+            var area = go.AddComponent<EnemySpawnArea>();
+            SerializedFields.Set(area, "definitionId", settings.definitionId);
+            SerializedFields.Set(area, "enemyPrefab", enemyPrefab);
+            SerializedFields.Set(area, "area", "town");
+            SerializedFields.Set(area, "channels", new[] { 0 });
+            SerializedFields.Set(area, "enemies", new[] { settings });
+            SceneManager.MoveGameObjectToScene(go, SceneManager.GetSceneByName(scene));
             go.SetActive(true);
             return area;
         }
 
-        [Fact]
-        public void Scratch()
+        /// <summary>A healing area in the area scene with its serialized fields.</summary>
+        static void PlaceHealingArea(string scene, Vector3 center, float size, float healthPerMinute)
         {
-            using var svc = new AccountService(47311);
-            svc.Start();
-            Environment.SetEnvironmentVariable("FERALIS_AUTH_BASE_URL", svc.BaseUrl);
+            var go = new GameObject("HealingArea");
+            go.SetActive(false);
+            go.transform.position = center;
+            go.AddComponent<BoxCollider>().size = new Vector3(size, 4f, size);
+            var area = go.AddComponent<HealingArea>();
+            SerializedFields.Set(area, "area", "town");
+            SerializedFields.Set(area, "healthPerMinute", healthPerMinute);
+            SceneManager.MoveGameObjectToScene(go, SceneManager.GetSceneByName(scene));
+            go.SetActive(true);
+        }
+
+        /// <summary>A portrait for the species (art the content leaves out), so HUD slots show it.</summary>
+        static void GivePortrait(int definitionId)
+        {
+            FeralisDefinition definition = FeralisCatalog.LoadDefault().LoadById(definitionId);
+            if (definition.portraitSprite == null)
+                definition.portraitSprite = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero, 1f);
+        }
+
+        /// <summary>The HUD's team slot "MonbudN": its button, portrait, lock icon and health bar.</summary>
+        static Slider TeamSlot(Transform buttons, string name)
+        {
+            Transform root = Ui(buttons, name).transform;
+            GameObject button = Ui(root, "Button");
+            button.AddComponent<Image>();
+            button.AddComponent<Button>();
+            Ui<Image>(Ui(button.transform, "mask").transform, "MonbudIcon");
+            Ui(button.transform, "Icon").SetActive(false);
+            return Ui<Slider>(root, "HpSlider");
+        }
+
+        static NetworkEnemyController WaitForTargetableEnemy()
+        {
+            NetworkEnemyController enemy = null;
+            Assert.True(PlayerLoop.RunUntil(() => (enemy = UnityEngine.Object.FindObjectsByType<NetworkEnemyController>()
+                .FirstOrDefault(e => e.IsTargetable)) != null, 600), "no enemy appeared");
+            return enemy;
+        }
+
+        static void ClickAt(Vector3 world)
+        {
+            Vector3 screen = Camera.main.WorldToScreenPoint(world);
+            Mouse.current.position.Set(new Vector2(screen.x, screen.y));
+            Mouse.current.leftButton.Press();
+            PlayerLoop.Frame();
+            Mouse.current.leftButton.Release();
+            PlayerLoop.Frame();
+        }
+
+        static void PressKey(Key key)
+        {
+            Keyboard.current[key].Press();
+            PlayerLoop.Frame();
+            Keyboard.current[key].Release();
+        }
+
+        static MonbudRosterMemberSnapshot Active => FeralisRosterState.Members[FeralisRosterState.ActiveIndex];
+
+        // ---- Job 7 ----
+
+        [Fact]
+        public void TargetedEnemyFightsBackFallsToBasicAndSkillAttacksAndItsExperienceRaisesTheLevel()
+        {
             using TestGame game = TestGame.Start();
-            game.RunUntil(() => false, 5);
-            game.Boot.UsernameInput.text = "tamer";
-            game.Boot.PasswordInput.text = "feralis";
-            game.Boot.ContinueButton.onClick.Invoke();
-            bool menu = Wait(() => game.Boot.WorldMenu.gameObject.activeInHierarchy);
-            _out.WriteLine("menu " + menu + " status " + game.Boot.StatusText.text + "|" + game.Boot.ErrorMessage.text + "|" + game.Boot.UsernameError.text + "| login " + game.Boot.LoginPanel.activeInHierarchy + " start " + game.Boot.StartScreen.gameObject.activeInHierarchy + " hud " + game.Boot.GameplayHud.activeInHierarchy + " menuobj " + game.Boot.WorldMenu.gameObject.activeSelf + " li " + game.Boot.LoginButton.IsInteractable());
-            game.Boot.WorldNameInput.text = "w";
-            game.Boot.PlayerNameInput.text = "Tamer";
-            game.Boot.CreateButton.onClick.Invoke();
-            bool inWorld = Wait(() => PlayerShardController.LocalInstance != null);
-            _out.WriteLine("inWorld " + inWorld + " " + game.Boot.WorldMenuStatus.text);
-            game.RunUntil(() => false, 60);
-            var p = PlayerShardController.LocalInstance;
-            var def = FeralisCatalog.LoadDefault().LoadById(1);
-            if (def.worldModelPrefab == null) { var model = PlayerLoop.CreatePrefab("Model"); model.AddComponent<MeshRenderer>(); def.worldModelPrefab = model; }
-            var enemy = PlaceEnemy("Area_Town", 1, SelroFen.Enemies.EnemyTemperament.Aggressive, 1, new Vector3(0f, 0f, 0f), new Vector3(20f, 2f, 20f));
-            bool spawned = game.RunUntil(() => UnityEngine.Object.FindObjectsByType<SelroFen.Enemies.NetworkEnemyController>().Any(e => e != null && e.IsTargetable), 600);
-            var foe = UnityEngine.Object.FindObjectsByType<SelroFen.Enemies.NetworkEnemyController>().FirstOrDefault();
-            _out.WriteLine($"spawned {spawned} foe {foe?.name} at {foe?.transform.position} hp {foe?.CurrentHealth}/{foe?.MaximumHealth}");
-            game.RunUntil(() => false, 5);
-            var cam = Camera.main;
-            for (int click = 0; click < 2; click++)
+            Transform hud = game.Boot.GameplayHud.transform;
+            Transform targetPanel = Ui(hud, "Target").transform;
+            var species = Ui<TextMeshProUGUI>(targetPanel, "Specie");
+            var health = Ui<TextMeshProUGUI>(targetPanel, "HpValue");
+            LevelUpCelebration banner = LevelUpBanner(hud);
+            game.LogIn();
+            game.HostNewWorld("Combat");
+            GiveModel(2);
+            // A passive Rippletail that pays exactly the experience level 1 needs (100 at base 100).
+            PlaceEnemyArea("Area_Town", Vector3.zero, 20f, new EnemySpawnSettings
+                { label = "Rippletail", definitionId = 2, level = 1, temperament = EnemyTemperament.Passive, count = 1, experienceReward = 100 });
+            NetworkEnemyController enemy = WaitForTargetableEnemy();
+            int companionHealth = Active.MaximumHealth;
+
+            // One click targets it; a second click at once starts the companion's attack.
+            ClickAt(enemy.transform.position);
+            PlayerLoop.Frame();
+            Assert.True(targetPanel.gameObject.activeSelf);
+            Assert.Equal("Rippletail", species.text);
+            Assert.Equal($"{enemy.MaximumHealth}/{enemy.MaximumHealth}", health.text);
+            ClickAt(enemy.transform.position);
+            PressKey(Key.Digit1);
+
+            var hits = new List<int>();
+            int last = enemy.CurrentHealth;
+            bool defeated = PlayerLoop.RunUntil(() =>
             {
-                Vector3 screen = cam.WorldToScreenPoint(foe.transform.position);
-                UnityEngine.InputSystem.Mouse.current.position.Set(new Vector2(screen.x, screen.y));
-                UnityEngine.InputSystem.Mouse.current.leftButton.Press();
-                game.RunUntil(() => false, 1);
-                UnityEngine.InputSystem.Mouse.current.leftButton.Release();
-                game.RunUntil(() => false, 1);
-                _out.WriteLine($"click {click} screen {screen} cam {cam.transform.position} selected {SelroFen.UI.EnemyTargetController.TryGetSelectedObjectId(out int s0)} {s0}");
+                if (enemy.CurrentHealth != last) { hits.Add(last - enemy.CurrentHealth); last = enemy.CurrentHealth; }
+                companionHealth = Math.Min(companionHealth, Active.CurrentHealth);
+                return !enemy.IsAlive;
+            }, 60 * 60);
+
+            Assert.True(defeated, "the enemy was not defeated: " + string.Join(",", hits));
+            // Every hit but the last (cut to the health left) is a basic attack or the stronger skill.
+            List<int> full = hits.Take(hits.Count - 1).ToList();
+            Assert.True(full.Count >= 2 && full.Max() > full.Min(), "no skill hit harder than the basic attack: " + string.Join(",", hits));
+            Assert.True(companionHealth < Active.MaximumHealth, "the enemy never fought back");
+            PlayerLoop.RunUntil(() => false, 60);
+            Assert.Equal(2, Active.Level);
+            Assert.Equal(0, Active.CurrentExperience);
+            Assert.Equal(2, TamerProgressState.Level);
+            Assert.True(banner.panel.gameObject.activeSelf);
+            Assert.EndsWith(" 2", banner.level.text);
+            Assert.False(EnemyTargetController.TryGetSelectedObjectId(out _));
+        }
+
+        // ---- Job 8 ----
+
+        [Fact]
+        public void DefeatedCompanionRespawnsFromTheHudAndAHealingAreaHealsItOverTime()
+        {
+            using TestGame game = TestGame.Start();
+            GameObject respawnPanel = Ui(game.Boot.GameplayHud.transform, "Respawn");
+            GameObject buttonObject = Ui(respawnPanel.transform, "RespawnButton");
+            buttonObject.AddComponent<Image>();
+            var respawn = buttonObject.AddComponent<Button>();
+            game.LogIn();
+            PlayerShardController player = game.HostNewWorld("Respawn");
+            PlaceHealingArea("Area_Town", AreaScenes.SpawnPosition, 6f, 600f);
+            // A strong, watchful Emberpup a few steps north of the spawn point.
+            PlaceEnemyArea("Area_Town", new Vector3(0f, 0f, 9f), 12f, new EnemySpawnSettings
+            {
+                label = "Emberpup", definitionId = 1, level = 10, temperament = EnemyTemperament.Aggressive, count = 1,
+                visionRange = 12f, visionAngle = 360f, attackPower = 3f
+            });
+            WaitForTargetableEnemy();
+            Assert.False(respawnPanel.activeSelf);
+
+            Keyboard.current.wKey.Press();
+            PlayerLoop.RunUntil(() => player.transform.position.z > 7f, 900);
+            Keyboard.current.wKey.Release();
+            Assert.True(PlayerLoop.RunUntil(() => respawnPanel.activeSelf, 60 * 30), $"the companion was not defeated {player.transform.position} {Active.CurrentHealth} {player.ServerCombatPosition} {UnityEngine.Object.FindObjectsByType<NetworkEnemyController>()[0].transform.position}");
+            Assert.Equal(0, Active.CurrentHealth);
+            Assert.True(respawn.IsInteractable());
+
+            respawn.onClick.Invoke();
+            Assert.True(PlayerLoop.RunUntil(() => !respawnPanel.activeSelf, 120), "the respawn was refused");
+            Assert.True(Active.CurrentHealth > 0 && Active.CurrentHealth < Active.MaximumHealth);
+            Assert.True(Vector3.Distance(player.transform.position, AreaScenes.SpawnPosition) < 1f, "not back at the spawn point");
+            int revived = Active.CurrentHealth;
+            PlayerLoop.RunUntil(() => false, 120);
+            Assert.InRange(Active.CurrentHealth, revived + 1, Active.MaximumHealth - 1);
+            Assert.True(PlayerLoop.RunUntil(() => Active.CurrentHealth == Active.MaximumHealth, 60 * 30), "the healing area did not heal");
+        }
+    
+        // ---- Job 9 ----
+
+        [Fact]
+        public void CompanionIsChosenFromTheTeamRenamedOrderedToRunAndFedFromTheInventory()
+        {
+            using TestGame game = TestGame.Start();
+            Transform hud = game.Boot.GameplayHud.transform;
+            Transform team = Ui(hud, "Team").transform;
+            var nickname = Ui<TextMeshProUGUI>(team, "NickNameText");
+            var species = Ui<TextMeshProUGUI>(team, "SpecieText");
+            var nicknameInput = Ui<TMP_InputField>(team, "NicknameInput");
+            Ui(team, "Siguiente");
+            Ui(team, "Leader");
+            Transform buttons = Ui(Ui(hud, "MonbudPanel").transform, "Buttons").transform;
+            Slider firstSlot = TeamSlot(buttons, "Monbud1");
+            TeamSlot(buttons, "Monbud2");
+            GivePortrait(5);
+            GivePortrait(2);
+            GiveModel(2);
+            game.LogIn();
+            PlayerShardController player = game.HostNewWorld("Companion");
+
+            // The saved profile holds a second Feralis and some food, as a longer game would.
+            PlayerProgressionService service = PlayerProgressionService.Instance;
+            Assert.True(service.TryGetProfile(player.Owner, out PlayerProgressProfile profile));
+            FeralisInstanceData rippletail = FeralisInstanceData.Create(2, "Rippletail");
+            rippletail.currentHealth = FeralisStatCalculator.Calculate(FeralisCatalog.LoadDefault().LoadById(2), rippletail).MaximumHealth;
+            profile.monbuds.Add(rippletail);
+            profile.unlockedMonbudSlots = 2;
+            Assert.True(profile.inventory.TryGrant("berry_snack", 2, "test-food", out InventoryData stocked));
+            profile.inventory = stocked;
+            string starterId = Active.InstanceId;
+
+            // The team panel opens from the HUD slot; an empty or overlong name is refused.
+            buttons.GetChild(0).GetComponentInChildren<Button>().onClick.Invoke();
+            Assert.True(team.gameObject.activeSelf);
+            Assert.Equal("Sproutling", species.text);
+            foreach (string refused in new[] { "  ", new string('x', 25), "Leafy" })
+            {
+                nicknameInput.text = refused;
+                nicknameInput.onEndEdit.Invoke(refused);
+                PlayerLoop.RunUntil(() => false, 5);
             }
-            for (int i = 0; i < 30; i++) {
-                if (i == 4) { UnityEngine.InputSystem.Keyboard.current[UnityEngine.InputSystem.Key.Digit1].Press(); game.RunUntil(() => false, 1); UnityEngine.InputSystem.Keyboard.current[UnityEngine.InputSystem.Key.Digit1].Release(); }
-                game.RunUntil(() => false, 30);
-                var m = SelroFen.Feralis.FeralisRosterState.Members[0];
-                _out.WriteLine($"t={Time.time:F1} comp hp {m.CurrentHealth}/{m.MaximumHealth} xp {m.CurrentExperience} lvl {m.Level} foe hp {(foe ? foe.CurrentHealth : -1)} alive {(foe ? foe.IsAlive : false)} tamer lvl {SelroFen.UI.TamerProgressState.Level} xp {SelroFen.UI.TamerProgressState.CurrentExperience}");
-            }
-            var r = SelroFen.Feralis.FeralisRosterState.Members[0];
-            _out.WriteLine($"after 5s: companion hp {r.CurrentHealth}/{r.MaximumHealth} foe {foe?.transform.position} selected {SelroFen.UI.EnemyTargetController.TryGetSelectedObjectId(out int sel)} {sel}");
-            _out.WriteLine($"shard {p?.Shard} pos {p?.transform.position} roster {SelroFen.Feralis.FeralisRosterState.Members.Length}");
+            Assert.Equal("Leafy", nickname.text);
+            Assert.Equal(2, FeralisRosterState.Members.Length);
+
+            // The next member is chosen as the active one.
+            team.Find("Siguiente").GetComponent<Button>().onClick.Invoke();
+            Assert.Equal("Rippletail", species.text);
+            team.Find("Leader").GetComponent<Button>().onClick.Invoke();
+            Assert.True(PlayerLoop.RunUntil(() => FeralisRosterState.ActiveIndex == 1, 30));
+            Assert.Equal(rippletail.instanceId, Active.InstanceId);
+            Assert.Equal(starterId, FeralisRosterState.Members[0].InstanceId);
+
+            // Ordered to run, the companion runs after the tamer.
+            var companion = player.GetComponent<SelroFen.Visuals.FeralisCompanionView>();
+            PressKey(Key.R);
+            Keyboard.current.wKey.Press();
+            Assert.True(PlayerLoop.RunUntil(() => companion.GetComponentInChildren<SelroFen.Visuals.FeralisModel3DAnimator>()?.State
+                == SelroFen.Visuals.FeralisVisualState.Run, 300), "the companion did not run");
+            Keyboard.current.wKey.Release();
+
+            // Fed from the inventory, it eats, the food is spent and its health shows on the HUD.
+            Assert.True(service.TryDamageActiveFeralis(player.Owner, 30, out _));
+            PlayerLoop.RunUntil(() => false, 5);
+            int hurt = Active.CurrentHealth;
+            Assert.True(firstSlot.value < 1f);
+            player.RequestInventoryAction("berry_snack", 1, profile.inventory.revision, true);
+            Assert.True(player.HasReservedFood("berry_snack"));
+            Assert.True(PlayerLoop.RunUntil(() => Active.CurrentHealth > hurt, 60 * 20), "the companion did not eat");
+            Assert.Equal(hurt + 20, Active.CurrentHealth);
+            Assert.Equal(1, profile.inventory.stacks.Single(stack => stack.itemId == "berry_snack").quantity);
+            Assert.Equal(Active.CurrentHealth / (float)Active.MaximumHealth, firstSlot.value, 3);
         }
     }
 }

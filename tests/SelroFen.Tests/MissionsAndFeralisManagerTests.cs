@@ -1,134 +1,492 @@
 using System;
 using System.Linq;
-using FishNet;
-using SelroFen.AccountServer;
 using SelroFen.Host;
+using SelroFen.Localization;
 using SelroFen.Missions;
-using SelroFen.Progression;
 using SelroFen.UI;
 using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
+using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace SelroFen.Tests
 {
+    /// <summary>Jobs 12 (missions), 13 (Feralis manager) and 14 (Feralis converter NPC).</summary>
     public sealed class MissionsAndFeralisManagerTests
     {
-        readonly ITestOutputHelper _out;
-        public MissionsAndFeralisManagerTests(ITestOutputHelper o) { _out = o; }
-
-        static bool Wait(Func<bool> done, double seconds = 10)
+        /// <summary>The HUD panels the scene holds under "GameplayHud" for these jobs.</summary>
+        sealed class Hud
         {
-            var until = DateTime.UtcNow.AddSeconds(seconds);
-            while (DateTime.UtcNow < until) { if (done()) return true; PlayerLoop.Frame(); System.Threading.Thread.Sleep(2); }
-            return done();
+            public GameObject NpcPanel;
+            public Button Talk, Next;
+            public TMP_Text BannerTitle, BannerObjective, BannerProgress;
+            public MissionJournalView Journal;
+            public FeralisConverterPanel Converter;
+        }
+
+        /// <summary>Builds the HUD before logging in (as the boot scene holds it), then hosts a local world.</summary>
+        static TestGame StartWithHud(out Hud hud, Action<Transform> more = null)
+        {
+            TestGame game = TestGame.Start();
+            LocalizationService.SetEnglish();
+            Transform root = game.Boot.GameplayHud.transform;
+            hud = new Hud();
+            hud.Converter = TestViews.Build<FeralisConverterPanel>(root, view => TestViews.FillArray(view, "rows", 4));
+            hud.NpcPanel = hud.Converter.gameObject;
+            hud.NpcPanel.name = "NpcInteraction";
+            Path(hud.NpcPanel.transform, "Normal/Chat/Text").gameObject.AddComponent<TextMeshProUGUI>();
+            hud.Next = NewButton(Path(hud.NpcPanel.transform, "Buttons/Next"));
+            NewButton(Path(hud.NpcPanel.transform, "Buttons/Close"));
+            hud.Talk = NewButton(Path(root, "Interactions/Talk"));
+            Transform banner = Path(root, "MissionSelected/MissionContent");
+            hud.BannerTitle = Path(banner, "TextContainer/Title").gameObject.AddComponent<TextMeshProUGUI>();
+            hud.BannerObjective = Path(banner, "TextContainer/Text").gameObject.AddComponent<TextMeshProUGUI>();
+            hud.BannerProgress = Path(banner, "Container/Progress/Text").gameObject.AddComponent<TextMeshProUGUI>();
+            hud.Journal = TestViews.Build<MissionJournalView>(root, view =>
+            {
+                view.gameObject.name = "Mission";
+                SerializedFields.Set(view, "art", ScriptableObject.CreateInstance<MissionJournalCatalog>());
+                foreach (string field in new[] { "rowTemplate", "objectiveTemplate" })
+                {
+                    Transform template = SerializedFields.Get<GameObject>(view, field).transform;
+                    foreach (string name in new[] { "Title", "Meta" }) Path(template, name).gameObject.AddComponent<TextMeshProUGUI>();
+                    Path(template, "Icon").gameObject.AddComponent<Image>();
+                    NewButton(template);
+                }
+            });
+            more?.Invoke(root);
+            try
+            {
+                game.LogIn();
+                game.HostNewWorld("Missions");
+                return game;
+            }
+            catch
+            {
+                game.Dispose();
+                throw;
+            }
         }
 
         [Fact]
-        public void Scratch()
+        public void GuideMissionIsAcceptedVisitedAndTurnedInForItsRewardWithJournalAndHud()
         {
-            using var svc = new AccountService(47331);
-            svc.Start();
-            Environment.SetEnvironmentVariable("FERALIS_AUTH_BASE_URL", svc.BaseUrl);
-            using TestGame game = TestGame.Start();
-            game.RunUntil(() => false, 5);
-            game.Boot.UsernameInput.text = "tamer";
-            game.Boot.PasswordInput.text = "feralis";
-            game.Boot.LoginButton.onClick.Invoke(); if (!game.Boot.WorldMenu.gameObject.activeInHierarchy) game.Boot.LoginController.Login();
-            bool menu = Wait(() => game.Boot.WorldMenu.gameObject.activeInHierarchy);
-            _out.WriteLine($"menu {menu} status '{game.Boot.StatusText.text}' err '{game.Boot.ErrorMessage.text}' login {game.Boot.LoginPanel.activeSelf}");
-            Assert.True(menu);
-            game.Boot.WorldNameInput.text = "w";
-            game.Boot.PlayerNameInput.text = "Tamer";
-            game.Boot.CreateButton.onClick.Invoke();
-            Assert.True(Wait(() => PlayerShardController.LocalInstance != null));
-            game.RunUntil(() => false, 30);
-            var p = PlayerShardController.LocalInstance;
-            _out.WriteLine($"shard {p.Shard} pos {p.transform.position} scene {p.gameObject.scene.name}");
-            _out.WriteLine($"missions svc {MissionService.Instance != null} npc ctl {NpcInteractionController.Instance != null}");
+            using TestGame game = StartWithHud(out Hud hud);
+            PlayerShardController player = PlayerShardController.LocalInstance;
+            Scene town = player.gameObject.scene;
+            PlaceNpc(town, "npc_guide", player.transform.position + Vector3.right);
+            PlaceLocation(town, "forest_lookout", player.transform.position + new Vector3(0f, 0f, 3f));
+            MissionService missions = MissionService.Instance;
 
-            // HUD: NpcInteraction panel under GameplayHud
-            Transform hud = game.Boot.GameplayHud.transform;
-            GameObject panel = new GameObject("NpcInteraction");
-            panel.transform.SetParent(hud, false);
-            GameObject normal = new GameObject("Normal"); normal.transform.SetParent(panel.transform, false);
-            GameObject chat = new GameObject("Chat"); chat.transform.SetParent(normal.transform, false);
-            var text = new GameObject("Text"); text.transform.SetParent(chat.transform, false);
-            var dialogue = text.AddComponent<TextMeshProUGUI>();
-            GameObject buttons = new GameObject("Buttons"); buttons.transform.SetParent(panel.transform, false);
-            Button next = NewButton(buttons.transform, "Next");
-            Button skip = NewButton(buttons.transform, "Skip");
-            Button close = NewButton(buttons.transform, "Close");
-            panel.SetActive(false);
-            GameObject interactions = new GameObject("Interactions"); interactions.transform.SetParent(hud, false);
-            Button talk = NewButton(interactions.transform, "Talk");
-            // rebind: scene load does it; here call via reflection? use SceneManager event: simulate by loading? 
-            typeof(NpcInteractionController).GetMethod("BindPanel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(NpcInteractionController.Instance, null);
+            // The guide offers its missions in catalog order: the Emberpups first, then the lookout.
+            TalkThrough(hud);
+            TalkThrough(hud);
+            Assert.Equal(MissionState.Active, missions.GetClientMissionState("mission_defeat_emberpups"));
+            Assert.Equal(MissionState.Active, missions.GetClientMissionState("mission_visit_lookout"));
+            Assert.Equal("forest_lookout", missions.ClientMissions["mission_visit_lookout"].TargetId);
+            Assert.True(hud.BannerTitle.gameObject.activeInHierarchy);
+            Assert.Equal("Loose embers", hud.BannerTitle.text);
+            Assert.Equal("0/2", hud.BannerProgress.text);
 
-            // NPC in the area scene
-            Scene area = p.gameObject.scene;
-            var npcGo = new GameObject("Guide");
-            npcGo.SetActive(false);
-            npcGo.transform.position = p.transform.position + new Vector3(1f, 0, 0);
-            var npc = npcGo.AddComponent<MissionNpcTarget>();
-            SerializedFields.Set(npc, "npcId", "npc_guide");
-            SceneManager.MoveGameObjectToScene(npcGo, area);
-            npcGo.SetActive(true);
-            game.RunUntil(() => false, 3);
-            _out.WriteLine($"talk prompt {talk.gameObject.activeSelf} primary {npc.TryGetPrimaryMission(out var mid, out var st)} {mid} {st}");
-            for (int m = 0; m < 4; m++)
+            Keyboard.current.wKey.Press();
+            bool visited = TestGame.Wait(() => missions.ClientMissions["mission_visit_lookout"].ObjectiveIndex == 2, 5);
+            Keyboard.current.wKey.Release();
+            Assert.True(visited, "walking into the lookout did not count as the visit");
+
+            long experience = TamerProgressState.CurrentExperience;
+            TalkThrough(hud);
+            Assert.Equal(MissionState.Claimed, missions.GetClientMissionState("mission_visit_lookout"));
+            Assert.Equal(experience + 60, TamerProgressState.CurrentExperience);
+            Assert.Equal(MissionState.Active, missions.GetClientMissionState("mission_defeat_emberpups"));
+
+            Keyboard.current[Key.J].Press();
+            PlayerLoop.Frame();
+            Keyboard.current[Key.J].Release();
+            Assert.True(hud.Journal.gameObject.activeInHierarchy, "J did not open the journal");
+            GameObject row = GameObject.Find("Journal_mission_visit_lookout");
+            Assert.NotNull(row);
+            Assert.EndsWith("Completed", row.transform.Find("Meta").GetComponent<TMP_Text>().text);
+        }
+
+        [Fact]
+        public void NpcsGiveAndTakeOnlyTheirOwnMissionsAndOnlyTheCurrentObjectiveCounts()
+        {
+            using TestGame game = StartWithHud(out Hud hud);
+            PlayerShardController player = PlayerShardController.LocalInstance;
+            Scene town = player.gameObject.scene;
+            Vector3 start = player.transform.position;
+            PlaceNpc(town, "npc_guide", start + Vector3.right);
+            PlaceNpc(town, "npc_ranger", start + new Vector3(0f, 0f, -6f));
+            PlaceLocation(town, "forest_lookout", start + new Vector3(0f, 0f, 3f));
+            MissionService missions = MissionService.Instance;
+            long experience = TamerProgressState.CurrentExperience;
+
+            // A visit before the mission is taken counts for nothing.
+            Keyboard.current.wKey.Press();
+            TestGame.Wait(() => player.transform.position.z > start.z + 3f, 5);
+            Keyboard.current.wKey.Release();
+            Keyboard.current.sKey.Press();
+            TestGame.Wait(() => player.transform.position.z <= start.z + 0.5f, 5);
+            Keyboard.current.sKey.Release();
+            TalkThrough(hud);
+            TalkThrough(hud);
+            Assert.Equal(1, missions.ClientMissions["mission_visit_lookout"].ObjectiveIndex);
+
+            // The ranger gives nothing and is out of reach; the guide takes nothing unfinished.
+            player.RequestNpcMissionAccept("npc_ranger", "mission_meet_ranger");
+            player.RequestNpcMissionCompletion("npc_guide", "mission_defeat_emberpups");
+            player.RequestNpcMissionCompletion("npc_guide", "mission_visit_lookout");
+            TalkThrough(hud);
+            TalkThrough(hud);
+            player.RequestNpcTalk("npc_ranger");
+            PlayerLoop.Frame();
+            Assert.Equal(MissionState.Active, missions.GetClientMissionState("mission_defeat_emberpups"));
+            Assert.Equal(MissionState.Active, missions.GetClientMissionState("mission_visit_lookout"));
+            Assert.Equal(1, missions.ClientMissions["mission_meet_ranger"].ObjectiveIndex);
+            Assert.Equal(experience, TamerProgressState.CurrentExperience);
+
+            // Next to the ranger the message is delivered and paid once.
+            Keyboard.current.sKey.Press();
+            TestGame.Wait(() => player.transform.position.z < start.z - 4f, 5);
+            Keyboard.current.sKey.Release();
+            PlayerLoop.Frame();
+            hud.Talk.onClick.Invoke();
+            for (int i = 0; i < 20 && hud.NpcPanel.activeSelf; i++) hud.Next.onClick.Invoke();
+            PlayerLoop.Frame();
+            player.RequestNpcMissionCompletion("npc_ranger", "mission_meet_ranger");
+            PlayerLoop.Frame();
+            Assert.Equal(MissionState.Claimed, missions.GetClientMissionState("mission_meet_ranger"));
+            Assert.Equal(experience + 40, TamerProgressState.CurrentExperience);
+        }
+
+        [Theory]
+        [InlineData("1", MissionEnemyVariant.Any, "forest", 1, SelroFen.Enemies.EnemyTemperament.Aggressive, true)]
+        [InlineData("1", MissionEnemyVariant.Any, "forest", 2, SelroFen.Enemies.EnemyTemperament.Passive, false)]
+        [InlineData("0", MissionEnemyVariant.Any, "forest", 0, SelroFen.Enemies.EnemyTemperament.Passive, false)]
+        [InlineData("Training_Dummy", MissionEnemyVariant.Any, "training_dummy", 0, SelroFen.Enemies.EnemyTemperament.Passive, true)]
+        [InlineData("forest", MissionEnemyVariant.Passive, "forest", 1, SelroFen.Enemies.EnemyTemperament.Aggressive, false)]
+        [InlineData("forest", MissionEnemyVariant.Aggressive, "forest", 1, SelroFen.Enemies.EnemyTemperament.Aggressive, true)]
+        [InlineData("", MissionEnemyVariant.Any, "", 0, SelroFen.Enemies.EnemyTemperament.Passive, false)]
+        public void DefeatTargetsMatchBySpeciesNumberOrHabitatAndTemperament(string target, MissionEnemyVariant variant,
+            string habitat, int species, SelroFen.Enemies.EnemyTemperament temperament, bool matches)
+        {
+            Assert.Equal(matches, MissionDefeatTarget.Matches(target, variant, habitat, species, temperament));
+        }
+
+        [Fact]
+        public void FeralisManagerPagesSearchesFavouritesSortsAndSummonsFromTheReserve()
+        {
+            FeralisManagerView manager = null;
+            Button leader = null;
+            using TestGame game = StartWithHud(out Hud hud, root =>
             {
-                talk.onClick.Invoke();
-                for (int i = 0; i < 6 && panel.activeSelf; i++) next.onClick.Invoke();
-                game.RunUntil(() => false, 3);
+                manager = TestViews.Build<FeralisManagerView>(root, view =>
+                {
+                    view.gameObject.name = "Team";
+                    TestViews.FillArray(view, "rows", 4);
+                });
+                leader = NewButton(Path(manager.transform, "Leader"));
+                GameObject bar = Path(root, "MenuBar").gameObject;
+                bar.AddComponent<MenuShortcutBar>().feralisPanel = manager.gameObject;
+            });
+            PlayerShardController player = PlayerShardController.LocalInstance;
+            // The save holds eleven Feralis in the reserve besides the starter in the team.
+            Assert.True(SelroFen.Progression.PlayerProgressionService.Instance.TryGetProfile(player.Owner, out var profile));
+            for (int i = 0; i < 11; i++)
+            {
+                var animal = SelroFen.Feralis.FeralisInstanceData.Create(i < 3 ? 1 : 2, (i < 3 ? "Ember" : "Ripple") + i);
+                animal.level = i + 1;
+                animal.currentHealth = 10;
+                profile.feralisReserve.Add(animal);
             }
-            foreach (var kv in MissionService.Instance.ClientMissions) _out.WriteLine($"{kv.Key} idx {kv.Value.ObjectiveIndex} {kv.Value.Progress}/{kv.Value.RequiredAmount} {kv.Value.ObjectiveType} {kv.Value.TargetId}");
-            UnityEngine.InputSystem.Keyboard.current.wKey.Press();
-            game.RunUntil(() => false, 60);
-            UnityEngine.InputSystem.Keyboard.current.wKey.Release();
-            game.RunUntil(() => false, 10);
-            _out.WriteLine($"pos after W {p.transform.position}");
-            var ranger = PlaceNpc(area, "npc_ranger", p.transform.position + new Vector3(-1f, 0, 0));
-            var lookout = new GameObject("Lookout"); lookout.SetActive(false);
-            lookout.transform.position = p.transform.position + new Vector3(0, 0, 3f);
-            lookout.AddComponent<BoxCollider>().size = new Vector3(2, 2, 2);
-            SerializedFields.Set(lookout.AddComponent<MissionLocationTrigger>(), "locationId", "forest_lookout");
-            SceneManager.MoveGameObjectToScene(lookout, area); lookout.SetActive(true);
-            game.RunUntil(() => false, 3);
-            _out.WriteLine($"nearest {(MissionNpcTarget.TryGetNearest(p.transform.position, out var nn) ? nn.NpcId : "-")} ranger primary {ranger.TryGetPrimaryMission(out mid, out st)} {mid} {st}");
-            NpcInteractionController.Instance.OpenInteraction(ranger);
-            for (int i = 0; i < 6 && panel.activeSelf; i++) next.onClick.Invoke();
-            game.RunUntil(() => false, 3);
-            UnityEngine.InputSystem.Keyboard.current.wKey.Press();
-            Wait(() => MissionService.Instance.ClientMissions["mission_visit_lookout"].ObjectiveIndex == 2, 5);
-            UnityEngine.InputSystem.Keyboard.current.wKey.Release();
-            game.RunUntil(() => false, 3);
-            foreach (var kv in MissionService.Instance.ClientMissions) _out.WriteLine($"{kv.Key} idx {kv.Value.ObjectiveIndex} {kv.Value.Progress}/{kv.Value.RequiredAmount} {kv.Value.ObjectiveType} {kv.Value.TargetId} done {kv.Value.Completed} claimed {kv.Value.RewardClaimed}");
-            _out.WriteLine($"pos {p.transform.position} level {TamerProgressState.Level} exp {TamerProgressState.CurrentExperience}");
+
+            Keyboard.current[Key.C].Press();
+            PlayerLoop.Frame();
+            Keyboard.current[Key.C].Release();
+            Assert.True(manager.gameObject.activeInHierarchy, "C did not open the Feralis manager");
+            Assert.True(TestGame.Wait(() => manager.HasResponse && !manager.Pending));
+            // It opens on the page holding the companion: by level, the starter is on the second.
+            Assert.Equal(2, manager.VisibleCount);
+            Assert.StartsWith("2 / 2", manager.page.text);
+            Assert.True(manager.SelectedIsActive);
+            Click(manager, manager.previousPage);
+            Assert.Equal(10, manager.VisibleCount);
+            Assert.StartsWith("1 / 2", manager.page.text);
+            Assert.Equal("Ripple10", manager.rows[0].title.text);
+
+            manager.search.text = "ember";
+            Assert.True(TestGame.Wait(() => manager.VisibleCount == 3 && !manager.Pending));
+            Assert.Equal(new[] { "Ember2", "Ember1", "Ember0" }, manager.rows.Take(3).Select(r => r.title.text));
+
+            Click(manager, manager.rows[1].favoriteButton);
+            Assert.Equal("Changes saved.", manager.message.text);
+            Click(manager, manager.favorites);
+            Assert.Equal(1, manager.VisibleCount);
+            Assert.Equal("Ember1", manager.rows[0].title.text);
+            Click(manager, manager.all);
+            Click(manager, manager.sort);
+            Assert.Equal(new[] { "Ember0", "Ember1", "Ember2" }, manager.rows.Take(3).Select(r => r.title.text));
+
+            // Ember2 leaves the reserve for the team.
+            Click(manager, manager.rows[2].button);
+            string summoned = profile.feralisReserve.Single(m => m.nickname == "Ember2").instanceId;
+            leader.onClick.Invoke();
+            Assert.True(manager.confirmRoot.activeSelf);
+            Click(manager, manager.confirm);
+            Assert.Equal("Changes saved.", manager.message.text);
+            Assert.DoesNotContain(profile.feralisReserve, m => m.instanceId == summoned);
+            Assert.True(TestGame.Wait(() => SelroFen.Feralis.FeralisRosterState.Members.Any(m => m.InstanceId == summoned), 2));
         }
 
-        static MissionNpcTarget PlaceNpc(Scene area, string id, Vector3 at)
+        /// <summary>Clicks a manager control and waits for the manager's answer.</summary>
+        static void Click(FeralisManagerView manager, Button button)
         {
-            var npcGo = new GameObject(id);
-            npcGo.SetActive(false);
-            npcGo.transform.position = at;
-            var npc = npcGo.AddComponent<MissionNpcTarget>();
-            SerializedFields.Set(npc, "npcId", id);
-            SceneManager.MoveGameObjectToScene(npcGo, area);
-            npcGo.SetActive(true);
-            return npc;
+            int answers = 0;
+            Action<SelroFen.Progression.FeralisManagerPage> count = _ => answers++;
+            PlayerShardController.ManagerResponse += count;
+            button.onClick.Invoke();
+            bool answered = TestGame.Wait(() => answers > 0 && !manager.Pending, 3);
+            PlayerShardController.ManagerResponse -= count;
+            Assert.True(answered, "the manager got no answer");
         }
 
-        static Button NewButton(Transform parent, string name)
+        [Fact]
+        public void ConverterNpcExchangesFeralisDataForANewFeralis()
         {
-            var go = new GameObject(name); go.transform.SetParent(parent, false);
-            go.AddComponent<Image>();
-            var b = go.AddComponent<Button>();
-            var label = new GameObject("Label"); label.transform.SetParent(go.transform, false); label.AddComponent<TextMeshProUGUI>();
-            return b;
+            using TestGame game = StartWithHud(out Hud hud);
+            PlayerShardController player = PlayerShardController.LocalInstance;
+            // A converter NPC with no exchange profile of its own offers the standard exchange.
+            PlaceNpc(player.gameObject.scene, "npc_converter", player.transform.position + Vector3.right, typeof(FeralisConverterNpc));
+            var progression = SelroFen.Progression.PlayerProgressionService.Instance;
+            progression.TryGetProfile(player.Owner, out var profile);
+            // Emberpups always leave their Data: three defeats give the three the recipe asks.
+            for (int i = 0; i < 3; i++) Assert.True(progression.TryDropFeralisData(player.Owner, 1));
+            PlayerLoop.Frame();
+
+            PlayerLoop.Frame();
+            hud.Talk.onClick.Invoke();
+            FeralisConverterPanel converter = hud.Converter;
+            Assert.True(converter.IsConverterOpen);
+            Assert.True(TestGame.Wait(() => converter.action.interactable, 3), "the exchange was not offered");
+            Assert.Equal(new[] { "Emberpup", "Rippletail", "Pebbleback" }, converter.rows.Take(3).Select(r => r.title.text));
+            Assert.False(converter.rows[3].gameObject.activeSelf);
+            Assert.Equal("3 / 3", converter.ownedQuantity.text);
+
+            converter.action.onClick.Invoke();
+            Assert.True(TestGame.Wait(() => profile.feralisReserve.Count == 1 && converter.statusText.text.Contains("obtained"), 3));
+            Assert.Equal(1, profile.feralisReserve[0].definitionId);
+            Assert.DoesNotContain(profile.inventory.stacks, s => s.itemId == "data_emberpup");
+            Assert.Equal(1, profile.achievements.conversions);
+            Assert.True(TestGame.Wait(() => !converter.action.interactable && converter.ownedQuantity.text == "0 / 3", 2));
+        }
+
+        [Fact]
+        public void ConversionsAndWithdrawalsChangeTheProfileWhollyOrNotAtAll()
+        {
+            var recipes = Resources.Load<SelroFen.Feralis.FeralisAcquisitionCatalog>(SelroFen.Feralis.FeralisAcquisitionCatalog.ResourcePath);
+            Assert.True(recipes.TryGet(1, out var emberpup));
+            Assert.True(recipes.TryGet(2, out var rippletail));
+            var species = FeralisCatalog.LoadDefault();
+            var profile = new SelroFen.Progression.PlayerProgressProfile { collectionRevision = 4 };
+            Assert.True(profile.inventory.TryGrant("data_emberpup", 5, "test", out var inventory));
+            profile.inventory = inventory;
+            long items = profile.inventory.revision;
+            Func<SelroFen.Feralis.FeralisAppearanceData> plain = () => default;
+            Action<SelroFen.Progression.PlayerProgressProfile> save = _ => { }, failing = _ => throw new System.IO.IOException();
+            SelroFen.Progression.FeralisConversionStatus Convert(SelroFen.Feralis.FeralisDataRecipe recipe, long inventoryRevision, long revision, int capacity,
+                Action<SelroFen.Progression.PlayerProgressProfile> saver) => SelroFen.Progression.FeralisAcquisitionTransaction.Convert(profile, recipe,
+                species.LoadById(recipe.definitionId), inventoryRevision, revision, capacity, plain, saver, out _);
+
+            Assert.Equal(SelroFen.Progression.FeralisConversionStatus.Stale, Convert(emberpup, items, 3, 10, save));
+            Assert.Equal(SelroFen.Progression.FeralisConversionStatus.Stale, Convert(emberpup, items - 1, 4, 10, save));
+            Assert.Equal(SelroFen.Progression.FeralisConversionStatus.InsufficientData, Convert(rippletail, items, 4, 10, save));
+            Assert.Equal(SelroFen.Progression.FeralisConversionStatus.SaveFailed, Convert(emberpup, items, 4, 10, failing));
+            Assert.Empty(profile.feralisReserve);
+            Assert.Equal(5, profile.inventory.stacks.Single().quantity);
+            Assert.Equal(4, profile.collectionRevision);
+            Assert.Equal(0, profile.achievements.conversions);
+            Assert.Equal(SelroFen.Progression.FeralisConversionStatus.Created, Convert(emberpup, items, 4, 10, save));
+            Assert.Equal(2, profile.inventory.stacks.Single().quantity);
+            Assert.Equal(5, profile.collectionRevision);
+            Assert.Equal(1, profile.achievements.conversions);
+            Assert.Equal(SelroFen.Progression.FeralisConversionStatus.ReserveFull, Convert(emberpup, profile.inventory.revision, 5, 1, save));
+
+            // Withdrawing joins a free team slot, or swaps with the companion when the team is full.
+            var starter = SelroFen.Feralis.FeralisInstanceData.Create(5, "Sproutling");
+            starter.currentHealth = 1;
+            profile.monbuds.Add(starter);
+            profile.unlockedMonbudSlots = 2;
+            string first = profile.feralisReserve[0].instanceId;
+            profile.feralisReserve[0].currentHealth = 0;
+            Assert.Equal(SelroFen.Progression.FeralisConversionStatus.Busy, SelroFen.Progression.FeralisAcquisitionTransaction.Withdraw(profile, first, 5, save));
+            profile.feralisReserve[0].currentHealth = 1;
+            Assert.Equal(SelroFen.Progression.FeralisConversionStatus.Stale, SelroFen.Progression.FeralisAcquisitionTransaction.Withdraw(profile, first, 4, save));
+            Assert.Equal(SelroFen.Progression.FeralisConversionStatus.Withdrawn, SelroFen.Progression.FeralisAcquisitionTransaction.Withdraw(profile, first, 5, save));
+            Assert.Equal(new[] { starter.instanceId, first }, profile.monbuds.Select(m => m.instanceId));
+            Assert.Empty(profile.feralisReserve);
+            var second = SelroFen.Feralis.FeralisInstanceData.Create(2, "Rippletail");
+            second.currentHealth = 1;
+            profile.feralisReserve.Add(second);
+            Assert.Equal(SelroFen.Progression.FeralisConversionStatus.SaveFailed, SelroFen.Progression.FeralisAcquisitionTransaction.Withdraw(profile, second.instanceId, 6, failing));
+            Assert.Equal(new[] { starter.instanceId, first }, profile.monbuds.Select(m => m.instanceId));
+            Assert.Equal(SelroFen.Progression.FeralisConversionStatus.Withdrawn, SelroFen.Progression.FeralisAcquisitionTransaction.Withdraw(profile, second.instanceId, 6, save));
+            Assert.Equal(new[] { second.instanceId, first }, profile.monbuds.Select(m => m.instanceId));
+            Assert.Equal(starter.instanceId, profile.feralisReserve.Single().instanceId);
+        }
+
+        [Fact]
+        public void DefeatsCountForTheCurrentDefeatAndFeralisTargetObjectives()
+        {
+            using TestGame game = StartWithHud(out Hud hud);
+            PlayerShardController player = PlayerShardController.LocalInstance;
+            Scene town = player.gameObject.scene;
+            Vector3 start = player.transform.position;
+            MissionNpcTarget guide = PlaceNpc(town, "npc_guide", start + Vector3.right);
+            SerializedFields.Set(guide, "interactionRange", 30f);
+            MissionService missions = MissionService.Instance;
+            TalkThrough(hud);
+            TalkThrough(hud);
+            TalkThrough(hud);
+            Assert.Equal(MissionState.Active, missions.GetClientMissionState("mission_training_dummy"));
+
+            // Two Emberpups, then the training Feralis: a Rippletail whose defeat only its target counts.
+            PlaceEnemies(town, start, 1, null);
+            Defeat();
+            Assert.Equal(1, missions.ClientMissions["mission_defeat_emberpups"].Progress);
+            Assert.Equal(1, missions.ClientMissions["mission_training_dummy"].ObjectiveIndex);
+            Defeat();
+            Assert.Equal(2, missions.ClientMissions["mission_defeat_emberpups"].ObjectiveIndex);
+            PlaceEnemies(town, start + new Vector3(0f, 0f, 8f), 2, "training_dummy");
+            Defeat();
+            Assert.Equal(2, missions.ClientMissions["mission_training_dummy"].ObjectiveIndex);
+
+            long experience = TamerProgressState.CurrentExperience + 100L * (TamerProgressState.Level - 1);
+            TalkThrough(hud);
+            TalkThrough(hud);
+            Assert.Equal(MissionState.Claimed, missions.GetClientMissionState("mission_defeat_emberpups"));
+            Assert.Equal(MissionState.Claimed, missions.GetClientMissionState("mission_training_dummy"));
+            Assert.Equal(MissionState.Active, missions.GetClientMissionState("mission_visit_lookout"));
+        }
+
+        /// <summary>
+        /// An enemy spawn volume of the area scene spawning species as the networked enemy prefab;
+        /// with a target id the prefab also carries the mission Feralis target.
+        /// </summary>
+        static void PlaceEnemies(Scene scene, Vector3 center, int species, string targetId)
+        {
+            var definition = FeralisCatalog.LoadDefault().LoadById(species);
+            if (definition.worldModelPrefab == null)
+            {
+                definition.worldModelPrefab = PlayerLoop.CreatePrefab("Model_" + species);
+                definition.worldModelPrefab.AddComponent<MeshRenderer>();
+            }
+            GameObject prefab = PlayerLoop.CreatePrefab("NetworkEnemy");
+            prefab.AddComponent<FishNet.Object.NetworkObject>();
+            prefab.AddComponent<UnityEngine.AI.NavMeshAgent>();
+            var enemy = prefab.AddComponent<SelroFen.Enemies.NetworkEnemyController>();
+            if (targetId != null) SerializedFields.Set(prefab.AddComponent<MissionFeralisTarget>(), "monbudId", targetId);
+            GameObject go = Place(scene, "EnemySpawnArea", center, typeof(BoxCollider), typeof(SelroFen.Enemies.EnemySpawnArea));
+            go.GetComponent<BoxCollider>().size = new Vector3(4f, 2f, 4f);
+            var area = go.GetComponent<SelroFen.Enemies.EnemySpawnArea>();
+            SerializedFields.Set(area, "definitionId", species);
+            SerializedFields.Set(area, "enemyPrefab", enemy);
+            SerializedFields.Set(area, "habitatId", "town_meadow");
+            SerializedFields.Set(area, "channels", new[] { 0 });
+            SerializedFields.Set(area, "enemies", new[] { new SelroFen.Enemies.EnemySpawnSettings
+                { definitionId = species, count = targetId == null ? 2 : 1, respawnSeconds = 600f } });
+            go.SetActive(true);
+        }
+
+        /// <summary>Targets a living enemy by clicking it, attacks it with a second click and waits for its defeat.</summary>
+        static void Defeat()
+        {
+            SelroFen.Enemies.NetworkEnemyController enemy = null;
+            Assert.True(PlayerLoop.RunUntil(() => (enemy = UnityEngine.Object.FindObjectsByType<SelroFen.Enemies.NetworkEnemyController>()
+                .FirstOrDefault(e => e.IsTargetable)) != null, 600), "no enemy appeared");
+            for (int click = 0; click < 2; click++)
+            {
+                Vector3 screen = Camera.main.WorldToScreenPoint(enemy.transform.position);
+                Mouse.current.position.Set(new Vector2(screen.x, screen.y));
+                Mouse.current.leftButton.Press();
+                PlayerLoop.Frame();
+                Mouse.current.leftButton.Release();
+                PlayerLoop.Frame();
+                PlayerLoop.Frame();
+            }
+            Keyboard.current[Key.Digit1].Press();
+            PlayerLoop.Frame();
+            Keyboard.current[Key.Digit1].Release();
+            Func<int> living = () => UnityEngine.Object.FindObjectsByType<SelroFen.Enemies.NetworkEnemyController>().Count(e => e.IsAlive);
+            int before = living();
+            Assert.True(PlayerLoop.RunUntil(() => living() < before, 60 * 60), "the enemy was not defeated " + string.Join(",", SelroFen.Feralis.FeralisRosterState.Members.Select(m => m.CurrentHealth + "/" + m.MaximumHealth)) + " sel " + EnemyTargetController.TryGetSelectedObjectId(out int sel) + sel + " enemy " + enemy.ObjectId + " " + enemy.transform.position + " player " + PlayerShardController.LocalInstance.transform.position + " alive " + before);
+            PlayerLoop.RunUntil(() => false, 5);
+        }
+
+        // ---- Scene and HUD building ----
+
+        /// <summary>Clicks Talk near an NPC, then Next until the dialogue ends with its mission action.</summary>
+        static void TalkThrough(Hud hud)
+        {
+            PlayerLoop.Frame();
+            hud.Talk.onClick.Invoke();
+            Assert.True(hud.NpcPanel.activeSelf, "the NPC dialogue did not open");
+            for (int i = 0; i < 20 && hud.NpcPanel.activeSelf; i++) hud.Next.onClick.Invoke();
+            Assert.False(hud.NpcPanel.activeSelf);
+            PlayerLoop.Frame();
+            PlayerLoop.Frame();
+        }
+
+        static GameObject Place(Scene scene, string name, Vector3 at, params Type[] components)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            go.transform.position = at;
+            foreach (Type type in components) go.AddComponent(type);
+            SceneManager.MoveGameObjectToScene(go, scene);
+            return go;
+        }
+
+        static MissionNpcTarget PlaceNpc(Scene scene, string npcId, Vector3 at, params Type[] extra)
+        {
+            GameObject go = Place(scene, npcId, at, new[] { typeof(MissionNpcTarget) }.Concat(extra).ToArray());
+            SerializedFields.Set(go.GetComponent<MissionNpcTarget>(), "npcId", npcId);
+            go.SetActive(true);
+            return go.GetComponent<MissionNpcTarget>();
+        }
+
+        static void PlaceLocation(Scene scene, string locationId, Vector3 at)
+        {
+            GameObject go = Place(scene, locationId, at, typeof(BoxCollider), typeof(MissionLocationTrigger));
+            go.GetComponent<BoxCollider>().size = new Vector3(2f, 2f, 2f);
+            SerializedFields.Set(go.GetComponent<MissionLocationTrigger>(), "locationId", locationId);
+            go.SetActive(true);
+        }
+
+        /// <summary>The transform at a slash-separated path under root, making the missing objects.</summary>
+        static Transform Path(Transform root, string path)
+        {
+            foreach (string name in path.Split('/'))
+            {
+                Transform child = root.Find(name);
+                if (child == null)
+                {
+                    child = new GameObject(name).transform;
+                    child.SetParent(root, false);
+                }
+                root = child;
+            }
+            return root;
+        }
+
+        static Button NewButton(Transform at)
+        {
+            Image image = at.gameObject.AddComponent<Image>();
+            Path(at, "Label").gameObject.AddComponent<TextMeshProUGUI>();
+            Button button = at.gameObject.AddComponent<Button>();
+            button.targetGraphic = image;
+            return button;
         }
     }
 }

@@ -1,57 +1,514 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
-using FishNet;
-using FishNet.Managing.Client;
 using SelroFen.AccountServer;
-using SelroFen.Auth;
+using SelroFen.Gameplay;
+using SelroFen.Progression;
+using SelroFen.Social;
+using SelroFen.UI;
+using TMPro;
 using UnityEngine;
+using UnityEngine.AI;
+using UnityEngine.UI;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace SelroFen.Tests
 {
+    /// <summary>
+    /// Two players in one hosted world: the host plays through its views, the second player
+    /// (the stand-in's second client, which has no views of its own) acts through its client and
+    /// through the server calls its own views would make.
+    /// </summary>
     public sealed class PlayersTogetherTests
     {
-        readonly ITestOutputHelper _out;
-        public PlayersTogetherTests(ITestOutputHelper o) { _out = o; }
-
-        static bool Wait(Func<bool> done, double seconds = 10)
+        sealed class Together : IDisposable
         {
-            var until = DateTime.UtcNow.AddSeconds(seconds);
-            while (DateTime.UtcNow < until) { if (done()) return true; PlayerLoop.Frame(); System.Threading.Thread.Sleep(2); }
-            return done();
+            public AccountService Accounts;
+            public TestGame Game;
+            public TestGame.SecondPlayer Rival;
+            public PlayerShardController Host => PlayerShardController.LocalInstance;
+            public Transform Hud => Game.Boot.GameplayHud.transform;
+
+            public void Dispose()
+            {
+                Game?.Dispose();
+                Accounts?.Dispose();
+            }
+        }
+
+        static Together Start(int port, Action<Transform> hud = null)
+        {
+            var together = new Together { Accounts = new AccountService(port) };
+            together.Accounts.Start();
+            Environment.SetEnvironmentVariable("FERALIS_AUTH_BASE_URL", together.Accounts.BaseUrl);
+            together.Game = TestGame.StartInLocalWorld(true);
+            // The tamers wear the catalog's outfits (art the test stands in for), so they can be clicked.
+            foreach (var character in Resources.Load<SelroFen.Visuals.TamerCatalog>(SelroFen.Visuals.TamerCatalog.ResourcePath).characters)
+                foreach (var outfit in character.outfits)
+                    if (outfit.prefab == null) (outfit.prefab = PlayerLoop.CreatePrefab("Outfit_" + outfit.id)).AddComponent<MeshRenderer>();
+            hud?.Invoke(together.Hud);
+            together.Rival = together.Game.JoinSecondPlayer();
+            Frames(30);
+            return together;
+        }
+
+        static void Frames(int count) => PlayerLoop.RunUntil(() => false, count);
+        static bool Until(Func<bool> done, int frames = 600) => PlayerLoop.RunUntil(done, frames);
+
+        static PlayerInteractionView DuelView(Transform hud) =>
+            TestViews.Build<PlayerInteractionView>(hud, v => new GameObject("Name", typeof(RectTransform), typeof(TextMeshProUGUI)).transform.SetParent(v.nameplateTemplate.transform, false));
+
+        static void Move(PlayerShardController player, Vector3 position) => player.GetComponent<NavMeshAgent>().Warp(position);
+
+        // ---------- Job 17: duel another player ----------
+
+        [Fact]
+        public void DuelFromInvitationThroughFightToResult()
+        {
+            PlayerInteractionView view = null;
+            using Together t = Start(47321, hud => view = DuelView(hud));
+            PlayerShardController rival = t.Rival.Controller;
+            PlayerProgressionService.Instance.TryGetProfile(t.Host.Owner, out PlayerProgressProfile profile);
+            int savedHealth = profile.monbuds[0].currentHealth;
+
+            using (t.Rival.Client.Act()) rival.RequestDuel(t.Host.NetworkObject.ObjectId);
+            Assert.True(Until(() => view.modal.activeSelf));
+            Assert.Equal("UN NUEVO RETO", view.modalTitle.text);
+            Assert.StartsWith("Rival te reta", view.modalBody.text);
+            Assert.Equal(PlayerDuelPhase.Outgoing, rival.ClientDuel.Phase);
+
+            view.accept.onClick.Invoke();
+            Assert.True(Until(() => view.battle.activeSelf));
+            Assert.StartsWith("PREPARADOS EN", view.battleTitle.text);
+            Assert.False(view.modal.activeSelf);
+            Assert.True(Until(() => t.Host.ClientDuel.Phase == PlayerDuelPhase.Fighting && view.skill.interactable));
+            Assert.Equal("DUELO CON Rival", view.battleTitle.text);
+
+            view.skill.onClick.Invoke();
+            Assert.True(Until(() => t.Host.ClientDuel.SkillCooldown > 0, 300));
+            // The skill key works too once the cooldown has run out.
+            Assert.True(Until(() => t.Host.ClientDuel.SkillCooldown <= 0, 300));
+            UnityEngine.InputSystem.Keyboard.current[UnityEngine.InputSystem.Key.Digit1].Press();
+            PlayerLoop.Frame();
+            UnityEngine.InputSystem.Keyboard.current[UnityEngine.InputSystem.Key.Digit1].Release();
+            Assert.True(Until(() => t.Host.ClientDuel.SkillCooldown > 0, 300));
+            Assert.True(Until(() => t.Host.ClientDuel.Phase == PlayerDuelPhase.Result, 60 * 60));
+
+            PlayerDuelResult mine = t.Host.ClientDuel.Result, theirs = rival.ClientDuel.Result;
+            Assert.Contains(mine, new[] { PlayerDuelResult.Won, PlayerDuelResult.Lost });
+            Assert.Equal(mine == PlayerDuelResult.Won ? PlayerDuelResult.Lost : PlayerDuelResult.Won, theirs);
+            Frames(10);
+            Assert.True(view.modal.activeSelf);
+            Assert.False(view.battle.activeSelf);
+            Assert.Equal(mine == PlayerDuelResult.Won ? "VICTORIA" : "BUEN COMBATE", view.modalTitle.text);
+            // A friendly duel never touches the companion's saved health.
+            Assert.Equal(savedHealth, profile.monbuds[0].currentHealth);
+            view.accept.onClick.Invoke();
+            Frames(10);
+            Assert.False(view.modal.activeSelf);
         }
 
         [Fact]
-        public void Scratch()
+        public void DuelInvitationsAreAnsweredDeclinedCancelledOrExpire()
         {
-            using var svc = new AccountService(47321);
-            svc.Start();
-            Environment.SetEnvironmentVariable("FERALIS_AUTH_BASE_URL", svc.BaseUrl);
-            using TestGame game = TestGame.Start();
-            game.RunUntil(() => false, 5);
-            game.Boot.UsernameInput.text = "tamer";
-            game.Boot.PasswordInput.text = "feralis";
-            game.Boot.ContinueButton.onClick.Invoke();
-            Assert.True(Wait(() => game.Boot.WorldMenu.gameObject.activeInHierarchy));
-            game.Boot.WorldNameInput.text = "w";
-            game.Boot.PlayerNameInput.text = "Tamer";
-            game.Boot.AllowGuestsToggle.isOn = true;
-            game.Boot.CreateButton.onClick.Invoke();
-            Assert.True(Wait(() => PlayerShardController.LocalInstance != null));
-            var nm = InstanceFinder.NetworkManager;
-            ClientManager c2 = nm.CreateAdditionalClient();
-            var identity = LocalPlayerIdentity.Load(System.IO.Path.Combine(game.DataPath, "rival"));
-            c2.RegisterBroadcast<LocalIdentityChallenge>((ch, _) => c2.Broadcast(identity.Prove(ch.Nonce, "Rival")));
-            c2.RegisterBroadcast<GameAuthResponse>((r, _) => _out.WriteLine("auth " + r.Success + " " + r.Message));
-            c2.StartConnection();
-            c2.Broadcast(new GameAuthRequest { Token = "local-v1" });
-            PlayerShardController other = null;
-            bool joined = Wait(() => (other = UnityEngine.Object.FindObjectsByType<PlayerShardController>().FirstOrDefault(p => p != PlayerShardController.LocalInstance)) != null);
-            _out.WriteLine("joined " + joined);
-            game.RunUntil(() => false, 120);
-            var host = PlayerShardController.LocalInstance;
-            _out.WriteLine($"host {host.Shard} {host.transform.position} {host.PublicInfo.Username}; other {other?.Shard} {other?.transform.position} {other?.PublicInfo.Username} owner {other?.Owner.ClientId} c2 {c2.Connection.ClientId}");
+            PlayerInteractionView view = null;
+            using Together t = Start(47322, hud => view = DuelView(hud));
+            PlayerShardController rival = t.Rival.Controller;
+            void RivalInvites() { using (t.Rival.Client.Act()) rival.RequestDuel(t.Host.NetworkObject.ObjectId); Until(() => t.Host.ClientDuel.Phase == PlayerDuelPhase.Incoming); }
+
+            // The host clicks the rival and challenges from the target card.
+            Move(rival, rival.transform.position + new Vector3(3, 0, 0));
+            Frames(30);
+            Assert.Contains("Rival", t.Hud.GetComponentsInChildren<TMP_Text>().Select(x => x.text));
+            Assert.True(rival.GetComponent<SelroFen.Visuals.TamerAvatarView>().TryGetVisualBounds(out Bounds bounds));
+            Vector3 screen = Camera.main.WorldToScreenPoint(bounds.center);
+            UnityEngine.InputSystem.Mouse.current.position.Set(new Vector2(screen.x, screen.y));
+            UnityEngine.InputSystem.Mouse.current.leftButton.Press();
+            PlayerLoop.Frame();
+            UnityEngine.InputSystem.Mouse.current.leftButton.Release();
+            Frames(10);
+            Assert.True(view.target.activeSelf);
+            Assert.Equal("Rival", view.playerName.text);
+            Assert.True(view.challenge.interactable);
+            view.challenge.onClick.Invoke();
+            Assert.True(Until(() => rival.ClientDuel.Phase == PlayerDuelPhase.Incoming));
+            Assert.Equal(PlayerDuelPhase.Outgoing, t.Host.ClientDuel.Phase);
+            Assert.Equal("Tamer", rival.ClientDuel.OpponentName);
+            // Only the invited player, with the invitation's id, settles it.
+            using (t.Rival.Client.Act()) rival.AnswerDuel("not-the-id", true);
+            t.Host.AnswerDuel(t.Host.ClientDuel.InvitationId, true);
+            Frames(20);
+            Assert.Equal(PlayerDuelPhase.Incoming, rival.ClientDuel.Phase);
+            using (t.Rival.Client.Act()) rival.AnswerDuel(rival.ClientDuel.InvitationId, false);
+            Assert.Equal(PlayerDuelResult.Declined, t.Host.ClientDuel.Result);
+            Assert.Equal(PlayerDuelResult.Declined, rival.ClientDuel.Result);
+
+            // Declining from the modal.
+            Frames(10);
+            RivalInvites();
+            Frames(10);
+            Assert.Equal("Ahora no", view.declineLabel.text);
+            view.decline.onClick.Invoke();
+            Assert.Equal(PlayerDuelResult.Declined, rival.ClientDuel.Result);
+            Assert.Equal(PlayerDuelResult.Declined, t.Host.ClientDuel.Result);
+
+            // The inviter withdraws.
+            RivalInvites();
+            using (t.Rival.Client.Act()) rival.CancelDuel();
+            Assert.Equal(PlayerDuelResult.Cancelled, t.Host.ClientDuel.Result);
+
+            // Nobody answers for 15 seconds.
+            RivalInvites();
+            Assert.True(Until(() => t.Host.ClientDuel.Phase == PlayerDuelPhase.Result, 16 * 60));
+            Assert.Equal(PlayerDuelResult.Expired, t.Host.ClientDuel.Result);
+            Assert.Equal(PlayerDuelResult.Expired, rival.ClientDuel.Result);
+            Frames(10);
+            Assert.Equal("El reto expiro sin respuesta.", view.modalBody.text);
         }
+
+        [Fact]
+        public void DuelNeedsReachAndSurrenderGivesTheWin()
+        {
+            PlayerInteractionView view = null;
+            using Together t = Start(47323, hud => view = DuelView(hud));
+            PlayerShardController rival = t.Rival.Controller;
+            Vector3 start = rival.transform.position;
+
+            // Beyond 20 units, or the player's own object, no invitation is made.
+            Move(rival, start + new Vector3(25, 0, 0));
+            Frames(10);
+            using (t.Rival.Client.Act()) rival.RequestDuel(t.Host.NetworkObject.ObjectId);
+            using (t.Rival.Client.Act()) rival.RequestDuel(rival.NetworkObject.ObjectId);
+            Frames(20);
+            Assert.Equal(PlayerDuelPhase.Idle, t.Host.ClientDuel.Phase);
+            Assert.Equal(PlayerDuelPhase.Idle, rival.ClientDuel.Phase);
+
+            // Accepted, then the host surrenders: the rival wins.
+            Move(rival, start + new Vector3(3, 0, 0));
+            Frames(10);
+            using (t.Rival.Client.Act()) rival.RequestDuel(t.Host.NetworkObject.ObjectId);
+            Assert.True(Until(() => view.modal.activeSelf));
+            view.accept.onClick.Invoke();
+            Assert.True(Until(() => view.battle.activeSelf));
+            Assert.True(Until(() => t.Host.PublicInfo.Duelling, 120));
+            view.surrender.onClick.Invoke();
+            Assert.Equal(PlayerDuelResult.Lost, t.Host.ClientDuel.Result);
+            Assert.Equal(PlayerDuelResult.Won, rival.ClientDuel.Result);
+            Assert.True(Until(() => !t.Host.PublicInfo.Duelling, 120));
+        }
+
+        // ---------- Job 21: friends and party ----------
+
+        [Fact]
+        public void FriendsAndPartyThroughTheSocialView()
+        {
+            SocialView social = null;
+            SocialInvitationToast toast = null;
+            TMP_InputField chat = null;
+            using Together t = Start(47324, hud =>
+            {
+                chat = BuildChat(hud, out _);
+                social = TestViews.Build<SocialView>(hud, v => { v.tabs = v.tabs.Take(3).ToArray(); v.actions = v.actions.Take(4).ToArray(); });
+                toast = TestViews.Build<SocialInvitationToast>(hud, v => { ((RectTransform)v.transform).sizeDelta = new Vector2(400, 600); v.panel.sizeDelta = new Vector2(300, 100); });
+            });
+            PlayerProgressionService server = PlayerProgressionService.Instance;
+            var rival = t.Rival.Controller.Owner;
+            int rivalCode = server.SocialRequest(rival, SocialAction.Read, 0).SelfCode;
+
+            social.entry.onClick.Invoke();
+            Assert.True(Until(() => social.State.SelfCode > 0, 60));
+            int hostCode = social.State.SelfCode;
+            Assert.Equal("Tu ID: " + hostCode.ToString("D5"), social.identity.text);
+            // A search needs five digits; a found player is shown with the actions for them.
+            Frames(30);
+            social.codeInput.text = "123";
+            social.find.onClick.Invoke();
+            Assert.Equal("Escribe un ID de 5 digitos.", social.notice.text);
+            social.codeInput.text = rivalCode.ToString();
+            social.codeInput.onSubmit.Invoke(social.codeInput.text);
+            Assert.True(Until(() => social.detailName.text == "Rival", 60));
+            Assert.Equal("Agregar amigo", Label(social.actions[0]));
+            social.close.onClick.Invoke();
+
+            // The rival's friend request reaches the host as a toast that opens the invitations.
+            Assert.Equal(SocialStatus.Done, server.SocialRequest(rival, SocialAction.AddFriend, hostCode).Status);
+            Assert.True(Until(() => toast.panel.gameObject.activeSelf));
+            Assert.Equal("SOLICITUD DE AMISTAD", toast.title.text);
+            Assert.Equal("Rival", toast.body.text);
+            toast.openButton.onClick.Invoke();
+            Assert.True(social.window.activeSelf);
+            Frames(30);
+            Assert.Equal("Rival  #" + rivalCode, social.rows[0].name.text);
+            social.rows[0].button.onClick.Invoke();
+            Assert.Equal("Aceptar amistad", Label(social.actions[0]));
+            social.actions[0].onClick.Invoke();
+            Assert.True(Until(() => (social.State.Friends?.Length ?? 0) == 1, 60));
+            Assert.Equal(rivalCode, social.State.Friends[0].Code);
+
+            // The host invites the friend to a party; the rival accepts.
+            Frames(30);
+            Button invite = social.actions.First(a => a.gameObject.activeSelf && Label(a) == "Invitar a party");
+            Assert.True(invite.interactable);
+            invite.onClick.Invoke();
+            Assert.Equal(hostCode, social.State.LeaderCode);
+            Assert.Equal(SocialStatus.Done, server.SocialRequest(rival, SocialAction.AcceptParty, hostCode).Status);
+            Assert.True(Until(() => (social.State.Members?.Length ?? 0) == 2, 400));
+            Assert.True(social.partyChat.interactable);
+
+            // Shared experience: a near member splits it and hears of it; a far one does not count.
+            server.TryGetProfile(t.Host.Owner, out PlayerProgressProfile hostProfile);
+            server.TryGetProfile(rival, out PlayerProgressProfile rivalProfile);
+            long before = rivalProfile.monbuds[0].lifetimeExperience;
+            Assert.Equal(60, server.AwardEnemyExperience(t.Rival.Controller, t.Host.Shard, t.Host.transform.position, 100, 1, 1, out _, out _));
+            Assert.Equal(before + 60, rivalProfile.monbuds[0].lifetimeExperience);
+            Frames(2);
+            Assert.Equal(SelroFen.Localization.LocalizationService.Get("battle.experience", hostProfile.monbuds[0].nickname, 60L), ChatLines(t.Hud).Last());
+            Move(t.Rival.Controller, t.Host.transform.position + new Vector3(70, 0, 0));
+            Frames(5);
+            Assert.Equal(100, server.AwardEnemyExperience(t.Host, t.Host.Shard, t.Host.transform.position, 100, 1, 1, out _, out _));
+            Assert.Equal(before + 60, rivalProfile.monbuds[0].lifetimeExperience);
+
+            // Party chat: the host's own line comes back from the server, and the rival's arrives.
+            social.partyChat.onClick.Invoke();
+            Assert.False(social.window.activeSelf);
+            chat.text = "hello party";
+            chat.onSubmit.Invoke(chat.text);
+            Assert.Equal(SocialStatus.Done, server.SendSocialChat(rival, 0, true, "hi from rival"));
+            Frames(5);
+            Assert.Equal(new[] { "Tu > Party: hello party", "Rival > Party: hi from rival" }, ChatLines(t.Hud));
+        }
+
+        [Fact]
+        public void PartyInvitationIsDeclinedOrAcceptedAndLeftWithConfirmation()
+        {
+            SocialView social = null;
+            SocialInvitationToast toast = null;
+            using Together t = Start(47327, hud =>
+            {
+                social = TestViews.Build<SocialView>(hud, v => { v.tabs = v.tabs.Take(3).ToArray(); v.actions = v.actions.Take(4).ToArray(); });
+                toast = TestViews.Build<SocialInvitationToast>(hud, v => { ((RectTransform)v.transform).sizeDelta = new Vector2(400, 600); v.panel.sizeDelta = new Vector2(300, 100); });
+            });
+            PlayerProgressionService server = PlayerProgressionService.Instance;
+            var rival = t.Rival.Controller.Owner;
+            Assert.True(Until(() => social.State.SelfCode > 0));
+            int hostCode = social.State.SelfCode;
+            int rivalCode = server.SocialRequest(rival, SocialAction.Read, 0).SelfCode;
+
+            Assert.Equal(SocialStatus.Done, server.SocialRequest(rival, SocialAction.InviteParty, hostCode).Status);
+            Assert.True(Until(() => toast.panel.gameObject.activeSelf));
+            Assert.Equal("INVITACION DE PARTY", toast.title.text);
+            toast.openButton.onClick.Invoke();
+            Frames(30);
+            social.rows[0].button.onClick.Invoke();
+            Assert.Equal("Te invita a su party", social.detailInfo.text.Split('\n')[1]);
+            Assert.True(social.invitationTime.gameObject.activeSelf || Until(() => social.invitationTime.gameObject.activeSelf, 2));
+            Assert.Equal(new[] { "Aceptar party", "Rechazar" }, social.actions.Where(a => a.gameObject.activeSelf).Select(Label));
+            social.actions[1].onClick.Invoke();
+            Assert.Empty(social.State.Requests);
+
+            Frames(30);
+            Assert.Equal(SocialStatus.Done, server.SocialRequest(rival, SocialAction.InviteParty, hostCode).Status);
+            Assert.True(Until(() => social.State.Requests.Length == 1));
+            Frames(30);
+            social.rows[0].button.onClick.Invoke();
+            social.actions[0].onClick.Invoke();
+            Assert.Equal(rivalCode, social.State.LeaderCode);
+            Assert.Equal(2, social.State.Members.Length);
+            Assert.Equal("Salir de party", social.partyLabel.text);
+
+            // Leaving asks for a second press.
+            Frames(30);
+            social.partyAction.onClick.Invoke();
+            Assert.Equal("Pulsa de nuevo para confirmar.", social.notice.text);
+            Assert.Equal(rivalCode, social.State.LeaderCode);
+            social.partyAction.onClick.Invoke();
+            Assert.Equal(0, social.State.LeaderCode);
+            Assert.Equal("Crear party", social.partyLabel.text);
+        }
+
+        [Fact]
+        public void FriendLinksAreAskedAcceptedAndKept()
+        {
+            string root = TestGame.NewDataPath();
+            var store = new SocialStore(root);
+            int a = store.Ensure("acc-a", "Ann").code, b = store.Ensure("acc-b", "Ben").code, c = store.Ensure("acc-c", "Cy").code;
+            Assert.Equal(a, store.Ensure("acc-a", "Ann").code);
+            Assert.Equal(3, new[] { a, b, c }.Distinct().Count());
+
+            Assert.Equal(SocialStatus.NotFound, store.Apply(a, Enumerable.Range(10000, 4).First(x => x != a && x != b && x != c), SocialAction.AddFriend));
+            Assert.Equal(SocialStatus.Done, store.Apply(a, b, SocialAction.AddFriend));
+            Assert.Equal(SocialStatus.Pending, store.Apply(b, a, SocialAction.AddFriend));
+            Assert.Equal(SocialStatus.Invalid, store.Apply(a, b, SocialAction.AcceptFriend));
+            Assert.Equal(SocialStatus.Invalid, store.Apply(a, b, SocialAction.RemoveFriend));
+            Assert.Equal(SocialStatus.Done, store.Apply(b, a, SocialAction.AcceptFriend));
+            Assert.True(store.Friends(a, b));
+            Assert.Equal(SocialStatus.Ready, store.Apply(a, b, SocialAction.AddFriend));
+            // Either side of a pending request may withdraw it.
+            Assert.Equal(SocialStatus.Done, store.Apply(a, c, SocialAction.AddFriend));
+            Assert.Equal(SocialStatus.Done, store.Apply(a, c, SocialAction.DeclineFriend));
+            Assert.Equal(SocialStatus.Invalid, store.Apply(c, a, SocialAction.AcceptFriend));
+
+            // Kept in social.json; direct messages go only between online friends.
+            var reloaded = new SocialStore(root);
+            Assert.True(reloaded.Friends(a, b));
+            Assert.Equal(b, reloaded.Ensure("acc-b", "Ben").code);
+            var parties = new SocialParties();
+            Assert.Equal(new[] { a, b }, parties.Recipients(a, b, false, reloaded, new HashSet<int> { a, b }));
+            Assert.Empty(parties.Recipients(a, c, false, reloaded, new HashSet<int> { a, b, c }));
+            Assert.Equal(SocialStatus.Done, reloaded.Apply(a, b, SocialAction.RemoveFriend));
+            Assert.Empty(parties.Recipients(a, b, false, reloaded, new HashSet<int> { a, b }));
+        }
+
+        [Fact]
+        public void PartiesInviteAcceptLeadAndFill()
+        {
+            var parties = new SocialParties();
+            var online = new HashSet<int> { 1, 2, 3, 4, 5, 6 };
+            // Inviting without a party makes one led by the inviter; one pending invite per target.
+            Assert.Equal(SocialStatus.Done, parties.Apply(1, 2, SocialAction.InviteParty, online, 0));
+            Assert.Equal(1, parties.Find(1).Leader);
+            Assert.Equal(SocialStatus.Pending, parties.Apply(6, 2, SocialAction.InviteParty, online, 0));
+            Assert.Equal(SocialStatus.Done, parties.Apply(2, 1, SocialAction.AcceptParty, online, 1));
+            Assert.DoesNotContain(parties.Invites, i => i.to == 2);
+            Assert.Equal(SocialStatus.NotLeader, parties.Apply(2, 3, SocialAction.InviteParty, online, 1));
+            Assert.Equal(SocialStatus.Invalid, parties.Apply(1, 2, SocialAction.InviteParty, online, 1));
+            Assert.Equal(new[] { 1, 2 }, parties.Recipients(2, 0, true, null, online));
+
+            // An invite lapses after 60 seconds.
+            Assert.Equal(SocialStatus.Done, parties.Apply(1, 3, SocialAction.InviteParty, online, 1));
+            Assert.Equal(SocialStatus.Expired, parties.Apply(3, 1, SocialAction.AcceptParty, online, 61));
+
+            // Four at most.
+            foreach (int code in new[] { 3, 4 })
+            {
+                Assert.Equal(SocialStatus.Done, parties.Apply(1, code, SocialAction.InviteParty, online, 100));
+                Assert.Equal(SocialStatus.Done, parties.Apply(code, 1, SocialAction.AcceptParty, online, 100));
+            }
+            Assert.Equal(SocialStatus.Full, parties.Apply(1, 5, SocialAction.InviteParty, online, 100));
+
+            // The leader leaves: the next member leads; a member going offline drops out.
+            Assert.Equal(SocialStatus.Done, parties.Apply(1, 0, SocialAction.LeaveParty, online, 100));
+            Assert.Equal(2, parties.Find(2).Leader);
+            online.Remove(4);
+            Assert.Equal(SocialStatus.NotFound, parties.Apply(2, 4, SocialAction.Kick, online, 100));
+            Assert.Equal(SocialStatus.Done, parties.Apply(2, 3, SocialAction.Promote, online, 100));
+            Assert.Equal(3, parties.Find(2).Leader);
+            Assert.Equal(SocialStatus.Offline, parties.Apply(3, 4, SocialAction.InviteParty, online, 100));
+        }
+
+        [Theory]
+        [InlineData(100, 1, 100)]
+        [InlineData(100, 2, 60)]
+        [InlineData(250, 3, 112)]
+        [InlineData(100, 4, 30)]
+        [InlineData(100, 5, 100)]
+        [InlineData(0, 2, 0)]
+        public void PartyExperienceIsSharedByMemberCount(long amount, int members, long share)
+        {
+            Assert.Equal(share, PartyExperiencePolicy.Share(amount, members));
+        }
+
+        [Fact]
+        public void PartyExperienceStopsAtTheLevelGapAndTheRadius()
+        {
+            Assert.True(PartyExperiencePolicy.Blocked(5, 3, 2));
+            Assert.False(PartyExperiencePolicy.Blocked(4, 3, 2));
+            Assert.True(PartyExperiencePolicy.Blocked(4, 3, 0));
+            Assert.False(PartyExperiencePolicy.Blocked(1, 9, 1));
+            var town = new SelroFen.Core.ShardId("town", 0);
+            Assert.True(PartyExperiencePolicy.InRange(town, town, Vector3.zero, new Vector3(60, 0, 0)));
+            Assert.False(PartyExperiencePolicy.InRange(town, town, Vector3.zero, new Vector3(60.1f, 0, 0)));
+            Assert.False(PartyExperiencePolicy.InRange(new SelroFen.Core.ShardId("town", 1), town, Vector3.zero, Vector3.zero));
+        }
+
+        // ---------- Job 22: world chat and system messages ----------
+
+        static TMP_InputField BuildChat(Transform hud, out Button send)
+        {
+            Transform chat = UiChild(hud, "Chat");
+            UiChild(UiChild(chat, "Scroll", typeof(ScrollRect)), "Content");
+            Transform row = UiChild(chat, "ChatInput");
+            send = UiChild(row, "Button", typeof(Image), typeof(Button)).GetComponent<Button>();
+            TMP_InputField input = UiChild(row, "Input", typeof(Image), typeof(TMP_InputField)).GetComponent<TMP_InputField>();
+            input.textComponent = UiChild(input.transform, "Text", typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
+            return input;
+        }
+
+        static Transform UiChild(Transform parent, string name, params Type[] components)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(parent, false);
+            foreach (Type type in components) go.AddComponent(type);
+            return go.transform;
+        }
+
+        static string Label(Button button) => button.GetComponentInChildren<TMP_Text>(true).text;
+
+        static string[] ChatLines(Transform hud) => hud.GetComponentsInChildren<Transform>(true)
+            .Where(t => t.name == "ChatContent" && t.gameObject.activeSelf)
+            .Select(t => t.GetComponentsInChildren<TMP_Text>(true).First(x => x.name == "Text").text).ToArray();
+
+        [Fact]
+        public void WorldChatReachesTheOtherPlayerAndSystemMessagesReachBoth()
+        {
+            TMP_InputField input = null;
+            Button send = null;
+            using Together t = Start(47325, hud => input = BuildChat(hud, out send));
+            var heard = new List<ChatDelivery>();
+            t.Rival.Client.RegisterBroadcast<ChatDelivery>((delivery, _) => heard.Add(delivery));
+            Frames(5);
+            Assert.Contains(LocalizationLine("chat.connected"), ChatLines(t.Hud));
+
+            input.text = "  hello   world  ";
+            send.onClick.Invoke();
+            Assert.Equal("", input.text);
+            Assert.Equal("hello   world", ChatLines(t.Hud).Last());
+            Frames(2);
+            Assert.Equal(new[] { "hello   world" }, heard.Select(d => d.Message));
+            Assert.Equal(ChatMessageType.Shout, heard[0].Type);
+
+            t.Rival.Client.Broadcast(new ChatRequest { Message = "hi tamer" });
+            Frames(2);
+            Assert.Equal("hi tamer", ChatLines(t.Hud).Last());
+            Assert.Single(heard);
+
+            // An empty or blank message is not sent and the field keeps it.
+            int lines = ChatLines(t.Hud).Length;
+            Frames(60);
+            input.text = "   ";
+            send.onClick.Invoke();
+            input.onSubmit.Invoke(input.text);
+            Frames(2);
+            Assert.Equal(lines, ChatLines(t.Hud).Length);
+            Assert.Single(heard);
+            Assert.Equal("   ", input.text);
+
+            ChatService.Instance.BroadcastSystemMessage("Server restarts soon");
+            Frames(2);
+            Assert.Equal("Server restarts soon", ChatLines(t.Hud).Last());
+            Assert.Equal(ChatMessageType.System, heard.Last().Type);
+            Assert.Equal("Server restarts soon", heard.Last().Message);
+        }
+
+        [Fact]
+        public void ShoutsAreCleanedAndThrottled()
+        {
+            using Together t = Start(47326, hud => BuildChat(hud, out _));
+            int lines = ChatLines(t.Hud).Length;
+            // Control characters go, the text is cut to 180, and a second shout within half a
+            // second is dropped.
+            t.Rival.Client.Broadcast(new ChatRequest { Message = "a\tb\n" + new string('x', 300) });
+            t.Rival.Client.Broadcast(new ChatRequest { Message = "too soon" });
+            Frames(2);
+            string[] now = ChatLines(t.Hud);
+            Assert.Equal(lines + 1, now.Length);
+            Assert.Equal("ab" + new string('x', 178), now.Last());
+            Frames(40);
+            t.Rival.Client.Broadcast(new ChatRequest { Message = "later" });
+            Frames(2);
+            Assert.Equal("later", ChatLines(t.Hud).Last());
+        }
+
+        static string LocalizationLine(string key) => SelroFen.Localization.LocalizationService.Get(key);
     }
 }

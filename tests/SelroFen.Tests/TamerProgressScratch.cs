@@ -29,13 +29,14 @@ namespace SelroFen.Tests
             return done();
         }
 
-        internal static T View<T>(Transform parent) where T : MonoBehaviour
+        internal static T View<T>(Transform parent, Action<T> arrange = null) where T : MonoBehaviour
         {
             var go = new GameObject(typeof(T).Name, typeof(RectTransform));
             go.SetActive(false);
             go.transform.SetParent(parent, false);
             var view = go.AddComponent<T>();
             Fill(view, go.transform);
+            arrange?.Invoke(view);
             go.SetActive(true);
             return view;
         }
@@ -96,7 +97,7 @@ namespace SelroFen.Tests
         [Fact]
         public void Scratch()
         {
-            using var svc = new AccountService(47331);
+            using var svc = new AccountService(new System.Random().Next(41000, 59000));
             svc.Start();
             Environment.SetEnvironmentVariable("FERALIS_AUTH_BASE_URL", svc.BaseUrl);
             using TestGame game = TestGame.Start();
@@ -106,14 +107,15 @@ namespace SelroFen.Tests
             game.Boot.ContinueButton.onClick.Invoke();
             Assert.True(Wait(() => game.Boot.WorldMenu.gameObject.activeInHierarchy));
             game.Boot.WorldNameInput.text = "w";
-            game.Boot.PlayerNameInput.text = "Tamer";
+            game.Boot.PlayerNameInput.text = "Tamer"; game.Boot.AllowGuestsToggle.isOn = true;
             game.Boot.CreateButton.onClick.Invoke();
             Assert.True(Wait(() => PlayerShardController.LocalInstance != null));
             var p = PlayerShardController.LocalInstance;
             var hud = game.Boot.GameplayHud.transform;
-            var rewards = View<ProgressRewardsView>(hud);
+            NotificationBadge badge = null;
+            var rewards = View<ProgressRewardsView>(hud, r => { badge = View<NotificationBadge>(r.entry.transform); });
             var ach = View<AchievementView>(hud);
-            var market = View<MarketView>(hud);
+            var market = View<MarketView>(hud, m => { m.tabs = m.tabs.Take(3).ToArray(); m.tabLabels = m.tabLabels.Take(3).ToArray(); });
             var tamers = Resources.Load<Visuals.TamerCatalog>(Visuals.TamerCatalog.ResourcePath);
             foreach (var o in tamers.characters.SelectMany(c => c.outfits)) o.prefab ??= PlayerLoop.CreatePrefab("Tamer_" + o.id);
             var tamer = View<TamerSelectionView>(hud);
@@ -161,7 +163,46 @@ namespace SelroFen.Tests
             game.RunUntil(() => false, 30);
             _out.WriteLine($"mine rows {string.Join(",", market.rows.Where(r => r.button.gameObject.activeSelf).Select(r => r.give.text + "/" + r.want.text + "/" + r.state.text))}");
             game.RunUntil(() => false, 200);
-            _out.WriteLine($"notif {p.Notifications.Character} {p.Notifications.Feralis} {p.Notifications.Season} {p.Notifications.Achievements}");
+            _out.WriteLine($"notif {p.Notifications.Character} {p.Notifications.Feralis} {p.Notifications.Season} {p.Notifications.Achievements} badge {badge.topic} {badge.number.text} {badge.visibility.alpha}");
+            // second player buys
+            var c2 = game.JoinSecondPlayer();
+            Assert.True(PlayerProgressionService.Instance.TryGetProfile(c2.Controller.Owner, out var rival));
+            rival.inventory.stacks.Add(new Items.InventoryStack { itemId = "berry_snack", quantity = 2 });
+            MarketSnapshot last = default;
+            PlayerShardController.MarketResponse += s => last = s;
+            var rpc = typeof(PlayerShardController).GetMethod("MarketServerRpc", BindingFlags.Instance | BindingFlags.NonPublic);
+            string offerId = null;
+            using (c2.Client.Act())
+            {
+                rpc.Invoke(c2.Controller, new object[] { 1, "npc_market", MarketAction.Browse, "", "", 0L, "", 0L, rival.inventory.revision, rival.rewards.revision, 0, false, "" });
+            }
+            offerId = PlayerProgressionService.Instance.GetType().GetField("_market", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(PlayerProgressionService.Instance) is MarketStore ms ? ms.Book.offers[0].id : null;
+            game.RunUntil(() => false, 30);
+            using (c2.Client.Act())
+            {
+                rpc.Invoke(c2.Controller, new object[] { 2, "npc_market", MarketAction.Buy, offerId, "", 0L, "", 0L, rival.inventory.revision, rival.rewards.revision, 0, false, "" });
+            }
+            game.RunUntil(() => false, 30);
+            _out.WriteLine($"rival gems {rival.rewards.gems} stacks {string.Join(",", rival.inventory.stacks.Select(x => x.itemId + x.quantity))} c2 pos {c2.Controller.transform.position} host {p.transform.position}");
+            game.RunUntil(() => false, 300);
+            _out.WriteLine($"mine rows {string.Join(",", market.rows.Where(r => r.button.gameObject.activeSelf).Select(r => r.give.text + "/" + r.want.text + "/" + r.state.text))}");
+            market.rows[0].button.onClick.Invoke(); market.action.onClick.Invoke(); _out.WriteLine(market.confirmationText.text); market.confirm.onClick.Invoke();
+            game.RunUntil(() => false, 30);
+            _out.WriteLine($"market msg '{market.message.text}' inv {string.Join(",", Items.InventoryState.Entries.Select(e => e.ItemId + e.Quantity))}");
+            market.close.onClick.Invoke();
+            // tamer purchase
+            tamer.entry.onClick.Invoke();
+            game.RunUntil(() => false, 30);
+            _out.WriteLine($"tamer open {tamer.IsOpen} rows {tamer.rowLabels[1].text}");
+            tamer.rows[1].onClick.Invoke(); tamer.save.onClick.Invoke();
+            _out.WriteLine($"tamer msg {tamer.message.text}");
+            Assert.True(PlayerProgressionService.Instance.TryGetProfile(p.Owner, out var mine));
+            mine.rewards.gems = 150;
+            tamer.close.onClick.Invoke(); game.RunUntil(() => false, 30); tamer.entry.onClick.Invoke(); game.RunUntil(() => false, 30);
+            tamer.rows[1].onClick.Invoke(); tamer.save.onClick.Invoke();
+            _out.WriteLine($"tamer msg {tamer.message.text} label {tamer.saveLabel.text}");
+            tamer.save.onClick.Invoke(); game.RunUntil(() => false, 30);
+            _out.WriteLine($"tamer open {tamer.IsOpen} msg {tamer.message.text} gems {mine.rewards.gems} tamer {mine.tamer.characterId}");
         }
     }
 }

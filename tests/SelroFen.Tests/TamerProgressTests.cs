@@ -2,12 +2,17 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using SelroFen.Feralis;
+using SelroFen.Host;
 using SelroFen.Items;
 using SelroFen.Progression;
+using SelroFen.Missions;
 using SelroFen.Trading;
+using SelroFen.UI;
 using SelroFen.Visuals;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace SelroFen.Tests
@@ -28,6 +33,218 @@ namespace SelroFen.Tests
         static long Count(PlayerProgressProfile p, string id) => p.inventory.stacks.FirstOrDefault(s => s.itemId == id)?.quantity ?? 0;
 
         static MarketAsset Asset(string id, long quantity) => new MarketAsset { id = id, quantity = quantity };
+
+        static PlayerProgressProfile ServerProfile(PlayerShardController player) =>
+            PlayerProgressionService.Instance.TryGetProfile(player.Owner, out PlayerProgressProfile profile) ? profile : null;
+
+        static T Hud<T>(TestGame game, Action<T> arrange = null) where T : MonoBehaviour
+        {
+            Assert.True(TestGame.Wait(() => game.Boot.GameplayHud.activeInHierarchy), "the gameplay HUD did not show");
+            return TestViews.Build(game.Boot.GameplayHud.transform, arrange);
+        }
+
+        static void Settle(TestGame game, int frames = 40) => game.RunUntil(() => false, frames);
+
+        [Fact]
+        public void MarketListsAnOfferThatAnotherPlayerBuysAndTheSellerCollectsOrCancels()
+        {
+            using TestGame game = TestGame.StartInLocalWorld(allowGuests: true);
+            PlayerShardController player = PlayerShardController.LocalInstance;
+            var npcObject = new GameObject("Trader");
+            npcObject.SetActive(false);
+            npcObject.transform.position = player.transform.position + Vector3.right;
+            SerializedFields.Set(npcObject.AddComponent<MissionNpcTarget>(), "npcId", "npc_trader");
+            MarketNpc trader = npcObject.AddComponent<MarketNpc>();
+            SceneManager.MoveGameObjectToScene(npcObject, player.gameObject.scene);
+            npcObject.SetActive(true);
+            PlayerProgressProfile seller = ServerProfile(player);
+            seller.rewards.gems = 50;
+            MarketView view = Hud<MarketView>(game, v => { v.tabs = v.tabs.Take(3).ToArray(); v.tabLabels = v.tabLabels.Take(3).ToArray(); });
+            MarketSnapshot answer = default;
+            float answeredAt = 0f;
+            PlayerShardController.MarketResponse += s => { answer = s; answeredAt = Time.unscaledTime; };
+            // Nothing in flight and the server's 0.3 s request cooldown over, as a player pausing between clicks.
+            void Idle() => Assert.True(TestGame.Wait(() => view.tabs[0].interactable && Time.unscaledTime > answeredAt + 0.35f));
+
+            Assert.True(view.Open(trader));
+            Assert.True(TestGame.Wait(() => view.wallet.text.EndsWith(" 50")));
+            Assert.Equal("", view.message.text);
+            view.tabs[2].onClick.Invoke();
+            Idle();
+            view.wantPick.onClick.Invoke();
+            view.rows.First(r => r.button.gameObject.activeSelf && r.give.text == "Bocado de bayas").button.onClick.Invoke();
+            view.giveQuantity.text = "5";
+            view.wantQuantity.text = "1";
+            Idle();
+            Assert.True(view.action.interactable);
+            view.action.onClick.Invoke();
+            view.confirm.onClick.Invoke();
+            Assert.True(TestGame.Wait(() => view.wallet.text.EndsWith(" 45")), view.message.text);
+            Idle();
+            view.tabs[1].onClick.Invoke();
+            Assert.True(TestGame.Wait(() => answer.Mine && answer.Rows.Length == 1));
+            string offer = answer.Rows[0].Id;
+
+            // Another player pays the asking price and receives the escrowed gems.
+            TestGame.SecondPlayer rival = game.JoinSecondPlayer();
+            PlayerProgressProfile buyer = ServerProfile(rival.Controller);
+            buyer.inventory.stacks.Add(new InventoryStack { itemId = "berry_snack", quantity = 1 });
+            MethodInfo send = typeof(PlayerShardController).GetMethod("MarketServerRpc", BindingFlags.Instance | BindingFlags.NonPublic);
+            using (rival.Client.Act())
+                send.Invoke(rival.Controller, new object[] { 1, "npc_trader", MarketAction.Buy, offer, "", 0L, "", 0L,
+                    buyer.inventory.revision, buyer.rewards.revision, 0, false, "" });
+            Assert.Equal(5, buyer.rewards.gems);
+            Assert.Equal(0, Count(buyer, "berry_snack"));
+
+            Assert.True(TestGame.Wait(() => view.rows[0].state.text == "Para recoger"));
+            Idle();
+            view.rows[0].button.onClick.Invoke();
+            view.action.onClick.Invoke();
+            view.confirm.onClick.Invoke();
+            Assert.True(TestGame.Wait(() => InventoryState.Entries.Any(e => e.ItemId == "berry_snack" && e.Quantity == 1)));
+            Assert.True(TestGame.Wait(() => !view.rows[0].button.gameObject.activeSelf));
+
+            // An unsold offer is cancelled and its gems come back.
+            Idle();
+            view.tabs[2].onClick.Invoke();
+            Idle();
+            view.action.onClick.Invoke();
+            view.confirm.onClick.Invoke();
+            Assert.True(TestGame.Wait(() => view.wallet.text.EndsWith(" 43")));
+            Idle();
+            view.tabs[1].onClick.Invoke();
+            Assert.True(TestGame.Wait(() => view.rows[0].button.gameObject.activeSelf && view.rows[0].state.text == "Tu oferta"));
+            Idle();
+            view.rows[0].button.onClick.Invoke();
+            view.action.onClick.Invoke();
+            view.confirm.onClick.Invoke();
+            Assert.True(TestGame.Wait(() => view.wallet.text.EndsWith(" 45")));
+            Assert.Empty(answer.Rows);
+
+            // An asset the market does not trade is refused by the server.
+            view.Close();
+            Settle(game);
+            player.RequestMarket(99, "npc_trader", MarketAction.Publish, Guid.NewGuid().ToString("N"), MarketAsset.Gems, 5,
+                "lost_letter", 1, answer.InventoryRevision, answer.WalletRevision, 0, true, "");
+            Assert.True(TestGame.Wait(() => answer.Request == 99));
+            Assert.Equal(MarketStatus.Invalid, answer.Status);
+            Assert.Equal(45, seller.rewards.gems);
+        }
+
+        [Fact]
+        public void RewardTrackViewClaimsAReachedLevelRewardOnceAndTheServerRefusesALockedOne()
+        {
+            using TestGame game = TestGame.StartInLocalWorld();
+            PlayerShardController player = PlayerShardController.LocalInstance;
+            ProgressRewardsView view = Hud<ProgressRewardsView>(game);
+            RewardPageSnapshot answer = default;
+            PlayerShardController.RewardsResponse += s => answer = s;
+
+            view.entry.onClick.Invoke();
+            Assert.True(TestGame.Wait(() => view.cards[0].gameObject.activeSelf));
+            Assert.Equal(("RECLAMAR", true), (view.cards[0].actionLabel.text, view.cards[0].claim.interactable));
+            Assert.Equal(("BLOQUEADO", false), (view.cards[1].actionLabel.text, view.cards[1].claim.interactable));
+            view.cards[0].claim.onClick.Invoke();
+            Assert.True(TestGame.Wait(() => view.cards[0].actionLabel.text == "RECLAMADO"));
+            Assert.Equal("50 GEMAS", view.wallet.text);
+            Assert.True(TestGame.Wait(() => InventoryState.Entries.Any(e => e.ItemId == "portal_compass")));
+            view.close.onClick.Invoke();
+
+            Settle(game);
+            player.RequestRewards(90, 0, RewardTrack.Character, RewardAction.Claim, "character-1", answer.Revision);
+            Assert.Equal((90, RewardStatus.AlreadyClaimed), (answer.RequestId, answer.Status));
+            Settle(game);
+            player.RequestRewards(91, 0, RewardTrack.Character, RewardAction.Claim, "character-2", answer.Revision);
+            Assert.Equal((91, RewardStatus.Locked), (answer.RequestId, answer.Status));
+            Assert.Equal(50, ServerProfile(player).rewards.gems);
+        }
+
+        [Fact]
+        public void AchievementViewShowsProgressAndClaimsAReachedAchievement()
+        {
+            using TestGame game = TestGame.StartInLocalWorld();
+            PlayerShardController player = PlayerShardController.LocalInstance;
+            AchievementView view = Hud<AchievementView>(game);
+
+            view.Open();
+            Assert.True(TestGame.Wait(() => view.summary.text == "0 / 8 LOGROS"));
+            Assert.Equal(("Amigo de Sproutling", "Listo para reclamar"), (view.rows[0].title.text, view.rows[0].status.text));
+            Assert.Equal("1 / 2", view.rows[1].status.text);
+            view.rows[1].button.onClick.Invoke();
+            Assert.False(view.claim.interactable);
+            view.rows[0].button.onClick.Invoke();
+            Assert.True(view.claim.interactable);
+            view.claim.onClick.Invoke();
+            Assert.True(TestGame.Wait(() => view.summary.text == "1 / 8 LOGROS"));
+            Assert.Equal("Recompensas recibidas!", view.message.text);
+            PlayerProgressProfile profile = ServerProfile(player);
+            Assert.Equal(10, profile.rewards.gems);
+            Assert.Contains("sproutling-friend", profile.achievements.claims);
+        }
+
+        [Fact]
+        public void TamerIsChosenCustomisedBoughtWithGemsAndSaved()
+        {
+            using TestGame game = TestGame.StartInLocalWorld();
+            foreach (TamerOutfit outfit in Resources.Load<TamerCatalog>(TamerCatalog.ResourcePath).characters.SelectMany(c => c.outfits))
+                outfit.prefab ??= PlayerLoop.CreatePrefab("Tamer_" + outfit.id);
+            PlayerShardController player = PlayerShardController.LocalInstance;
+            TamerSelectionView view = Hud<TamerSelectionView>(game);
+
+            // A tamer without a saved look is asked to choose one first.
+            Assert.True(TestGame.Wait(() => view.IsOpen && view.save.interactable));
+            Assert.True(view.WaitingForInitialChoice);
+            game.RunUntil(() => false, 40);
+            view.headgear.onClick.Invoke();
+            view.expression.onClick.Invoke();
+            view.save.onClick.Invoke();
+            Assert.True(TestGame.Wait(() => !view.IsOpen));
+            PlayerProgressProfile profile = ServerProfile(player);
+            Assert.Equal(new TamerAppearance { configured = true, characterId = "tamer_scout", outfitId = "scout_field", hideHeadgear = true, expression = 50 }, profile.tamer);
+            Assert.True(TestGame.Wait(() => player.GetComponentsInChildren<Transform>().Any(t => t.name.StartsWith("Tamer_scout_field"))));
+
+            // The warden costs 100 gems: refused without them, bought and worn with them.
+            game.RunUntil(() => false, 40);
+            view.entry.onClick.Invoke();
+            Assert.True(TestGame.Wait(() => view.IsOpen && view.save.interactable));
+            view.rows[1].onClick.Invoke();
+            view.save.onClick.Invoke();
+            Assert.Equal("No tienes suficientes gemas.", view.message.text);
+            profile.rewards.gems = 150;
+            view.close.onClick.Invoke();
+            game.RunUntil(() => false, 40);
+            view.entry.onClick.Invoke();
+            Assert.True(TestGame.Wait(() => view.IsOpen && view.save.interactable));
+            view.rows[1].onClick.Invoke();
+            view.save.onClick.Invoke();
+            Assert.Equal("Confirmar compra", view.saveLabel.text);
+            view.save.onClick.Invoke();
+            Assert.True(TestGame.Wait(() => !view.IsOpen));
+            Assert.Equal(("tamer_warden", 50L), (profile.tamer.characterId, profile.rewards.gems));
+            Assert.True(TestGame.Wait(() => player.GetComponentsInChildren<Transform>().Any(t => t.name.StartsWith("Tamer_warden_coat"))));
+        }
+
+        [Fact]
+        public void NotificationBadgesCountClaimableRewardsAndAchievements()
+        {
+            using TestGame game = TestGame.StartInLocalWorld();
+            NotificationBadge entry = null, achievements = null;
+            // The badge prefab is art; each button carries one as the HUD prefab holds it.
+            ProgressRewardsView view = Hud<ProgressRewardsView>(game, v =>
+            {
+                entry = TestViews.Build<NotificationBadge>(v.entry.transform);
+                achievements = TestViews.Build<NotificationBadge>(v.achievements.transform);
+            });
+
+            Assert.True(TestGame.Wait(() => entry.number.text == "3"));
+            Assert.Equal((NotificationTopic.RewardsAndAchievements, 1f), (entry.topic, entry.visibility.alpha));
+            Assert.Equal(("1", NotificationTopic.Achievements), (achievements.number.text, achievements.topic));
+            view.entry.onClick.Invoke();
+            Assert.True(TestGame.Wait(() => view.cards[0].claim.interactable));
+            view.cards[0].claim.onClick.Invoke();
+            Assert.True(TestGame.Wait(() => entry.number.text == "2"));
+            Assert.Equal("1", achievements.number.text);
+        }
 
         [Fact]
         public void MarketTransactionsEscrowListingsAndRefuseWhatCannotTrade()

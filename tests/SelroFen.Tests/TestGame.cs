@@ -29,6 +29,14 @@ namespace SelroFen.Tests
             return new TestGame(dataPath, GameHost.Start(args));
         }
 
+        /// <summary>Starts the game again on the same persistentDataPath, as a player reopening it.</summary>
+        public TestGame Restart(params string[] args)
+        {
+            PlayerLoop.Reset();
+            Application.SetPersistentDataPath(DataPath);
+            return new TestGame(DataPath, GameHost.Start(args));
+        }
+
         public static string NewDataPath()
         {
             string path = Path.Combine(Path.GetTempPath(), "selrofen-tests", Guid.NewGuid().ToString("N"));

@@ -72,6 +72,24 @@ namespace SelroFen.Tests
         }
 
         /// <summary>
+        /// Leaves the hosted world to the world menu (saving it) and hosts it again from its row, as a
+        /// returning player does; waits until the world plays again with the loading screen down.
+        /// </summary>
+        public PlayerShardController LeaveAndResumeWorld(int row = 0)
+        {
+            SelroFen.Networking.LocalGameSession session = SelroFen.Networking.LocalGameSession.Instance;
+            session.Leave();
+            if (!Wait(() => session.State == SelroFen.Networking.LocalGameState.Idle))
+                throw new InvalidOperationException("Leaving the world did not finish.");
+            PlayerLoop.Frame();
+            Boot.WorldRows[row].onClick.Invoke();
+            if (!Wait(() => session.State == SelroFen.Networking.LocalGameState.Playing
+                    && SelroFen.UI.LoadingScreenController.Instance?.IsLoading != true))
+                throw new InvalidOperationException("The world did not resume: " + Boot.WorldMenuStatus.text);
+            return PlayerShardController.LocalInstance;
+        }
+
+        /// <summary>
         /// A second player joining the hosted world from the same process, with an identity of its
         /// own; act as it inside <c>using (Client.Act())</c>.
         /// </summary>

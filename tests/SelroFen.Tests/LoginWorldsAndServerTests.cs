@@ -1,0 +1,342 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using FishNet;
+using FishNet.Transporting;
+using SelroFen.AccountServer;
+using SelroFen.Auth;
+using SelroFen.Config;
+using SelroFen.Core;
+using SelroFen.Feralis;
+using SelroFen.Localization;
+using SelroFen.Networking;
+using SelroFen.Progression;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using UnitySceneManager = UnityEngine.SceneManagement.SceneManager;
+
+namespace SelroFen.Tests
+{
+    /// <summary>Jobs 1, 2, 3 and 28: logging in, local worlds, the dedicated server and saved profiles.</summary>
+    public sealed class LoginWorldsAndServerTests
+    {
+        private sealed class Requests : MonoBehaviour
+        {
+        }
+
+        private static AccountService StartAccounts()
+        {
+            AccountService accounts = new AccountService(new System.Random().Next(41000, 59000));
+            accounts.Start();
+            Environment.SetEnvironmentVariable(AccountEndpoint.EnvironmentKey, accounts.BaseUrl);
+            return accounts;
+        }
+
+        /// <summary>Runs one AuthApiClient call as the game runs it, as a coroutine, and hands back its result.</summary>
+        private static AuthApiResult Call(Func<Action<AuthApiResult>, IEnumerator> request)
+        {
+            AuthApiResult result = null;
+            new GameObject("Requests").AddComponent<Requests>().StartCoroutine(request(value => result = value));
+            Assert.True(TestGame.Wait(() => result != null), "the account service did not answer");
+            return result;
+        }
+
+        private static AuthSession AccountLogin(string username = "tamer", string password = "feralis")
+            => Call(done => new AuthApiClient().Login(username, password, done)).Session;
+
+        private static PlayerShardController PlayerOf(FishNet.Connection.NetworkConnection connection)
+            => UnityEngine.Object.FindObjectsByType<PlayerShardController>().FirstOrDefault(p => p.Owner == connection);
+
+        // ---- Job 1: logging in ----
+
+        [Fact]
+        public void StartScreenLogsInShowsTheWorldMenuLogsOutAndRemembersTheUsername()
+        {
+            using TestGame game = TestGame.Start();
+            PlayerLoop.Frame();
+            Assert.True(game.Boot.LoginPanel.activeInHierarchy);
+            Assert.False(game.Boot.WorldMenu.gameObject.activeInHierarchy);
+
+            game.Boot.RememberToggle.isOn = true;
+            game.Boot.UsernameInput.ActivateInputField();
+            game.Boot.UsernameInput.text = "  tamer ";
+            game.Boot.UsernameInput.DeactivateInputField();
+            // Any key on the start screen begins, once its short debounce has passed.
+            TestGame.Wait(() => false, 0.5);
+            Keyboard.current[Key.Space].Press();
+            PlayerLoop.Frame();
+            Keyboard.current[Key.Space].Release();
+            Assert.True(TestGame.Wait(() => game.Boot.WorldMenu.gameObject.activeInHierarchy), "the world menu did not open");
+            Assert.False(game.Boot.LoginPanel.activeInHierarchy);
+            Assert.True(AuthState.IsLoggedIn);
+
+            game.Boot.WorldMenuLogoutButton.onClick.Invoke();
+            Assert.True(TestGame.Wait(() => game.Boot.LoginPanel.activeInHierarchy), "logging out did not return to the login screen");
+            Assert.False(AuthState.IsLoggedIn);
+            Assert.False(game.Boot.WorldMenu.gameObject.activeInHierarchy);
+
+            using TestGame reopened = game.Restart();
+            PlayerLoop.Frame();
+            Assert.Equal("tamer", reopened.Boot.UsernameInput.text);
+            Assert.True(reopened.Boot.RememberToggle.isOn);
+            Assert.Equal(string.Empty, reopened.Boot.PasswordInput.text);
+
+            // Turning remembering off forgets the name for the next start.
+            reopened.Boot.RememberToggle.isOn = false;
+            using TestGame third = reopened.Restart();
+            PlayerLoop.Frame();
+            Assert.Equal(string.Empty, third.Boot.UsernameInput.text);
+            Assert.False(third.Boot.RememberToggle.isOn);
+        }
+
+        [Fact]
+        public void LoginFeedbackMarksMissingFieldsAndWrongCredentialsUntilTheyAreEdited()
+        {
+            using TestGame game = TestGame.Start();
+            PlayerLoop.Frame();
+            LoginFeedback feedback = game.Boot.LoginFeedback;
+            Color normal = game.Boot.UsernameInput.colors.normalColor;
+
+            game.Boot.UsernameInput.text = "tamer";
+            feedback.Show("login.missing_credentials");
+            Assert.False(game.Boot.UsernameError.gameObject.activeSelf);
+            Assert.True(game.Boot.PasswordError.gameObject.activeSelf);
+            Assert.Equal(LocalizationService.Get("login.password_required"), game.Boot.PasswordError.text);
+            Assert.False(game.Boot.ErrorBanner.activeSelf);
+            Assert.NotEqual(normal, game.Boot.PasswordInput.colors.normalColor);
+            game.Boot.PasswordInput.text = "x";
+            Assert.False(game.Boot.PasswordError.gameObject.activeSelf);
+            Assert.Equal(normal, game.Boot.PasswordInput.colors.normalColor);
+
+            feedback.Show("login.invalid_credentials");
+            Assert.True(game.Boot.ErrorBanner.activeSelf);
+            Assert.Equal(LocalizationService.Get("login.invalid_credentials"), game.Boot.ErrorMessage.text);
+            Assert.NotEqual(normal, game.Boot.UsernameInput.colors.normalColor);
+            Assert.NotEqual(normal, game.Boot.PasswordInput.colors.normalColor);
+            game.Boot.UsernameInput.text = "tamer2";
+            Assert.False(game.Boot.ErrorBanner.activeSelf);
+            Assert.Equal(normal, game.Boot.UsernameInput.colors.normalColor);
+
+            // While a request is pending, edits keep the connecting label.
+            TMPro.TMP_Text submit = game.Boot.LoginButton.GetComponentInChildren<TMPro.TMP_Text>(true);
+            feedback.Show("login.connecting");
+            game.Boot.PasswordInput.text = "y";
+            Assert.Equal(LocalizationService.Get("login.connecting"), submit.text);
+            Assert.False(game.Boot.ErrorBanner.activeSelf);
+        }
+
+        [Fact]
+        public void TheAccountServiceRefusesBadCredentialsAndTokens()
+        {
+            using AccountService accounts = StartAccounts();
+            using TestGame game = TestGame.Start();
+
+            AuthApiResult wrong = Call(done => new AuthApiClient().Login("tamer", "wrong", done));
+            Assert.False(wrong.Success);
+            Assert.False(wrong.IsNetworkError);
+            Assert.Equal(401, wrong.StatusCode);
+            Assert.Null(wrong.Session);
+            AuthApiResult blank = Call(done => new AuthApiClient().Login(" ", "feralis", done));
+            Assert.Equal(400, blank.StatusCode);
+            Assert.False(string.IsNullOrWhiteSpace(blank.ErrorMessage));
+
+            AuthSession session = AccountLogin(" Tamer ");
+            Assert.Equal("tamer", session.Username);
+            Assert.False(session.IsLocal);
+            AuthApiResult me = Call(done => new AuthApiClient().Me(session.Token, done));
+            Assert.True(me.Success);
+            Assert.Equal(session.AccountId, me.Session.AccountId);
+            Assert.Equal(401, Call(done => new AuthApiClient().Me("not-a-token", done)).StatusCode);
+
+            accounts.Dispose();
+            AuthApiResult down = Call(done => new AuthApiClient().Heartbeat(session.Token, done));
+            Assert.False(down.Success);
+            Assert.True(down.IsNetworkError);
+        }
+
+        [Fact]
+        public void AnAccountSessionIsKeptAliveAndEndedWithTheAccountService()
+        {
+            using AccountService accounts = StartAccounts();
+            using TestGame game = TestGame.Start();
+            PlayerLoop.Frame();
+
+            // A token the service no longer knows is closed by the first heartbeat.
+            AuthSession revoked = AccountLogin();
+            Call(done => new AuthApiClient().Logout(revoked.Token, done));
+            AuthState.SetSession(revoked);
+            Assert.True(game.Boot.WorldMenu.gameObject.activeInHierarchy);
+            Assert.True(TestGame.Wait(() => !AuthState.IsLoggedIn), "the heartbeat did not close the revoked session");
+            Assert.True(game.Boot.LoginPanel.activeInHierarchy);
+
+            // A live token survives its heartbeat; logging out ends it with the service.
+            AuthSession live = AccountLogin();
+            AuthState.SetSession(live);
+            TestGame.Wait(() => false, 0.5);
+            Assert.True(AuthState.IsLoggedIn);
+            game.Boot.WorldMenuLogoutButton.onClick.Invoke();
+            Assert.True(TestGame.Wait(() => !AuthState.IsLoggedIn));
+            Assert.Equal(401, Call(done => new AuthApiClient().Me(live.Token, done)).StatusCode);
+
+            // Quitting while logged in logs out first, then quits.
+            AuthSession quitting = AccountLogin();
+            AuthState.SetSession(quitting);
+            Application.Quit();
+            Assert.True(TestGame.Wait(() => Application.isQuitRequested), "the quit did not go through after logging out");
+            Assert.False(AuthState.IsLoggedIn);
+            Assert.Equal(401, Call(done => new AuthApiClient().Me(quitting.Token, done)).StatusCode);
+        }
+
+        // ---- Job 2: local worlds ----
+
+        [Fact]
+        public void ACreatedWorldIsHostedListedAndResumed()
+        {
+            using TestGame game = TestGame.StartInLocalWorld();
+            PlayerShardController player = PlayerShardController.LocalInstance;
+            LocalGameSession session = game.Boot.LocalGameSession;
+            Assert.True(TestGame.Wait(() => session.State == LocalGameState.Playing));
+            Assert.True(session.IsHost);
+            Assert.Equal("127.0.0.1", game.Boot.Transport.GetServerBindAddress(IPAddressType.IPv4));
+            Assert.Equal((ushort)7777, game.Boot.Transport.GetPort());
+            Assert.Equal("town", player.Shard.Area);
+            Assert.True(game.Boot.GameplayHud.activeInHierarchy);
+            Assert.False(game.Boot.WorldMenu.gameObject.activeInHierarchy);
+
+            game.Boot.LogoutButton.onClick.Invoke();
+            Assert.True(TestGame.Wait(() => session.State == LocalGameState.Idle && game.Boot.WorldMenu.gameObject.activeInHierarchy));
+            Assert.False(InstanceFinder.IsServerStarted);
+            Assert.True(game.Boot.WorldRows[0].gameObject.activeSelf);
+            Assert.False(game.Boot.WorldRows[1].gameObject.activeSelf);
+            Assert.StartsWith("Test World\n", game.Boot.WorldLabels[0].text);
+
+            game.Boot.WorldRows[0].onClick.Invoke();
+            Assert.True(TestGame.Wait(() => session.State == LocalGameState.Playing), game.Boot.WorldMenuStatus.text);
+            Assert.Equal("Test World", session.World.name);
+            Assert.NotNull(PlayerShardController.LocalInstance);
+            Assert.Single(session.Store.List(AuthState.CurrentSession.AccountId));
+        }
+
+        [Fact]
+        public void AWorldHeldByAnotherWindowIsRefusedAndABadJoinIsReported()
+        {
+            using TestGame game = TestGame.StartInLocalWorld();
+            LocalGameSession session = game.Boot.LocalGameSession;
+            string id = session.World.id;
+            string account = AuthState.CurrentSession.AccountId;
+            Assert.ThrowsAny<IOException>(() => new LocalWorldStore(session.Store.Root).Acquire(id, account));
+            game.Boot.LogoutButton.onClick.Invoke();
+            Assert.True(TestGame.Wait(() => session.State == LocalGameState.Idle));
+
+            using (new LocalWorldStore(session.Store.Root).Acquire(id, account))
+            {
+                game.Boot.WorldRows[0].onClick.Invoke();
+                PlayerLoop.Frame();
+                Assert.Equal(LocalGameState.Idle, session.State);
+                Assert.False(InstanceFinder.IsServerStarted);
+                Assert.Contains(LocalizationService.Select("otra ventana", "another window"), game.Boot.WorldMenuStatus.text);
+            }
+
+            game.Boot.AddressInput.text = "https://friend";
+            game.Boot.JoinButton.onClick.Invoke();
+            Assert.Equal(LocalGameState.Idle, session.State);
+            Assert.Contains(LocalizationService.Select("sin https://", "without https://"), game.Boot.WorldMenuStatus.text);
+
+            // Nobody hosts at this address and port: the join fails back to the menu.
+            game.Boot.AddressInput.text = "127.0.0.1";
+            game.Boot.PortInput.text = "7790";
+            game.Boot.JoinButton.onClick.Invoke();
+            Assert.Equal("127.0.0.1", game.Boot.Transport.GetClientAddress());
+            Assert.Equal((ushort)7790, game.Boot.Transport.GetPort());
+            Assert.True(TestGame.Wait(() => session.State == LocalGameState.Idle), "the failed join did not return to the menu");
+            Assert.False(string.IsNullOrEmpty(game.Boot.WorldMenuStatus.text));
+        }
+
+        // ---- Job 3: the dedicated server ----
+
+        [Fact]
+        public void DedicatedServerAuthenticatesAnAccountTokenAndSpawnsThePlayer()
+        {
+            using AccountService accounts = StartAccounts();
+            using TestGame game = TestGame.Start("-batchmode");
+            WorldConfig world = game.Boot.ConfigLoader.Config;
+            AreaDefinition home = world.areas.Single(a => a.id == world.defaultArea);
+            Assert.True(TestGame.Wait(() => InstanceFinder.IsServerStarted && UnitySceneManager.GetSceneByName(home.sceneName).isLoaded));
+            Assert.Equal(world.port, game.Boot.Transport.GetPort());
+            Assert.Equal(world.bindAddress, game.Boot.Transport.GetServerBindAddress(IPAddressType.IPv4));
+            Assert.True(game.Boot.ShardManager.IsValidShard(new ShardId(home.id, 1)));
+            Assert.False(game.Boot.Canvas.gameObject.activeSelf, "batch mode keeps the UI off");
+
+            AuthState.SetSession(AccountLogin());
+            game.Boot.ClientBootstrap.StartClient();
+            PlayerShardController player = null;
+            Assert.True(TestGame.Wait(() => (player = PlayerOf(InstanceFinder.ClientManager.Connection)) != null), "the player was not spawned");
+            Assert.Equal(new ShardId(home.id, world.defaultChannel), player.Shard);
+            Assert.Equal(1, game.Boot.ShardManager.GetPlayerCount(player.Shard));
+            Assert.Equal(home.sceneName, player.gameObject.scene.name);
+        }
+
+        [Fact]
+        public void DedicatedServerRefusesBadTokensAndASecondSessionOfOneAccount()
+        {
+            using AccountService accounts = StartAccounts();
+            using TestGame game = TestGame.Start("-batchmode");
+            Assert.True(TestGame.Wait(() => InstanceFinder.IsServerStarted));
+
+            // Without a session the client does not even connect.
+            game.Boot.ClientBootstrap.StartClient();
+            Assert.False(InstanceFinder.IsClientStarted);
+
+            FishNet.Managing.Client.ClientManager forger = InstanceFinder.NetworkManager.CreateAdditionalClient();
+            forger.StartConnection();
+            forger.Broadcast(new GameAuthRequest { Token = "local-v1" });
+            Assert.True(TestGame.Wait(() => !forger.Connection.IsActive), "a bad token was not refused");
+            Assert.Null(PlayerOf(forger.Connection));
+
+            AuthState.SetSession(AccountLogin());
+            game.Boot.ClientBootstrap.StartClient();
+            Assert.True(TestGame.Wait(() => PlayerOf(InstanceFinder.ClientManager.Connection) != null));
+            FishNet.Managing.Client.ClientManager twin = InstanceFinder.NetworkManager.CreateAdditionalClient();
+            twin.StartConnection();
+            twin.Broadcast(new GameAuthRequest { Token = AccountLogin().Token });
+            Assert.True(TestGame.Wait(() => !twin.Connection.IsActive), "a second session of the account was let in");
+            Assert.Equal(1, game.Boot.ShardManager.GetPlayerCount(new ShardId("town", 0)));
+        }
+
+        // ---- Job 28: profiles persist ----
+
+        [Fact]
+        public void AProfileIsSavedOnChangeAndOnLeavingAndLoadedOnReturn()
+        {
+            using TestGame game = TestGame.StartInLocalWorld();
+            LocalGameSession session = game.Boot.LocalGameSession;
+            Assert.True(TestGame.Wait(() => session.State == LocalGameState.Playing && FeralisRosterState.Members.Length > 0));
+            PlayerShardController player = PlayerShardController.LocalInstance;
+            string account = AuthState.CurrentSession.AccountId;
+            string storage = LocalGameSession.WorldStoragePath;
+            PlayerProgressProfile Saved() => new PlayerProfileRepository(storage, false).LoadOrCreate(account, "Tamer");
+
+            string companion = FeralisRosterState.Members[0].InstanceId;
+            player.RequestFeralisNickname(companion, "Mossy");
+            Assert.Equal("Mossy", Saved().monbuds.Single(m => m.instanceId == companion).nickname);
+
+            Vector3 spot = player.transform.position + new Vector3(4f, 0f, -3f);
+            player.GetComponent<UnityEngine.AI.NavMeshAgent>().Warp(spot);
+            PlayerLoop.Frame();
+            game.Boot.LogoutButton.onClick.Invoke();
+            Assert.True(TestGame.Wait(() => session.State == LocalGameState.Idle));
+            PlayerProgressProfile left = Saved();
+            Assert.True(left.hasWorldPosition);
+            Assert.Equal("town", left.worldArea);
+            Assert.True(Vector3.Distance(spot, left.worldPosition) < 0.01f, $"saved {left.worldPosition}, left at {spot}");
+
+            game.Boot.WorldRows[0].onClick.Invoke();
+            Assert.True(TestGame.Wait(() => session.State == LocalGameState.Playing && FeralisRosterState.Members.Length > 0));
+            player = PlayerShardController.LocalInstance;
+            Assert.Equal("Mossy", FeralisRosterState.Members[0].Nickname);
+            Assert.True(TestGame.Wait(() => Vector3.Distance(spot, player.transform.position) < 0.01f), $"came back at {player.transform.position}");
+        }
+    }
+}
