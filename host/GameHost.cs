@@ -139,10 +139,13 @@ namespace SelroFen.Host
             return JsonUtility.FromJson<WorldConfig>(File.ReadAllText(path)) ?? new WorldConfig();
         }
 
-        /// <summary>The build's scene list: the boot scene first, then each area's scene once.</summary>
+        /// <summary>
+        /// The build's scene list: the boot scene first, the tutorial scene the help opens, then
+        /// each area's scene once.
+        /// </summary>
         public static string[] BuildScenes(WorldConfig world)
         {
-            List<string> scenes = new List<string> { ScenePath(BootScene.SceneName) };
+            List<string> scenes = new List<string> { ScenePath(BootScene.SceneName), ScenePath(SelroFen.UI.TutorialCoordinator.SceneName) };
             if (world?.areas != null)
             {
                 foreach (AreaDefinition area in world.areas)

@@ -1228,6 +1228,8 @@ namespace SelroFen.Progression
             summary = default;
             if (!TryGetState(connection, out PlayerState state)) return false;
             summary = NotificationSummary.Evaluate(state.Profile, _rewards, _achievements, NowMilliseconds);
+            // Sold listings wait for their seller to collect the payment.
+            summary.Market = _market?.Book.offers.Count(o => o.sold && o.owner == state.Profile.accountId) ?? 0;
             return true;
         }
 

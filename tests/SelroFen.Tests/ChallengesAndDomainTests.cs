@@ -64,8 +64,12 @@ namespace SelroFen.Tests
             return npc;
         }
 
-        static AccountService Accounts(int port)
+        static AccountService Accounts()
         {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
             var service = new AccountService(port);
             service.Start();
             Environment.SetEnvironmentVariable("FERALIS_AUTH_BASE_URL", service.BaseUrl);
@@ -75,8 +79,9 @@ namespace SelroFen.Tests
         [Fact]
         public void NpcChallengesArePlayedToTheEndAndRewardedOnce()
         {
-            using var accounts = Accounts(47331);
+            using var accounts = Accounts();
             using TestGame game = TestGame.Start();
+            SelroFen.Localization.LocalizationService.SetSpanish();
             new GameObject("NpcInteraction", typeof(RectTransform)).transform.SetParent(game.Boot.GameplayHud.transform, false);
             var view = TestViews.Build<NpcChallengeView>(game.Boot.Canvas.transform, v =>
             {
@@ -163,6 +168,41 @@ namespace SelroFen.Tests
                     Frames(60);
                 }
             });
+        }
+
+        [Fact]
+        public void LeavingARunningChallengeAsksFirstThenCancelsTheRound()
+        {
+            using var accounts = Accounts();
+            using TestGame game = TestGame.Start();
+            SelroFen.Localization.LocalizationService.SetSpanish();
+            new GameObject("NpcInteraction", typeof(RectTransform)).transform.SetParent(game.Boot.GameplayHud.transform, false);
+            var view = TestViews.Build<NpcChallengeView>(game.Boot.Canvas.transform);
+            game.LogIn();
+            var player = game.HostNewWorld("Challenge World");
+            var memory = ScriptableObject.CreateInstance<MemoryChallengeDefinition>();
+            memory.challengeId = "keeper-memory"; memory.pairs = 2; memory.turns = 4; memory.species = Species(10, 11);
+            PlaceNpc("npc_keeper", memory, player.transform.position + Vector3.right * 1.5f);
+            Press(Key.T);
+            Click(view.action);
+            Click(view.cards[0].button);
+            Assert.False(view.cards[0].back.enabled);
+
+            // Escape during the round only asks; "keep playing" goes back to the same round.
+            Press(Key.Escape);
+            Assert.Equal(("SALIR DEL RETO?", "Seguir jugando"), (view.resultTitle.text, view.actionLabel.text));
+            Click(view.action);
+            Assert.False(view.cover.activeSelf);
+            Assert.False(view.cards[0].back.enabled);
+            // A second Escape leaves; the round is cancelled at the server, so talking again starts afresh.
+            Press(Key.Escape);
+            Press(Key.Escape);
+            Assert.False(view.window.activeSelf);
+            Assert.Equal(SelroFen.Inputs.GameInputProfile.Gameplay, SelroFen.Inputs.GameInputContext.Current);
+            Press(Key.T);
+            Assert.Equal("Estoy listo", view.actionLabel.text);
+            Click(view.action);
+            Assert.True(view.cards.Take(4).All(c => c.back.enabled));
         }
 
         [Fact]
@@ -297,7 +337,7 @@ namespace SelroFen.Tests
         static DomainDefinition ArenaRules()
         {
             var rules = ScriptableObject.CreateInstance<DomainDefinition>();
-            rules.rewardSeconds = 30; rules.intermissionSeconds = 20; rules.roundSeconds = 120; rules.species = new[] { 2 };
+            rules.rewardSeconds = 30; rules.intermissionSeconds = 20; rules.roundSeconds = 120; rules.minimumLevel = 1; rules.species = new[] { 2 };
             rules.rewards = new[] { new DomainReward { spanishName = "Gemas", englishName = "Gems", gems = 10 } };
             return rules;
         }
@@ -305,8 +345,9 @@ namespace SelroFen.Tests
         [Fact]
         public void DomainArenaIsHeldFoughtRewardedAndLeft()
         {
-            using var accounts = Accounts(47332);
+            using var accounts = Accounts();
             using TestGame game = TestGame.Start();
+            SelroFen.Localization.LocalizationService.SetSpanish();
             var view = TestViews.Build<DomainArenaView>(game.Boot.GameplayHud.transform, v => v.panel.AddComponent<CanvasGroup>());
             game.LogIn();
             var player = game.HostNewWorld("Arena World", allowGuests: true);
@@ -340,8 +381,9 @@ namespace SelroFen.Tests
             Assert.True(TestGame.Wait(() =>
             {
                 if (view.skill.IsInteractable()) view.skill.onClick.Invoke();
-                return player.ClientDomain.RewardStep == 1;
-            }, 60));
+                return player.ClientDomain.RewardStep == 1 || player.ClientDomain.Role != DomainRole.Defender;
+            }, 60), "the arena was not held to a reward");
+            Assert.True(player.ClientDomain.RewardStep == 1, $"{player.ClientDomain.Phase} {player.ClientDomain.Role} wins {player.ClientDomain.Wins} health {player.ClientDomain.DefenderHealth}/{player.ClientDomain.DefenderMax} rival {player.ClientDomain.OpponentHealth}/{player.ClientDomain.OpponentMax}");
             Assert.Equal(DomainRole.Defender, player.ClientDomain.Role);
             Assert.Equal(1, player.ClientDomain.Wins);
             Assert.Equal(gems + 10, Gems(player));
@@ -361,8 +403,9 @@ namespace SelroFen.Tests
         [Fact]
         public void DomainQueueSendsTheNextTamerAndHandsTheArenaOverWhenTheHolderLeaves()
         {
-            using var accounts = Accounts(47333);
+            using var accounts = Accounts();
             using TestGame game = TestGame.Start();
+            SelroFen.Localization.LocalizationService.SetSpanish();
             var view = TestViews.Build<DomainArenaView>(game.Boot.GameplayHud.transform, v => v.panel.AddComponent<CanvasGroup>());
             game.LogIn();
             var player = game.HostNewWorld("Queue World", allowGuests: true);

@@ -4,6 +4,7 @@ using System.Linq;
 using FishNet.Object;
 using SelroFen.Enemies;
 using SelroFen.Feralis;
+using SelroFen.Gameplay;
 using SelroFen.Host;
 using SelroFen.Items;
 using SelroFen.Progression;
@@ -103,7 +104,7 @@ namespace SelroFen.Tests
         {
             FeralisDefinition definition = FeralisCatalog.LoadDefault().LoadById(definitionId);
             if (definition.portraitSprite == null)
-                definition.portraitSprite = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero, 1f);
+                definition.portraitSprite = Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false), new Rect(0, 0, 1, 1), Vector2.zero, 1f);
         }
 
         /// <summary>The HUD's team slot "MonbudN": its button, portrait, lock icon and health bar.</summary>
@@ -195,6 +196,10 @@ namespace SelroFen.Tests
             Assert.True(banner.panel.gameObject.activeSelf);
             Assert.EndsWith(" 2", banner.level.text);
             Assert.False(EnemyTargetController.TryGetSelectedObjectId(out _));
+
+            // The spawn area refills its slot once the respawn time has passed.
+            Assert.True(PlayerLoop.RunUntil(() => UnityEngine.Object.FindObjectsByType<NetworkEnemyController>()
+                .Any(e => e != enemy && e.IsTargetable), 60 * 15), "the enemy did not respawn");
         }
 
         // ---- Job 8 ----
@@ -249,6 +254,7 @@ namespace SelroFen.Tests
             var nicknameInput = Ui<TMP_InputField>(team, "NicknameInput");
             Ui(team, "Siguiente");
             Ui(team, "Leader");
+            Ui(team, "Volver");
             Transform buttons = Ui(Ui(hud, "MonbudPanel").transform, "Buttons").transform;
             Slider firstSlot = TeamSlot(buttons, "Monbud1");
             TeamSlot(buttons, "Monbud2");
@@ -257,6 +263,7 @@ namespace SelroFen.Tests
             GiveModel(2);
             game.LogIn();
             PlayerShardController player = game.HostNewWorld("Companion");
+            Assert.True(PlayerLoop.RunUntil(() => hud.gameObject.activeInHierarchy, 60), "the HUD did not show");
 
             // The saved profile holds a second Feralis and some food, as a longer game would.
             PlayerProgressionService service = PlayerProgressionService.Instance;
@@ -270,6 +277,7 @@ namespace SelroFen.Tests
             string starterId = Active.InstanceId;
 
             // The team panel opens from the HUD slot; an empty or overlong name is refused.
+            Assert.True(buttons.GetChild(0).gameObject.activeInHierarchy, "the HUD shows no team slot");
             buttons.GetChild(0).GetComponentInChildren<Button>().onClick.Invoke();
             Assert.True(team.gameObject.activeSelf);
             Assert.Equal("Sproutling", species.text);
@@ -290,6 +298,9 @@ namespace SelroFen.Tests
             Assert.Equal(rippletail.instanceId, Active.InstanceId);
             Assert.Equal(starterId, FeralisRosterState.Members[0].InstanceId);
 
+            team.Find("Volver").GetComponent<Button>().onClick.Invoke();
+            Assert.False(team.gameObject.activeSelf);
+
             // Ordered to run, the companion runs after the tamer.
             var companion = player.GetComponent<SelroFen.Visuals.FeralisCompanionView>();
             PressKey(Key.R);
@@ -309,6 +320,148 @@ namespace SelroFen.Tests
             Assert.Equal(hurt + 20, Active.CurrentHealth);
             Assert.Equal(1, profile.inventory.stacks.Single(stack => stack.itemId == "berry_snack").quantity);
             Assert.Equal(Active.CurrentHealth / (float)Active.MaximumHealth, firstSlot.value, 3);
+        }
+    
+        // ---- The rules the jobs rest on ----
+
+        [Fact]
+        public void EnemyExperienceCarriesAcrossLevelThresholdsAndStopsAtTheLevelGap()
+        {
+            using TestGame game = TestGame.StartInLocalWorld();
+            PlayerShardController player = PlayerShardController.LocalInstance;
+            PlayerProgressionService service = PlayerProgressionService.Instance;
+            Assert.True(service.TryGetProfile(player.Owner, out PlayerProgressProfile profile));
+            FeralisInstanceData animal = profile.monbuds[0];
+            long Award(long experience, int enemyLevel, out bool blocked, out int gap) =>
+                service.AwardEnemyExperience(player, player.Shard, player.transform.position, experience, 1, enemyLevel, out blocked, out gap);
+
+            // Base 100, exponent 1.5: level 1 needs 100, level 2 needs 283, level 4 needs 800.
+            var curve = new ExperienceCurve(100, 1.5);
+            Assert.Equal(new long[] { 100, 283, 520, 800 }, Enumerable.Range(1, 4).Select(curve.RequiredForNextLevel));
+            Assert.Equal(0, curve.RequiredForNextLevel(ExperienceCurve.MaximumLevel));
+            Assert.Equal(99, Award(99, 1, out _, out _));
+            Assert.Equal(1, animal.level);
+            Assert.Equal(100 + 283 - 99 + 7, Award(100 + 283 - 99 + 7, 1, out bool blocked, out _));
+            Assert.False(blocked);
+            Assert.Equal(3, animal.level);
+            Assert.Equal(7, animal.currentExperience);
+            Assert.Equal(3, profile.rewards.characterLevel);
+
+            // Four levels above the enemy still earn; five (the cutoff) earn nothing.
+            animal.level = 6;
+            Assert.Equal(10, Award(10, 2, out blocked, out int gap));
+            Assert.False(blocked);
+            Assert.Equal(0, Award(10, 1, out blocked, out gap));
+            Assert.True(blocked);
+            Assert.Equal(5, gap);
+            Assert.Equal(17, animal.currentExperience);
+        }
+
+        [Fact]
+        public void RenamingChoosingAndRespawningRefuseWhatTheRulesForbid()
+        {
+            using TestGame game = TestGame.StartInLocalWorld();
+            PlayerShardController player = PlayerShardController.LocalInstance;
+            PlayerProgressionService service = PlayerProgressionService.Instance;
+            Assert.True(service.TryGetProfile(player.Owner, out PlayerProgressProfile profile));
+            FeralisInstanceData starter = profile.monbuds[0];
+            FeralisInstanceData second = FeralisInstanceData.Create(2, "Rippletail");
+            second.currentHealth = 50;
+            profile.monbuds.Add(second);
+
+            // Names are trimmed and hold 1 to 24 characters; an unknown Feralis is refused.
+            Assert.True(service.TryRenameFeralis(player.Owner, starter.instanceId, "  Leafy  "));
+            Assert.Equal("Leafy", starter.nickname);
+            Assert.True(service.TryRenameFeralis(player.Owner, starter.instanceId, new string('a', 24)));
+            Assert.False(service.TryRenameFeralis(player.Owner, starter.instanceId, new string('b', 25)));
+            Assert.False(service.TryRenameFeralis(player.Owner, starter.instanceId, " "));
+            Assert.False(service.TryRenameFeralis(player.Owner, "no-such-feralis", "Ghost"));
+            Assert.Equal(new string('a', 24), starter.nickname);
+
+            // Only another existing member can be chosen, and not while the active one is defeated.
+            Assert.False(service.TrySelectActiveFeralis(player.Owner, 0));
+            Assert.False(service.TrySelectActiveFeralis(player.Owner, 2));
+            Assert.False(service.TrySelectActiveFeralis(player.Owner, -1));
+            Assert.False(service.TryRespawnActiveFeralis(player.Owner));
+            Assert.True(service.TryDamageActiveFeralis(player.Owner, 10_000, out bool died));
+            Assert.True(died);
+            Assert.Equal(0, starter.currentHealth);
+            Assert.False(service.TryDamageActiveFeralis(player.Owner, 1, out _));
+            Assert.False(service.TrySelectActiveFeralis(player.Owner, 1));
+            Assert.False(service.TryHealFeralis(player.Owner, 500, false));
+
+            // A respawn revives with one point; then the switch is allowed.
+            Assert.True(service.TryRespawnActiveFeralis(player.Owner));
+            Assert.Equal(1, starter.currentHealth);
+            Assert.True(service.TrySelectActiveFeralis(player.Owner, 1));
+            Assert.Equal(1, profile.activeMonbudIndex);
+        }
+
+        [Fact]
+        public void HealthRecoveryHealsOnlyTheLivingKeepsFractionsAndStopsAtTheMaximum()
+        {
+            var animal = new FeralisInstanceData { currentHealth = 0 };
+            Assert.False(FeralisHealthRecovery.Heal(animal, 100, 50, false));
+            Assert.Equal(0, animal.currentHealth);
+            Assert.True(FeralisHealthRecovery.Heal(animal, 100, 0, true));
+            Assert.Equal(1, animal.currentHealth);
+
+            // 100 per minute in half-second ticks is 0.83 a tick: the fractions add up.
+            for (int tick = 0; tick < 6; tick++)
+                FeralisHealthRecovery.Heal(animal, 100, 100 * 0.5 / 60, false);
+            Assert.Equal(6, animal.currentHealth);
+            Assert.True(FeralisHealthRecovery.Heal(animal, 100, 500, false));
+            Assert.Equal(100, animal.currentHealth);
+            Assert.Equal(0d, animal.healthRecoveryRemainder);
+            Assert.False(FeralisHealthRecovery.Heal(animal, 100, 5, false));
+
+            // Time away heals at the configured rate, or faster so any maximum is full within
+            // the window; a defeated Feralis is revived only when asked.
+            var away = new FeralisInstanceData { currentHealth = 10 };
+            FeralisHealthRecovery.ApplyElapsedRecovery(away, 100, 30, 100, 10, false);
+            Assert.Equal(60, away.currentHealth);
+            var big = new FeralisInstanceData { currentHealth = 1 };
+            FeralisHealthRecovery.ApplyElapsedRecovery(big, 3000, 60, 100, 10, false);
+            Assert.Equal(301, big.currentHealth);
+            FeralisHealthRecovery.ApplyElapsedRecovery(big, 3000, 1e9, 100, 10, false);
+            Assert.Equal(3000, big.currentHealth);
+            var defeated = new FeralisInstanceData { currentHealth = 0 };
+            FeralisHealthRecovery.ApplyElapsedRecovery(defeated, 100, 6, 100, 10, true);
+            Assert.Equal(11, defeated.currentHealth);
+        }
+
+        [Fact]
+        public void FoodIsSpentOnlyWhenEatenAndTheMealAdvancesOnlyWhileEating()
+        {
+            var inventory = new InventoryData();
+            Assert.True(inventory.TryGrant("berry_snack", 1, "r1", out inventory));
+            var animal = new FeralisInstanceData { currentHealth = 95 };
+
+            // A failed save keeps both the item and the health; a defeated Feralis cannot eat.
+            Assert.False(FeralisFoodConsumption.TryCommit(inventory, "berry_snack", animal, 100, 20, _ => false));
+            Assert.Equal(95, animal.currentHealth);
+            Assert.False(FeralisFoodConsumption.TryCommit(inventory, "berry_snack", new FeralisInstanceData(), 100, 20, _ => true));
+            Assert.False(FeralisFoodConsumption.TryCommit(inventory, "healing_potion", animal, 100, 20, _ => true));
+            InventoryData saved = null;
+            Assert.True(FeralisFoodConsumption.TryCommit(inventory, "berry_snack", animal, 100, 20, next => (saved = next) != null));
+            Assert.Equal(100, animal.currentHealth);
+            Assert.Empty(saved.stacks);
+            Assert.Single(inventory.stacks);
+
+            // Duration 2 with the bite at half: only eating moves the meal, and it stops at the end.
+            var meal = new CompanionMealProgress(2f, 0.5f);
+            Assert.Equal(1f, meal.BiteAt);
+            meal.Advance(1.5f, CompanionActivity.Follow);
+            meal.Advance(float.NaN, CompanionActivity.Eat);
+            meal.Advance(-1f, CompanionActivity.Eat);
+            Assert.Equal(0f, meal.Elapsed);
+            meal.Advance(1f, CompanionActivity.Eat);
+            Assert.True(meal.Bitten);
+            Assert.False(meal.Complete);
+            meal.Advance(5f, CompanionActivity.Eat);
+            Assert.True(meal.Complete);
+            Assert.Equal(2f, meal.Elapsed);
+            Assert.Equal(0.5f * 0.9f, new CompanionMealProgress(0.1f, 2f).BiteAt, 4);
         }
     }
 }

@@ -254,6 +254,62 @@ namespace SelroFen.Tests
             Assert.False(string.IsNullOrEmpty(game.Boot.WorldMenuStatus.text));
         }
 
+        [Fact]
+        public void GuestsJoinOnlyAWorldThatAllowsThemAndWithinItsCapacity()
+        {
+            FishNet.Managing.Client.ClientManager Knock(TestGame game, string name)
+            {
+                FishNet.Managing.Client.ClientManager client = InstanceFinder.NetworkManager.CreateAdditionalClient();
+                LocalPlayerIdentity identity = LocalPlayerIdentity.Load(Path.Combine(game.DataPath, name));
+                client.RegisterBroadcast<LocalIdentityChallenge>((challenge, _) => client.Broadcast(identity.Prove(challenge.Nonce, name)));
+                client.StartConnection();
+                client.Broadcast(new GameAuthRequest { Token = "local-v1" });
+                TestGame.Wait(() => !client.Connection.IsActive || PlayerOf(client.Connection) != null);
+                return client;
+            }
+
+            using (TestGame solo = TestGame.StartInLocalWorld())
+            {
+                Assert.Equal("127.0.0.1", solo.Boot.Transport.GetServerBindAddress(IPAddressType.IPv4));
+                Assert.False(Knock(solo, "Rival").Connection.IsActive, "a solo world let a guest in");
+            }
+
+            using TestGame game = TestGame.Start();
+            game.LogIn();
+            game.Boot.CapacityInput.text = "2";
+            game.HostNewWorld("Open World", allowGuests: true);
+            Assert.Equal("0.0.0.0", game.Boot.Transport.GetServerBindAddress(IPAddressType.IPv4));
+            Assert.NotNull(PlayerOf(Knock(game, "Rival").Connection));
+            FishNet.Managing.Client.ClientManager third = Knock(game, "Third");
+            Assert.False(third.Connection.IsActive, "a full world let a third player in");
+        }
+
+        [Fact]
+        public void WorldsAreListedAndHostedOnlyByTheirOwnerOrAnAdoptingLocalPlayer()
+        {
+            LocalWorldStore store = new LocalWorldStore(TestGame.NewDataPath());
+            WorldConfig config = new WorldConfig { areas = new[] { new AreaDefinition { id = "town", sceneName = "Area_Town" } } };
+            LocalWorldInfo legacy = store.Create("Old", "acc-1", false, 1, 7777, config);
+            LocalWorldInfo mine = store.Create("Mine", "local-a", false, 1, 7777, config);
+
+            Assert.Equal(new[] { "Old" }, store.List("acc-1").Select(w => w.name));
+            Assert.Equal(new[] { "Mine", "Old" }, store.List("local-a").Select(w => w.name).OrderBy(n => n));
+            Assert.Equal(new[] { "Old" }, store.List("local-b").Select(w => w.name));
+            Assert.Throws<InvalidOperationException>(() => store.Acquire(mine.id, "local-b"));
+
+            // Hosting adopts the account's world for the local player; another local player then loses it.
+            store.Acquire(legacy.id, "local-a").Dispose();
+            Assert.Equal("local-a", store.Read(legacy.id).ownerIdentityId);
+            Assert.Empty(store.List("local-b"));
+            Assert.Single(store.List("acc-1"));
+
+            string damaged = Path.Combine(store.DirectoryFor(mine.id), "world.json");
+            File.WriteAllText(damaged, "{\"version\":2}");
+            Assert.Equal(new[] { "Old" }, store.List("local-a", out int unreadable).Select(w => w.name));
+            Assert.Equal(1, unreadable);
+            Assert.Equal("{\"version\":2}", File.ReadAllText(damaged));
+        }
+
         // ---- Job 3: the dedicated server ----
 
         [Fact]
@@ -276,6 +332,12 @@ namespace SelroFen.Tests
             Assert.Equal(new ShardId(home.id, world.defaultChannel), player.Shard);
             Assert.Equal(1, game.Boot.ShardManager.GetPlayerCount(player.Shard));
             Assert.Equal(home.sceneName, player.gameObject.scene.name);
+
+            // Leaving frees the account's place and profile, so the player can come back.
+            game.Boot.ClientBootstrap.StopClient();
+            Assert.True(TestGame.Wait(() => game.Boot.ShardManager.GetPlayerCount(new ShardId(home.id, world.defaultChannel)) == 0));
+            game.Boot.ClientBootstrap.StartClient();
+            Assert.True(TestGame.Wait(() => PlayerOf(InstanceFinder.ClientManager.Connection) != null), "the player could not come back");
         }
 
         [Fact]

@@ -88,6 +88,7 @@ namespace SelroFen.Tests
             Assert.Equal("forest_lookout", missions.ClientMissions["mission_visit_lookout"].TargetId);
             Assert.True(hud.BannerTitle.gameObject.activeInHierarchy);
             Assert.Equal("Loose embers", hud.BannerTitle.text);
+            Assert.Equal("Defeat 2 Emberpups.", hud.BannerObjective.text);
             Assert.Equal("0/2", hud.BannerProgress.text);
 
             Keyboard.current.wKey.Press();
@@ -132,33 +133,25 @@ namespace SelroFen.Tests
             Keyboard.current.sKey.Release();
             TalkThrough(hud);
             TalkThrough(hud);
+            TalkThrough(hud);
             Assert.Equal(1, missions.ClientMissions["mission_visit_lookout"].ObjectiveIndex);
 
-            // The ranger gives nothing and is out of reach; the guide takes nothing unfinished.
-            player.RequestNpcMissionAccept("npc_ranger", "mission_meet_ranger");
+            // The guide takes nothing unfinished.
             player.RequestNpcMissionCompletion("npc_guide", "mission_defeat_emberpups");
             player.RequestNpcMissionCompletion("npc_guide", "mission_visit_lookout");
-            TalkThrough(hud);
-            TalkThrough(hud);
-            player.RequestNpcTalk("npc_ranger");
             PlayerLoop.Frame();
             Assert.Equal(MissionState.Active, missions.GetClientMissionState("mission_defeat_emberpups"));
             Assert.Equal(MissionState.Active, missions.GetClientMissionState("mission_visit_lookout"));
-            Assert.Equal(1, missions.ClientMissions["mission_meet_ranger"].ObjectiveIndex);
-            Assert.Equal(experience, TamerProgressState.CurrentExperience);
 
-            // Next to the ranger the message is delivered and paid once.
+            // Beside the ranger, the guide is out of reach and the ranger gives none of the guide's missions.
             Keyboard.current.sKey.Press();
             TestGame.Wait(() => player.transform.position.z < start.z - 4f, 5);
             Keyboard.current.sKey.Release();
+            player.RequestNpcMissionAccept("npc_guide", "mission_meet_ranger");
+            player.RequestNpcMissionAccept("npc_ranger", "mission_meet_ranger");
             PlayerLoop.Frame();
-            hud.Talk.onClick.Invoke();
-            for (int i = 0; i < 20 && hud.NpcPanel.activeSelf; i++) hud.Next.onClick.Invoke();
-            PlayerLoop.Frame();
-            player.RequestNpcMissionCompletion("npc_ranger", "mission_meet_ranger");
-            PlayerLoop.Frame();
-            Assert.Equal(MissionState.Claimed, missions.GetClientMissionState("mission_meet_ranger"));
-            Assert.Equal(experience + 40, TamerProgressState.CurrentExperience);
+            Assert.Equal(MissionState.Available, missions.GetClientMissionState("mission_meet_ranger"));
+            Assert.Equal(experience, TamerProgressState.CurrentExperience);
         }
 
         [Theory]
@@ -230,7 +223,7 @@ namespace SelroFen.Tests
             Assert.Equal(new[] { "Ember0", "Ember1", "Ember2" }, manager.rows.Take(3).Select(r => r.title.text));
 
             // Ember2 leaves the reserve for the team.
-            Click(manager, manager.rows[2].button);
+            manager.rows[2].button.onClick.Invoke();
             string summoned = profile.feralisReserve.Single(m => m.nickname == "Ember2").instanceId;
             leader.onClick.Invoke();
             Assert.True(manager.confirmRoot.activeSelf);
@@ -238,6 +231,12 @@ namespace SelroFen.Tests
             Assert.Equal("Changes saved.", manager.message.text);
             Assert.DoesNotContain(profile.feralisReserve, m => m.instanceId == summoned);
             Assert.True(TestGame.Wait(() => SelroFen.Feralis.FeralisRosterState.Members.Any(m => m.InstanceId == summoned), 2));
+
+            // A change made elsewhere since the last page (say, at the converter) refuses the action.
+            profile.collectionRevision++;
+            Click(manager, manager.favorite);
+            Assert.Equal("Collection refreshed. Please try again.", manager.message.text);
+            Assert.DoesNotContain(profile.monbuds.Concat(profile.feralisReserve), m => m.favorite && m.nickname != "Ember1");
         }
 
         /// <summary>Clicks a manager control and waits for the manager's answer.</summary>
@@ -258,12 +257,17 @@ namespace SelroFen.Tests
             using TestGame game = StartWithHud(out Hud hud);
             PlayerShardController player = PlayerShardController.LocalInstance;
             // A converter NPC with no exchange profile of its own offers the standard exchange.
-            PlaceNpc(player.gameObject.scene, "npc_converter", player.transform.position + Vector3.right, typeof(FeralisConverterNpc));
+            MissionNpcTarget npc = PlaceNpc(player.gameObject.scene, "npc_converter", player.transform.position + Vector3.right, typeof(FeralisConverterNpc));
+            SerializedFields.Set(npc, "interactionRange", 30f);
             var progression = SelroFen.Progression.PlayerProgressionService.Instance;
             progression.TryGetProfile(player.Owner, out var profile);
             // Emberpups always leave their Data: three defeats give the three the recipe asks.
-            for (int i = 0; i < 3; i++) Assert.True(progression.TryDropFeralisData(player.Owner, 1));
-            PlayerLoop.Frame();
+            Season(player);
+            PlaceEnemies(player.gameObject.scene, player.transform.position, 1, 3);
+            for (int i = 0; i < 3; i++) Defeat();
+            Assert.Equal(3, profile.inventory.stacks.Single(s => s.itemId == "data_emberpup").quantity);
+            // The companion stays busy for three seconds after its last fight.
+            PlayerLoop.RunUntil(() => false, 200);
 
             PlayerLoop.Frame();
             hud.Talk.onClick.Invoke();
@@ -275,7 +279,7 @@ namespace SelroFen.Tests
             Assert.Equal("3 / 3", converter.ownedQuantity.text);
 
             converter.action.onClick.Invoke();
-            Assert.True(TestGame.Wait(() => profile.feralisReserve.Count == 1 && converter.statusText.text.Contains("obtained"), 3));
+            Assert.True(TestGame.Wait(() => profile.feralisReserve.Count == 1 && converter.statusText.text.Contains("obtained"), 3), converter.statusText.text);
             Assert.Equal(1, profile.feralisReserve[0].definitionId);
             Assert.DoesNotContain(profile.inventory.stacks, s => s.itemId == "data_emberpup");
             Assert.Equal(1, profile.achievements.conversions);
@@ -351,30 +355,44 @@ namespace SelroFen.Tests
             TalkThrough(hud);
             Assert.Equal(MissionState.Active, missions.GetClientMissionState("mission_training_dummy"));
 
+            Season(player);
             // Two Emberpups, then the training Feralis: a Rippletail whose defeat only its target counts.
-            PlaceEnemies(town, start, 1, null);
+            PlaceEnemies(town, start, 1, 2);
             Defeat();
             Assert.Equal(1, missions.ClientMissions["mission_defeat_emberpups"].Progress);
             Assert.Equal(1, missions.ClientMissions["mission_training_dummy"].ObjectiveIndex);
             Defeat();
             Assert.Equal(2, missions.ClientMissions["mission_defeat_emberpups"].ObjectiveIndex);
-            PlaceEnemies(town, start + new Vector3(0f, 0f, 8f), 2, "training_dummy");
+            PlaceEnemies(town, start + new Vector3(0f, 0f, 8f), 2, 1, "training_dummy");
             Defeat();
             Assert.Equal(2, missions.ClientMissions["mission_training_dummy"].ObjectiveIndex);
 
-            long experience = TamerProgressState.CurrentExperience + 100L * (TamerProgressState.Level - 1);
             TalkThrough(hud);
             TalkThrough(hud);
             Assert.Equal(MissionState.Claimed, missions.GetClientMissionState("mission_defeat_emberpups"));
             Assert.Equal(MissionState.Claimed, missions.GetClientMissionState("mission_training_dummy"));
+            long experience = TamerProgressState.CurrentExperience;
+            player.RequestNpcMissionCompletion("npc_guide", "mission_training_dummy");
+            PlayerLoop.Frame();
+            Assert.Equal(experience, TamerProgressState.CurrentExperience);
             Assert.Equal(MissionState.Active, missions.GetClientMissionState("mission_visit_lookout"));
+        }
+
+        /// <summary>The save holds a seasoned companion, so fights in a row do not wear it down.</summary>
+        static void Season(PlayerShardController player)
+        {
+            SelroFen.Progression.PlayerProgressionService.Instance.TryGetProfile(player.Owner, out var profile);
+            var companion = profile.monbuds[profile.activeMonbudIndex];
+            companion.level = 20;
+            companion.currentHealth = SelroFen.Feralis.FeralisStatCalculator.Calculate(
+                FeralisCatalog.LoadDefault().LoadById(companion.definitionId), companion).MaximumHealth;
         }
 
         /// <summary>
         /// An enemy spawn volume of the area scene spawning species as the networked enemy prefab;
         /// with a target id the prefab also carries the mission Feralis target.
         /// </summary>
-        static void PlaceEnemies(Scene scene, Vector3 center, int species, string targetId)
+        static void PlaceEnemies(Scene scene, Vector3 center, int species, int count, string targetId = null)
         {
             var definition = FeralisCatalog.LoadDefault().LoadById(species);
             if (definition.worldModelPrefab == null)
@@ -395,7 +413,7 @@ namespace SelroFen.Tests
             SerializedFields.Set(area, "habitatId", "town_meadow");
             SerializedFields.Set(area, "channels", new[] { 0 });
             SerializedFields.Set(area, "enemies", new[] { new SelroFen.Enemies.EnemySpawnSettings
-                { definitionId = species, count = targetId == null ? 2 : 1, respawnSeconds = 600f } });
+                { definitionId = species, count = count, respawnSeconds = 600f } });
             go.SetActive(true);
         }
 

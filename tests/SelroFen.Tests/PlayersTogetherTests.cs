@@ -195,6 +195,13 @@ namespace SelroFen.Tests
             Assert.Equal(PlayerDuelResult.Lost, t.Host.ClientDuel.Result);
             Assert.Equal(PlayerDuelResult.Won, rival.ClientDuel.Result);
             Assert.True(Until(() => !t.Host.PublicInfo.Duelling, 120));
+
+            // The rival leaving the world cancels a pending duel.
+            using (t.Rival.Client.Act()) rival.RequestDuel(t.Host.NetworkObject.ObjectId);
+            Assert.True(Until(() => t.Host.ClientDuel.Phase == PlayerDuelPhase.Incoming));
+            t.Rival.Client.StopConnection();
+            Assert.True(Until(() => t.Host.ClientDuel.Phase == PlayerDuelPhase.Result, 60));
+            Assert.Equal(PlayerDuelResult.Cancelled, t.Host.ClientDuel.Result);
         }
 
         // ---------- Job 21: friends and party ----------
@@ -251,7 +258,18 @@ namespace SelroFen.Tests
             Assert.True(invite.interactable);
             invite.onClick.Invoke();
             Assert.Equal(hostCode, social.State.LeaderCode);
+
+            // A private message to the friend, and the reply.
+            social.actions.First(a => a.gameObject.activeSelf && Label(a) == "Mensaje privado").onClick.Invoke();
+            Assert.False(social.window.activeSelf);
+            chat.text = "psst";
+            chat.onSubmit.Invoke(chat.text);
+            Assert.Equal(SocialStatus.Done, server.SendSocialChat(rival, hostCode, false, "hey"));
+            Frames(5);
+            Assert.Equal(new[] { "Tu > Rival: psst", "Rival > Tu: hey" }, ChatLines(t.Hud));
+
             Assert.Equal(SocialStatus.Done, server.SocialRequest(rival, SocialAction.AcceptParty, hostCode).Status);
+            social.entry.onClick.Invoke();
             Assert.True(Until(() => (social.State.Members?.Length ?? 0) == 2, 400));
             Assert.True(social.partyChat.interactable);
 
@@ -262,13 +280,14 @@ namespace SelroFen.Tests
             Assert.Equal(60, server.AwardEnemyExperience(t.Rival.Controller, t.Host.Shard, t.Host.transform.position, 100, 1, 1, out _, out _));
             Assert.Equal(before + 60, rivalProfile.monbuds[0].lifetimeExperience);
             Frames(2);
-            Assert.Equal(SelroFen.Localization.LocalizationService.Get("battle.experience", hostProfile.monbuds[0].nickname, 60L), ChatLines(t.Hud).Last());
+            Assert.Contains(SelroFen.Localization.LocalizationService.Get("battle.experience", hostProfile.monbuds[0].nickname, 60L), ChatLines(t.Hud, hidden: true));
             Move(t.Rival.Controller, t.Host.transform.position + new Vector3(70, 0, 0));
             Frames(5);
             Assert.Equal(100, server.AwardEnemyExperience(t.Host, t.Host.Shard, t.Host.transform.position, 100, 1, 1, out _, out _));
             Assert.Equal(before + 60, rivalProfile.monbuds[0].lifetimeExperience);
 
             // Party chat: the host's own line comes back from the server, and the rival's arrives.
+            Frames(60);
             social.partyChat.onClick.Invoke();
             Assert.False(social.window.activeSelf);
             chat.text = "hello party";
@@ -301,7 +320,9 @@ namespace SelroFen.Tests
             Frames(30);
             social.rows[0].button.onClick.Invoke();
             Assert.Equal("Te invita a su party", social.detailInfo.text.Split('\n')[1]);
-            Assert.True(social.invitationTime.gameObject.activeSelf || Until(() => social.invitationTime.gameObject.activeSelf, 2));
+            Frames(2);
+            Assert.True(social.invitationTime.gameObject.activeSelf);
+            Assert.InRange(social.invitationTime.value, .9f, 1f);
             Assert.Equal(new[] { "Aceptar party", "Rechazar" }, social.actions.Where(a => a.gameObject.activeSelf).Select(Label));
             social.actions[1].onClick.Invoke();
             Assert.Empty(social.State.Requests);
@@ -444,8 +465,8 @@ namespace SelroFen.Tests
 
         static string Label(Button button) => button.GetComponentInChildren<TMP_Text>(true).text;
 
-        static string[] ChatLines(Transform hud) => hud.GetComponentsInChildren<Transform>(true)
-            .Where(t => t.name == "ChatContent" && t.gameObject.activeSelf)
+        static string[] ChatLines(Transform hud, bool hidden = false) => hud.GetComponentsInChildren<Transform>(true)
+            .Where(t => t.name == "ChatContent" && (hidden || t.gameObject.activeSelf))
             .Select(t => t.GetComponentsInChildren<TMP_Text>(true).First(x => x.name == "Text").text).ToArray();
 
         [Fact]

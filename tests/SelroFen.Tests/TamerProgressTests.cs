@@ -59,7 +59,13 @@ namespace SelroFen.Tests
             npcObject.SetActive(true);
             PlayerProgressProfile seller = ServerProfile(player);
             seller.rewards.gems = 50;
-            MarketView view = Hud<MarketView>(game, v => { v.tabs = v.tabs.Take(3).ToArray(); v.tabLabels = v.tabLabels.Take(3).ToArray(); });
+            NotificationBadge sold = null;
+            MarketView view = Hud<MarketView>(game, v =>
+            {
+                v.tabs = v.tabs.Take(3).ToArray();
+                v.tabLabels = v.tabLabels.Take(3).ToArray();
+                sold = TestViews.Build<NotificationBadge>(v.tabs[1].transform);
+            });
             MarketSnapshot answer = default;
             float answeredAt = 0f;
             PlayerShardController.MarketResponse += s => { answer = s; answeredAt = Time.unscaledTime; };
@@ -89,6 +95,8 @@ namespace SelroFen.Tests
             TestGame.SecondPlayer rival = game.JoinSecondPlayer();
             PlayerProgressProfile buyer = ServerProfile(rival.Controller);
             buyer.inventory.stacks.Add(new InventoryStack { itemId = "berry_snack", quantity = 1 });
+            // The second client's controller is not the local player, so its view cannot send; its
+            // request reaches the server RPC as the client's would.
             MethodInfo send = typeof(PlayerShardController).GetMethod("MarketServerRpc", BindingFlags.Instance | BindingFlags.NonPublic);
             using (rival.Client.Act())
                 send.Invoke(rival.Controller, new object[] { 1, "npc_trader", MarketAction.Buy, offer, "", 0L, "", 0L,
@@ -97,12 +105,14 @@ namespace SelroFen.Tests
             Assert.Equal(0, Count(buyer, "berry_snack"));
 
             Assert.True(TestGame.Wait(() => view.rows[0].state.text == "Para recoger"));
+            Assert.True(TestGame.Wait(() => sold.number.text == "1"), "the sold listing is not counted as claimable");
             Idle();
             view.rows[0].button.onClick.Invoke();
             view.action.onClick.Invoke();
             view.confirm.onClick.Invoke();
             Assert.True(TestGame.Wait(() => InventoryState.Entries.Any(e => e.ItemId == "berry_snack" && e.Quantity == 1)));
             Assert.True(TestGame.Wait(() => !view.rows[0].button.gameObject.activeSelf));
+            Assert.True(TestGame.Wait(() => sold.number.text == "0"));
 
             // An unsold offer is cancelled and its gems come back.
             Idle();
@@ -194,17 +204,18 @@ namespace SelroFen.Tests
             // A tamer without a saved look is asked to choose one first.
             Assert.True(TestGame.Wait(() => view.IsOpen && view.save.interactable));
             Assert.True(view.WaitingForInitialChoice);
-            game.RunUntil(() => false, 40);
+            Settle(game);
             view.headgear.onClick.Invoke();
             view.expression.onClick.Invoke();
             view.save.onClick.Invoke();
             Assert.True(TestGame.Wait(() => !view.IsOpen));
             PlayerProgressProfile profile = ServerProfile(player);
             Assert.Equal(new TamerAppearance { configured = true, characterId = "tamer_scout", outfitId = "scout_field", hideHeadgear = true, expression = 50 }, profile.tamer);
-            Assert.True(TestGame.Wait(() => player.GetComponentsInChildren<Transform>().Any(t => t.name.StartsWith("Tamer_scout_field"))));
+            string Worn() => SerializedFields.Get<GameObject>(player.GetComponent<TamerAvatarView>(), "modelPrefab")?.name;
+            Assert.True(TestGame.Wait(() => Worn() == "Tamer_scout_field"));
 
             // The warden costs 100 gems: refused without them, bought and worn with them.
-            game.RunUntil(() => false, 40);
+            Settle(game);
             view.entry.onClick.Invoke();
             Assert.True(TestGame.Wait(() => view.IsOpen && view.save.interactable));
             view.rows[1].onClick.Invoke();
@@ -212,16 +223,17 @@ namespace SelroFen.Tests
             Assert.Equal("No tienes suficientes gemas.", view.message.text);
             profile.rewards.gems = 150;
             view.close.onClick.Invoke();
-            game.RunUntil(() => false, 40);
+            Settle(game);
             view.entry.onClick.Invoke();
             Assert.True(TestGame.Wait(() => view.IsOpen && view.save.interactable));
+            Settle(game);
             view.rows[1].onClick.Invoke();
             view.save.onClick.Invoke();
             Assert.Equal("Confirmar compra", view.saveLabel.text);
             view.save.onClick.Invoke();
             Assert.True(TestGame.Wait(() => !view.IsOpen));
             Assert.Equal(("tamer_warden", 50L), (profile.tamer.characterId, profile.rewards.gems));
-            Assert.True(TestGame.Wait(() => player.GetComponentsInChildren<Transform>().Any(t => t.name.StartsWith("Tamer_warden_coat"))));
+            Assert.True(TestGame.Wait(() => Worn() == "Tamer_warden_coat"));
         }
 
         [Fact]

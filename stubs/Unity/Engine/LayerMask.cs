@@ -18,6 +18,9 @@ namespace UnityEngine
             names[2] = "Ignore Raycast";
             names[4] = "Water";
             names[5] = "UI";
+            // The game's own layers, as its project settings name them.
+            names[8] = "MinimapIcons";
+            names[9] = "MinimapHidden";
             return names;
         }
 
