@@ -71,7 +71,6 @@ namespace SelroFen
         [ServerRpc]
         private void RequestSkillAttackServerRpc(int targetObjectId, int slotIndex)
         {
-            Debug.Log($"DBGCOMBAT skill rpc {targetObjectId} {slotIndex} t={Time.time}"); //DBGCOMBAT
             if (ServerPortalPending || ServerInDuel)
             {
                 return;
@@ -105,7 +104,6 @@ namespace SelroFen
             // An off-cooldown slot queues the skill; a slot still cooling down falls back to a
             // basic attack (-1) instead of rejecting the order, so the player keeps attacking the
             // target.
-            Debug.Log("DBGCOMBAT skill accepted"); //DBGCOMBAT
             int pendingSlotIndex = Time.time >= _nextServerSkillTimes[slotIndex]
                 ? slotIndex
                 : -1;

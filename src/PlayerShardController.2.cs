@@ -163,7 +163,6 @@ namespace SelroFen
 
             // A skill fires only when its own cooldown has passed; otherwise a basic attack is
             // used and the skill stays queued.
-            Debug.Log($"DBGCOMBAT swing queued={_serverQueuedSkillSlot} skill={queuedSkill != null} t={Time.time}"); //DBGCOMBAT
             if (queuedSkill != null
                 && _serverQueuedSkillSlot >= 0
                 && Time.time >= _nextServerSkillTimes[_serverQueuedSkillSlot])

@@ -240,7 +240,6 @@ namespace SelroFen
         private void OnSkillPerformed(int slotIndex,
                 InputAction.CallbackContext context)
         {
-            Debug.Log($"DBGCOMBAT skill key {slotIndex} sel={EnemyTargetController.TryGetSelectedObjectId(out int dbg)} {dbg}"); //DBGCOMBAT
             if (_isLocalPlayer is false || IsClientInitialized is false
                     || ChatService.IsTyping
                     || GameInputContext.Allows(GameInputProfile.Gameplay)
@@ -271,7 +270,6 @@ namespace SelroFen
 
         public void StartAutoBasicAttack()
         {
-            Debug.Log($"DBGCOMBAT auto basic sel={EnemyTargetController.TryGetSelectedObjectId(out int dbg)}"); //DBGCOMBAT
             if (_isLocalPlayer is false || IsClientInitialized is false
                     || ChatService.IsTyping
                     || GameInputContext.Allows(GameInputProfile.Gameplay)

@@ -381,7 +381,6 @@ namespace SelroFen
             bool commandChanged = _serverAttackCommandTargetId != targetObjectId || queuedSkillSlot >= 0;
             _serverAttackCommandTargetId = targetObjectId;
             _serverQueuedSkillSlot = queuedSkillSlot;
-            Debug.Log($"DBGCOMBAT begin {targetObjectId} {queuedSkillSlot} t={Time.time}"); //DBGCOMBAT
             _companionNavigation.Reset();
             NetworkEnemyController target = NetworkEnemyController.FindByObjectId(targetObjectId, Shard);
             // The tamer gesture is rate-limited to once every 1.5 s and needs the target to

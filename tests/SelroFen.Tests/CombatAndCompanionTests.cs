@@ -173,21 +173,23 @@ namespace SelroFen.Tests
             Assert.Equal("Rippletail", species.text);
             Assert.Equal($"{enemy.MaximumHealth}/{enemy.MaximumHealth}", health.text);
             ClickAt(enemy.transform.position);
-            PressKey(Key.Digit1);
 
+            // Once the first basic attack lands, the skill key orders the skill.
             var hits = new List<int>();
             int last = enemy.CurrentHealth;
-            bool defeated = PlayerLoop.RunUntil(() =>
+            bool Fight()
             {
                 if (enemy.CurrentHealth != last) { hits.Add(last - enemy.CurrentHealth); last = enemy.CurrentHealth; }
                 companionHealth = Math.Min(companionHealth, Active.CurrentHealth);
                 return !enemy.IsAlive;
-            }, 60 * 60);
+            }
+            Assert.True(PlayerLoop.RunUntil(() => Fight() || hits.Count > 0, 60 * 20), "the companion did not attack");
+            PressKey(Key.Digit1);
+            bool defeated = PlayerLoop.RunUntil(Fight, 60 * 60);
 
             Assert.True(defeated, "the enemy was not defeated: " + string.Join(",", hits));
-            // Every hit but the last (cut to the health left) is a basic attack or the stronger skill.
-            List<int> full = hits.Take(hits.Count - 1).ToList();
-            Assert.True(full.Count >= 2 && full.Max() > full.Min(), "no skill hit harder than the basic attack: " + string.Join(",", hits));
+            // The last hit is cut to the health left; before it one hit was the stronger skill.
+            Assert.True(hits.Count > 2 && hits.Take(hits.Count - 1).Max() > hits[0], "no skill hit harder than the basic attack: " + string.Join(",", hits));
             Assert.True(companionHealth < Active.MaximumHealth, "the enemy never fought back");
             PlayerLoop.RunUntil(() => false, 60);
             Assert.Equal(2, Active.Level);

@@ -264,6 +264,107 @@ namespace SelroFen.Tests
             return go;
         }
 
+        [Fact]
+        public void TutorialStepsBackAcrossChaptersAndPagesItsChapterList()
+        {
+            using TestGame game = TestGame.Start();
+            LocalizationService.SetEnglish();
+            TutorialCatalog catalog = TutorialChapters();
+            catalog.chapters = Enumerable.Range(1, 8).Select(i => new TutorialChapter
+            {
+                title = new TutorialCopy("Capitulo " + i, "Chapter " + i), summary = new TutorialCopy("", ""),
+                cards = catalog.chapters[0].cards
+            }).ToArray();
+            TutorialSceneView guide = TestViews.Build<TutorialSceneView>(game.Boot.Canvas.transform, view =>
+            {
+                SerializedFields.Set(view, "catalog", catalog);
+                TestViews.FillArray(view, "cards", 2);
+                TestViews.FillArray(view, "cardLabels", 2);
+                TestViews.FillArray(view, "cardIcons", 2);
+            });
+            T Field<T>(string name) => SerializedFields.Get<T>(guide, name);
+            Button[] chapters = Field<Button[]>("chapters");
+            TMP_Text page = Field<TMP_Text>("chapterPage"), progress = Field<TMP_Text>("progress");
+
+            Assert.Equal("1 / 2", page.text);
+            Assert.False(Field<Button>("chapterPrevious").interactable);
+            Field<Button>("chapterNext").onClick.Invoke();
+            Assert.Equal("2 / 2", page.text);
+            Assert.Equal("07   Chapter 7", Field<TMP_Text[]>("chapterLabels")[0].text);
+            Assert.Equal(new[] { true, true, false, false, false, false }, chapters.Select(c => c.gameObject.activeSelf));
+            Assert.False(Field<Button>("chapterNext").interactable);
+            chapters[1].onClick.Invoke();
+            Assert.Equal("08 / 08", progress.text);
+            Field<Button>("previous").onClick.Invoke();
+            Assert.Equal("07 / 08", progress.text);
+            Assert.Equal("Move", Field<TMP_Text>("detailTitle").text);
+            Field<Button[]>("cards")[1].onClick.Invoke();
+            Field<Button>("previous").onClick.Invoke();
+            Assert.Equal("Move", Field<TMP_Text>("detailTitle").text);
+            guide.PreviewChapter(5, 1);
+            Assert.Equal(("06 / 08", "1 / 2", "Talk"), (progress.text, page.text, Field<TMP_Text>("detailTitle").text));
+        }
+
+        [Fact]
+        public void TutorialInvitesEachAccountOnceAndReportsAMissingScene()
+        {
+            using AccountService accounts = StartAccounts();
+            using TestGame game = TestGame.Start();
+            LocalizationService.SetEnglish();
+            TutorialCoordinator coordinator = TestViews.Build<TutorialCoordinator>(game.Boot.Canvas.transform);
+            game.LogIn();
+            game.HostNewWorld("Invited World");
+            Assert.True(TestGame.Wait(() => coordinator.IsOpen), "no tutorial invitation");
+            Assert.Equal(1, PlayerPrefs.GetInt(TutorialCoordinator.PreferenceKey(SelroFen.Auth.AuthState.CurrentSession.AccountId)));
+            Assert.NotEqual(TutorialCoordinator.PreferenceKey("tamer"), TutorialCoordinator.PreferenceKey("rival"));
+            SerializedFields.Get<Button>(coordinator, "secondary").onClick.Invoke();
+            Assert.False(coordinator.IsOpen);
+            game.LeaveAndResumeWorld();
+            game.RunUntil(() => false, 60);
+            Assert.False(coordinator.IsOpen);
+
+            // Without the tutorial scene in the build, the guide says so instead of loading.
+            SceneManager.SetBuildScenes(GameHost.BuildScenes(GameHost.ReadShippedWorldConfig()).Where(p => !p.Contains(TutorialCoordinator.SceneName)).ToArray());
+            coordinator.OpenTutorial();
+            Assert.True(coordinator.IsOpen);
+            Assert.Equal("The tutorial scene is missing from this version.", SerializedFields.Get<TMP_Text>(coordinator, "description").text);
+            SerializedFields.Get<Button>(coordinator, "closeButton").onClick.Invoke();
+            Assert.False(coordinator.IsOpen);
+            Assert.Equal(SelroFen.Inputs.GameInputProfile.Gameplay, SelroFen.Inputs.GameInputContext.Current);
+        }
+
+        [Fact]
+        public void GlossaryFiltersSearchesSortsAndLinksRelatedForms()
+        {
+            using TestGame game = TestGame.Start();
+            LocalizationService.SetEnglish();
+            var data = new AdventureGlossaryData();
+            string[] Keys(bool feralis, string query, int filter, int sort) => data.Browse(feralis, query, filter, sort).Select(e => e.Key).ToArray();
+
+            Assert.Equal(new[] { "item:lost_letter" }, Keys(false, "", 2, 0));
+            Assert.Equal(new[] { "item:portal_compass" }, Keys(false, "atlas", 0, 0));
+            Assert.Equal("item:vigor_elixir", Keys(false, "", 0, 1)[0]);
+            Assert.Contains("item:berry_snack", Keys(false, "", 1, 0));
+            Assert.DoesNotContain("item:iron_ore", Keys(false, "", 1, 0));
+            Assert.Equal(new[] { "feralis:10" }, Keys(true, "10", 0, 0));
+            Assert.Equal(new[] { "feralis:5", "feralis:6" }, Keys(true, "SPROUT", 0, 0));
+            Assert.Equal(new[] { "feralis:6" }, Keys(true, "sprout", 2, 0));
+            Assert.Equal("feralis:20", Keys(true, "", 0, 1)[1]);
+            Assert.Contains("feralis:2", Keys(true, "Water", 0, 0));
+
+            GlossaryEntry Entry(string key) => data.Entries.Single(e => e.Key == key);
+            Assert.Equal(new[] { "Food", "Quest", "Consumable", "Material" },
+                new[] { "item:berry_snack", "item:lost_letter", "item:healing_potion", "item:iron_ore" }.Select(k => data.Category(Entry(k))));
+            GlossaryDetails sproutling = data.Describe(Entry("feralis:5")), bloom = data.Describe(Entry("feralis:6"));
+            Assert.Equal(("feralis:6", "View magic form", 4), (sproutling.RelatedKey, sproutling.RelatedLabel, sproutling.Stats.Length));
+            Assert.Equal(("feralis:5", "View normal form"), (bloom.RelatedKey, bloom.RelatedLabel));
+            Assert.Equal("Magic", data.Category(Entry("feralis:6")));
+            Assert.Equal("Legendary", AdventureGlossaryData.Rarity(SelroFen.Items.ItemRarity.Legendary));
+            LocalizationService.SetSpanish();
+            Assert.Equal(("Legendario", "Acero"), (AdventureGlossaryData.Rarity(SelroFen.Items.ItemRarity.Legendary),
+                AdventureGlossaryData.Element(SelroFen.Feralis.FeralisElementType.Steel)));
+        }
+
         /// <summary>The tutorial catalog the tutorial scene's view holds: two chapters of two cards.</summary>
         static TutorialCatalog TutorialChapters()
         {
@@ -293,6 +394,72 @@ namespace SelroFen.Tests
             PlayerLoop.Frame();
             Keyboard.current[key].Release();
             PlayerLoop.Frame();
+        }
+
+        [Fact]
+        public void SavedSettingsOutsideTheirRangeFallBackAndVSyncLiftsTheFrameLimit()
+        {
+            using TestGame first = TestGame.Start();
+            PlayerPrefs.SetFloat("Feralis.Audio.Music", 7.5f);
+            PlayerPrefs.SetFloat("Feralis.Audio.Ambience", -2f);
+            PlayerPrefs.SetFloat("Feralis.Audio.Voices", float.NaN);
+            PlayerPrefs.SetInt(FeralisGraphicsSettings.QualityKey, 7);
+            PlayerPrefs.SetInt(FeralisGraphicsSettings.FrameKey, 45);
+            PlayerPrefs.SetInt(FeralisGraphicsSettings.SyncKey, 2);
+            using TestGame game = first.Restart();
+            Settings settings = BuildSettings(game);
+            LocalizationService.SetEnglish();
+            FeralisAudioService audio = FeralisAudioService.Instance;
+            FeralisGraphicsSettings graphics = FeralisGraphicsSettings.Instance;
+
+            Assert.Equal(new[] { 0.8f, 1f, 0f, 0.7f, 0.65f, 0.7f }, Enum.GetValues<FeralisAudioBus>().Select(audio.Volume));
+            audio.SetVolume(FeralisAudioBus.Effects, float.NaN);
+            audio.SetVolume(FeralisAudioBus.UI, 1.5f);
+            Assert.Equal(0.65f, audio.Volume(FeralisAudioBus.Effects));
+            Assert.Equal(1f, audio.Volume(FeralisAudioBus.UI));
+            Assert.Equal((1, 60, false), (graphics.Tier, graphics.FrameLimit, graphics.VSync));
+            Assert.Equal((1, 0, 60), (QualitySettings.GetQualityLevel(), QualitySettings.vSyncCount, Application.targetFrameRate));
+            graphics.SetTier(3);
+            Assert.Equal(1, graphics.Tier);
+
+            settings.View.loginButton.onClick.Invoke();
+            settings.View.graphicsTab.onClick.Invoke();
+            Assert.StartsWith("Medium:", settings.Graphics.summary.text);
+            settings.Graphics.frameButtons[0].onClick.Invoke();
+            Assert.Equal(30, Application.targetFrameRate);
+            settings.Graphics.syncButton.onClick.Invoke();
+            Assert.Equal((1, -1), (QualitySettings.vSyncCount, Application.targetFrameRate));
+            Assert.Equal("On", settings.Graphics.syncValue.text);
+            settings.Graphics.syncButton.onClick.Invoke();
+            Assert.Equal(30, Application.targetFrameRate);
+            Assert.True(settings.Graphics.frameButtons[0].interactable);
+
+            // Quitting asks first, telling what closes when no world is open.
+            settings.View.quitButton.onClick.Invoke();
+            Assert.True(settings.View.quitConfirmation.activeSelf);
+            Assert.StartsWith("Your settings will be saved", settings.View.quitDescription.text);
+            settings.View.cancelQuit.onClick.Invoke();
+            Assert.False(settings.View.quitConfirmation.activeSelf);
+            Assert.True(settings.View.IsOpen);
+        }
+
+        [Fact]
+        public void LanguageLookupIgnoresCaseAndAccentsAndFallsBackToTheOtherLanguage()
+        {
+            using TestGame game = TestGame.Start();
+            LocalizationService.SetSpanish();
+            Assert.True(LocalizationService.TryFindKeyForDisplayedText(" REFRESH ", out string key));
+            Assert.Equal("Actualizar", LocalizationService.Get(key));
+            Assert.True(LocalizationService.TryFindKeyForDisplayedText("Pueblo", out key));
+            Assert.Equal("area.town", key);
+            Assert.False(LocalizationService.TryFindKeyForDisplayedText("  ", out _));
+            Assert.Equal("Town", LocalizationService.Select(" ", "Town"));
+            Assert.Equal("Bosque", LocalizationService.GetAreaName(" FOREST "));
+            Assert.Equal("Mars", LocalizationService.GetAreaName("Mars"));
+            Assert.Equal("no.such.key", LocalizationService.Get("no.such.key"));
+            LocalizationService.SetEnglish();
+            Assert.Equal("Travel: Canon", LocalizationService.Get("portal.travel", "Cañón"));
+            Assert.Equal("Pueblo", LocalizationService.Select("Pueblo", ""));
         }
 
         sealed class Settings

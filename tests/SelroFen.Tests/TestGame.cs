@@ -26,6 +26,9 @@ namespace SelroFen.Tests
             PlayerLoop.Reset();
             string dataPath = NewDataPath();
             Application.SetPersistentDataPath(dataPath);
+            // A new process on new saves starts in the default language; the service's static
+            // state outlives one test here, so it is put back.
+            SelroFen.Localization.LocalizationService.SetLanguage(SelroFen.Localization.GameLanguage.Spanish);
             return new TestGame(dataPath, GameHost.Start(args));
         }
 
