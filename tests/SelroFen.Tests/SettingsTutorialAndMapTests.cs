@@ -226,6 +226,67 @@ namespace SelroFen.Tests
             Assert.False(MinimapController.Instance.IsFullMapOpen);
         }
 
+        [Fact]
+        public void MapMarkersFollowVisibilityFloorsZoomAndGuides()
+        {
+            using AccountService accounts = StartAccounts();
+            using TestGame game = TestGame.Start();
+            Transform hud = game.Boot.GameplayHud.transform;
+            BuildMapHud(hud);
+            game.LogIn();
+            PlayerShardController player = game.HostNewWorld("Guide Map World");
+            GameObject guide = Place(player.gameObject.scene, "npc_guide", player.transform.position + Vector3.right, typeof(SelroFen.Missions.MissionNpcTarget));
+            Transform minimap = null;
+            Image Marker(Transform overlay) => overlay.GetComponentsInChildren<Image>().FirstOrDefault(i => i.name == "MapIcon_npc_guide");
+            Assert.True(TestGame.Wait(() => (minimap = hud.Find("MiniMap/MinimapImage/MinimapIconOverlay")) != null && Marker(minimap) != null, 5));
+            MinimapIcon icon = guide.GetComponent<MinimapIcon>();
+
+            // A hidden icon, one on another floor and one out of view show no marker; zooming out brings it in.
+            icon.SetVisible(false);
+            PlayerLoop.Frame();
+            Assert.Null(Marker(minimap));
+            icon.SetVisible(true);
+            guide.transform.position += Vector3.up * 60f;
+            PlayerLoop.Frame();
+            Assert.Null(Marker(minimap));
+            guide.transform.position = player.transform.position + new Vector3(70f, 0f, 0f);
+            PlayerLoop.Frame();
+            Assert.Null(Marker(minimap));
+            Button plus = hud.Find("MiniMap/PlusButton").GetComponent<Button>(), minus = hud.Find("MiniMap/MinusButton").GetComponent<Button>();
+            for (int i = 0; i < 3; i++) minus.onClick.Invoke();
+            Assert.False(minus.interactable);
+            PlayerLoop.Frame();
+            Assert.NotNull(Marker(minimap));
+            for (int i = 0; i < 12; i++) plus.onClick.Invoke();
+            Assert.False(plus.interactable);
+            Assert.True(minus.interactable);
+
+            // A disabled icon loses its marker.
+            guide.SetActive(false);
+            game.RunUntil(() => false, 30);
+            Assert.Null(minimap.Find("MapIcon_npc_guide"));
+            guide.SetActive(true);
+            guide.transform.position = player.transform.position + Vector3.right;
+
+            // A guide to a marker ends with the marker clicked, or with nothing when the map is closed.
+            MinimapIcon chosen = null;
+            int finished = 0;
+            Assert.True(MinimapController.Instance.OpenGuideTo(icon, target => { chosen = target; finished++; }));
+            Assert.Equal(SelroFen.Inputs.GameInputProfile.MapPanel, SelroFen.Inputs.GameInputContext.Current);
+            Transform fullMap = hud.Find("Map/Map/FullMapIconOverlay");
+            PlayerLoop.Frame();
+            Assert.NotNull(Marker(fullMap));
+            Marker(fullMap).GetComponent<MapIconEventTarget>().Select(new UnityEngine.EventSystems.PointerEventData(game.Boot.EventSystem) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+            Assert.Equal((1, icon), (finished, chosen));
+            Assert.False(MinimapController.Instance.IsFullMapOpen);
+            Assert.True(MinimapController.Instance.OpenGuideTo(icon, target => { chosen = target; finished++; }));
+            Press(Key.Escape);
+            Assert.Equal(2, finished);
+            Assert.Null(chosen);
+            Assert.False(MinimapController.Instance.IsFullMapOpen);
+            Assert.Equal(SelroFen.Inputs.GameInputProfile.Gameplay, SelroFen.Inputs.GameInputContext.Current);
+        }
+
         /// <summary>The HUD's minimap corner and map panel, named as MinimapController finds them.</summary>
         static void BuildMapHud(Transform hud)
         {
@@ -342,6 +403,8 @@ namespace SelroFen.Tests
             string[] Keys(bool feralis, string query, int filter, int sort) => data.Browse(feralis, query, filter, sort).Select(e => e.Key).ToArray();
 
             Assert.Equal(new[] { "item:lost_letter" }, Keys(false, "", 2, 0));
+            Assert.Equal(new[] { "item:data_emberpup", "item:data_pebbleback", "item:data_rippletail" }, Keys(false, "", 3, 0));
+            Assert.DoesNotContain("item:data_emberpup", Keys(false, "", 4, 0));
             Assert.Equal(new[] { "item:portal_compass" }, Keys(false, "atlas", 0, 0));
             Assert.Equal("item:vigor_elixir", Keys(false, "", 0, 1)[0]);
             Assert.Contains("item:berry_snack", Keys(false, "", 1, 0));
@@ -349,12 +412,17 @@ namespace SelroFen.Tests
             Assert.Equal(new[] { "feralis:10" }, Keys(true, "10", 0, 0));
             Assert.Equal(new[] { "feralis:5", "feralis:6" }, Keys(true, "SPROUT", 0, 0));
             Assert.Equal(new[] { "feralis:6" }, Keys(true, "sprout", 2, 0));
-            Assert.Equal("feralis:20", Keys(true, "", 0, 1)[1]);
+            Assert.Equal("feralis:20", Keys(true, "", 0, 1)[0]);
             Assert.Contains("feralis:2", Keys(true, "Water", 0, 0));
 
             GlossaryEntry Entry(string key) => data.Entries.Single(e => e.Key == key);
             Assert.Equal(new[] { "Food", "Quest", "Consumable", "Material" },
                 new[] { "item:berry_snack", "item:lost_letter", "item:healing_potion", "item:iron_ore" }.Select(k => data.Category(Entry(k))));
+            Assert.Equal("Data Feralis", data.Category(Entry("item:data_emberpup")));
+            GlossaryDetails ember = data.Describe(Entry("item:data_emberpup")), crystal = data.Describe(Entry("item:awakening_crystal"));
+            Assert.Equal(("ACQUISITION", "feralis:1"), (ember.FirstTitle, ember.RelatedKey));
+            Assert.StartsWith("Collect 3 units", ember.SecondBody);
+            Assert.EndsWith("Magic awakening:\nSproutling -> Sproutling Bloom | x1", crystal.ThirdBody);
             GlossaryDetails sproutling = data.Describe(Entry("feralis:5")), bloom = data.Describe(Entry("feralis:6"));
             Assert.Equal(("feralis:6", "View magic form", 4), (sproutling.RelatedKey, sproutling.RelatedLabel, sproutling.Stats.Length));
             Assert.Equal(("feralis:5", "View normal form"), (bloom.RelatedKey, bloom.RelatedLabel));

@@ -80,8 +80,32 @@ namespace UnityEngine
             {
                 bool inline = m_InlineAssets && typeof(ScriptableObject).IsAssignableFrom(element);
                 if (!inline) property.Ignored = true;
+                else if (element == type) property.Converter = AssetReference.Instance;
+                else property.ItemConverter = AssetReference.Instance;
             }
             return property;
+        }
+
+        /// <summary>
+        /// Where Unity holds a reference to another asset, a Resources file may give that asset's
+        /// Resources path as a string ("Items/Definitions/data_emberpup"): every holder then shares
+        /// the one loaded instance. An inline object is read as before.
+        /// </summary>
+        sealed class AssetReference : JsonConverter
+        {
+            internal static readonly AssetReference Instance = new AssetReference();
+
+            public override bool CanWrite => false;
+
+            public override bool CanConvert(Type objectType) => true;
+
+            public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+            {
+                if (reader.TokenType == JsonToken.String) return Resources.Load((string)reader.Value, objectType);
+                return serializer.Deserialize(reader, objectType);
+            }
+
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => throw new NotSupportedException();
         }
 
         static Type ElementType(Type type)

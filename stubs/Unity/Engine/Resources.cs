@@ -11,7 +11,8 @@ namespace UnityEngine
     /// <summary>
     /// Assets are JSON files under Resources/ beside the program: one object of the asset's
     /// serialized fields by C# field name. Nested ScriptableObjects and [Serializable] classes are
-    /// inline objects; "$type": "Full.Type.Name" picks a subclass (at the top level too). Fields
+    /// inline objects; "$type": "Full.Type.Name" picks a subclass (at the top level too); a string
+    /// in their place is another asset's Resources path, shared as a Unity reference is. Fields
     /// holding art (GameObject, Component, Sprite, Material, ...) stay null.
     /// </summary>
     public static class Resources

@@ -71,6 +71,7 @@ namespace SelroFen.Tests
                 GameObject go = Child(parent, name);
                 if (typeof(Selectable).IsAssignableFrom(type)) go.AddComponent<Image>();
                 Component component = go.AddComponent(type);
+                if (component is Selectable selectable) selectable.targetGraphic = go.GetComponent<Image>();
                 if (component is Button) Child(go.transform, "Label").AddComponent<TextMeshProUGUI>();
                 if (component is TMP_InputField input)
                 {
