@@ -64,22 +64,10 @@ namespace SelroFen.Tests
             return npc;
         }
 
-        static AccountService Accounts()
-        {
-            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var service = new AccountService(port);
-            service.Start();
-            Environment.SetEnvironmentVariable("FERALIS_AUTH_BASE_URL", service.BaseUrl);
-            return service;
-        }
-
         [Fact]
         public void NpcChallengesArePlayedToTheEndAndRewardedOnce()
         {
-            using var accounts = Accounts();
+            using var accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
             SelroFen.Localization.LocalizationService.SetSpanish();
             new GameObject("NpcInteraction", typeof(RectTransform)).transform.SetParent(game.Boot.GameplayHud.transform, false);
@@ -173,7 +161,7 @@ namespace SelroFen.Tests
         [Fact]
         public void LeavingARunningChallengeAsksFirstThenCancelsTheRound()
         {
-            using var accounts = Accounts();
+            using var accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
             SelroFen.Localization.LocalizationService.SetSpanish();
             new GameObject("NpcInteraction", typeof(RectTransform)).transform.SetParent(game.Boot.GameplayHud.transform, false);
@@ -345,7 +333,7 @@ namespace SelroFen.Tests
         [Fact]
         public void DomainArenaIsHeldFoughtRewardedAndLeft()
         {
-            using var accounts = Accounts();
+            using var accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
             SelroFen.Localization.LocalizationService.SetSpanish();
             var view = TestViews.Build<DomainArenaView>(game.Boot.GameplayHud.transform, v => v.panel.AddComponent<CanvasGroup>());
@@ -403,7 +391,7 @@ namespace SelroFen.Tests
         [Fact]
         public void DomainQueueSendsTheNextTamerAndHandsTheArenaOverWhenTheHolderLeaves()
         {
-            using var accounts = Accounts();
+            using var accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
             SelroFen.Localization.LocalizationService.SetSpanish();
             var view = TestViews.Build<DomainArenaView>(game.Boot.GameplayHud.transform, v => v.panel.AddComponent<CanvasGroup>());

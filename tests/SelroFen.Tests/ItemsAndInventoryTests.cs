@@ -28,7 +28,7 @@ namespace SelroFen.Tests
         [Fact]
         public void ChestOpensOnceByKeyAndShowsItsLoot()
         {
-            using AccountService accounts = StartAccounts();
+            using AccountService accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
             GameObject prompt = AddOpenPrompt(game.Boot.GameplayHud);
             ChestRewardTooltip tooltip = BuildChestTooltip(game.Boot.GameplayHud);
@@ -192,7 +192,7 @@ namespace SelroFen.Tests
         [Fact]
         public void InventoryBrowsesSearchesUsesAndDiscards()
         {
-            using AccountService accounts = StartAccounts();
+            using AccountService accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
             AddOpenPrompt(game.Boot.GameplayHud);
             InventoryPanel inventory = BuildInventoryPanel(game.Boot.GameplayHud);
@@ -263,7 +263,7 @@ namespace SelroFen.Tests
         [Fact]
         public void EachItemEffectAppliesOnTheServer()
         {
-            using AccountService accounts = StartAccounts();
+            using AccountService accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
             AddOpenPrompt(game.Boot.GameplayHud);
             PlayerShardController player = EnterWorld(game);
@@ -398,8 +398,6 @@ namespace SelroFen.Tests
 
         // ---- The scene parts these jobs need, as the game's scenes hold them ----
 
-        static int s_Port = 47410;
-
         /// <summary>A clean loop and the game's static state as a new run of the player starts it.</summary>
         static void ResetGame()
         {
@@ -408,13 +406,6 @@ namespace SelroFen.Tests
             PlayerLoop.RunRuntimeInitializeMethods(RuntimeInitializeLoadType.SubsystemRegistration, GameHost.GameAssemblies);
         }
 
-        static AccountService StartAccounts()
-        {
-            var accounts = new AccountService(s_Port++);
-            accounts.Start();
-            Environment.SetEnvironmentVariable("FERALIS_AUTH_BASE_URL", accounts.BaseUrl);
-            return accounts;
-        }
 
         static PlayerShardController EnterWorld(TestGame game)
         {

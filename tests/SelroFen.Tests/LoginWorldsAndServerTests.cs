@@ -26,14 +26,6 @@ namespace SelroFen.Tests
         {
         }
 
-        private static AccountService StartAccounts()
-        {
-            AccountService accounts = new AccountService(new System.Random().Next(41000, 59000));
-            accounts.Start();
-            Environment.SetEnvironmentVariable(AccountEndpoint.EnvironmentKey, accounts.BaseUrl);
-            return accounts;
-        }
-
         /// <summary>Runs one AuthApiClient call as the game runs it, as a coroutine, and hands back its result.</summary>
         private static AuthApiResult Call(Func<Action<AuthApiResult>, IEnumerator> request)
         {
@@ -130,7 +122,7 @@ namespace SelroFen.Tests
         [Fact]
         public void TheAccountServiceRefusesBadCredentialsAndTokens()
         {
-            using AccountService accounts = StartAccounts();
+            using AccountService accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
 
             AuthApiResult wrong = Call(done => new AuthApiClient().Login("tamer", "wrong", done));
@@ -159,7 +151,7 @@ namespace SelroFen.Tests
         [Fact]
         public void AnAccountSessionIsKeptAliveAndEndedWithTheAccountService()
         {
-            using AccountService accounts = StartAccounts();
+            using AccountService accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
             PlayerLoop.Frame();
 
@@ -315,7 +307,7 @@ namespace SelroFen.Tests
         [Fact]
         public void DedicatedServerAuthenticatesAnAccountTokenAndSpawnsThePlayer()
         {
-            using AccountService accounts = StartAccounts();
+            using AccountService accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start("-batchmode");
             WorldConfig world = game.Boot.ConfigLoader.Config;
             AreaDefinition home = world.areas.Single(a => a.id == world.defaultArea);
@@ -343,7 +335,7 @@ namespace SelroFen.Tests
         [Fact]
         public void DedicatedServerRefusesBadTokensAndASecondSessionOfOneAccount()
         {
-            using AccountService accounts = StartAccounts();
+            using AccountService accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start("-batchmode");
             Assert.True(TestGame.Wait(() => InstanceFinder.IsServerStarted));
 

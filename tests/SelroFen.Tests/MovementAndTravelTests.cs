@@ -298,9 +298,7 @@ namespace SelroFen.Tests
         [Fact]
         public void OnTheDedicatedServerAPlayerSwitchesToAnotherChannelOfItsArea()
         {
-            using AccountService accounts = new AccountService(47390);
-            accounts.Start();
-            Environment.SetEnvironmentVariable("FERALIS_AUTH_BASE_URL", accounts.BaseUrl);
+            using AccountService accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start("-batchmode");
             Assert.True(TestGame.Wait(() => InstanceFinder.IsServerStarted && SceneManager.GetSceneByName("Area_Town").isLoaded));
             string token;

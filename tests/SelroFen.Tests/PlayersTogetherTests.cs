@@ -36,11 +36,9 @@ namespace SelroFen.Tests
             }
         }
 
-        static Together Start(int port, Action<Transform> hud = null)
+        static Together Start(Action<Transform> hud = null)
         {
-            var together = new Together { Accounts = new AccountService(port) };
-            together.Accounts.Start();
-            Environment.SetEnvironmentVariable("FERALIS_AUTH_BASE_URL", together.Accounts.BaseUrl);
+            var together = new Together { Accounts = TestGame.StartAccounts() };
             together.Game = TestGame.StartInLocalWorld(true);
             // The tamers wear the catalog's outfits (art the test stands in for), so they can be clicked.
             foreach (var character in Resources.Load<SelroFen.Visuals.TamerCatalog>(SelroFen.Visuals.TamerCatalog.ResourcePath).characters)
@@ -66,7 +64,7 @@ namespace SelroFen.Tests
         public void DuelFromInvitationThroughFightToResult()
         {
             PlayerInteractionView view = null;
-            using Together t = Start(47321, hud => view = DuelView(hud));
+            using Together t = Start(hud => view = DuelView(hud));
             PlayerShardController rival = t.Rival.Controller;
             PlayerProgressionService.Instance.TryGetProfile(t.Host.Owner, out PlayerProgressProfile profile);
             int savedHealth = profile.monbuds[0].currentHealth;
@@ -112,7 +110,7 @@ namespace SelroFen.Tests
         public void DuelInvitationsAreAnsweredDeclinedCancelledOrExpire()
         {
             PlayerInteractionView view = null;
-            using Together t = Start(47322, hud => view = DuelView(hud));
+            using Together t = Start(hud => view = DuelView(hud));
             PlayerShardController rival = t.Rival.Controller;
             void RivalInvites() { using (t.Rival.Client.Act()) rival.RequestDuel(t.Host.NetworkObject.ObjectId); Until(() => t.Host.ClientDuel.Phase == PlayerDuelPhase.Incoming); }
 
@@ -170,7 +168,7 @@ namespace SelroFen.Tests
         public void DuelNeedsReachAndSurrenderGivesTheWin()
         {
             PlayerInteractionView view = null;
-            using Together t = Start(47323, hud => view = DuelView(hud));
+            using Together t = Start(hud => view = DuelView(hud));
             PlayerShardController rival = t.Rival.Controller;
             Vector3 start = rival.transform.position;
 
@@ -212,7 +210,7 @@ namespace SelroFen.Tests
             SocialView social = null;
             SocialInvitationToast toast = null;
             TMP_InputField chat = null;
-            using Together t = Start(47324, hud =>
+            using Together t = Start(hud =>
             {
                 chat = BuildChat(hud, out _);
                 social = TestViews.Build<SocialView>(hud, v => { v.tabs = v.tabs.Take(3).ToArray(); v.actions = v.actions.Take(4).ToArray(); });
@@ -302,7 +300,7 @@ namespace SelroFen.Tests
         {
             SocialView social = null;
             SocialInvitationToast toast = null;
-            using Together t = Start(47327, hud =>
+            using Together t = Start(hud =>
             {
                 social = TestViews.Build<SocialView>(hud, v => { v.tabs = v.tabs.Take(3).ToArray(); v.actions = v.actions.Take(4).ToArray(); });
                 toast = TestViews.Build<SocialInvitationToast>(hud, v => { ((RectTransform)v.transform).sizeDelta = new Vector2(400, 600); v.panel.sizeDelta = new Vector2(300, 100); });
@@ -474,7 +472,7 @@ namespace SelroFen.Tests
         {
             TMP_InputField input = null;
             Button send = null;
-            using Together t = Start(47325, hud => input = BuildChat(hud, out send));
+            using Together t = Start(hud => input = BuildChat(hud, out send));
             var heard = new List<ChatDelivery>();
             t.Rival.Client.RegisterBroadcast<ChatDelivery>((delivery, _) => heard.Add(delivery));
             Frames(5);
@@ -514,7 +512,7 @@ namespace SelroFen.Tests
         [Fact]
         public void ShoutsAreCleanedAndThrottled()
         {
-            using Together t = Start(47326, hud => BuildChat(hud, out _));
+            using Together t = Start(hud => BuildChat(hud, out _));
             int lines = ChatLines(t.Hud).Length;
             // Control characters go, the text is cut to 180, and a second shout within half a
             // second is dropped.

@@ -88,7 +88,7 @@ namespace SelroFen.Tests
         [Fact]
         public void TutorialInvitationStepsThroughItsChaptersAndTheGlossaryListsCreaturesAndItems()
         {
-            using AccountService accounts = StartAccounts();
+            using AccountService accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
             Settings settings = BuildSettings(game);
             TutorialCoordinator coordinator = TestViews.Build<TutorialCoordinator>(game.Boot.Canvas.transform);
@@ -183,7 +183,7 @@ namespace SelroFen.Tests
         [Fact]
         public void MinimapAndMapMarkThePlayerNpcsPortalsAndMissionTargetsAsTheyAreRegistered()
         {
-            using AccountService accounts = StartAccounts();
+            using AccountService accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
             Transform hud = game.Boot.GameplayHud.transform;
             BuildMapHud(hud);
@@ -229,7 +229,7 @@ namespace SelroFen.Tests
         [Fact]
         public void MapMarkersFollowVisibilityFloorsZoomAndGuides()
         {
-            using AccountService accounts = StartAccounts();
+            using AccountService accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
             Transform hud = game.Boot.GameplayHud.transform;
             BuildMapHud(hud);
@@ -369,7 +369,7 @@ namespace SelroFen.Tests
         [Fact]
         public void TutorialInvitesEachAccountOnceAndReportsAMissingScene()
         {
-            using AccountService accounts = StartAccounts();
+            using AccountService accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
             LocalizationService.SetEnglish();
             TutorialCoordinator coordinator = TestViews.Build<TutorialCoordinator>(game.Boot.Canvas.transform);
@@ -446,15 +446,6 @@ namespace SelroFen.Tests
             return catalog;
         }
 
-        static int s_Port = 47620;
-
-        static AccountService StartAccounts()
-        {
-            var accounts = new AccountService(s_Port++);
-            accounts.Start();
-            Environment.SetEnvironmentVariable("FERALIS_AUTH_BASE_URL", accounts.BaseUrl);
-            return accounts;
-        }
 
         static void Press(Key key)
         {

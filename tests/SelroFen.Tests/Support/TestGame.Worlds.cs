@@ -1,9 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using FishNet;
 using FishNet.Managing.Client;
+using SelroFen.AccountServer;
 using SelroFen.Auth;
 using UnityEngine;
 
@@ -29,6 +32,22 @@ namespace SelroFen.Tests
                 Thread.Sleep(1);
             }
             return done();
+        }
+
+        /// <summary>
+        /// Starts the account service stand-in on a free loopback port and points the game at it
+        /// through FERALIS_AUTH_BASE_URL.
+        /// </summary>
+        public static AccountService StartAccounts()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var accounts = new AccountService(port);
+            accounts.Start();
+            Environment.SetEnvironmentVariable(AccountEndpoint.EnvironmentKey, accounts.BaseUrl);
+            return accounts;
         }
 
         /// <summary>Starts the client, logs in and hosts a new local world; the local player is spawned.</summary>
