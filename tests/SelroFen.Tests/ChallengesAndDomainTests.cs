@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SelroFen.AccountServer;
 using SelroFen.Challenges;
 using SelroFen.Gameplay;
 using SelroFen.Host;
@@ -67,7 +66,6 @@ namespace SelroFen.Tests
         [Fact]
         public void NpcChallengesArePlayedToTheEndAndRewardedOnce()
         {
-            using var accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
             SelroFen.Localization.LocalizationService.SetSpanish();
             new GameObject("NpcInteraction", typeof(RectTransform)).transform.SetParent(game.Boot.GameplayHud.transform, false);
@@ -161,7 +159,6 @@ namespace SelroFen.Tests
         [Fact]
         public void LeavingARunningChallengeAsksFirstThenCancelsTheRound()
         {
-            using var accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
             SelroFen.Localization.LocalizationService.SetSpanish();
             new GameObject("NpcInteraction", typeof(RectTransform)).transform.SetParent(game.Boot.GameplayHud.transform, false);
@@ -333,7 +330,6 @@ namespace SelroFen.Tests
         [Fact]
         public void DomainArenaIsHeldFoughtRewardedAndLeft()
         {
-            using var accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
             SelroFen.Localization.LocalizationService.SetSpanish();
             var view = TestViews.Build<DomainArenaView>(game.Boot.GameplayHud.transform, v => v.panel.AddComponent<CanvasGroup>());
@@ -391,7 +387,6 @@ namespace SelroFen.Tests
         [Fact]
         public void DomainQueueSendsTheNextTamerAndHandsTheArenaOverWhenTheHolderLeaves()
         {
-            using var accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
             SelroFen.Localization.LocalizationService.SetSpanish();
             var view = TestViews.Build<DomainArenaView>(game.Boot.GameplayHud.transform, v => v.panel.AddComponent<CanvasGroup>());

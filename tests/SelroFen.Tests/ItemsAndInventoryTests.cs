@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using SelroFen.AccountServer;
 using SelroFen.Core;
 using SelroFen.Feralis;
 using SelroFen.Host;
@@ -28,7 +27,6 @@ namespace SelroFen.Tests
         [Fact]
         public void ChestOpensOnceByKeyAndShowsItsLoot()
         {
-            using AccountService accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
             GameObject prompt = AddOpenPrompt(game.Boot.GameplayHud);
             ChestRewardTooltip tooltip = BuildChestTooltip(game.Boot.GameplayHud);
@@ -192,7 +190,6 @@ namespace SelroFen.Tests
         [Fact]
         public void InventoryBrowsesSearchesUsesAndDiscards()
         {
-            using AccountService accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
             AddOpenPrompt(game.Boot.GameplayHud);
             InventoryPanel inventory = BuildInventoryPanel(game.Boot.GameplayHud);
@@ -263,7 +260,6 @@ namespace SelroFen.Tests
         [Fact]
         public void EachItemEffectAppliesOnTheServer()
         {
-            using AccountService accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
             AddOpenPrompt(game.Boot.GameplayHud);
             PlayerShardController player = EnterWorld(game);

@@ -44,30 +44,49 @@ namespace SelroFen.Tests
         // ---- Job 1: logging in ----
 
         [Fact]
-        public void StartScreenLogsInShowsTheWorldMenuLogsOutAndRemembersTheUsername()
+        public void StartScreenLogsInWithTheAccountServiceShowsTheWorldMenuLogsOutAndRemembersTheUsername()
         {
             using TestGame game = TestGame.Start();
             PlayerLoop.Frame();
             Assert.True(game.Boot.LoginPanel.activeInHierarchy);
             Assert.False(game.Boot.WorldMenu.gameObject.activeInHierarchy);
 
+            // Any key on the start screen logs in, once its short debounce has passed.
+            void PressAnyKey()
+            {
+                TestGame.Wait(() => false, 0.5);
+                Keyboard.current[Key.Space].Press();
+                PlayerLoop.Frame();
+                Keyboard.current[Key.Space].Release();
+            }
             game.Boot.RememberToggle.isOn = true;
             game.Boot.UsernameInput.ActivateInputField();
             game.Boot.UsernameInput.text = "  tamer ";
             game.Boot.UsernameInput.DeactivateInputField();
-            // Any key on the start screen begins, once its short debounce has passed.
-            TestGame.Wait(() => false, 0.5);
-            Keyboard.current[Key.Space].Press();
-            PlayerLoop.Frame();
-            Keyboard.current[Key.Space].Release();
+            PressAnyKey();
+            Assert.True(game.Boot.PasswordError.gameObject.activeSelf, "an empty password was not reported");
+            Assert.False(AuthState.IsLoggedIn);
+
+            game.Boot.PasswordInput.text = "wrong";
+            PressAnyKey();
+            Assert.True(TestGame.Wait(() => game.Boot.ErrorBanner.activeSelf), "a wrong password was not reported");
+            Assert.Equal(LocalizationService.Get("login.invalid_credentials"), game.Boot.ErrorMessage.text);
+            Assert.False(AuthState.IsLoggedIn);
+
+            game.Boot.PasswordInput.text = "feralis";
+            PressAnyKey();
             Assert.True(TestGame.Wait(() => game.Boot.WorldMenu.gameObject.activeInHierarchy), "the world menu did not open");
             Assert.False(game.Boot.LoginPanel.activeInHierarchy);
-            Assert.True(AuthState.IsLoggedIn);
+            AuthSession session = AuthState.CurrentSession;
+            Assert.Equal("tamer", session.Username);
+            Assert.False(session.IsLocal);
+            Assert.Equal(string.Empty, game.Boot.PasswordInput.text);
 
             game.Boot.WorldMenuLogoutButton.onClick.Invoke();
             Assert.True(TestGame.Wait(() => game.Boot.LoginPanel.activeInHierarchy), "logging out did not return to the login screen");
             Assert.False(AuthState.IsLoggedIn);
             Assert.False(game.Boot.WorldMenu.gameObject.activeInHierarchy);
+            Assert.Equal(401, Call(done => new AuthApiClient().Me(session.Token, done)).StatusCode);
 
             using TestGame reopened = game.Restart();
             PlayerLoop.Frame();
@@ -122,7 +141,6 @@ namespace SelroFen.Tests
         [Fact]
         public void TheAccountServiceRefusesBadCredentialsAndTokens()
         {
-            using AccountService accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
 
             AuthApiResult wrong = Call(done => new AuthApiClient().Login("tamer", "wrong", done));
@@ -142,7 +160,7 @@ namespace SelroFen.Tests
             Assert.Equal(session.AccountId, me.Session.AccountId);
             Assert.Equal(401, Call(done => new AuthApiClient().Me("not-a-token", done)).StatusCode);
 
-            accounts.Dispose();
+            game.Accounts.Dispose();
             AuthApiResult down = Call(done => new AuthApiClient().Heartbeat(session.Token, done));
             Assert.False(down.Success);
             Assert.True(down.IsNetworkError);
@@ -151,7 +169,6 @@ namespace SelroFen.Tests
         [Fact]
         public void AnAccountSessionIsKeptAliveAndEndedWithTheAccountService()
         {
-            using AccountService accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
             PlayerLoop.Frame();
 
@@ -307,7 +324,6 @@ namespace SelroFen.Tests
         [Fact]
         public void DedicatedServerAuthenticatesAnAccountTokenAndSpawnsThePlayer()
         {
-            using AccountService accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start("-batchmode");
             WorldConfig world = game.Boot.ConfigLoader.Config;
             AreaDefinition home = world.areas.Single(a => a.id == world.defaultArea);
@@ -335,7 +351,6 @@ namespace SelroFen.Tests
         [Fact]
         public void DedicatedServerRefusesBadTokensAndASecondSessionOfOneAccount()
         {
-            using AccountService accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start("-batchmode");
             Assert.True(TestGame.Wait(() => InstanceFinder.IsServerStarted));
 

@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Text;
 using FishNet;
 using FishNet.Managing.Client;
-using SelroFen.AccountServer;
 using SelroFen.Core;
 using SelroFen.Gameplay;
 using SelroFen.Host;
@@ -298,13 +297,12 @@ namespace SelroFen.Tests
         [Fact]
         public void OnTheDedicatedServerAPlayerSwitchesToAnotherChannelOfItsArea()
         {
-            using AccountService accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start("-batchmode");
             Assert.True(TestGame.Wait(() => InstanceFinder.IsServerStarted && SceneManager.GetSceneByName("Area_Town").isLoaded));
             string token;
             using (HttpClient http = new HttpClient())
             {
-                HttpResponseMessage login = http.PostAsync(accounts.BaseUrl + "/api/v1/auth/login",
+                HttpResponseMessage login = http.PostAsync(game.Accounts.BaseUrl + "/api/v1/auth/login",
                     new StringContent("{\"username\":\"tamer\",\"password\":\"feralis\"}", Encoding.UTF8, "application/json")).Result;
                 token = JsonUtility.FromJson<SelroFen.Auth.LoginResponse>(login.Content.ReadAsStringAsync().Result).token;
             }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SelroFen.AccountServer;
 using SelroFen.Gameplay;
 using SelroFen.Progression;
 using SelroFen.Social;
@@ -23,7 +22,6 @@ namespace SelroFen.Tests
     {
         sealed class Together : IDisposable
         {
-            public AccountService Accounts;
             public TestGame Game;
             public TestGame.SecondPlayer Rival;
             public PlayerShardController Host => PlayerShardController.LocalInstance;
@@ -32,13 +30,12 @@ namespace SelroFen.Tests
             public void Dispose()
             {
                 Game?.Dispose();
-                Accounts?.Dispose();
             }
         }
 
         static Together Start(Action<Transform> hud = null)
         {
-            var together = new Together { Accounts = TestGame.StartAccounts() };
+            var together = new Together();
             together.Game = TestGame.StartInLocalWorld(true);
             // The tamers wear the catalog's outfits (art the test stands in for), so they can be clicked.
             foreach (var character in Resources.Load<SelroFen.Visuals.TamerCatalog>(SelroFen.Visuals.TamerCatalog.ResourcePath).characters)

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using SelroFen.AccountServer;
 using SelroFen.Audio;
 using SelroFen.Host;
 using SelroFen.Localization;
@@ -88,7 +87,6 @@ namespace SelroFen.Tests
         [Fact]
         public void TutorialInvitationStepsThroughItsChaptersAndTheGlossaryListsCreaturesAndItems()
         {
-            using AccountService accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
             Settings settings = BuildSettings(game);
             TutorialCoordinator coordinator = TestViews.Build<TutorialCoordinator>(game.Boot.Canvas.transform);
@@ -183,7 +181,6 @@ namespace SelroFen.Tests
         [Fact]
         public void MinimapAndMapMarkThePlayerNpcsPortalsAndMissionTargetsAsTheyAreRegistered()
         {
-            using AccountService accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
             Transform hud = game.Boot.GameplayHud.transform;
             BuildMapHud(hud);
@@ -229,7 +226,6 @@ namespace SelroFen.Tests
         [Fact]
         public void MapMarkersFollowVisibilityFloorsZoomAndGuides()
         {
-            using AccountService accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
             Transform hud = game.Boot.GameplayHud.transform;
             BuildMapHud(hud);
@@ -369,7 +365,6 @@ namespace SelroFen.Tests
         [Fact]
         public void TutorialInvitesEachAccountOnceAndReportsAMissingScene()
         {
-            using AccountService accounts = TestGame.StartAccounts();
             using TestGame game = TestGame.Start();
             LocalizationService.SetEnglish();
             TutorialCoordinator coordinator = TestViews.Build<TutorialCoordinator>(game.Boot.Canvas.transform);

@@ -6,18 +6,20 @@ using UnityEngine;
 namespace SelroFen.Tests
 {
     /// <summary>
-    /// Starts the game the way the host does, on a clean player loop and a temporary
-    /// persistentDataPath, and clears both again when disposed.
+    /// Starts the game the way the host does, on a clean player loop, a temporary
+    /// persistentDataPath and an account service of its own, and clears them again when disposed.
     /// </summary>
     internal sealed partial class TestGame : IDisposable
     {
         public string DataPath { get; }
         public BootObjects Boot { get; }
+        public SelroFen.AccountServer.AccountService Accounts { get; }
 
-        private TestGame(string dataPath, BootObjects boot)
+        private TestGame(string dataPath, BootObjects boot, SelroFen.AccountServer.AccountService accounts)
         {
             DataPath = dataPath;
             Boot = boot;
+            Accounts = accounts;
         }
 
         /// <summary>Arguments as the program gets them, e.g. "-batchmode" for the dedicated server.</summary>
@@ -29,7 +31,8 @@ namespace SelroFen.Tests
             // A new process on new saves starts in the default language; the service's static
             // state outlives one test here, so it is put back.
             SelroFen.Localization.LocalizationService.SetLanguage(SelroFen.Localization.GameLanguage.Spanish);
-            return new TestGame(dataPath, GameHost.Start(args));
+            var accounts = StartAccounts();
+            return new TestGame(dataPath, GameHost.Start(args), accounts);
         }
 
         /// <summary>Starts the game again on the same persistentDataPath, as a player reopening it.</summary>
@@ -37,7 +40,8 @@ namespace SelroFen.Tests
         {
             PlayerLoop.Reset();
             Application.SetPersistentDataPath(DataPath);
-            return new TestGame(DataPath, GameHost.Start(args));
+            var accounts = StartAccounts();
+            return new TestGame(DataPath, GameHost.Start(args), accounts);
         }
 
         public static string NewDataPath()
@@ -53,6 +57,7 @@ namespace SelroFen.Tests
         public void Dispose()
         {
             PlayerLoop.Reset();
+            Accounts.Dispose();
             try
             {
                 Directory.Delete(DataPath, true);
