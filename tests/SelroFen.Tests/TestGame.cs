@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using SelroFen.AccountServer;
 using SelroFen.Host;
 using UnityEngine;
 
@@ -13,9 +14,9 @@ namespace SelroFen.Tests
     {
         public string DataPath { get; }
         public BootObjects Boot { get; }
-        public SelroFen.AccountServer.AccountService Accounts { get; }
+        public AccountService Accounts { get; }
 
-        private TestGame(string dataPath, BootObjects boot, SelroFen.AccountServer.AccountService accounts)
+        private TestGame(string dataPath, BootObjects boot, AccountService accounts)
         {
             DataPath = dataPath;
             Boot = boot;
