@@ -101,6 +101,24 @@ namespace SelroFen.Auth
 
         public void Login()
         {
+            // Outside batch mode login takes the local identity instead of the account service;
+            // the code below only runs in batch mode.
+            if (!Application.isBatchMode)
+            {
+                try
+                {
+                    AuthState.SetSession(LocalPlayerIdentity.Current.Session());
+                    RefreshGameFlow();
+                }
+                catch (Exception exception)
+                {
+                    // Only the exception type is logged, so no message text from the identity
+                    // lookup reaches the log.
+                    Debug.LogWarning("Local identity unavailable: " + exception.GetType().Name);
+                }
+                return;
+            }
+
             // Guards against a second coroutine from a repeated click or Enter press while a
             // request is pending.
             if (_loginInProgress)

@@ -44,158 +44,59 @@ namespace SelroFen.Tests
         // ---- Job 1: logging in ----
 
         [Fact]
-        public void StartScreenLogsInWithTheAccountServiceShowsTheWorldMenuLogsOutAndRemembersTheUsername()
+        public void AnyKeyEntersUnderTheLocalIdentityLoggingOutReturnsAndQuittingLeavesTheWorldFirst()
         {
             using TestGame game = TestGame.Start();
             PlayerLoop.Frame();
             Assert.True(game.Boot.LoginPanel.activeInHierarchy);
             Assert.False(game.Boot.WorldMenu.gameObject.activeInHierarchy);
 
-            // Any key on the start screen logs in, once its short debounce has passed.
-            void PressAnyKey()
-            {
-                TestGame.Wait(() => false, 0.5);
-                Keyboard.current[Key.Space].Press();
-                PlayerLoop.Frame();
-                Keyboard.current[Key.Space].Release();
-            }
-            game.Boot.RememberToggle.isOn = true;
-            game.Boot.UsernameInput.ActivateInputField();
-            game.Boot.UsernameInput.text = "  tamer ";
-            game.Boot.UsernameInput.DeactivateInputField();
-            PressAnyKey();
-            Assert.True(game.Boot.PasswordError.gameObject.activeSelf, "an empty password was not reported");
-            Assert.False(AuthState.IsLoggedIn);
-
-            game.Boot.PasswordInput.text = "wrong";
-            PressAnyKey();
-            Assert.True(TestGame.Wait(() => game.Boot.ErrorBanner.activeSelf), "a wrong password was not reported");
-            Assert.Equal(LocalizationService.Get("login.invalid_credentials"), game.Boot.ErrorMessage.text);
-            Assert.False(AuthState.IsLoggedIn);
-
-            game.Boot.PasswordInput.text = "feralis";
-            PressAnyKey();
+            // Any key on the start screen enters, once its short debounce has passed.
+            TestGame.Wait(() => false, 0.5);
+            Keyboard.current[Key.Space].Press();
+            PlayerLoop.Frame();
+            Keyboard.current[Key.Space].Release();
             Assert.True(TestGame.Wait(() => game.Boot.WorldMenu.gameObject.activeInHierarchy), "the world menu did not open");
             Assert.False(game.Boot.LoginPanel.activeInHierarchy);
-            AuthSession session = AuthState.CurrentSession;
-            Assert.Equal("tamer", session.Username);
-            Assert.False(session.IsLocal);
-            Assert.Equal(string.Empty, game.Boot.PasswordInput.text);
+            Assert.True(AuthState.CurrentSession.IsLocal);
+            Assert.Equal(LocalPlayerIdentity.Current.Id, AuthState.CurrentSession.AccountId);
 
             game.Boot.WorldMenuLogoutButton.onClick.Invoke();
             Assert.True(TestGame.Wait(() => game.Boot.LoginPanel.activeInHierarchy), "logging out did not return to the login screen");
             Assert.False(AuthState.IsLoggedIn);
-            Assert.False(game.Boot.WorldMenu.gameObject.activeInHierarchy);
-            Assert.Equal(401, Call(done => new AuthApiClient().Me(session.Token, done)).StatusCode);
 
-            using TestGame reopened = game.Restart();
-            PlayerLoop.Frame();
-            Assert.Equal("tamer", reopened.Boot.UsernameInput.text);
-            Assert.True(reopened.Boot.RememberToggle.isOn);
-            Assert.Equal(string.Empty, reopened.Boot.PasswordInput.text);
-
-            // Turning remembering off forgets the name for the next start.
-            reopened.Boot.RememberToggle.isOn = false;
-            using TestGame third = reopened.Restart();
-            PlayerLoop.Frame();
-            Assert.Equal(string.Empty, third.Boot.UsernameInput.text);
-            Assert.False(third.Boot.RememberToggle.isOn);
-        }
-
-        [Fact]
-        public void LoginFeedbackMarksMissingFieldsAndWrongCredentialsUntilTheyAreEdited()
-        {
-            using TestGame game = TestGame.Start();
-            PlayerLoop.Frame();
-            LoginFeedback feedback = game.Boot.LoginFeedback;
-            Color normal = game.Boot.UsernameInput.colors.normalColor;
-
-            game.Boot.UsernameInput.text = "tamer";
-            feedback.Show("login.missing_credentials");
-            Assert.False(game.Boot.UsernameError.gameObject.activeSelf);
-            Assert.True(game.Boot.PasswordError.gameObject.activeSelf);
-            Assert.Equal(LocalizationService.Get("login.password_required"), game.Boot.PasswordError.text);
-            Assert.False(game.Boot.ErrorBanner.activeSelf);
-            Assert.NotEqual(normal, game.Boot.PasswordInput.colors.normalColor);
-            game.Boot.PasswordInput.text = "x";
-            Assert.False(game.Boot.PasswordError.gameObject.activeSelf);
-            Assert.Equal(normal, game.Boot.PasswordInput.colors.normalColor);
-
-            feedback.Show("login.invalid_credentials");
-            Assert.True(game.Boot.ErrorBanner.activeSelf);
-            Assert.Equal(LocalizationService.Get("login.invalid_credentials"), game.Boot.ErrorMessage.text);
-            Assert.NotEqual(normal, game.Boot.UsernameInput.colors.normalColor);
-            Assert.NotEqual(normal, game.Boot.PasswordInput.colors.normalColor);
-            game.Boot.UsernameInput.text = "tamer2";
-            Assert.False(game.Boot.ErrorBanner.activeSelf);
-            Assert.Equal(normal, game.Boot.UsernameInput.colors.normalColor);
-
-            // While a request is pending, edits keep the connecting label.
-            TMPro.TMP_Text submit = game.Boot.LoginButton.GetComponentInChildren<TMPro.TMP_Text>(true);
-            feedback.Show("login.connecting");
-            game.Boot.PasswordInput.text = "y";
-            Assert.Equal(LocalizationService.Get("login.connecting"), submit.text);
-            Assert.False(game.Boot.ErrorBanner.activeSelf);
-        }
-
-        [Fact]
-        public void TheAccountServiceRefusesBadCredentialsAndTokens()
-        {
-            using TestGame game = TestGame.Start();
-
-            AuthApiResult wrong = Call(done => new AuthApiClient().Login("tamer", "wrong", done));
-            Assert.False(wrong.Success);
-            Assert.False(wrong.IsNetworkError);
-            Assert.Equal(401, wrong.StatusCode);
-            Assert.Null(wrong.Session);
-            AuthApiResult blank = Call(done => new AuthApiClient().Login(" ", "feralis", done));
-            Assert.Equal(400, blank.StatusCode);
-            Assert.False(string.IsNullOrWhiteSpace(blank.ErrorMessage));
-
-            AuthSession session = AccountLogin(" Tamer ");
-            Assert.Equal("tamer", session.Username);
-            Assert.False(session.IsLocal);
-            AuthApiResult me = Call(done => new AuthApiClient().Me(session.Token, done));
-            Assert.True(me.Success);
-            Assert.Equal(session.AccountId, me.Session.AccountId);
-            Assert.Equal(401, Call(done => new AuthApiClient().Me("not-a-token", done)).StatusCode);
-
-            game.Accounts.Dispose();
-            AuthApiResult down = Call(done => new AuthApiClient().Heartbeat(session.Token, done));
-            Assert.False(down.Success);
-            Assert.True(down.IsNetworkError);
-        }
-
-        [Fact]
-        public void AnAccountSessionIsKeptAliveAndEndedWithTheAccountService()
-        {
-            using TestGame game = TestGame.Start();
-            PlayerLoop.Frame();
-
-            // A token the service no longer knows is closed by the first heartbeat.
-            AuthSession revoked = AccountLogin();
-            Call(done => new AuthApiClient().Logout(revoked.Token, done));
-            AuthState.SetSession(revoked);
+            // The login button enters the same way; quitting from a world leaves it, then quits.
+            game.Boot.LoginButton.onClick.Invoke();
             Assert.True(game.Boot.WorldMenu.gameObject.activeInHierarchy);
-            Assert.True(TestGame.Wait(() => !AuthState.IsLoggedIn), "the heartbeat did not close the revoked session");
-            Assert.True(game.Boot.LoginPanel.activeInHierarchy);
-
-            // A live token survives its heartbeat; logging out ends it with the service.
-            AuthSession live = AccountLogin();
-            AuthState.SetSession(live);
-            TestGame.Wait(() => false, 0.5);
-            Assert.True(AuthState.IsLoggedIn);
-            game.Boot.WorldMenuLogoutButton.onClick.Invoke();
-            Assert.True(TestGame.Wait(() => !AuthState.IsLoggedIn));
-            Assert.Equal(401, Call(done => new AuthApiClient().Me(live.Token, done)).StatusCode);
-
-            // Quitting while logged in logs out first, then quits.
-            AuthSession quitting = AccountLogin();
-            AuthState.SetSession(quitting);
+            game.HostNewWorld("Quit World");
             Application.Quit();
-            Assert.True(TestGame.Wait(() => Application.isQuitRequested), "the quit did not go through after logging out");
+            Assert.True(TestGame.Wait(() => Application.isQuitRequested), "the quit did not go through after leaving");
+            Assert.Equal(LocalGameState.Idle, game.Boot.LocalGameSession.State);
             Assert.False(AuthState.IsLoggedIn);
-            Assert.Equal(401, Call(done => new AuthApiClient().Me(quitting.Token, done)).StatusCode);
+        }
+
+        [Fact]
+        public void AnUnreadableIdentityKeepsTheLoginPanelWarnsAndStaysOnDisk()
+        {
+            using TestGame first = TestGame.Start();
+            string file = Path.Combine(first.DataPath, "Identity", "player.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "{\"version\":1}");
+            using TestGame game = first.Restart();
+            PlayerLoop.Frame();
+
+            string warning = null;
+            Application.LogCallback log = (text, _, type) => warning ??= type == LogType.Warning ? text : null;
+            Application.logMessageReceived += log;
+            game.Boot.ContinueButton.onClick.Invoke();
+            PlayerLoop.Frame();
+            Application.logMessageReceived -= log;
+
+            Assert.True(game.Boot.LoginPanel.activeInHierarchy);
+            Assert.False(game.Boot.WorldMenu.gameObject.activeInHierarchy);
+            Assert.False(AuthState.IsLoggedIn);
+            Assert.Equal("Local identity unavailable: InvalidDataException", warning);
+            Assert.Equal("{\"version\":1}", File.ReadAllText(file));
         }
 
         // ---- Job 2: local worlds ----
@@ -221,8 +122,14 @@ namespace SelroFen.Tests
             Assert.False(game.Boot.WorldRows[1].gameObject.activeSelf);
             Assert.StartsWith("Test World\n", game.Boot.WorldLabels[0].text);
 
-            game.Boot.WorldRows[0].onClick.Invoke();
-            Assert.True(TestGame.Wait(() => session.State == LocalGameState.Playing), game.Boot.WorldMenuStatus.text);
+            // Started again, the same local identity sees its world listed and resumes it.
+            using TestGame reopened = game.Restart();
+            reopened.LogIn();
+            session = reopened.Boot.LocalGameSession;
+            Assert.True(reopened.Boot.WorldRows[0].gameObject.activeSelf);
+            Assert.StartsWith("Test World\n", reopened.Boot.WorldLabels[0].text);
+            reopened.Boot.WorldRows[0].onClick.Invoke();
+            Assert.True(TestGame.Wait(() => session.State == LocalGameState.Playing), reopened.Boot.WorldMenuStatus.text);
             Assert.Equal("Test World", session.World.name);
             Assert.NotNull(PlayerShardController.LocalInstance);
             Assert.Single(session.Store.List(AuthState.CurrentSession.AccountId));

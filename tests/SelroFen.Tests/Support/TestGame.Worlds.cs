@@ -67,12 +67,10 @@ namespace SelroFen.Tests
             }
         }
 
-        /// <summary>Logs in from the start screen; the world menu shows once the session is set.</summary>
-        public void LogIn(string username = "tamer", string password = "feralis")
+        /// <summary>Enters from the start screen under the local identity; the world menu shows once the session is set.</summary>
+        public void LogIn()
         {
             PlayerLoop.Frame();
-            Boot.UsernameInput.text = username;
-            Boot.PasswordInput.text = password;
             Boot.ContinueButton.onClick.Invoke();
             if (!Wait(() => Boot.WorldMenu.gameObject.activeInHierarchy))
                 throw new InvalidOperationException("The world menu did not open after logging in.");
