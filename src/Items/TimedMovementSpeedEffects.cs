@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace SelroFen.Items
 {
     /// <summary>
-    /// Movement speed boosts keyed by source and animal; Feralis boosts are stored with an empty
+    /// Movement speed boosts keyed by source and animal; Player boosts are stored with an empty
     /// animal ID.
     /// </summary>
     public sealed class TimedMovementSpeedEffects
@@ -25,9 +25,9 @@ namespace SelroFen.Items
         {
             if (!IsValid(target, percent, seconds) || string.IsNullOrWhiteSpace(sourceId)
                 || double.IsNaN(now) || double.IsInfinity(now)
-                || (target != MovementEffectTarget.Feralis && string.IsNullOrWhiteSpace(animalId))) return false;
-            // Feralis effects ignore the animal ID so one source keeps a single Feralis entry.
-            string storedAnimal = target == MovementEffectTarget.Feralis ? string.Empty : animalId;
+                || (target != MovementEffectTarget.Player && string.IsNullOrWhiteSpace(animalId))) return false;
+            // Player effects ignore the animal ID so one source keeps a single Player entry.
+            string storedAnimal = target == MovementEffectTarget.Player ? string.Empty : animalId;
             // Removes expired entries and any previous effect from the same source and animal, so
             // reapplying refreshes instead of stacking.
             for (int i = _effects.Count - 1; i >= 0; i--)
@@ -62,7 +62,7 @@ namespace SelroFen.Items
                 }
                 bool applies = animalId == null
                     ? effect.Target != MovementEffectTarget.ActiveAnimal
-                    : effect.Target != MovementEffectTarget.Feralis && effect.AnimalId == animalId;
+                    : effect.Target != MovementEffectTarget.Player && effect.AnimalId == animalId;
                 if (applies) best = Math.Max(best, effect.Multiplier);
             }
             return best;

@@ -866,6 +866,7 @@ namespace SelroFen.Networking
             RefreshShardPopulation(previous);
             RefreshShardPopulation(target);
             PlayerProgressionService.Instance?.SendWorldItemClaims(conn);
+            PlayerProgressionService.Instance?.RecordArrival(conn, target.Area, position);
             Debug.Log($"Client {conn.ClientId} transferred {previous} -> {target}.");
 
             return true;

@@ -262,6 +262,17 @@ namespace SelroFen.Progression
         }
 
         /// <summary>
+        /// An arrival in another area or at another spot (transfer, portal, atlas or map travel)
+        /// is where the player now is, so it is kept as any other change.
+        /// </summary>
+        public void RecordArrival(NetworkConnection connection, string area, Vector3 position)
+        {
+            if (TryGetState(connection, out PlayerState state)
+                && SavedWorldPosition.Capture(state.Profile, area, position, state.Session.WorldPositionReady, false, true))
+                TrySave(state);
+        }
+
+        /// <summary>
         /// The session leaves before its player object is despawned, so the position is also
         /// taken here; SavedWorldPosition keeps the last good one otherwise.
         /// </summary>
@@ -875,7 +886,7 @@ namespace SelroFen.Progression
             if (player == null || profile.inventory.stacks.All(s => s.itemId != itemId)) return false;
             FeralisInstanceData animal = ActiveAnimal(profile);
             if (item.FoodBehavior != null && item.FoodBehavior.IsValid)
-                return animal != null && !player.HasReservedFood(itemId) && player.ServerOfferFood(itemId, animal.instanceId, item.FoodBehavior, out message);
+                return animal != null && player.ServerOfferFood(itemId, animal.instanceId, item.FoodBehavior, out message);
             if (item.UseBehavior == null) return false;
 
             int baseMaximum = animal != null ? BaseStats(animal).MaximumHealth : 0;

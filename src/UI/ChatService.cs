@@ -1052,13 +1052,13 @@ namespace SelroFen.UI
             }
             if (_recipientButton != null)
             {
-                _recipientButton.GetComponentInChildren<TMP_Text>().text = _friendTarget == 0
+                _recipientButton.GetComponentInChildren<TMP_Text>(true).text = _friendTarget == 0
                     ? LocalizationService.Select("Elegir amigo", "Choose friend")
                     : _friendName + " #" + _friendTarget;
             }
             if (_partyButton != null)
             {
-                _partyButton.GetComponentInChildren<TMP_Text>().text = "Party";
+                _partyButton.GetComponentInChildren<TMP_Text>(true).text = "Party";
             }
             if (_recipientButton != null)
             {

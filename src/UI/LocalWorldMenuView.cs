@@ -247,7 +247,7 @@ namespace SelroFen.UI
                 : _unreadableWorlds > 0 ? L("Algunas partidas no se pudieron leer. Los archivos se conservaron. Pulsa Reintentar.", "Some worlds could not be read. The files were kept. Press Retry.")
                 : string.Empty;
             status.color = !string.IsNullOrEmpty(_actionError) || _listFailed ? new Color(1f, 0.4f, 0.4f) : new Color(1f, 0.82f, 0.35f);
-            refresh.GetComponentInChildren<TMP_Text>().text = _listFailed || _unreadableWorlds > 0 || !string.IsNullOrEmpty(_actionError) ? L("Reintentar", "Retry") : L("Actualizar", "Refresh");
+            refresh.GetComponentInChildren<TMP_Text>(true).text = _listFailed || _unreadableWorlds > 0 || !string.IsNullOrEmpty(_actionError) ? L("Reintentar", "Retry") : L("Actualizar", "Refresh");
             account.gameObject.SetActive(false);
             if (playerName != null)
                 playerName.interactable = menu;
@@ -257,7 +257,7 @@ namespace SelroFen.UI
             if (advanced != null)
             {
                 advanced.interactable = menu;
-                advanced.GetComponentInChildren<TMP_Text>().text = _advancedOpen ? L("Puerto UDP (-)", "UDP port (-)") : L("Opciones de red", "Network options");
+                advanced.GetComponentInChildren<TMP_Text>(true).text = _advancedOpen ? L("Puerto UDP (-)", "UDP port (-)") : L("Opciones de red", "Network options");
                 port.gameObject.SetActive(_advancedOpen);
                 if (portLabel != null) portLabel.SetActive(false);
             }

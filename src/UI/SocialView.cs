@@ -216,9 +216,9 @@ namespace SelroFen.UI
             identity.text = State.SelfCode == 0 ? L("Conectando...", "Connecting...") : L("Tu ID: ", "Your ID: ") + State.SelfCode.ToString("D5");
             copy.interactable = State.SelfCode > 0;
             foreach (var text in new[] { requestsLabel, chatRequestsLabel }) if (text != null) text.gameObject.SetActive(false);
-            tabs[0].GetComponentInChildren<TMP_Text>().text = L("Amigos", "Friends") + "  " + (State.Friends?.Length ?? 0);
-            tabs[1].GetComponentInChildren<TMP_Text>().text = "Party  " + (State.Members?.Length ?? 0) + " / 4";
-            tabs[2].GetComponentInChildren<TMP_Text>().text = L("Invitaciones", "Invitations") + "  " + (State.Requests?.Length ?? 0);
+            tabs[0].GetComponentInChildren<TMP_Text>(true).text = L("Amigos", "Friends") + "  " + (State.Friends?.Length ?? 0);
+            tabs[1].GetComponentInChildren<TMP_Text>(true).text = "Party  " + (State.Members?.Length ?? 0) + " / 4";
+            tabs[2].GetComponentInChildren<TMP_Text>(true).text = L("Invitaciones", "Invitations") + "  " + (State.Requests?.Length ?? 0);
             for (int i = 0; i < tabs.Length; i++) tabs[i].image.color = i == _tab ? new Color(.35f, .9f, 1f) : Color.white;
 
             SocialRow[] source = _tab == 0 ? State.Friends : _tab == 1 ? State.Members : State.Requests;
@@ -264,7 +264,7 @@ namespace SelroFen.UI
                 // Every action is disabled while a request is pending, because Send would drop it
                 // anyway.
                 var b = actions[slot]; b.gameObject.SetActive(true); b.interactable = enabled && _pending == 0;
-                b.GetComponentInChildren<TMP_Text>().text = L(es, en); _callbacks[slot++] = callback;
+                b.GetComponentInChildren<TMP_Text>(true).text = L(es, en); _callbacks[slot++] = callback;
             }
             var relation = _selected.Relation;
             // Invitations return early so they show only their accept and decline pair.

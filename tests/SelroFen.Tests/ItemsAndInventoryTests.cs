@@ -277,10 +277,17 @@ namespace SelroFen.Tests
             Assert.Equal(3, Count("healing_potion"));
             Assert.Equal(5, Count("iron_ore"));
 
+            // The tonic speeds the tamer alone; the pack tonic speeds the tamer and the companion.
             Assert.Equal(1f, service.GetServerMovementSpeedMultiplier(player.Owner, false));
             Assert.True(Act("swift_tonic", true, out _));
             Assert.Equal(1.3f, service.GetServerMovementSpeedMultiplier(player.Owner, false), 3);
+            Assert.Equal(1f, service.GetServerMovementSpeedMultiplier(player.Owner, true));
             Assert.Equal(0, Count("swift_tonic"));
+            Assert.True(profile.inventory.TryGrant("pack_swift_tonic", 1, "test-tonic", out InventoryData stocked));
+            profile.inventory = stocked;
+            Assert.True(Act("pack_swift_tonic", true, out _));
+            Assert.Equal(1.3f, service.GetServerMovementSpeedMultiplier(player.Owner, false), 3);
+            Assert.Equal(1.25f, service.GetServerMovementSpeedMultiplier(player.Owner, true), 3);
 
             Assert.True(service.TryGetActiveCombatant(player.Owner, out _, out _, out FeralisStats plain));
             Assert.True(Act("might_draught", true, out _));
@@ -300,7 +307,8 @@ namespace SelroFen.Tests
             int hurt = profile.monbuds[0].currentHealth;
             Assert.True(Act("berry_snack", true, out _));
             Assert.True(player.HasReservedFood("berry_snack"));
-            Assert.False(Act("berry_snack", true, out _));
+            Assert.False(Act("berry_snack", true, out message));
+            Assert.Equal("Tu Feralis ya tiene comida pendiente.", message);
             Assert.True(game.RunUntil(() => Count("berry_snack") == 1, 1800), "the companion did not eat the food");
             Assert.Equal(hurt + 20, profile.monbuds[0].currentHealth);
         }

@@ -122,14 +122,19 @@ namespace SelroFen.Tests
             Assert.False(game.Boot.WorldRows[1].gameObject.activeSelf);
             Assert.StartsWith("Test World\n", game.Boot.WorldLabels[0].text);
 
-            // Started again, the same local identity sees its world listed and resumes it.
+            // Started again, the same local identity sees its world listed and resumes it, with nothing thrown.
             using TestGame reopened = game.Restart();
             reopened.LogIn();
             session = reopened.Boot.LocalGameSession;
             Assert.True(reopened.Boot.WorldRows[0].gameObject.activeSelf);
             Assert.StartsWith("Test World\n", reopened.Boot.WorldLabels[0].text);
+            string thrown = null;
+            Application.LogCallback log = (text, _, type) => thrown ??= type == LogType.Exception ? text : null;
+            Application.logMessageReceived += log;
             reopened.Boot.WorldRows[0].onClick.Invoke();
             Assert.True(TestGame.Wait(() => session.State == LocalGameState.Playing), reopened.Boot.WorldMenuStatus.text);
+            Application.logMessageReceived -= log;
+            Assert.Null(thrown);
             Assert.Equal("Test World", session.World.name);
             Assert.NotNull(PlayerShardController.LocalInstance);
             Assert.Single(session.Store.List(AuthState.CurrentSession.AccountId));

@@ -241,6 +241,10 @@ namespace SelroFen.Tests
                 Assert.Equal(LocalizationService.Get("loading.travel"), status);
                 Assert.True(Flat(player.transform.position, ForestPortal + new Vector3(0f, 0f, 5f)) < 0.01f);
                 Assert.True(TestGame.Wait(() => !_loading.activeSelf), "the loading screen stayed up");
+                // The arrival is where the player now is: the forest explorer achievement is ready without leaving.
+                Assert.Equal("forest", Profile(player).worldArea);
+                Assert.Equal(1, PlayerProgressionService.Instance.AchievementRequest(player.Owner, AchievementAction.Browse, "", 0)
+                    .Entries.Single(e => e.Id == "forest-explorer").Progress);
 
                 // Walking into the area transfer trigger beside the forest portal goes back.
                 ClickGround(ForestPortal + new Vector3(0f, 0f, 1f));
