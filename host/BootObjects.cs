@@ -63,6 +63,19 @@ namespace SelroFen.Host
         public GameObject GameplayHud;
         public Button LogoutButton;
 
+        // The minimap corner ("GameplayHud/MiniMap"), the full map panel ("GameplayHud/Map") with
+        // its map action menu, and the world atlas (MapHud).
+        public GameObject MiniMap;
+        public GameObject MapPanel;
+        public MapActionMenu MapActionMenu;
+        public WorldAtlasView WorldAtlas;
+
+        // Combat, companion and travel (CombatAndTravelHud).
+
+        // Items, missions and NPCs (ItemsAndNpcHud).
+
+        // Players together, progress and settings (PlayersAndSettingsHud).
+
         // The local world menu ("LocalWorldMenu") and its fields.
         public LocalWorldMenuView WorldMenu;
         public TMP_InputField WorldNameInput;

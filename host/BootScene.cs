@@ -45,7 +45,9 @@ namespace SelroFen.Host
             GameObject networkRoot = NewRoot("NetworkManager");
             GameObject eventSystemRoot = NewRoot("EventSystem");
             GameObject cameraRoot = NewRoot("Main Camera");
+            // Every Canvas has a RectTransform; the map's tooltip sizes itself against it.
             GameObject canvasRoot = NewRoot("Canvas");
+            canvasRoot.AddComponent<RectTransform>();
             GameObject bootstrapRoot = NewRoot("Bootstrap");
 
             BuildNetworkManager(networkRoot, boot);
@@ -224,13 +226,20 @@ namespace SelroFen.Host
             SerializedFields.Set(boot.LoginFeedback, "tooltipCanvas", bannerGroup);
         }
 
-        /// <summary>"GameplayHud": hidden until a game is being played; holds the disconnect button.</summary>
+        /// <summary>
+        /// "GameplayHud": the disconnect button and every view and named object the game looks up
+        /// while playing. It is saved active, as in the scene, so its views wake with the scene;
+        /// the LoginController hides it on Awake until a game is being played.
+        /// </summary>
         private static void BuildGameplayHud(Transform canvas, BootObjects boot)
         {
             GameObject hud = NewChild(canvas, "GameplayHud");
             boot.GameplayHud = hud;
             boot.LogoutButton = NewButton(hud.transform, "DisconnectButton", "Disconnect");
-            hud.SetActive(false);
+            MapHud.Build(canvas, hud.transform, boot);
+            CombatAndTravelHud.Build(canvas, hud.transform, boot);
+            ItemsAndNpcHud.Build(canvas, hud.transform, boot);
+            PlayersAndSettingsHud.Build(canvas, hud.transform, boot);
         }
 
         /// <summary>"LocalWorldMenu": hidden until logged in; create, resume and join local worlds.</summary>

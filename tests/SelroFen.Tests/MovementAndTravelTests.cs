@@ -332,16 +332,6 @@ namespace SelroFen.Tests
 
         // ---- Job 6: atlas and map travel ----
 
-        sealed class Atlas { public WorldAtlasView View; public MapActionMenu Menu; }
-
-        /// <summary>The HUD's full map ("Map" with its "Map" surface) and map action menu, and the atlas view.</summary>
-        static Atlas BuildAtlas(GameObject hud)
-        {
-            GameObject map = Ui(hud.transform, "Map");
-            Ui(map.transform, "Map");
-            return new Atlas { Menu = TestViews.Build<MapActionMenu>(map.transform), View = TestViews.Build<WorldAtlasView>(hud.transform) };
-        }
-
         static void PickLandmark(WorldAtlasView view, string id) =>
             view.mapSurface.content.GetComponentsInChildren<Button>(true).Single(b => b.name == "Landmark_" + id).onClick.Invoke();
 
@@ -351,19 +341,18 @@ namespace SelroFen.Tests
             PlayerShardController player = StartInWorld(out TestGame game);
             using (game)
             {
-                Atlas atlas = BuildAtlas(game.Boot.GameplayHud);
                 GiveCompass(player);
                 player = game.LeaveAndResumeWorld();
                 Assert.Contains(InventoryState.Entries, e => e.ItemId == WorldAtlasCatalog.TravelItemId);
 
                 // Atlas: forest region, entry landmark, travel and confirm.
-                atlas.View.entry.onClick.Invoke();
-                atlas.View.regions[1].onClick.Invoke();
-                PickLandmark(atlas.View, "entry");
-                Assert.True(atlas.View.travel.IsInteractable());
-                atlas.View.travel.onClick.Invoke();
+                game.Boot.WorldAtlas.entry.onClick.Invoke();
+                game.Boot.WorldAtlas.regions[1].onClick.Invoke();
+                PickLandmark(game.Boot.WorldAtlas, "entry");
+                Assert.True(game.Boot.WorldAtlas.travel.IsInteractable());
+                game.Boot.WorldAtlas.travel.onClick.Invoke();
                 Assert.Equal("town", player.Shard.Area);
-                atlas.View.travel.onClick.Invoke();
+                game.Boot.WorldAtlas.travel.onClick.Invoke();
                 Assert.True(TestGame.Wait(() => player.Shard.Area == "forest"), "atlas travel did not arrive");
                 Assert.True(Flat(player.transform.position, Vector3.zero) < 0.01f);
                 Assert.True(TestGame.Wait(Settled));
@@ -372,19 +361,19 @@ namespace SelroFen.Tests
                 // Map: open the full map and the atlas on the town, right-click a point, teleport.
                 Hold(Key.M, 1);
                 Assert.True(MinimapController.Instance.IsFullMapOpen);
-                atlas.View.entry.onClick.Invoke();
-                atlas.View.regions[0].onClick.Invoke();
+                game.Boot.WorldAtlas.entry.onClick.Invoke();
+                game.Boot.WorldAtlas.regions[0].onClick.Invoke();
                 Vector3[] corners = new Vector3[4];
-                atlas.View.mapSurface.content.GetWorldCorners(corners);
+                game.Boot.WorldAtlas.mapSurface.content.GetWorldCorners(corners);
                 Mouse.current.position.Set(RectTransformUtility.WorldToScreenPoint(null, Vector3.Lerp(corners[0], corners[2], 0.6f)));
                 Mouse.current.rightButton.Press();
                 Frames(1);
                 Mouse.current.rightButton.Release();
                 Frames(1);
-                Assert.True(atlas.Menu.popup.gameObject.activeSelf, "the map action menu did not open");
-                Assert.Equal("16, 16", atlas.Menu.coordinates.text);
-                Assert.True(atlas.Menu.teleport.IsInteractable());
-                atlas.Menu.teleport.onClick.Invoke();
+                Assert.True(game.Boot.MapActionMenu.popup.gameObject.activeSelf, "the map action menu did not open");
+                Assert.Equal("16, 16", game.Boot.MapActionMenu.coordinates.text);
+                Assert.True(game.Boot.MapActionMenu.teleport.IsInteractable());
+                game.Boot.MapActionMenu.teleport.onClick.Invoke();
                 Assert.True(TestGame.Wait(() => player.Shard.Area == "town"), "map travel did not arrive");
                 Assert.True(Flat(player.transform.position, new Vector3(16f, 0f, 16f)) < 0.01f, $"arrived at {player.transform.position}");
                 Assert.False(MinimapController.Instance.IsFullMapOpen);
@@ -397,15 +386,14 @@ namespace SelroFen.Tests
             PlayerShardController player = StartInWorld(out TestGame game);
             using (game)
             {
-                Atlas atlas = BuildAtlas(game.Boot.GameplayHud);
                 ServerBootstrap server = ServerBootstrap.Instance;
                 string reason;
 
-                atlas.View.entry.onClick.Invoke();
-                atlas.View.regions[1].onClick.Invoke();
-                PickLandmark(atlas.View, "entry");
-                Assert.False(atlas.View.travel.IsInteractable());
-                Assert.Equal(LocalizationService.Get("atlas.compass_required"), atlas.View.notice.text);
+                game.Boot.WorldAtlas.entry.onClick.Invoke();
+                game.Boot.WorldAtlas.regions[1].onClick.Invoke();
+                PickLandmark(game.Boot.WorldAtlas, "entry");
+                Assert.False(game.Boot.WorldAtlas.travel.IsInteractable());
+                Assert.Equal(LocalizationService.Get("atlas.compass_required"), game.Boot.WorldAtlas.notice.text);
                 Assert.False(server.TryAtlasTravel(player, "forest", "entry", out reason));
                 Assert.Equal("atlas.compass_required", reason);
                 Assert.False(server.TryMapTravel(player, "forest", new Vector3(5f, 0f, 5f), out reason));

@@ -183,7 +183,6 @@ namespace SelroFen.Tests
         {
             using TestGame game = TestGame.Start();
             Transform hud = game.Boot.GameplayHud.transform;
-            BuildMapHud(hud);
             game.LogIn();
             PlayerShardController player = game.HostNewWorld("Map World");
             Scene town = player.gameObject.scene;
@@ -228,7 +227,6 @@ namespace SelroFen.Tests
         {
             using TestGame game = TestGame.Start();
             Transform hud = game.Boot.GameplayHud.transform;
-            BuildMapHud(hud);
             game.LogIn();
             PlayerShardController player = game.HostNewWorld("Guide Map World");
             GameObject guide = Place(player.gameObject.scene, "npc_guide", player.transform.position + Vector3.right, typeof(SelroFen.Missions.MissionNpcTarget));
@@ -281,31 +279,6 @@ namespace SelroFen.Tests
             Assert.Null(chosen);
             Assert.False(MinimapController.Instance.IsFullMapOpen);
             Assert.Equal(SelroFen.Inputs.GameInputProfile.Gameplay, SelroFen.Inputs.GameInputContext.Current);
-        }
-
-        /// <summary>The HUD's minimap corner and map panel, named as MinimapController finds them.</summary>
-        static void BuildMapHud(Transform hud)
-        {
-            Transform Make(Transform parent, string path)
-            {
-                foreach (string name in path.Split('/'))
-                {
-                    Transform child = parent.Find(name);
-                    if (child == null)
-                    {
-                        child = new GameObject(name, typeof(RectTransform)).transform;
-                        child.SetParent(parent, false);
-                    }
-                    parent = child;
-                }
-                return parent;
-            }
-            ((RectTransform)Make(hud, "MiniMap/MinimapImage")).sizeDelta = new Vector2(200f, 200f);
-            Make(hud, "MiniMap/Coords").gameObject.AddComponent<TextMeshProUGUI>();
-            foreach (string button in new[] { "MiniMap/PlusButton", "MiniMap/MinusButton", "MiniMap/MapButton", "Map/ZoomIn", "Map/ZoomOut", "Map/Buttons/Volver" })
-                Make(hud, button).gameObject.AddComponent<Button>();
-            ((RectTransform)Make(hud, "Map/Map")).sizeDelta = new Vector2(900f, 600f);
-            Make(hud, "Map/Coords").gameObject.AddComponent<TextMeshProUGUI>();
         }
 
         static GameObject Place(Scene scene, string name, Vector3 at, params Type[] components)
