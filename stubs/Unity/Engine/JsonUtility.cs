@@ -78,10 +78,11 @@ namespace UnityEngine
             Type element = ElementType(type);
             if (typeof(Object).IsAssignableFrom(element))
             {
-                bool inline = m_InlineAssets && typeof(ScriptableObject).IsAssignableFrom(element);
-                if (!inline) property.Ignored = true;
-                else if (element == type) property.Converter = AssetReference.Instance;
-                else property.ItemConverter = AssetReference.Instance;
+                JsonConverter converter = !m_InlineAssets ? null
+                    : typeof(ScriptableObject).IsAssignableFrom(element) ? AssetReference.Instance : ArtReference.Instance;
+                if (converter == null) property.Ignored = true;
+                else if (element == type) property.Converter = converter;
+                else property.ItemConverter = converter;
             }
             return property;
         }
@@ -103,6 +104,28 @@ namespace UnityEngine
             {
                 if (reader.TokenType == JsonToken.String) return Resources.Load((string)reader.Value, objectType);
                 return serializer.Deserialize(reader, objectType);
+            }
+
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// Art an asset names by a string is a blank placeholder of that name (or the prefab at that
+        /// Resources path); anything else in its place leaves the field empty.
+        /// </summary>
+        sealed class ArtReference : JsonConverter
+        {
+            internal static readonly ArtReference Instance = new ArtReference();
+
+            public override bool CanWrite => false;
+
+            public override bool CanConvert(Type objectType) => true;
+
+            public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+            {
+                if (reader.TokenType == JsonToken.String) return Placeholders.Get(objectType, (string)reader.Value);
+                reader.Skip();
+                return null;
             }
 
             public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => throw new NotSupportedException();

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
 
 namespace UnityEngine
@@ -12,8 +13,11 @@ namespace UnityEngine
     /// Assets are JSON files under Resources/ beside the program: one object of the asset's
     /// serialized fields by C# field name. Nested ScriptableObjects and [Serializable] classes are
     /// inline objects; "$type": "Full.Type.Name" picks a subclass (at the top level too); a string
-    /// in their place is another asset's Resources path, shared as a Unity reference is. Fields
-    /// holding art (GameObject, Component, Sprite, Material, ...) stay null.
+    /// in their place is another asset's Resources path, shared as a Unity reference is. A string
+    /// in a field holding art (GameObject, Sprite, Material, AudioClip, ...) names a blank
+    /// placeholder of that type, one per name (a model has a renderer, so it has bounds), or the
+    /// prefab at that Resources path where there is one. A prefab, loaded as a GameObject or one
+    /// of its components, is a UI object tree (see PrefabJson).
     /// </summary>
     public static class Resources
     {
@@ -28,8 +32,12 @@ namespace UnityEngine
             if (string.IsNullOrEmpty(path)) return null;
             string key = Normalize(path);
             Object asset = LoadKey(key, systemTypeInstance);
+            if (asset is GameObject prefab && typeof(Component).IsAssignableFrom(systemTypeInstance))
+                return prefab.GetComponent(systemTypeInstance);
             return asset != null && systemTypeInstance.IsInstanceOfType(asset) ? asset : null;
         }
+
+        internal static bool Exists(string path) => !string.IsNullOrEmpty(path) && File.Exists(Path.Combine(Root, Normalize(path) + ".json"));
 
         public static T[] LoadAll<T>(string path) where T : Object
         {
@@ -61,6 +69,7 @@ namespace UnityEngine
         internal static void ClearCache()
         {
             s_Cache.Clear();
+            Placeholders.Clear();
         }
 
         static string Normalize(string path) => path.Replace('\\', '/').Trim('/');
@@ -74,6 +83,8 @@ namespace UnityEngine
             }
             string file = Path.Combine(Root, key + ".json");
             if (!File.Exists(file)) return null;
+            if (requested == typeof(GameObject) || typeof(Component).IsAssignableFrom(requested))
+                return s_Cache[key] = PrefabJson.Read(File.ReadAllText(file), Path.GetFileName(key));
             ScriptableObject asset = AssetJson.Read(File.ReadAllText(file), requested, file);
             if (asset == null) return null;
             asset.name = Path.GetFileName(key);
@@ -147,6 +158,92 @@ namespace UnityEngine
         {
             assemblyName = null;
             typeName = serializedType.FullName;
+        }
+    }
+
+    /// <summary>
+    /// A prefab file: { "name", "components": [ { "$type": "Full.Type.Name", field: value, ... } ],
+    /// "children": [ the same, each with its "name" ] }. Every object has a RectTransform. A
+    /// component's plain fields are read as JsonUtility reads them; a string in a field holding an
+    /// object is the path of an object of the tree from the root ("" for the root), and the field
+    /// gets that object, or its component of the field's type.
+    /// </summary>
+    internal static class PrefabJson
+    {
+        static readonly TypeByNameBinder s_Types = new TypeByNameBinder();
+
+        internal static GameObject Read(string json, string name)
+        {
+            JObject data = JObject.Parse(json);
+            GameObject prefab = PlayerLoop.CreatePrefab((string)data["name"] ?? name);
+            prefab.AddComponent<RectTransform>();
+            List<(Component, JObject)> components = new List<(Component, JObject)>();
+            Build(prefab, data, components);
+            foreach ((Component component, JObject fields) in components)
+            {
+                JsonUtility.FromJsonOverwrite(fields.ToString(), component);
+                foreach (FieldInfo field in SerializationRules.SerializedFields(component.GetType()))
+                {
+                    if (fields[field.Name] is JValue { Type: JTokenType.String } path && typeof(Object).IsAssignableFrom(field.FieldType))
+                        field.SetValue(component, Find(prefab.transform, (string)path, field.FieldType));
+                }
+            }
+            return prefab;
+        }
+
+        static void Build(GameObject go, JObject data, List<(Component, JObject)> components)
+        {
+            foreach (JObject fields in data["components"] ?? new JArray())
+                components.Add((go.AddComponent(s_Types.BindToType(null, (string)fields["$type"])), fields));
+            foreach (JObject child in data["children"] ?? new JArray())
+            {
+                GameObject childObject = new GameObject((string)child["name"], typeof(RectTransform));
+                childObject.transform.SetParent(go.transform, false);
+                Build(childObject, child, components);
+            }
+        }
+
+        static Object Find(Transform root, string path, Type type)
+        {
+            Transform found = path.Length == 0 ? root : root.Find(path);
+            if (found == null) return null;
+            if (type == typeof(GameObject)) return found.gameObject;
+            return found.GetComponent(type);
+        }
+    }
+
+    /// <summary>Blank placeholders for art the content names and does not hold.</summary>
+    internal static class Placeholders
+    {
+        static readonly Dictionary<(Type, string), Object> s_Made = new Dictionary<(Type, string), Object>();
+
+        internal static Object Get(Type type, string name)
+        {
+            if ((type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type)) && Resources.Exists(name))
+                return Resources.Load(name, type);
+            if (s_Made.TryGetValue((type, name), out Object made) && made != null) return made;
+            made = Make(type, name);
+            if (made != null) made.name = name;
+            return s_Made[(type, name)] = made;
+        }
+
+        internal static void Clear() => s_Made.Clear();
+
+        static Object Make(Type type, string name)
+        {
+            if (type == typeof(Sprite))
+                return Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f), 100f);
+            if (type == typeof(Texture2D) || type == typeof(Texture)) return new Texture2D(4, 4, TextureFormat.RGBA32, false);
+            if (type == typeof(Material)) return new Material((Shader)null);
+            if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
+            {
+                // A model: a prefab with a renderer, so an instance has bounds on screen.
+                GameObject model = PlayerLoop.CreatePrefab(name);
+                model.AddComponent<MeshFilter>();
+                model.AddComponent<MeshRenderer>();
+                return type == typeof(GameObject) ? model : model.GetComponent(type) ?? model.AddComponent(type);
+            }
+            return type.IsAbstract ? null : (Object)Activator.CreateInstance(type, true);
         }
     }
 }
