@@ -71,10 +71,63 @@ namespace SelroFen.Host
         public WorldAtlasView WorldAtlas;
 
         // Combat, companion and travel (CombatAndTravelHud).
+        public TMP_Text TamerLevel;
+        public Button[] FeralisSlots;
+        public Slider[] FeralisSlotHealth;
+        public GameObject TargetPanel;
+        public TMP_Text TargetSpecies;
+        public TMP_Text TargetHealth;
+        public GameObject RespawnPanel;
+        public Button RespawnButton;
+        public LevelUpCelebration LevelUpBanner;
+        public GameObject TravelPrompt;
+        public CurrentShardHud ShardHud;
+        public SelroFen.Gameplay.ChannelSwitchService ChannelSwitch;
+        public Button[] ChannelButtons;
+        public GameObject LoadingScreen;
+        public TMP_Text LoadingStatus;
 
         // Items, missions and NPCs (ItemsAndNpcHud).
+        public InventoryPanelController Inventory;
+        public MenuShortcutBar MenuShortcutBar;
+        public GameObject TeamPanel;
+        public FeralisManagerView FeralisManager;
+        public Button OpenPrompt;
+        public Button TalkPrompt;
+        public GameObject NpcPanel;
+        public Button NpcNext;
+        public Button NpcClose;
+        public FeralisConverterPanel Converter;
+        public NpcChallengeView NpcChallenge;
+        public DomainArenaView DomainArena;
+        public MissionJournalView MissionJournal;
+        public GameObject MissionBanner;
+        public TMP_Text MissionTitle;
+        public TMP_Text MissionObjective;
+        public TMP_Text MissionProgress;
+        public ChestRewardTooltip ChestRewards;
 
         // Players together, progress and settings (PlayersAndSettingsHud).
+        public PlayerInteractionView PlayerInteraction;
+        public SocialView Social;
+        public SocialInvitationToast SocialToast;
+        public TamerSelectionView TamerSelection;
+        public MarketView Market;
+        public ProgressRewardsView Rewards;
+        public AchievementView Achievements;
+        // The chat ("GameplayHud/Chat"): the object holding its message lines, its input and send button.
+        public GameObject Chat;
+        public Transform ChatMessages;
+        public TMP_InputField ChatInput;
+        public Button ChatSend;
+        // On the canvas: the audio service (a root object), settings window, tutorial and glossary;
+        // the language picker is on the login panel.
+        public SelroFen.Audio.FeralisAudioService AudioService;
+        public SelroFen.Audio.FeralisAudioSettingsView Settings;
+        public FeralisGraphicsSettingsView GraphicsSettings;
+        public SelroFen.Localization.LanguageSelector LanguageSelector;
+        public TutorialCoordinator Tutorial;
+        public AdventureGlossaryView Glossary;
 
         // The local world menu ("LocalWorldMenu") and its fields.
         public LocalWorldMenuView WorldMenu;

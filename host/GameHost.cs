@@ -52,6 +52,7 @@ namespace SelroFen.Host
             WorldConfig shippedWorld = ReadShippedWorldConfig();
             SceneManager.SetBuildScenes(BuildScenes(shippedWorld));
             AreaScenes.Install(shippedWorld);
+            TutorialScene.Install();
 
             Assembly[] assemblies = GameAssemblies;
             PlayerLoop.RunRuntimeInitializeMethods(RuntimeInitializeLoadType.SubsystemRegistration, assemblies);

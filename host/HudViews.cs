@@ -40,6 +40,20 @@ namespace SelroFen.Host
             field.SetValue(view, array);
         }
 
+        /// <summary>
+        /// Shortens an array field of components to its first count entries, for a list the
+        /// prefab holds shorter, and removes the other entries' objects; call it from arrange.
+        /// </summary>
+        public static void Keep(Component view, string fieldName, int count)
+        {
+            FieldInfo field = view.GetType().GetField(fieldName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            Array array = (Array)field.GetValue(view);
+            Array kept = Array.CreateInstance(field.FieldType.GetElementType(), count);
+            Array.Copy(array, kept, count);
+            for (int i = count; i < array.Length; i++) UnityEngine.Object.DestroyImmediate(((Component)array.GetValue(i)).gameObject);
+            field.SetValue(view, kept);
+        }
+
         /// <summary>The object at a slash-separated path under root, made (as a UI object) where missing.</summary>
         public static Transform Path(Transform root, string path)
         {
@@ -63,6 +77,17 @@ namespace SelroFen.Host
             button.targetGraphic = go.GetComponent<Image>();
             Child(go.transform, "Label").AddComponent<TextMeshProUGUI>().text = label;
             return button;
+        }
+
+        /// <summary>A text field with its "Text" and "Placeholder", at path under root.</summary>
+        public static TMP_InputField Input(Transform root, string path)
+        {
+            Transform field = Path(root, path);
+            field.gameObject.AddComponent<Image>();
+            TMP_InputField input = field.gameObject.AddComponent<TMP_InputField>();
+            input.textComponent = Add<TextMeshProUGUI>(field, "Text");
+            input.placeholder = Add<TextMeshProUGUI>(field, "Placeholder");
+            return input;
         }
 
         static void Fill(object target, Transform parent)

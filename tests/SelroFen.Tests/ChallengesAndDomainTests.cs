@@ -49,6 +49,15 @@ namespace SelroFen.Tests
             return profile.rewards.gems;
         }
 
+        /// <summary>Logs in, hosts a local world and makes a new tamer's first choices.</summary>
+        static PlayerShardController EnterWorld(TestGame game, string worldName, bool allowGuests = false)
+        {
+            game.LogIn();
+            var player = game.HostNewWorld(worldName, allowGuests);
+            game.FirstVisit();
+            return player;
+        }
+
         /// <summary>An NPC of the town scene standing beside the player, holding its inspector-assigned challenge.</summary>
         static ChallengeNpc PlaceNpc(string id, ChallengeDefinition challenge, Vector3 position)
         {
@@ -68,14 +77,8 @@ namespace SelroFen.Tests
         {
             using TestGame game = TestGame.Start();
             SelroFen.Localization.LocalizationService.SetSpanish();
-            new GameObject("NpcInteraction", typeof(RectTransform)).transform.SetParent(game.Boot.GameplayHud.transform, false);
-            var view = TestViews.Build<NpcChallengeView>(game.Boot.Canvas.transform, v =>
-            {
-                v.puzzleBoard.tiles = Enumerable.Range(0, 12).Select(_ => TestViews.Build<PuzzleCellView>(v.puzzleBoard.transform)).ToArray();
-                v.rpsBoard.choices = v.rpsBoard.choices.Take(3).ToArray();
-            });
-            game.LogIn();
-            var player = game.HostNewWorld("Challenge World");
+            var view = game.Boot.NpcChallenge;
+            var player = EnterWorld(game, "Challenge World");
             Vector3 beside = player.transform.position + Vector3.right * 1.5f;
             long gems = Gems(player);
 
@@ -161,10 +164,8 @@ namespace SelroFen.Tests
         {
             using TestGame game = TestGame.Start();
             SelroFen.Localization.LocalizationService.SetSpanish();
-            new GameObject("NpcInteraction", typeof(RectTransform)).transform.SetParent(game.Boot.GameplayHud.transform, false);
-            var view = TestViews.Build<NpcChallengeView>(game.Boot.Canvas.transform);
-            game.LogIn();
-            var player = game.HostNewWorld("Challenge World");
+            var view = game.Boot.NpcChallenge;
+            var player = EnterWorld(game, "Challenge World");
             var memory = ScriptableObject.CreateInstance<MemoryChallengeDefinition>();
             memory.challengeId = "keeper-memory"; memory.pairs = 2; memory.turns = 4; memory.species = Species(10, 11);
             PlaceNpc("npc_keeper", memory, player.transform.position + Vector3.right * 1.5f);
@@ -332,12 +333,8 @@ namespace SelroFen.Tests
         {
             using TestGame game = TestGame.Start();
             SelroFen.Localization.LocalizationService.SetSpanish();
-            var view = TestViews.Build<DomainArenaView>(game.Boot.GameplayHud.transform, v => v.panel.AddComponent<CanvasGroup>());
-            game.LogIn();
-            var player = game.HostNewWorld("Arena World", allowGuests: true);
-            // The audience wears the catalog's outfits (art the test stands in for).
-            foreach (var character in Resources.Load<SelroFen.Visuals.TamerCatalog>(SelroFen.Visuals.TamerCatalog.ResourcePath).characters)
-                foreach (var outfit in character.outfits) outfit.prefab ??= PlayerLoop.CreatePrefab("Outfit_" + outfit.id);
+            var view = game.Boot.DomainArena;
+            var player = EnterWorld(game, "Arena World", allowGuests: true);
             var arena = PlaceArena(ArenaRules(), out var audience);
             Frames(30);
             Assert.True(view.entryPrompt.activeSelf);
@@ -389,9 +386,8 @@ namespace SelroFen.Tests
         {
             using TestGame game = TestGame.Start();
             SelroFen.Localization.LocalizationService.SetSpanish();
-            var view = TestViews.Build<DomainArenaView>(game.Boot.GameplayHud.transform, v => v.panel.AddComponent<CanvasGroup>());
-            game.LogIn();
-            var player = game.HostNewWorld("Queue World", allowGuests: true);
+            var view = game.Boot.DomainArena;
+            var player = EnterWorld(game, "Queue World", allowGuests: true);
             var arena = PlaceArena(ArenaRules(), out _);
             var rival = game.JoinSecondPlayer();
             Frames(30);

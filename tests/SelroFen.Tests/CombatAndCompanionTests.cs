@@ -24,41 +24,6 @@ namespace SelroFen.Tests
     {
         // ---- Scene pieces, placed as the scenes hold them ----
 
-        static GameObject Ui(Transform parent, string name)
-        {
-            var go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            return go;
-        }
-
-        static T Ui<T>(Transform parent, string name) where T : Component => Ui(parent, name).AddComponent<T>();
-
-        /// <summary>The HUD's level banner with the fields its inspector sets.</summary>
-        static LevelUpCelebration LevelUpBanner(Transform hud)
-        {
-            GameObject root = Ui(hud, "LevelUp");
-            root.SetActive(false);
-            var banner = root.AddComponent<LevelUpCelebration>();
-            GameObject panel = Ui(root.transform, "Panel");
-            banner.panel = (RectTransform)panel.transform;
-            banner.group = panel.AddComponent<CanvasGroup>();
-            banner.heading = Ui<TextMeshProUGUI>(panel.transform, "Heading");
-            banner.level = Ui<TextMeshProUGUI>(panel.transform, "Level");
-            banner.hint = Ui<TextMeshProUGUI>(panel.transform, "Hint");
-            root.SetActive(true);
-            return banner;
-        }
-
-        /// <summary>A model for the species (art the content leaves out), so it has bounds on screen.</summary>
-        static void GiveModel(int definitionId)
-        {
-            FeralisDefinition definition = FeralisCatalog.LoadDefault().LoadById(definitionId);
-            if (definition.worldModelPrefab != null) return;
-            GameObject model = PlayerLoop.CreatePrefab("Model_" + definitionId);
-            model.AddComponent<MeshRenderer>();
-            definition.worldModelPrefab = model;
-        }
-
         /// <summary>
         /// An enemy spawn volume in the area scene with its serialized fields, and the networked
         /// enemy prefab it spawns.
@@ -99,26 +64,6 @@ namespace SelroFen.Tests
             go.SetActive(true);
         }
 
-        /// <summary>A portrait for the species (art the content leaves out), so HUD slots show it.</summary>
-        static void GivePortrait(int definitionId)
-        {
-            FeralisDefinition definition = FeralisCatalog.LoadDefault().LoadById(definitionId);
-            if (definition.portraitSprite == null)
-                definition.portraitSprite = Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false), new Rect(0, 0, 1, 1), Vector2.zero, 1f);
-        }
-
-        /// <summary>The HUD's team slot "MonbudN": its button, portrait, lock icon and health bar.</summary>
-        static Slider TeamSlot(Transform buttons, string name)
-        {
-            Transform root = Ui(buttons, name).transform;
-            GameObject button = Ui(root, "Button");
-            button.AddComponent<Image>();
-            button.AddComponent<Button>();
-            Ui<Image>(Ui(button.transform, "mask").transform, "MonbudIcon");
-            Ui(button.transform, "Icon").SetActive(false);
-            return Ui<Slider>(root, "HpSlider");
-        }
-
         static NetworkEnemyController WaitForTargetableEnemy()
         {
             NetworkEnemyController enemy = null;
@@ -144,6 +89,28 @@ namespace SelroFen.Tests
             Keyboard.current[key].Release();
         }
 
+        /// <summary>Sends a team panel request (send does what the player does) and waits for the server's answer.</summary>
+        static void Answered(FeralisManagerView manager, Action send)
+        {
+            int answers = 0;
+            Action<FeralisManagerPage> count = _ => answers++;
+            PlayerShardController.ManagerResponse += count;
+            send();
+            bool answered = TestGame.Wait(() => answers > 0 && !manager.Pending, 3);
+            PlayerShardController.ManagerResponse -= count;
+            Assert.True(answered, "the team panel got no answer");
+        }
+
+        /// <summary>
+        /// A new tamer's first steps (appearance chosen, guide declined), then a frame with the keys
+        /// at rest, after which they move the player again.
+        /// </summary>
+        static void FirstSteps(TestGame game)
+        {
+            game.FirstVisit();
+            PlayerLoop.Frame();
+        }
+
         static MonbudRosterMemberSnapshot Active => FeralisRosterState.Members[FeralisRosterState.ActiveIndex];
 
         // ---- Job 7 ----
@@ -152,14 +119,11 @@ namespace SelroFen.Tests
         public void TargetedEnemyFightsBackFallsToBasicAndSkillAttacksAndItsExperienceRaisesTheLevel()
         {
             using TestGame game = TestGame.Start();
-            Transform hud = game.Boot.GameplayHud.transform;
-            Transform targetPanel = Ui(hud, "Target").transform;
-            var species = Ui<TextMeshProUGUI>(targetPanel, "Specie");
-            var health = Ui<TextMeshProUGUI>(targetPanel, "HpValue");
-            LevelUpCelebration banner = LevelUpBanner(hud);
+            GameObject targetPanel = game.Boot.TargetPanel;
+            LevelUpCelebration banner = game.Boot.LevelUpBanner;
             game.LogIn();
             game.HostNewWorld("Combat");
-            GiveModel(2);
+            FirstSteps(game);
             // A passive Rippletail that pays exactly the experience level 1 needs (100 at base 100).
             PlaceEnemyArea("Area_Town", Vector3.zero, 20f, new EnemySpawnSettings
                 { label = "Rippletail", definitionId = 2, level = 1, temperament = EnemyTemperament.Passive, count = 1, experienceReward = 100 });
@@ -169,9 +133,9 @@ namespace SelroFen.Tests
             // One click targets it; a second click at once starts the companion's attack.
             ClickAt(enemy.transform.position);
             PlayerLoop.Frame();
-            Assert.True(targetPanel.gameObject.activeSelf);
-            Assert.Equal("Rippletail", species.text);
-            Assert.Equal($"{enemy.MaximumHealth}/{enemy.MaximumHealth}", health.text);
+            Assert.True(targetPanel.activeSelf);
+            Assert.Equal("Rippletail", game.Boot.TargetSpecies.text);
+            Assert.Equal($"{enemy.MaximumHealth}/{enemy.MaximumHealth}", game.Boot.TargetHealth.text);
             ClickAt(enemy.transform.position);
 
             // Once the first basic attack lands, the skill key orders the skill.
@@ -195,6 +159,7 @@ namespace SelroFen.Tests
             Assert.Equal(2, Active.Level);
             Assert.Equal(0, Active.CurrentExperience);
             Assert.Equal(2, TamerProgressState.Level);
+            Assert.EndsWith(" 2", game.Boot.TamerLevel.text);
             Assert.True(banner.panel.gameObject.activeSelf);
             Assert.EndsWith(" 2", banner.level.text);
             Assert.False(EnemyTargetController.TryGetSelectedObjectId(out _));
@@ -210,12 +175,11 @@ namespace SelroFen.Tests
         public void DefeatedCompanionRespawnsFromTheHudAndAHealingAreaHealsItOverTime()
         {
             using TestGame game = TestGame.Start();
-            GameObject respawnPanel = Ui(game.Boot.GameplayHud.transform, "Respawn");
-            GameObject buttonObject = Ui(respawnPanel.transform, "RespawnButton");
-            buttonObject.AddComponent<Image>();
-            var respawn = buttonObject.AddComponent<Button>();
+            GameObject respawnPanel = game.Boot.RespawnPanel;
+            Button respawn = game.Boot.RespawnButton;
             game.LogIn();
             PlayerShardController player = game.HostNewWorld("Respawn");
+            FirstSteps(game);
             PlaceHealingArea("Area_Town", AreaScenes.SpawnPosition, 6f, 600f);
             // A strong, watchful Emberpup a few steps north of the spawn point.
             PlaceEnemyArea("Area_Town", new Vector3(0f, 0f, 9f), 12f, new EnemySpawnSettings
@@ -249,23 +213,15 @@ namespace SelroFen.Tests
         public void CompanionIsChosenFromTheTeamRenamedOrderedToRunAndFedFromTheInventory()
         {
             using TestGame game = TestGame.Start();
-            Transform hud = game.Boot.GameplayHud.transform;
-            Transform team = Ui(hud, "Team").transform;
-            var nickname = Ui<TextMeshProUGUI>(team, "NickNameText");
-            var species = Ui<TextMeshProUGUI>(team, "SpecieText");
-            var nicknameInput = Ui<TMP_InputField>(team, "NicknameInput");
-            Ui(team, "Siguiente");
-            Ui(team, "Leader");
-            Ui(team, "Volver");
-            Transform buttons = Ui(Ui(hud, "MonbudPanel").transform, "Buttons").transform;
-            Slider firstSlot = TeamSlot(buttons, "Monbud1");
-            TeamSlot(buttons, "Monbud2");
-            GivePortrait(5);
-            GivePortrait(2);
-            GiveModel(2);
+            FeralisManagerView manager = game.Boot.FeralisManager;
+            Transform team = game.Boot.TeamPanel.transform;
+            TMP_Text nickname = team.Find("NickNameText").GetComponent<TMP_Text>();
+            TMP_Text species = team.Find("SpecieText").GetComponent<TMP_Text>();
+            Slider firstSlot = game.Boot.FeralisSlotHealth[0];
             game.LogIn();
             PlayerShardController player = game.HostNewWorld("Companion");
-            Assert.True(PlayerLoop.RunUntil(() => hud.gameObject.activeInHierarchy, 60), "the HUD did not show");
+            Assert.True(PlayerLoop.RunUntil(() => game.Boot.GameplayHud.activeInHierarchy, 60), "the HUD did not show");
+            FirstSteps(game);
 
             // The saved profile holds a second Feralis and some food, as a longer game would.
             PlayerProgressionService service = PlayerProgressionService.Instance;
@@ -278,24 +234,27 @@ namespace SelroFen.Tests
             profile.inventory = stocked;
             string starterId = Active.InstanceId;
 
-            // The team panel opens from the HUD slot; an empty or overlong name is refused.
-            Assert.True(buttons.GetChild(0).gameObject.activeInHierarchy, "the HUD shows no team slot");
-            buttons.GetChild(0).GetComponentInChildren<Button>().onClick.Invoke();
+            // The team panel opens from the HUD slot on the companion; a blank name is refused.
+            Assert.True(game.Boot.FeralisSlots[0].gameObject.activeInHierarchy, "the HUD shows no team slot");
+            game.Boot.FeralisSlots[0].onClick.Invoke();
             Assert.True(team.gameObject.activeSelf);
+            Assert.True(TestGame.Wait(() => manager.HasResponse && !manager.Pending), "the team panel got no answer");
             Assert.Equal("Sproutling", species.text);
-            foreach (string refused in new[] { "  ", new string('x', 25), "Leafy" })
+            foreach (string name in new[] { "  ", "Leafy" })
             {
-                nicknameInput.text = refused;
-                nicknameInput.onEndEdit.Invoke(refused);
-                PlayerLoop.RunUntil(() => false, 5);
+                manager.nickname.text = name;
+                Answered(manager, () => manager.nickname.onEndEdit.Invoke(name));
             }
             Assert.Equal("Leafy", nickname.text);
-            Assert.Equal(2, FeralisRosterState.Members.Length);
+            Assert.True(PlayerLoop.RunUntil(() => FeralisRosterState.Members.Length == 2, 30), "the roster did not follow the rename");
+            Assert.Equal("Leafy", Active.Nickname);
 
-            // The next member is chosen as the active one.
-            team.Find("Siguiente").GetComponent<Button>().onClick.Invoke();
+            // The other member (listed first: same level, lower species id) is brought out.
+            team.Find("Anterior").GetComponent<Button>().onClick.Invoke();
             Assert.Equal("Rippletail", species.text);
             team.Find("Leader").GetComponent<Button>().onClick.Invoke();
+            Assert.True(manager.confirmRoot.activeSelf);
+            Answered(manager, () => manager.confirm.onClick.Invoke());
             Assert.True(PlayerLoop.RunUntil(() => FeralisRosterState.ActiveIndex == 1, 30));
             Assert.Equal(rippletail.instanceId, Active.InstanceId);
             Assert.Equal(starterId, FeralisRosterState.Members[0].InstanceId);

@@ -28,9 +28,9 @@ namespace SelroFen.Tests
         public void ChestOpensOnceByKeyAndShowsItsLoot()
         {
             using TestGame game = TestGame.Start();
-            GameObject prompt = AddOpenPrompt(game.Boot.GameplayHud);
-            ChestRewardTooltip tooltip = BuildChestTooltip(game.Boot.GameplayHud);
-            Transform chat = AddChat(game.Boot.GameplayHud);
+            GameObject prompt = game.Boot.OpenPrompt.gameObject;
+            ChestRewardTooltip tooltip = game.Boot.ChestRewards;
+            Transform chat = game.Boot.ChatMessages;
             PlayerShardController player = EnterWorld(game);
             Renderer look = PlaceChest("town_chest", new Vector3(0f, 0f, -2.5f),
                 ("healing_potion", 2, 100), ("berry_snack", 1, 50), ("portal_compass", 1, 25)).gameObject.AddComponent<MeshRenderer>();
@@ -163,10 +163,9 @@ namespace SelroFen.Tests
         [Fact]
         public void LootNoticeIsTakenOncePerReceiptAndAnEmptyChestIsShown()
         {
-            ResetGame();
-            var canvas = new GameObject("Canvas", typeof(RectTransform));
-            canvas.AddComponent<Canvas>();
-            ChestRewardTooltip tooltip = BuildChestTooltip(canvas);
+            using TestGame game = TestGame.Start();
+            EnterWorld(game);
+            ChestRewardTooltip tooltip = game.Boot.ChestRewards;
             int heard = 0;
             ChestLootNotifications.Received += _ => heard++;
             InventoryEntrySnapshot Entry(string id, long quantity) => new InventoryEntrySnapshot { ItemId = id, Quantity = quantity };
@@ -191,32 +190,34 @@ namespace SelroFen.Tests
         public void InventoryBrowsesSearchesUsesAndDiscards()
         {
             using TestGame game = TestGame.Start();
-            AddOpenPrompt(game.Boot.GameplayHud);
-            InventoryPanel inventory = BuildInventoryPanel(game.Boot.GameplayHud);
-            WorldAtlasView atlas = TestViews.Build<WorldAtlasView>(game.Boot.GameplayHud.transform);
+            InventoryPanelController inventory = game.Boot.Inventory;
             PlayerShardController player = EnterWorld(game);
             FillInventory(game);
             PlayerProgressionService service = PlayerProgressionService.Instance;
             Assert.True(service.TryGetProfile(player.Owner, out PlayerProgressProfile profile));
 
-            GameObject window = inventory.View.panel;
+            // The inventory shows from the start; I closes and opens it.
+            GameObject window = inventory.panel;
+            Assert.True(window.activeInHierarchy);
             Press(Key.I);
             Assert.False(window.activeSelf);
+            // In a window sized down to a viewport of two columns and one row, the rarest item
+            // is on a later page until the list is scrolled.
+            inventory.scroll.viewport.sizeDelta = new Vector2(230f, 100f);
             Press(Key.I);
             Assert.True(window.activeSelf);
-            // Two columns and one visible row: the rarest item is on a later page until the list is scrolled.
             Assert.DoesNotContain("portal_compass", Shown(inventory));
             Assert.Contains("lost_letter", Shown(inventory));
-            inventory.Scroll.content.anchoredPosition = new Vector2(0f, 200f);
-            inventory.Scroll.onValueChanged.Invoke(Vector2.zero);
+            inventory.scroll.content.anchoredPosition = new Vector2(0f, 200f);
+            inventory.scroll.onValueChanged.Invoke(Vector2.zero);
             Assert.Contains("portal_compass", Shown(inventory));
             Assert.DoesNotContain("lost_letter", Shown(inventory));
-            inventory.Quest.onClick.Invoke();
+            inventory.questTab.onClick.Invoke();
             Assert.Equal(new[] { "lost_letter" }, Shown(inventory));
-            inventory.All.onClick.Invoke();
-            inventory.Search.text = Item("berry_snack").LocalizedDisplayName.Substring(2, 5).ToUpperInvariant();
+            inventory.allTab.onClick.Invoke();
+            inventory.searchField.text = Item("berry_snack").LocalizedDisplayName.Substring(2, 5).ToUpperInvariant();
             Assert.Equal(new[] { "berry_snack" }, Shown(inventory));
-            inventory.Search.text = string.Empty;
+            inventory.searchField.text = string.Empty;
 
             // A healing potion heals the hurt companion and is used up.
             Assert.True(service.TryDamageActiveFeralis(player.Owner, 30, out _));
@@ -247,13 +248,13 @@ namespace SelroFen.Tests
             Assert.True(TestGame.Wait(() => Quantity("iron_ore") == 3), "the ore was not discarded");
 
             // The travel compass opens the atlas instead of being spent.
-            inventory.Scroll.content.anchoredPosition = new Vector2(0f, 200f);
-            inventory.Scroll.onValueChanged.Invoke(Vector2.zero);
+            inventory.scroll.content.anchoredPosition = new Vector2(0f, 200f);
+            inventory.scroll.onValueChanged.Invoke(Vector2.zero);
             ClickSlot(inventory, "portal_compass");
             use.onClick.Invoke();
             game.RunUntil(() => false, 20);
             Assert.False(menu.gameObject.activeSelf);
-            Assert.True(atlas.IsOpen, "the compass did not open the atlas");
+            Assert.True(game.Boot.WorldAtlas.IsOpen, "the compass did not open the atlas");
             Assert.Equal(1, Quantity("portal_compass"));
         }
 
@@ -261,7 +262,6 @@ namespace SelroFen.Tests
         public void EachItemEffectAppliesOnTheServer()
         {
             using TestGame game = TestGame.Start();
-            AddOpenPrompt(game.Boot.GameplayHud);
             PlayerShardController player = EnterWorld(game);
             FillInventory(game);
             PlayerProgressionService service = PlayerProgressionService.Instance;
@@ -416,6 +416,7 @@ namespace SelroFen.Tests
             game.LogIn();
             PlayerShardController player = game.HostNewWorld("Item World", allowGuests: true);
             Assert.True(TestGame.Wait(() => InventoryState.Revision >= 0 && !player.ServerPortalPending), "the inventory never arrived");
+            game.FirstVisit();
             return player;
         }
 
@@ -464,110 +465,12 @@ namespace SelroFen.Tests
             PlayerLoop.Frame();
         }
 
-        static T Child<T>(Transform parent, string name) where T : Component
-        {
-            var child = new GameObject(name, typeof(RectTransform));
-            child.transform.SetParent(parent, false);
-            return child.AddComponent<T>();
-        }
-
-        /// <summary>The HUD's "Interactions/Open" button that WorldItemInteractionController shows near an item.</summary>
-        static GameObject AddOpenPrompt(GameObject hud)
-        {
-            Button open = Child<Button>(Child<RectTransform>(hud.transform, "Interactions"), "Open");
-            open.gameObject.SetActive(false);
-            return open.gameObject;
-        }
-
-        /// <summary>The HUD's "Chat" box; ChatService finds it by name. Returns the messages' content.</summary>
-        static Transform AddChat(GameObject hud)
-        {
-            Transform chat = Child<RectTransform>(hud.transform, "Chat").transform;
-            Transform inputRow = Child<RectTransform>(chat, "ChatInput").transform;
-            TMP_InputField input = Child<TMP_InputField>(inputRow, "Input");
-            input.textComponent = Child<TextMeshProUGUI>(input.transform, "Text");
-            Child<Button>(inputRow, "Button");
-            ScrollRect messages = Child<ScrollRect>(chat, "Messages");
-            messages.content = Child<RectTransform>(messages.transform, "Content");
-            return messages.content;
-        }
-
-        static ChestRewardTooltip BuildChestTooltip(GameObject hud)
-        {
-            var root = new GameObject("ChestRewards", typeof(RectTransform));
-            root.SetActive(false);
-            root.transform.SetParent(hud.transform, false);
-            ChestRewardTooltip tooltip = root.AddComponent<ChestRewardTooltip>();
-            tooltip.panel = (RectTransform)Child<Image>(root.transform, "Panel").transform;
-            tooltip.panel.sizeDelta = new Vector2(320f, 300f);
-            tooltip.panelGroup = tooltip.panel.gameObject.AddComponent<CanvasGroup>();
-            tooltip.title = Child<TextMeshProUGUI>(tooltip.panel, "Title");
-            tooltip.emptyMessage = Child<TextMeshProUGUI>(tooltip.panel, "Empty");
-            tooltip.scroll = Child<ScrollRect>(tooltip.panel, "Scroll");
-            tooltip.scroll.content = Child<RectTransform>(tooltip.scroll.transform, "Content");
-            tooltip.rowTemplate = Child<RectTransform>(tooltip.scroll.content, "RowTemplate");
-            Transform visual = Child<CanvasGroup>(tooltip.rowTemplate, "Visual").transform;
-            Transform frame = Child<Image>(visual, "IconFrame").transform;
-            Child<Image>(frame, "Icon");
-            Child<TextMeshProUGUI>(frame, "Fallback");
-            Child<TextMeshProUGUI>(visual, "Name");
-            Child<TextMeshProUGUI>(visual, "Quantity");
-            root.SetActive(true);
-            return tooltip;
-        }
-
-        sealed class InventoryPanel
-        {
-            public InventoryPanelController View;
-            public Button All, Quest;
-            public TMP_InputField Search;
-            public ScrollRect Scroll;
-        }
-
-        /// <summary>The HUD's inventory with a viewport two slots wide and one slot high.</summary>
-        static InventoryPanel BuildInventoryPanel(GameObject hud)
-        {
-            var root = new GameObject("Inventory", typeof(RectTransform));
-            root.SetActive(false);
-            root.transform.SetParent(hud.transform, false);
-            InventoryPanelController view = root.AddComponent<InventoryPanelController>();
-            var panel = new InventoryPanel { View = view };
-            GameObject window = Child<Image>(root.transform, "Window").gameObject;
-            ((RectTransform)window.transform).sizeDelta = new Vector2(600f, 500f);
-            panel.Scroll = Child<ScrollRect>(window.transform, "Scroll");
-            panel.Scroll.viewport = Child<RectTransform>(panel.Scroll.transform, "Viewport");
-            panel.Scroll.viewport.sizeDelta = new Vector2(230f, 100f);
-            GridLayoutGroup grid = Child<GridLayoutGroup>(panel.Scroll.viewport, "Content");
-            grid.cellSize = new Vector2(90f, 90f);
-            grid.spacing = new Vector2(10f, 10f);
-            grid.padding = new RectOffset(10, 10, 10, 10);
-            panel.Scroll.content = (RectTransform)grid.transform;
-            InventorySlotView slot = Child<InventorySlotView>(grid.transform, "Slot");
-            slot.count = Child<TextMeshProUGUI>(slot.transform, "Count");
-            slot.icon = Child<Image>(slot.transform, "Icon");
-            panel.All = Child<Button>(window.transform, "AllTab");
-            panel.Quest = Child<Button>(window.transform, "QuestTab");
-            panel.Search = Child<TMP_InputField>(window.transform, "Search");
-            view.panel = window;
-            view.scroll = panel.Scroll;
-            view.template = slot;
-            view.catalog = Catalog();
-            view.allTab = panel.All;
-            view.consumableTab = Child<Button>(window.transform, "UsableTab");
-            view.questTab = panel.Quest;
-            view.feralisTab = Child<Button>(window.transform, "FeralisTab");
-            view.searchField = panel.Search;
-            view.detailName = Child<TextMeshProUGUI>(window.transform, "DetailName");
-            root.SetActive(true);
-            return panel;
-        }
-
-        static string[] Shown(InventoryPanel panel) => panel.Scroll.content.GetComponentsInChildren<InventorySlotView>()
+        static string[] Shown(InventoryPanelController inventory) => inventory.scroll.content.GetComponentsInChildren<InventorySlotView>()
             .Where(s => !string.IsNullOrEmpty(s.ItemId)).Select(s => s.ItemId).ToArray();
 
-        static void ClickSlot(InventoryPanel panel, string itemId)
+        static void ClickSlot(InventoryPanelController inventory, string itemId)
         {
-            InventorySlotView slot = panel.Scroll.content.GetComponentsInChildren<InventorySlotView>().First(s => s.ItemId == itemId);
+            InventorySlotView slot = inventory.scroll.content.GetComponentsInChildren<InventorySlotView>().First(s => s.ItemId == itemId);
             slot.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
         }
     }

@@ -16,51 +16,16 @@ namespace SelroFen.Tests
     /// <summary>Jobs 12 (missions), 13 (Feralis manager) and 14 (Feralis converter NPC).</summary>
     public sealed class MissionsAndFeralisManagerTests
     {
-        /// <summary>The HUD panels the scene holds under "GameplayHud" for these jobs.</summary>
-        sealed class Hud
-        {
-            public GameObject NpcPanel;
-            public Button Talk, Next;
-            public TMP_Text BannerTitle, BannerObjective, BannerProgress;
-            public MissionJournalView Journal;
-            public FeralisConverterPanel Converter;
-        }
-
-        /// <summary>Builds the HUD before logging in (as the boot scene holds it), then hosts a local world.</summary>
-        static TestGame StartWithHud(out Hud hud, Action<Transform> more = null)
+        /// <summary>Starts the game, logs in, hosts a local world and makes a new tamer's first choices, in English.</summary>
+        static TestGame StartInWorld()
         {
             TestGame game = TestGame.Start();
             LocalizationService.SetEnglish();
-            Transform root = game.Boot.GameplayHud.transform;
-            hud = new Hud();
-            hud.Converter = TestViews.Build<FeralisConverterPanel>(root, view => TestViews.FillArray(view, "rows", 4));
-            hud.NpcPanel = hud.Converter.gameObject;
-            hud.NpcPanel.name = "NpcInteraction";
-            Path(hud.NpcPanel.transform, "Normal/Chat/Text").gameObject.AddComponent<TextMeshProUGUI>();
-            hud.Next = NewButton(Path(hud.NpcPanel.transform, "Buttons/Next"));
-            NewButton(Path(hud.NpcPanel.transform, "Buttons/Close"));
-            hud.Talk = NewButton(Path(root, "Interactions/Talk"));
-            Transform banner = Path(root, "MissionSelected/MissionContent");
-            hud.BannerTitle = Path(banner, "TextContainer/Title").gameObject.AddComponent<TextMeshProUGUI>();
-            hud.BannerObjective = Path(banner, "TextContainer/Text").gameObject.AddComponent<TextMeshProUGUI>();
-            hud.BannerProgress = Path(banner, "Container/Progress/Text").gameObject.AddComponent<TextMeshProUGUI>();
-            hud.Journal = TestViews.Build<MissionJournalView>(root, view =>
-            {
-                view.gameObject.name = "Mission";
-                SerializedFields.Set(view, "art", ScriptableObject.CreateInstance<MissionJournalCatalog>());
-                foreach (string field in new[] { "rowTemplate", "objectiveTemplate" })
-                {
-                    Transform template = SerializedFields.Get<GameObject>(view, field).transform;
-                    foreach (string name in new[] { "Title", "Meta" }) Path(template, name).gameObject.AddComponent<TextMeshProUGUI>();
-                    Path(template, "Icon").gameObject.AddComponent<Image>();
-                    NewButton(template);
-                }
-            });
-            more?.Invoke(root);
             try
             {
                 game.LogIn();
                 game.HostNewWorld("Missions");
+                game.FirstVisit();
                 return game;
             }
             catch
@@ -73,7 +38,7 @@ namespace SelroFen.Tests
         [Fact]
         public void GuideMissionIsAcceptedVisitedAndTurnedInForItsRewardWithJournalAndHud()
         {
-            using TestGame game = StartWithHud(out Hud hud);
+            using TestGame game = StartInWorld();
             PlayerShardController player = PlayerShardController.LocalInstance;
             Scene town = player.gameObject.scene;
             PlaceNpc(town, "npc_guide", player.transform.position + Vector3.right);
@@ -81,15 +46,15 @@ namespace SelroFen.Tests
             MissionService missions = MissionService.Instance;
 
             // The guide offers its missions in catalog order: the Emberpups first, then the lookout.
-            TalkThrough(hud);
-            TalkThrough(hud);
+            TalkThrough(game.Boot);
+            TalkThrough(game.Boot);
             Assert.Equal(MissionState.Active, missions.GetClientMissionState("mission_defeat_emberpups"));
             Assert.Equal(MissionState.Active, missions.GetClientMissionState("mission_visit_lookout"));
             Assert.Equal("forest_lookout", missions.ClientMissions["mission_visit_lookout"].TargetId);
-            Assert.True(hud.BannerTitle.gameObject.activeInHierarchy);
-            Assert.Equal("Loose embers", hud.BannerTitle.text);
-            Assert.Equal("Defeat 2 Emberpups.", hud.BannerObjective.text);
-            Assert.Equal("0/2", hud.BannerProgress.text);
+            Assert.True(game.Boot.MissionTitle.gameObject.activeInHierarchy);
+            Assert.Equal("Loose embers", game.Boot.MissionTitle.text);
+            Assert.Equal("Defeat 2 Emberpups.", game.Boot.MissionObjective.text);
+            Assert.Equal("0/2", game.Boot.MissionProgress.text);
 
             Keyboard.current.wKey.Press();
             bool visited = TestGame.Wait(() => missions.ClientMissions["mission_visit_lookout"].ObjectiveIndex == 2, 5);
@@ -97,7 +62,7 @@ namespace SelroFen.Tests
             Assert.True(visited, "walking into the lookout did not count as the visit");
 
             long experience = TamerProgressState.CurrentExperience;
-            TalkThrough(hud);
+            TalkThrough(game.Boot);
             Assert.Equal(MissionState.Claimed, missions.GetClientMissionState("mission_visit_lookout"));
             Assert.Equal(experience + 60, TamerProgressState.CurrentExperience);
             Assert.Equal(MissionState.Active, missions.GetClientMissionState("mission_defeat_emberpups"));
@@ -105,16 +70,18 @@ namespace SelroFen.Tests
             Keyboard.current[Key.J].Press();
             PlayerLoop.Frame();
             Keyboard.current[Key.J].Release();
-            Assert.True(hud.Journal.gameObject.activeInHierarchy, "J did not open the journal");
+            Assert.True(game.Boot.MissionJournal.gameObject.activeInHierarchy, "J did not open the journal");
             GameObject row = GameObject.Find("Journal_mission_visit_lookout");
             Assert.NotNull(row);
             Assert.EndsWith("Completed", row.transform.Find("Meta").GetComponent<TMP_Text>().text);
+            // A mission without an icon of its own shows the journal art's fallback.
+            Assert.Equal("MissionIcon_Fallback", row.transform.Find("Icon").GetComponent<Image>().sprite?.name);
         }
 
         [Fact]
         public void NpcsGiveAndTakeOnlyTheirOwnMissionsAndOnlyTheCurrentObjectiveCounts()
         {
-            using TestGame game = StartWithHud(out Hud hud);
+            using TestGame game = StartInWorld();
             PlayerShardController player = PlayerShardController.LocalInstance;
             Scene town = player.gameObject.scene;
             Vector3 start = player.transform.position;
@@ -131,9 +98,9 @@ namespace SelroFen.Tests
             Keyboard.current.sKey.Press();
             TestGame.Wait(() => player.transform.position.z <= start.z + 0.5f, 5);
             Keyboard.current.sKey.Release();
-            TalkThrough(hud);
-            TalkThrough(hud);
-            TalkThrough(hud);
+            TalkThrough(game.Boot);
+            TalkThrough(game.Boot);
+            TalkThrough(game.Boot);
             Assert.Equal(1, missions.ClientMissions["mission_visit_lookout"].ObjectiveIndex);
 
             // The guide takes nothing unfinished.
@@ -171,19 +138,9 @@ namespace SelroFen.Tests
         [Fact]
         public void FeralisManagerPagesSearchesFavouritesSortsAndSummonsFromTheReserve()
         {
-            FeralisManagerView manager = null;
-            Button leader = null;
-            using TestGame game = StartWithHud(out Hud hud, root =>
-            {
-                manager = TestViews.Build<FeralisManagerView>(root, view =>
-                {
-                    view.gameObject.name = "Team";
-                    TestViews.FillArray(view, "rows", 4);
-                });
-                leader = NewButton(Path(manager.transform, "Leader"));
-                GameObject bar = Path(root, "MenuBar").gameObject;
-                bar.AddComponent<MenuShortcutBar>().feralisPanel = manager.gameObject;
-            });
+            using TestGame game = StartInWorld();
+            FeralisManagerView manager = game.Boot.FeralisManager;
+            Button leader = manager.transform.Find("Leader").GetComponent<Button>();
             PlayerShardController player = PlayerShardController.LocalInstance;
             // The save holds eleven Feralis in the reserve besides the starter in the team.
             Assert.True(SelroFen.Progression.PlayerProgressionService.Instance.TryGetProfile(player.Owner, out var profile));
@@ -195,9 +152,9 @@ namespace SelroFen.Tests
                 profile.feralisReserve.Add(animal);
             }
 
-            Keyboard.current[Key.C].Press();
-            PlayerLoop.Frame();
-            Keyboard.current[Key.C].Release();
+            // The inventory, shown from the start, is closed first: one menu opens at a time.
+            Press(Key.I);
+            Press(Key.C);
             Assert.True(manager.gameObject.activeInHierarchy, "C did not open the Feralis manager");
             Assert.True(TestGame.Wait(() => manager.HasResponse && !manager.Pending));
             // It opens on the page holding the companion: by level, the starter is on the second.
@@ -254,7 +211,7 @@ namespace SelroFen.Tests
         [Fact]
         public void ConverterNpcExchangesFeralisDataForANewFeralis()
         {
-            using TestGame game = StartWithHud(out Hud hud);
+            using TestGame game = StartInWorld();
             PlayerShardController player = PlayerShardController.LocalInstance;
             // A converter NPC with no exchange profile of its own offers the standard exchange.
             MissionNpcTarget npc = PlaceNpc(player.gameObject.scene, "npc_converter", player.transform.position + Vector3.right, typeof(FeralisConverterNpc));
@@ -270,8 +227,8 @@ namespace SelroFen.Tests
             PlayerLoop.RunUntil(() => false, 200);
 
             PlayerLoop.Frame();
-            hud.Talk.onClick.Invoke();
-            FeralisConverterPanel converter = hud.Converter;
+            game.Boot.TalkPrompt.onClick.Invoke();
+            FeralisConverterPanel converter = game.Boot.Converter;
             Assert.True(converter.IsConverterOpen);
             Assert.True(TestGame.Wait(() => converter.action.interactable, 3), "the exchange was not offered");
             Assert.Equal(new[] { "Emberpup", "Rippletail", "Pebbleback" }, converter.rows.Take(3).Select(r => r.title.text));
@@ -343,16 +300,16 @@ namespace SelroFen.Tests
         [Fact]
         public void DefeatsCountForTheCurrentDefeatAndFeralisTargetObjectives()
         {
-            using TestGame game = StartWithHud(out Hud hud);
+            using TestGame game = StartInWorld();
             PlayerShardController player = PlayerShardController.LocalInstance;
             Scene town = player.gameObject.scene;
             Vector3 start = player.transform.position;
             MissionNpcTarget guide = PlaceNpc(town, "npc_guide", start + Vector3.right);
             SerializedFields.Set(guide, "interactionRange", 30f);
             MissionService missions = MissionService.Instance;
-            TalkThrough(hud);
-            TalkThrough(hud);
-            TalkThrough(hud);
+            TalkThrough(game.Boot);
+            TalkThrough(game.Boot);
+            TalkThrough(game.Boot);
             Assert.Equal(MissionState.Active, missions.GetClientMissionState("mission_training_dummy"));
 
             Season(player);
@@ -367,8 +324,8 @@ namespace SelroFen.Tests
             Defeat();
             Assert.Equal(2, missions.ClientMissions["mission_training_dummy"].ObjectiveIndex);
 
-            TalkThrough(hud);
-            TalkThrough(hud);
+            TalkThrough(game.Boot);
+            TalkThrough(game.Boot);
             Assert.Equal(MissionState.Claimed, missions.GetClientMissionState("mission_defeat_emberpups"));
             Assert.Equal(MissionState.Claimed, missions.GetClientMissionState("mission_training_dummy"));
             long experience = TamerProgressState.CurrentExperience;
@@ -394,12 +351,6 @@ namespace SelroFen.Tests
         /// </summary>
         static void PlaceEnemies(Scene scene, Vector3 center, int species, int count, string targetId = null)
         {
-            var definition = FeralisCatalog.LoadDefault().LoadById(species);
-            if (definition.worldModelPrefab == null)
-            {
-                definition.worldModelPrefab = PlayerLoop.CreatePrefab("Model_" + species);
-                definition.worldModelPrefab.AddComponent<MeshRenderer>();
-            }
             GameObject prefab = PlayerLoop.CreatePrefab("NetworkEnemy");
             prefab.AddComponent<FishNet.Object.NetworkObject>();
             prefab.AddComponent<UnityEngine.AI.NavMeshAgent>();
@@ -445,13 +396,13 @@ namespace SelroFen.Tests
         // ---- Scene and HUD building ----
 
         /// <summary>Clicks Talk near an NPC, then Next until the dialogue ends with its mission action.</summary>
-        static void TalkThrough(Hud hud)
+        static void TalkThrough(BootObjects boot)
         {
             PlayerLoop.Frame();
-            hud.Talk.onClick.Invoke();
-            Assert.True(hud.NpcPanel.activeSelf, "the NPC dialogue did not open");
-            for (int i = 0; i < 20 && hud.NpcPanel.activeSelf; i++) hud.Next.onClick.Invoke();
-            Assert.False(hud.NpcPanel.activeSelf);
+            boot.TalkPrompt.onClick.Invoke();
+            Assert.True(boot.NpcPanel.activeSelf, "the NPC dialogue did not open");
+            for (int i = 0; i < 20 && boot.NpcPanel.activeSelf; i++) boot.NpcNext.onClick.Invoke();
+            Assert.False(boot.NpcPanel.activeSelf);
             PlayerLoop.Frame();
             PlayerLoop.Frame();
         }
@@ -482,29 +433,12 @@ namespace SelroFen.Tests
             go.SetActive(true);
         }
 
-        /// <summary>The transform at a slash-separated path under root, making the missing objects.</summary>
-        static Transform Path(Transform root, string path)
+        static void Press(Key key)
         {
-            foreach (string name in path.Split('/'))
-            {
-                Transform child = root.Find(name);
-                if (child == null)
-                {
-                    child = new GameObject(name).transform;
-                    child.SetParent(root, false);
-                }
-                root = child;
-            }
-            return root;
-        }
-
-        static Button NewButton(Transform at)
-        {
-            Image image = at.gameObject.AddComponent<Image>();
-            Path(at, "Label").gameObject.AddComponent<TextMeshProUGUI>();
-            Button button = at.gameObject.AddComponent<Button>();
-            button.targetGraphic = image;
-            return button;
+            Keyboard.current[key].Press();
+            PlayerLoop.Frame();
+            Keyboard.current[key].Release();
+            PlayerLoop.Frame();
         }
     }
 }

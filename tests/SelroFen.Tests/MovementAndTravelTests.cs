@@ -12,7 +12,6 @@ using SelroFen.Localization;
 using SelroFen.Networking;
 using SelroFen.Progression;
 using SelroFen.UI;
-using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
@@ -30,8 +29,6 @@ namespace SelroFen.Tests
         // The portals the area scenes hold: town_north in the town leads to forest_town in the
         // forest and back; each arrives 5 units in front of the other one.
         static readonly Vector3 TownPortal = new Vector3(0f, 0f, 6f), ForestPortal = new Vector3(10f, 0f, 0f);
-
-        GameObject _loading, _travelPrompt;
 
         public MovementAndTravelTests() { SceneManager.sceneLoaded += PlaceTravelObjects; }
 
@@ -67,32 +64,19 @@ namespace SelroFen.Tests
             return go;
         }
 
-        static GameObject Ui(Transform parent, string name)
-        {
-            GameObject go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            return go;
-        }
-
-        static TMP_Text Text(Transform parent, string name) => Ui(parent, name).AddComponent<TextMeshProUGUI>();
-
-        /// <summary>Starts the client with the boot scene's loading screen and travel prompt, logs in and hosts a world.</summary>
-        PlayerShardController StartInWorld(out TestGame game)
+        /// <summary>
+        /// Starts the client, logs in and hosts a world; waits until it plays with the loading screen
+        /// down, and takes a new tamer's first steps (appearance chosen, guide declined).
+        /// </summary>
+        static PlayerShardController StartInWorld(out TestGame game)
         {
             game = TestGame.Start();
-            Transform canvas = game.Boot.Canvas.transform;
-            _loading = Ui(canvas, "LoadingScreen");
-            Text(Ui(_loading.transform, "LoadingSlider").AddComponent<Slider>().transform, "Text");
-            Text(_loading.transform, "LoadingStatus");
-            _loading.SetActive(false);
-            _travelPrompt = Ui(Ui(game.Boot.GameplayHud.transform, "Interactions").transform, "Travel");
-            _travelPrompt.AddComponent<Image>();
-            _travelPrompt.AddComponent<Button>();
-            Text(Ui(_travelPrompt.transform, "Visual").transform, "Text");
-            _travelPrompt.SetActive(false);
             game.LogIn();
             game.HostNewWorld("Travel World");
             Assert.True(TestGame.Wait(Settled), "the world did not finish loading");
+            game.FirstVisit();
+            // Keys count again once they have been seen at rest after the panels closed.
+            Frames(2);
             return PlayerShardController.LocalInstance;
         }
 
@@ -153,7 +137,8 @@ namespace SelroFen.Tests
                 Assert.True(TestGame.Wait(() => Flat(player.transform.position, target) < 0.3f), "the click move did not arrive");
                 Frames(30);
                 Vector3 arrived = player.transform.position;
-                Assert.True(Flat(arrived, target) <= 0.21f, $"stopped at {arrived}");
+                // It stops within the click move's arrival distance (stopping distance 0.2, plus 0.05).
+                Assert.True(Flat(arrived, target) <= 0.25f, $"stopped at {arrived}");
                 Frames(30);
                 Assert.Equal(arrived, player.transform.position);
 
@@ -223,16 +208,16 @@ namespace SelroFen.Tests
             PlayerShardController player = StartInWorld(out TestGame game);
             using (game)
             {
-                Assert.False(_travelPrompt.activeSelf);
+                Assert.False(game.Boot.TravelPrompt.activeSelf);
                 ClickGround(TownPortal + new Vector3(0f, 0f, -2f));
-                Assert.True(TestGame.Wait(() => _travelPrompt.activeSelf), "the travel prompt did not show by the portal");
+                Assert.True(TestGame.Wait(() => game.Boot.TravelPrompt.activeSelf), "the travel prompt did not show by the portal");
 
                 Keyboard.current.eKey.Press();
                 bool loadingShown = false;
                 string status = null;
                 bool arrived = TestGame.Wait(() =>
                 {
-                    if (_loading.activeSelf) { loadingShown = true; status ??= _loading.GetComponentsInChildren<TMP_Text>().First(t => t.name == "LoadingStatus").text; }
+                    if (game.Boot.LoadingScreen.activeSelf) { loadingShown = true; status ??= game.Boot.LoadingStatus.text; }
                     return player.Shard.Area == "forest";
                 });
                 Keyboard.current.eKey.Release();
@@ -240,7 +225,7 @@ namespace SelroFen.Tests
                 Assert.True(loadingShown, "no loading screen during the load");
                 Assert.Equal(LocalizationService.Get("loading.travel"), status);
                 Assert.True(Flat(player.transform.position, ForestPortal + new Vector3(0f, 0f, 5f)) < 0.01f);
-                Assert.True(TestGame.Wait(() => !_loading.activeSelf), "the loading screen stayed up");
+                Assert.True(TestGame.Wait(() => !game.Boot.LoadingScreen.activeSelf), "the loading screen stayed up");
                 // The arrival is where the player now is: the forest explorer achievement is ready without leaving.
                 Assert.Equal("forest", Profile(player).worldArea);
                 Assert.Equal(1, PlayerProgressionService.Instance.AchievementRequest(player.Owner, AchievementAction.Browse, "", 0)
@@ -267,12 +252,12 @@ namespace SelroFen.Tests
                 player.RequestPortalTravel("town_north");
                 player.RequestAreaTransferServerRpc("forest", 0);
                 Frames(60);
-                Assert.False(_travelPrompt.activeSelf);
+                Assert.False(game.Boot.TravelPrompt.activeSelf);
                 Assert.Equal(new ShardId("town", 0), player.Shard);
 
                 // Beside the portal, a transfer to another channel or to an area no portal leads to is refused.
                 player.TryStartGuidedMovement(TownPortal + new Vector3(0f, 0f, -2f));
-                Assert.True(TestGame.Wait(() => _travelPrompt.activeSelf));
+                Assert.True(TestGame.Wait(() => game.Boot.TravelPrompt.activeSelf));
                 player.RequestAreaTransferServerRpc("forest", 1);
                 player.RequestAreaTransferServerRpc("dungeon", 0);
                 Frames(60);
@@ -283,15 +268,13 @@ namespace SelroFen.Tests
                 SerializedFields.Set(portal, "destinationPortalId", "forest_gate");
                 bool shown = false;
                 Keyboard.current.eKey.Press();
-                Assert.True(TestGame.Wait(() => (shown |= _loading.activeSelf) && !player.ServerPortalPending && !_loading.activeSelf));
+                Assert.True(TestGame.Wait(() => (shown |= game.Boot.LoadingScreen.activeSelf) && !player.ServerPortalPending && !game.Boot.LoadingScreen.activeSelf));
                 Keyboard.current.eKey.Release();
                 Assert.Equal(new ShardId("town", 0), player.Shard);
                 Assert.True(TestGame.Wait(() => !SceneManager.GetSceneByName("Area_Forest").isLoaded), "the forest stayed loaded");
 
-                // A local world has one channel: the request is dropped, and the server refuses another one.
-                ChannelSwitchService channels = new GameObject("ChannelSwitchService").AddComponent<ChannelSwitchService>();
-                channels.RegisterLocalPlayer(player);
-                channels.RequestChannel(1);
+                // A local world has one channel: the HUD's channel button is dropped, and the server refuses another one.
+                game.Boot.ChannelButtons[1].onClick.Invoke();
                 Assert.False(ServerBootstrap.Instance.TrySwitchChannel(player.Owner, 1));
                 Frames(5);
                 Assert.Equal(new ShardId("town", 0), player.Shard);
@@ -318,14 +301,16 @@ namespace SelroFen.Tests
                 .FirstOrDefault(p => p.Owner == client.Connection)) != null), "the player was not spawned");
             Assert.Equal(new ShardId("town", 0), player.Shard);
 
-            ChannelSwitchService channels = new GameObject("ChannelSwitchService").AddComponent<ChannelSwitchService>();
-            channels.RegisterLocalPlayer(player);
-            using (client.Act()) channels.RequestChannel(1);
+            // Objects start only on this process's own client, so the joining player's game is
+            // played here by the boot scene's channel service, registered as that client's start does.
+            game.Boot.ChannelSwitch.RegisterLocalPlayer(player);
+            using (client.Act()) game.Boot.ChannelButtons[1].onClick.Invoke();
             Frames(2);
             Assert.Equal(new ShardId("town", 1), player.Shard);
             Assert.Equal(1, game.Boot.ShardManager.GetPlayerCount(new ShardId("town", 1)));
             Assert.Equal(0, game.Boot.ShardManager.GetPlayerCount(new ShardId("town", 0)));
-            using (client.Act()) channels.RequestChannel(7);
+            // The town has channels 0 and 1: the third channel button is refused.
+            using (client.Act()) game.Boot.ChannelButtons[2].onClick.Invoke();
             Frames(2);
             Assert.Equal(new ShardId("town", 1), player.Shard);
         }

@@ -26,6 +26,7 @@ namespace SelroFen.Tests
             public TestGame.SecondPlayer Rival;
             public PlayerShardController Host => PlayerShardController.LocalInstance;
             public Transform Hud => Game.Boot.GameplayHud.transform;
+            public SelroFen.Host.BootObjects Boot => Game.Boot;
 
             public void Dispose()
             {
@@ -33,15 +34,11 @@ namespace SelroFen.Tests
             }
         }
 
-        static Together Start(Action<Transform> hud = null)
+        static Together Start()
         {
             var together = new Together();
             together.Game = TestGame.StartInLocalWorld(true);
-            // The tamers wear the catalog's outfits (art the test stands in for), so they can be clicked.
-            foreach (var character in Resources.Load<SelroFen.Visuals.TamerCatalog>(SelroFen.Visuals.TamerCatalog.ResourcePath).characters)
-                foreach (var outfit in character.outfits)
-                    if (outfit.prefab == null) (outfit.prefab = PlayerLoop.CreatePrefab("Outfit_" + outfit.id)).AddComponent<MeshRenderer>();
-            hud?.Invoke(together.Hud);
+            together.Game.FirstVisit();
             together.Rival = together.Game.JoinSecondPlayer();
             Frames(30);
             return together;
@@ -50,9 +47,6 @@ namespace SelroFen.Tests
         static void Frames(int count) => PlayerLoop.RunUntil(() => false, count);
         static bool Until(Func<bool> done, int frames = 600) => PlayerLoop.RunUntil(done, frames);
 
-        static PlayerInteractionView DuelView(Transform hud) =>
-            TestViews.Build<PlayerInteractionView>(hud, v => new GameObject("Name", typeof(RectTransform), typeof(TextMeshProUGUI)).transform.SetParent(v.nameplateTemplate.transform, false));
-
         static void Move(PlayerShardController player, Vector3 position) => player.GetComponent<NavMeshAgent>().Warp(position);
 
         // ---------- Job 17: duel another player ----------
@@ -60,8 +54,8 @@ namespace SelroFen.Tests
         [Fact]
         public void DuelFromInvitationThroughFightToResult()
         {
-            PlayerInteractionView view = null;
-            using Together t = Start(hud => view = DuelView(hud));
+            using Together t = Start();
+            PlayerInteractionView view = t.Boot.PlayerInteraction;
             PlayerShardController rival = t.Rival.Controller;
             PlayerProgressionService.Instance.TryGetProfile(t.Host.Owner, out PlayerProgressProfile profile);
             int savedHealth = profile.monbuds[0].currentHealth;
@@ -106,8 +100,8 @@ namespace SelroFen.Tests
         [Fact]
         public void DuelInvitationsAreAnsweredDeclinedCancelledOrExpire()
         {
-            PlayerInteractionView view = null;
-            using Together t = Start(hud => view = DuelView(hud));
+            using Together t = Start();
+            PlayerInteractionView view = t.Boot.PlayerInteraction;
             PlayerShardController rival = t.Rival.Controller;
             void RivalInvites() { using (t.Rival.Client.Act()) rival.RequestDuel(t.Host.NetworkObject.ObjectId); Until(() => t.Host.ClientDuel.Phase == PlayerDuelPhase.Incoming); }
 
@@ -164,8 +158,8 @@ namespace SelroFen.Tests
         [Fact]
         public void DuelNeedsReachAndSurrenderGivesTheWin()
         {
-            PlayerInteractionView view = null;
-            using Together t = Start(hud => view = DuelView(hud));
+            using Together t = Start();
+            PlayerInteractionView view = t.Boot.PlayerInteraction;
             PlayerShardController rival = t.Rival.Controller;
             Vector3 start = rival.transform.position;
 
@@ -204,15 +198,10 @@ namespace SelroFen.Tests
         [Fact]
         public void FriendsAndPartyThroughTheSocialView()
         {
-            SocialView social = null;
-            SocialInvitationToast toast = null;
-            TMP_InputField chat = null;
-            using Together t = Start(hud =>
-            {
-                chat = BuildChat(hud, out _);
-                social = TestViews.Build<SocialView>(hud, v => { v.tabs = v.tabs.Take(3).ToArray(); v.actions = v.actions.Take(4).ToArray(); });
-                toast = TestViews.Build<SocialInvitationToast>(hud, v => { ((RectTransform)v.transform).sizeDelta = new Vector2(400, 600); v.panel.sizeDelta = new Vector2(300, 100); });
-            });
+            using Together t = Start();
+            SocialView social = t.Boot.Social;
+            SocialInvitationToast toast = t.Boot.SocialToast;
+            TMP_InputField chat = t.Boot.ChatInput;
             PlayerProgressionService server = PlayerProgressionService.Instance;
             var rival = t.Rival.Controller.Owner;
             int rivalCode = server.SocialRequest(rival, SocialAction.Read, 0).SelfCode;
@@ -261,7 +250,7 @@ namespace SelroFen.Tests
             chat.onSubmit.Invoke(chat.text);
             Assert.Equal(SocialStatus.Done, server.SendSocialChat(rival, hostCode, false, "hey"));
             Frames(5);
-            Assert.Equal(new[] { "Tu > Rival: psst", "Rival > Tu: hey" }, ChatLines(t.Hud));
+            Assert.Equal(new[] { "Tu > Rival: psst", "Rival > Tu: hey" }, ChatLines(t));
 
             Assert.Equal(SocialStatus.Done, server.SocialRequest(rival, SocialAction.AcceptParty, hostCode).Status);
             social.entry.onClick.Invoke();
@@ -275,7 +264,7 @@ namespace SelroFen.Tests
             Assert.Equal(60, server.AwardEnemyExperience(t.Rival.Controller, t.Host.Shard, t.Host.transform.position, 100, 1, 1, out _, out _));
             Assert.Equal(before + 60, rivalProfile.monbuds[0].lifetimeExperience);
             Frames(2);
-            Assert.Contains(SelroFen.Localization.LocalizationService.Get("battle.experience", hostProfile.monbuds[0].nickname, 60L), ChatLines(t.Hud, hidden: true));
+            Assert.Contains(SelroFen.Localization.LocalizationService.Get("battle.experience", hostProfile.monbuds[0].nickname, 60L), ChatLines(t, hidden: true));
             Move(t.Rival.Controller, t.Host.transform.position + new Vector3(70, 0, 0));
             Frames(5);
             Assert.Equal(100, server.AwardEnemyExperience(t.Host, t.Host.Shard, t.Host.transform.position, 100, 1, 1, out _, out _));
@@ -289,19 +278,15 @@ namespace SelroFen.Tests
             chat.onSubmit.Invoke(chat.text);
             Assert.Equal(SocialStatus.Done, server.SendSocialChat(rival, 0, true, "hi from rival"));
             Frames(5);
-            Assert.Equal(new[] { "Tu > Party: hello party", "Rival > Party: hi from rival" }, ChatLines(t.Hud));
+            Assert.Equal(new[] { "Tu > Party: hello party", "Rival > Party: hi from rival" }, ChatLines(t));
         }
 
         [Fact]
         public void PartyInvitationIsDeclinedOrAcceptedAndLeftWithConfirmation()
         {
-            SocialView social = null;
-            SocialInvitationToast toast = null;
-            using Together t = Start(hud =>
-            {
-                social = TestViews.Build<SocialView>(hud, v => { v.tabs = v.tabs.Take(3).ToArray(); v.actions = v.actions.Take(4).ToArray(); });
-                toast = TestViews.Build<SocialInvitationToast>(hud, v => { ((RectTransform)v.transform).sizeDelta = new Vector2(400, 600); v.panel.sizeDelta = new Vector2(300, 100); });
-            });
+            using Together t = Start();
+            SocialView social = t.Boot.Social;
+            SocialInvitationToast toast = t.Boot.SocialToast;
             PlayerProgressionService server = PlayerProgressionService.Instance;
             var rival = t.Rival.Controller.Owner;
             Assert.True(Until(() => social.State.SelfCode > 0));
@@ -439,69 +424,60 @@ namespace SelroFen.Tests
 
         // ---------- Job 22: world chat and system messages ----------
 
-        static TMP_InputField BuildChat(Transform hud, out Button send)
-        {
-            Transform chat = UiChild(hud, "Chat");
-            UiChild(UiChild(chat, "Scroll", typeof(ScrollRect)), "Content");
-            Transform row = UiChild(chat, "ChatInput");
-            send = UiChild(row, "Button", typeof(Image), typeof(Button)).GetComponent<Button>();
-            TMP_InputField input = UiChild(row, "Input", typeof(Image), typeof(TMP_InputField)).GetComponent<TMP_InputField>();
-            input.textComponent = UiChild(input.transform, "Text", typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
-            return input;
-        }
-
-        static Transform UiChild(Transform parent, string name, params Type[] components)
-        {
-            var go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            foreach (Type type in components) go.AddComponent(type);
-            return go.transform;
-        }
-
         static string Label(Button button) => button.GetComponentInChildren<TMP_Text>(true).text;
 
-        static string[] ChatLines(Transform hud, bool hidden = false) => hud.GetComponentsInChildren<Transform>(true)
-            .Where(t => t.name == "ChatContent" && (hidden || t.gameObject.activeSelf))
-            .Select(t => t.GetComponentsInChildren<TMP_Text>(true).First(x => x.name == "Text").text).ToArray();
+        /// <summary>The chat's message lines (shown ones, or all with hidden), oldest first; the line template is not one.</summary>
+        static string[] ChatLines(Together t, bool hidden = false) => t.Boot.ChatMessages.Cast<Transform>().Skip(1)
+            .Where(line => hidden || line.gameObject.activeSelf)
+            .Select(line => line.Find("Text").GetComponent<TMP_Text>().text).ToArray();
 
         [Fact]
         public void WorldChatReachesTheOtherPlayerAndSystemMessagesReachBoth()
         {
-            TMP_InputField input = null;
-            Button send = null;
-            using Together t = Start(hud => input = BuildChat(hud, out send));
+            using Together t = Start();
+            TMP_InputField input = t.Boot.ChatInput;
+            Button send = t.Boot.ChatSend;
             var heard = new List<ChatDelivery>();
             t.Rival.Client.RegisterBroadcast<ChatDelivery>((delivery, _) => heard.Add(delivery));
             Frames(5);
-            Assert.Contains(LocalizationLine("chat.connected"), ChatLines(t.Hud));
+            // The greeting shows with the friend and party route bar in the chat (hidden on the
+            // all-messages tab), and the social window's 5 s poll refreshes its routes without a fault.
+            Assert.Contains(LocalizationLine("chat.connected"), ChatLines(t));
+            Assert.False(t.Boot.Chat.transform.Find("SocialRoute").gameObject.activeSelf);
+            string thrown = null;
+            Application.LogCallback log = (text, _, type) => thrown ??= type == LogType.Exception ? text : null;
+            Application.logMessageReceived += log;
+            Frames(6 * 60);
+            Application.logMessageReceived -= log;
+            Assert.Null(thrown);
 
             input.text = "  hello   world  ";
             send.onClick.Invoke();
             Assert.Equal("", input.text);
-            Assert.Equal("hello   world", ChatLines(t.Hud).Last());
+            Assert.Equal("hello   world", ChatLines(t).Last());
             Frames(2);
             Assert.Equal(new[] { "hello   world" }, heard.Select(d => d.Message));
             Assert.Equal(ChatMessageType.Shout, heard[0].Type);
 
             t.Rival.Client.Broadcast(new ChatRequest { Message = "hi tamer" });
             Frames(2);
-            Assert.Equal("hi tamer", ChatLines(t.Hud).Last());
+            Assert.Equal("hi tamer", ChatLines(t).Last());
             Assert.Single(heard);
 
             // An empty or blank message is not sent and the field keeps it.
-            int lines = ChatLines(t.Hud).Length;
+            int lines = ChatLines(t).Length;
             Frames(60);
             input.text = "   ";
             send.onClick.Invoke();
             input.onSubmit.Invoke(input.text);
             Frames(2);
-            Assert.Equal(lines, ChatLines(t.Hud).Length);
+            Assert.Equal(lines, ChatLines(t).Length);
             Assert.Single(heard);
             Assert.Equal("   ", input.text);
 
             ChatService.Instance.BroadcastSystemMessage("Server restarts soon");
             Frames(2);
-            Assert.Equal("Server restarts soon", ChatLines(t.Hud).Last());
+            Assert.Equal("Server restarts soon", ChatLines(t).Last());
             Assert.Equal(ChatMessageType.System, heard.Last().Type);
             Assert.Equal("Server restarts soon", heard.Last().Message);
         }
@@ -509,20 +485,20 @@ namespace SelroFen.Tests
         [Fact]
         public void ShoutsAreCleanedAndThrottled()
         {
-            using Together t = Start(hud => BuildChat(hud, out _));
-            int lines = ChatLines(t.Hud).Length;
+            using Together t = Start();
+            int lines = ChatLines(t).Length;
             // Control characters go, the text is cut to 180, and a second shout within half a
             // second is dropped.
             t.Rival.Client.Broadcast(new ChatRequest { Message = "a\tb\n" + new string('x', 300) });
             t.Rival.Client.Broadcast(new ChatRequest { Message = "too soon" });
             Frames(2);
-            string[] now = ChatLines(t.Hud);
+            string[] now = ChatLines(t);
             Assert.Equal(lines + 1, now.Length);
             Assert.Equal("ab" + new string('x', 178), now.Last());
             Frames(40);
             t.Rival.Client.Broadcast(new ChatRequest { Message = "later" });
             Frames(2);
-            Assert.Equal("later", ChatLines(t.Hud).Last());
+            Assert.Equal("later", ChatLines(t).Last());
         }
 
         static string LocalizationLine(string key) => SelroFen.Localization.LocalizationService.Get(key);

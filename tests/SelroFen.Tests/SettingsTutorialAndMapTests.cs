@@ -25,8 +25,8 @@ namespace SelroFen.Tests
         public void SettingsKeepVolumesAndTierAndLanguageRelabelsTheScreens()
         {
             using TestGame game = TestGame.Start();
-            Settings settings = BuildSettings(game);
-            LanguageSelector language = TestViews.Build<LanguageSelector>(game.Boot.LoginPanel.transform);
+            Settings settings = Boot(game);
+            LanguageSelector language = game.Boot.LanguageSelector;
             game.RunUntil(() => false, 3);
 
             // The start screen's settings button opens the window with the saved volumes.
@@ -75,7 +75,6 @@ namespace SelroFen.Tests
 
             // Reopening the game brings the volumes and the tier back.
             using TestGame again = game.Restart();
-            BuildSettings(again);
             again.RunUntil(() => false, 3);
             Assert.Equal(0.2f, FeralisAudioService.Instance.Volume(FeralisAudioBus.Music));
             Assert.Equal(0, FeralisGraphicsSettings.Instance.Tier);
@@ -88,92 +87,81 @@ namespace SelroFen.Tests
         public void TutorialInvitationStepsThroughItsChaptersAndTheGlossaryListsCreaturesAndItems()
         {
             using TestGame game = TestGame.Start();
-            Settings settings = BuildSettings(game);
-            TutorialCoordinator coordinator = TestViews.Build<TutorialCoordinator>(game.Boot.Canvas.transform);
-            AdventureGlossaryView glossary = TestViews.Build<AdventureGlossaryView>(game.Boot.Canvas.transform);
+            Settings settings = Boot(game);
+            TutorialCoordinator coordinator = game.Boot.Tutorial;
+            AdventureGlossaryView glossary = game.Boot.Glossary;
+            LocalizationService.SetEnglish();
+            game.LogIn();
+            game.HostNewWorld("Guide World");
+            TMP_Text title = SerializedFields.Get<TMP_Text>(coordinator, "title");
+
+            // The world's first minutes bring the invitation, once per account, after the tamer is chosen.
+            game.RunUntil(() => false, 60);
+            Assert.False(coordinator.IsOpen);
+            game.ChooseFirstTamer();
+            Assert.True(TestGame.Wait(() => coordinator.IsOpen), "no tutorial invitation");
+            Assert.Equal("YOUR ADVENTURE STARTS HERE", title.text);
+            SerializedFields.Get<Button>(coordinator, "primary").onClick.Invoke();
             TutorialSceneView guide = null;
-            void Fill(Scene scene, LoadSceneMode mode)
-            {
-                if (scene.name != TutorialCoordinator.SceneName) return;
-                var root = new GameObject("TutorialCanvas", typeof(RectTransform));
-                SceneManager.MoveGameObjectToScene(root, scene);
-                guide = TestViews.Build<TutorialSceneView>(root.transform, view =>
-                {
-                    SerializedFields.Set(view, "catalog", TutorialChapters());
-                    TestViews.FillArray(view, "cards", 2);
-                    TestViews.FillArray(view, "cardLabels", 2);
-                    TestViews.FillArray(view, "cardIcons", 2);
-                });
-            }
-            SceneManager.sceneLoaded += Fill;
-            try
-            {
-                LocalizationService.SetEnglish();
-                game.LogIn();
-                game.HostNewWorld("Guide World");
-                TMP_Text title = SerializedFields.Get<TMP_Text>(coordinator, "title");
+            Assert.True(TestGame.Wait(() => (guide = Guide()) != null));
+            Assert.Equal(SelroFen.Inputs.GameInputProfile.HelpPanel, SelroFen.Inputs.GameInputContext.Current);
+            TMP_Text progress = SerializedFields.Get<TMP_Text>(guide, "progress");
+            TMP_Text detail = SerializedFields.Get<TMP_Text>(guide, "detailTitle");
+            Button next = SerializedFields.Get<Button>(guide, "next");
+            Assert.Equal("01 / 05", progress.text);
+            Assert.Equal("Move", detail.text);
+            Assert.False(SerializedFields.Get<Button>(guide, "previous").interactable);
+            next.onClick.Invoke();
+            Assert.Equal("Talk", detail.text);
+            next.onClick.Invoke();
+            Assert.Equal("02 / 05", progress.text);
+            Assert.Equal("Your team", detail.text);
+            // Seven more cards to the last one, which finishes the guide.
+            for (int card = 0; card < 7; card++) next.onClick.Invoke();
+            Assert.Equal(("05 / 05", "Map"), (progress.text, detail.text));
+            Assert.Equal("Finish guide", SerializedFields.Get<TMP_Text>(guide, "nextLabel").text);
+            next.onClick.Invoke();
+            Assert.True(TestGame.Wait(() => !coordinator.IsOpen && !SceneManager.GetSceneByName(TutorialCoordinator.SceneName).isLoaded));
+            Assert.Equal(SelroFen.Inputs.GameInputProfile.Gameplay, SelroFen.Inputs.GameInputContext.Current);
+            game.RunUntil(() => false, 30);
+            Assert.False(coordinator.IsOpen);
 
-                // The world's first minutes bring the invitation, once per account.
-                Assert.True(TestGame.Wait(() => coordinator.IsOpen), "no tutorial invitation");
-                Assert.Equal("YOUR ADVENTURE STARTS HERE", title.text);
-                SerializedFields.Get<Button>(coordinator, "primary").onClick.Invoke();
-                Assert.True(TestGame.Wait(() => guide != null && SceneManager.GetSceneByName(TutorialCoordinator.SceneName).isLoaded));
-                Assert.Equal(SelroFen.Inputs.GameInputProfile.HelpPanel, SelroFen.Inputs.GameInputContext.Current);
-                TMP_Text progress = SerializedFields.Get<TMP_Text>(guide, "progress");
-                TMP_Text detail = SerializedFields.Get<TMP_Text>(guide, "detailTitle");
-                Button next = SerializedFields.Get<Button>(guide, "next");
-                Assert.Equal("01 / 02", progress.text);
-                Assert.Equal("Move", detail.text);
-                Assert.False(SerializedFields.Get<Button>(guide, "previous").interactable);
-                next.onClick.Invoke();
-                Assert.Equal("Talk", detail.text);
-                next.onClick.Invoke();
-                Assert.Equal("02 / 02", progress.text);
-                Assert.Equal("Feed", detail.text);
-                next.onClick.Invoke();
-                Assert.Equal("Finish guide", SerializedFields.Get<TMP_Text>(guide, "nextLabel").text);
-                next.onClick.Invoke();
-                Assert.True(TestGame.Wait(() => !coordinator.IsOpen && !SceneManager.GetSceneByName(TutorialCoordinator.SceneName).isLoaded));
-                Assert.Equal(SelroFen.Inputs.GameInputProfile.Gameplay, SelroFen.Inputs.GameInputContext.Current);
-                game.RunUntil(() => false, 30);
-                Assert.False(coordinator.IsOpen);
+            // Escape first closes the inventory the HUD shows from the start, then opens the
+            // settings; help leads to the glossary.
+            Assert.True(SelroFen.Inputs.GameInputContext.IsInventoryPanelOpen);
+            Press(Key.Escape);
+            Assert.False(SelroFen.Inputs.GameInputContext.IsInventoryPanelOpen);
+            Assert.False(settings.View.IsOpen);
+            Press(Key.Escape);
+            Assert.True(settings.View.IsOpen);
+            settings.View.helpTab.onClick.Invoke();
+            settings.View.glossaryButton.onClick.Invoke();
+            Assert.True(glossary.IsOpen);
+            Assert.False(settings.View.IsOpen);
+            SelroFen.Items.WorldItemCatalog items = Resources.Load<SelroFen.Items.WorldItemCatalog>("Items/WorldItemCatalog");
+            Assert.Equal(items.definitions.Length, glossary.VisibleCount);
+            Assert.Equal(items.definitions.Length + " entries", glossary.count.text);
+            Assert.Equal(glossary.rows[0].title.text, glossary.entryTitle.text);
 
-                // Escape opens the settings; help leads to the glossary.
-                Press(Key.Escape);
-                Assert.True(settings.View.IsOpen);
-                settings.View.helpTab.onClick.Invoke();
-                settings.View.glossaryButton.onClick.Invoke();
-                Assert.True(glossary.IsOpen);
-                Assert.False(settings.View.IsOpen);
-                SelroFen.Items.WorldItemCatalog items = Resources.Load<SelroFen.Items.WorldItemCatalog>("Items/WorldItemCatalog");
-                Assert.Equal(items.definitions.Length, glossary.VisibleCount);
-                Assert.Equal(items.definitions.Length + " entries", glossary.count.text);
-                Assert.Equal(glossary.rows[0].title.text, glossary.entryTitle.text);
-
-                glossary.feralisTab.onClick.Invoke();
-                Assert.Equal(8, glossary.VisibleCount);
-                Assert.Equal("Emberpup", glossary.rows[0].title.text);
-                Assert.Equal("Emberpup", glossary.entryTitle.text);
-                Assert.True(glossary.statsRoot.activeSelf);
-                glossary.category.onClick.Invoke();
-                Assert.Equal("Type: Normal", glossary.category.GetComponentInChildren<TMP_Text>(true).text);
-                Assert.Equal(7, glossary.VisibleCount);
-                glossary.category.onClick.Invoke();
-                Assert.Equal(1, glossary.VisibleCount);
-                Assert.Equal("feralis:6", glossary.SelectedKey);
-                glossary.category.onClick.Invoke();
-                glossary.search.text = "ripple";
-                game.RunUntil(() => false, 15);
-                Assert.Equal(1, glossary.VisibleCount);
-                Assert.Equal("feralis:2", glossary.SelectedKey);
-                glossary.close.onClick.Invoke();
-                Assert.False(glossary.IsOpen);
-                Assert.True(settings.View.IsOpen);
-            }
-            finally
-            {
-                SceneManager.sceneLoaded -= Fill;
-            }
+            glossary.feralisTab.onClick.Invoke();
+            Assert.Equal(8, glossary.VisibleCount);
+            Assert.Equal("Emberpup", glossary.rows[0].title.text);
+            Assert.Equal("Emberpup", glossary.entryTitle.text);
+            Assert.True(glossary.statsRoot.activeSelf);
+            glossary.category.onClick.Invoke();
+            Assert.Equal("Type: Normal", glossary.category.GetComponentInChildren<TMP_Text>(true).text);
+            Assert.Equal(7, glossary.VisibleCount);
+            glossary.category.onClick.Invoke();
+            Assert.Equal(1, glossary.VisibleCount);
+            Assert.Equal("feralis:6", glossary.SelectedKey);
+            glossary.category.onClick.Invoke();
+            glossary.search.text = "ripple";
+            game.RunUntil(() => false, 15);
+            Assert.Equal(1, glossary.VisibleCount);
+            Assert.Equal("feralis:2", glossary.SelectedKey);
+            glossary.close.onClick.Invoke();
+            Assert.False(glossary.IsOpen);
+            Assert.True(settings.View.IsOpen);
         }
 
         // ---- Job 27: minimap and map markers ----
@@ -185,6 +173,7 @@ namespace SelroFen.Tests
             Transform hud = game.Boot.GameplayHud.transform;
             game.LogIn();
             PlayerShardController player = game.HostNewWorld("Map World");
+            game.FirstVisit();
             Scene town = player.gameObject.scene;
             Transform minimap = hud.Find("MiniMap/MinimapImage/MinimapIconOverlay");
             Transform fullMap = hud.Find("Map/Map/FullMapIconOverlay");
@@ -229,6 +218,7 @@ namespace SelroFen.Tests
             Transform hud = game.Boot.GameplayHud.transform;
             game.LogIn();
             PlayerShardController player = game.HostNewWorld("Guide Map World");
+            game.FirstVisit();
             GameObject guide = Place(player.gameObject.scene, "npc_guide", player.transform.position + Vector3.right, typeof(SelroFen.Missions.MissionNpcTarget));
             Transform minimap = null;
             Image Marker(Transform overlay) => overlay.GetComponentsInChildren<Image>().FirstOrDefault(i => i.name == "MapIcon_npc_guide");
@@ -299,19 +289,13 @@ namespace SelroFen.Tests
         {
             using TestGame game = TestGame.Start();
             LocalizationService.SetEnglish();
-            TutorialCatalog catalog = TutorialChapters();
-            catalog.chapters = Enumerable.Range(1, 8).Select(i => new TutorialChapter
-            {
-                title = new TutorialCopy("Capitulo " + i, "Chapter " + i), summary = new TutorialCopy("", ""),
-                cards = catalog.chapters[0].cards
-            }).ToArray();
-            TutorialSceneView guide = TestViews.Build<TutorialSceneView>(game.Boot.Canvas.transform, view =>
-            {
-                SerializedFields.Set(view, "catalog", catalog);
-                TestViews.FillArray(view, "cards", 2);
-                TestViews.FillArray(view, "cardLabels", 2);
-                TestViews.FillArray(view, "cardIcons", 2);
-            });
+            game.RunUntil(() => false, 3);
+            // The start screen's settings lead to the help page and the tutorial.
+            game.Boot.Settings.loginButton.onClick.Invoke();
+            game.Boot.Settings.helpTab.onClick.Invoke();
+            game.Boot.Settings.tutorialButton.onClick.Invoke();
+            TutorialSceneView guide = null;
+            Assert.True(TestGame.Wait(() => (guide = Guide()) != null), "the tutorial scene shows no guide");
             T Field<T>(string name) => SerializedFields.Get<T>(guide, name);
             Button[] chapters = Field<Button[]>("chapters");
             TMP_Text page = Field<TMP_Text>("chapterPage"), progress = Field<TMP_Text>("progress");
@@ -320,19 +304,19 @@ namespace SelroFen.Tests
             Assert.False(Field<Button>("chapterPrevious").interactable);
             Field<Button>("chapterNext").onClick.Invoke();
             Assert.Equal("2 / 2", page.text);
-            Assert.Equal("07   Chapter 7", Field<TMP_Text[]>("chapterLabels")[0].text);
-            Assert.Equal(new[] { true, true, false, false, false, false }, chapters.Select(c => c.gameObject.activeSelf));
+            Assert.Equal("05   The world", Field<TMP_Text[]>("chapterLabels")[0].text);
+            Assert.Equal(new[] { true, false, false, false }, chapters.Select(c => c.gameObject.activeSelf));
             Assert.False(Field<Button>("chapterNext").interactable);
-            chapters[1].onClick.Invoke();
-            Assert.Equal("08 / 08", progress.text);
+            chapters[0].onClick.Invoke();
+            Assert.Equal("05 / 05", progress.text);
             Field<Button>("previous").onClick.Invoke();
-            Assert.Equal("07 / 08", progress.text);
-            Assert.Equal("Move", Field<TMP_Text>("detailTitle").text);
+            Assert.Equal("04 / 05", progress.text);
+            Assert.Equal("Pick up", Field<TMP_Text>("detailTitle").text);
             Field<Button[]>("cards")[1].onClick.Invoke();
             Field<Button>("previous").onClick.Invoke();
-            Assert.Equal("Move", Field<TMP_Text>("detailTitle").text);
-            guide.PreviewChapter(5, 1);
-            Assert.Equal(("06 / 08", "1 / 2", "Talk"), (progress.text, page.text, Field<TMP_Text>("detailTitle").text));
+            Assert.Equal("Pick up", Field<TMP_Text>("detailTitle").text);
+            guide.PreviewChapter(2, 1);
+            Assert.Equal(("03 / 05", "1 / 2", "Skills"), (progress.text, page.text, Field<TMP_Text>("detailTitle").text));
         }
 
         [Fact]
@@ -340,9 +324,10 @@ namespace SelroFen.Tests
         {
             using TestGame game = TestGame.Start();
             LocalizationService.SetEnglish();
-            TutorialCoordinator coordinator = TestViews.Build<TutorialCoordinator>(game.Boot.Canvas.transform);
+            TutorialCoordinator coordinator = game.Boot.Tutorial;
             game.LogIn();
             game.HostNewWorld("Invited World");
+            game.ChooseFirstTamer();
             Assert.True(TestGame.Wait(() => coordinator.IsOpen), "no tutorial invitation");
             Assert.Equal(1, PlayerPrefs.GetInt(TutorialCoordinator.PreferenceKey(SelroFen.Auth.AuthState.CurrentSession.AccountId)));
             Assert.NotEqual(TutorialCoordinator.PreferenceKey("tamer"), TutorialCoordinator.PreferenceKey("rival"));
@@ -401,19 +386,12 @@ namespace SelroFen.Tests
                 AdventureGlossaryData.Element(SelroFen.Feralis.FeralisElementType.Steel)));
         }
 
-        /// <summary>The tutorial catalog the tutorial scene's view holds: two chapters of two cards.</summary>
-        static TutorialCatalog TutorialChapters()
+        /// <summary>The guide the tutorial scene holds, once it has loaded.</summary>
+        static TutorialSceneView Guide()
         {
-            TutorialCard Card(string es, string en) => new TutorialCard { title = new TutorialCopy(es, en), body = new TutorialCopy(es + ".", en + "."), control = "W" };
-            TutorialCatalog catalog = ScriptableObject.CreateInstance<TutorialCatalog>();
-            catalog.chapters = new[]
-            {
-                new TutorialChapter { title = new TutorialCopy("Primeros pasos", "First steps"), summary = new TutorialCopy("", "Walk"), cards = new[] { Card("Moverse", "Move"), Card("Hablar", "Talk") } },
-                new TutorialChapter { title = new TutorialCopy("Tu Feralis", "Your Feralis"), summary = new TutorialCopy("", "Care"), cards = new[] { Card("Alimentar", "Feed"), Card("Curar", "Heal") } }
-            };
-            return catalog;
+            Scene scene = SceneManager.GetSceneByName(TutorialCoordinator.SceneName);
+            return scene.isLoaded ? scene.GetRootGameObjects().Select(root => root.GetComponentInChildren<TutorialSceneView>()).FirstOrDefault(view => view != null) : null;
         }
-
 
         static void Press(Key key)
         {
@@ -434,7 +412,7 @@ namespace SelroFen.Tests
             PlayerPrefs.SetInt(FeralisGraphicsSettings.FrameKey, 45);
             PlayerPrefs.SetInt(FeralisGraphicsSettings.SyncKey, 2);
             using TestGame game = first.Restart();
-            Settings settings = BuildSettings(game);
+            Settings settings = Boot(game);
             LocalizationService.SetEnglish();
             FeralisAudioService audio = FeralisAudioService.Instance;
             FeralisGraphicsSettings graphics = FeralisGraphicsSettings.Instance;
@@ -495,19 +473,7 @@ namespace SelroFen.Tests
             public FeralisGraphicsSettingsView Graphics;
         }
 
-        /// <summary>The audio service of the boot scene and the settings window with its graphics page, on the canvas.</summary>
-        static Settings BuildSettings(TestGame game)
-        {
-            new GameObject("FeralisAudio").AddComponent<FeralisAudioService>();
-            var settings = new Settings();
-            settings.View = TestViews.Build<FeralisAudioSettingsView>(game.Boot.Canvas.transform);
-            settings.Graphics = TestViews.Build<FeralisGraphicsSettingsView>(settings.View.graphicsPage.transform, view =>
-            {
-                TestViews.FillArray(view, "qualityButtons", 3);
-                TestViews.FillArray(view, "qualityMarkers", 3);
-                TestViews.FillArray(view, "frameButtons", 4);
-            });
-            return settings;
-        }
+        /// <summary>The settings window of the boot scene with its graphics page.</summary>
+        static Settings Boot(TestGame game) => new Settings { View = game.Boot.Settings, Graphics = game.Boot.GraphicsSettings };
     }
 }

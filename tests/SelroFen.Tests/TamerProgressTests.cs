@@ -37,12 +37,6 @@ namespace SelroFen.Tests
         static PlayerProgressProfile ServerProfile(PlayerShardController player) =>
             PlayerProgressionService.Instance.TryGetProfile(player.Owner, out PlayerProgressProfile profile) ? profile : null;
 
-        static T Hud<T>(TestGame game, Action<T> arrange = null) where T : MonoBehaviour
-        {
-            Assert.True(TestGame.Wait(() => game.Boot.GameplayHud.activeInHierarchy), "the gameplay HUD did not show");
-            return TestViews.Build(game.Boot.GameplayHud.transform, arrange);
-        }
-
         static void Settle(TestGame game, int frames = 40) => game.RunUntil(() => false, frames);
 
         [Fact]
@@ -54,29 +48,31 @@ namespace SelroFen.Tests
             npcObject.SetActive(false);
             npcObject.transform.position = player.transform.position + Vector3.right;
             SerializedFields.Set(npcObject.AddComponent<MissionNpcTarget>(), "npcId", "npc_trader");
-            MarketNpc trader = npcObject.AddComponent<MarketNpc>();
+            npcObject.AddComponent<MarketNpc>();
             SceneManager.MoveGameObjectToScene(npcObject, player.gameObject.scene);
             npcObject.SetActive(true);
+            game.FirstVisit();
             PlayerProgressProfile seller = ServerProfile(player);
             seller.rewards.gems = 50;
-            NotificationBadge sold = null;
-            MarketView view = Hud<MarketView>(game, v =>
-            {
-                v.tabs = v.tabs.Take(3).ToArray();
-                v.tabLabels = v.tabLabels.Take(3).ToArray();
-                sold = TestViews.Build<NotificationBadge>(v.tabs[1].transform);
-            });
+            MarketView view = game.Boot.Market;
+            NotificationBadge sold = view.tabs[1].GetComponentInChildren<NotificationBadge>(true);
             MarketSnapshot answer = default;
             float answeredAt = 0f;
             PlayerShardController.MarketResponse += s => { answer = s; answeredAt = Time.unscaledTime; };
             // Nothing in flight and the server's 0.3 s request cooldown over, as a player pausing between clicks.
             void Idle() => Assert.True(TestGame.Wait(() => view.tabs[0].interactable && Time.unscaledTime > answeredAt + 0.35f));
 
-            Assert.True(view.Open(trader));
+            // T beside the trader opens the market.
+            UnityEngine.InputSystem.Keyboard.current[UnityEngine.InputSystem.Key.T].Press();
+            PlayerLoop.Frame();
+            UnityEngine.InputSystem.Keyboard.current[UnityEngine.InputSystem.Key.T].Release();
+            Assert.True(TestGame.Wait(() => view.IsOpen), "T beside the trader did not open the market");
             Assert.True(TestGame.Wait(() => view.wallet.text.EndsWith(" 50")));
             Assert.Equal("", view.message.text);
             view.tabs[2].onClick.Invoke();
             Idle();
+            // The post tab opens asking for meat, an item the market trades.
+            Assert.Equal("Trozo de carne", view.wantLabel.text);
             view.wantPick.onClick.Invoke();
             view.rows.First(r => r.button.gameObject.activeSelf && r.give.text == "Bocado de bayas").button.onClick.Invoke();
             view.giveQuantity.text = "5";
@@ -145,8 +141,9 @@ namespace SelroFen.Tests
         public void RewardTrackViewClaimsAReachedLevelRewardOnceAndTheServerRefusesALockedOne()
         {
             using TestGame game = TestGame.StartInLocalWorld();
+            game.FirstVisit();
             PlayerShardController player = PlayerShardController.LocalInstance;
-            ProgressRewardsView view = Hud<ProgressRewardsView>(game);
+            ProgressRewardsView view = game.Boot.Rewards;
             RewardPageSnapshot answer = default;
             PlayerShardController.RewardsResponse += s => answer = s;
 
@@ -173,10 +170,15 @@ namespace SelroFen.Tests
         public void AchievementViewShowsProgressAndClaimsAReachedAchievement()
         {
             using TestGame game = TestGame.StartInLocalWorld();
+            game.FirstVisit();
             PlayerShardController player = PlayerShardController.LocalInstance;
-            AchievementView view = Hud<AchievementView>(game);
+            AchievementView view = game.Boot.Achievements;
 
-            view.Open();
+            // The reward track's achievements button leads there.
+            game.Boot.Rewards.entry.onClick.Invoke();
+            game.Boot.Rewards.achievements.onClick.Invoke();
+            Assert.True(view.window.activeSelf);
+            Assert.False(game.Boot.Rewards.window.activeSelf);
             Assert.True(TestGame.Wait(() => view.summary.text == "0 / 8 LOGROS"));
             Assert.Equal(("Amigo de Sproutling", "Listo para reclamar"), (view.rows[0].title.text, view.rows[0].status.text));
             Assert.Equal("1 / 2", view.rows[1].status.text);
@@ -196,13 +198,11 @@ namespace SelroFen.Tests
         public void TamerIsChosenCustomisedBoughtWithGemsAndSaved()
         {
             using TestGame game = TestGame.StartInLocalWorld();
-            foreach (TamerOutfit outfit in Resources.Load<TamerCatalog>(TamerCatalog.ResourcePath).characters.SelectMany(c => c.outfits))
-                outfit.prefab ??= PlayerLoop.CreatePrefab("Tamer_" + outfit.id);
             PlayerShardController player = PlayerShardController.LocalInstance;
-            TamerSelectionView view = Hud<TamerSelectionView>(game);
+            TamerSelectionView view = game.Boot.TamerSelection;
 
             // A tamer without a saved look is asked to choose one first.
-            Assert.True(TestGame.Wait(() => view.IsOpen && view.save.interactable));
+            Assert.True(TestGame.Wait(() => game.Boot.GameplayHud.activeInHierarchy && view.IsOpen && view.save.interactable));
             Assert.True(view.WaitingForInitialChoice);
             Settle(game);
             view.headgear.onClick.Invoke();
@@ -212,7 +212,8 @@ namespace SelroFen.Tests
             PlayerProgressProfile profile = ServerProfile(player);
             Assert.Equal(new TamerAppearance { configured = true, characterId = "tamer_scout", outfitId = "scout_field", hideHeadgear = true, expression = 50 }, profile.tamer);
             string Worn() => SerializedFields.Get<GameObject>(player.GetComponent<TamerAvatarView>(), "modelPrefab")?.name;
-            Assert.True(TestGame.Wait(() => Worn() == "Tamer_scout_field"));
+            Assert.True(TestGame.Wait(() => Worn() == "Outfit_scout_field"));
+            game.SkipGuide();
 
             // The warden costs 100 gems: refused without them, bought and worn with them.
             Settle(game);
@@ -233,20 +234,17 @@ namespace SelroFen.Tests
             view.save.onClick.Invoke();
             Assert.True(TestGame.Wait(() => !view.IsOpen));
             Assert.Equal(("tamer_warden", 50L), (profile.tamer.characterId, profile.rewards.gems));
-            Assert.True(TestGame.Wait(() => Worn() == "Tamer_warden_coat"));
+            Assert.True(TestGame.Wait(() => Worn() == "Outfit_warden_coat"));
         }
 
         [Fact]
         public void NotificationBadgesCountClaimableRewardsAndAchievements()
         {
             using TestGame game = TestGame.StartInLocalWorld();
-            NotificationBadge entry = null, achievements = null;
-            // The badge prefab is art; each button carries one as the HUD prefab holds it.
-            ProgressRewardsView view = Hud<ProgressRewardsView>(game, v =>
-            {
-                entry = TestViews.Build<NotificationBadge>(v.entry.transform);
-                achievements = TestViews.Build<NotificationBadge>(v.achievements.transform);
-            });
+            game.FirstVisit();
+            ProgressRewardsView view = game.Boot.Rewards;
+            NotificationBadge entry = view.entry.GetComponentInChildren<NotificationBadge>(true);
+            NotificationBadge achievements = view.achievements.GetComponentInChildren<NotificationBadge>(true);
 
             Assert.True(TestGame.Wait(() => entry.number.text == "3"));
             Assert.Equal((NotificationTopic.RewardsAndAchievements, 1f), (entry.topic, entry.visibility.alpha));
@@ -427,8 +425,6 @@ namespace SelroFen.Tests
         public void TamerAppearanceIsBoughtOnceWithEnoughGemsAndFollowsTheOutfit()
         {
             var catalog = Resources.Load<TamerCatalog>(TamerCatalog.ResourcePath);
-            foreach (TamerOutfit outfit in catalog.characters.SelectMany(c => c.outfits))
-                outfit.prefab ??= PlayerLoop.CreatePrefab("Tamer_" + outfit.id);
             var profile = Profile("tamer", 60);
             TamerAppearance Look(string character, string outfit, bool hide = false, byte smile = 0) =>
                 new TamerAppearance { configured = true, characterId = character, outfitId = outfit, hideHeadgear = hide, expression = smile };

@@ -88,6 +88,32 @@ namespace SelroFen.Tests
             return PlayerShardController.LocalInstance;
         }
 
+        /// <summary>Saves the first look the tamer choice offers; a new tamer must choose before playing.</summary>
+        public void ChooseFirstTamer()
+        {
+            SelroFen.UI.TamerSelectionView tamer = Boot.TamerSelection;
+            if (!Wait(() => Boot.GameplayHud.activeInHierarchy && tamer.IsOpen && tamer.save.interactable))
+                throw new InvalidOperationException("The tamer choice did not open.");
+            tamer.save.onClick.Invoke();
+            if (!Wait(() => !tamer.IsOpen))
+                throw new InvalidOperationException("The tamer choice was not saved.");
+        }
+
+        /// <summary>Answers the guide's first invitation with "Not now".</summary>
+        public void SkipGuide()
+        {
+            if (!Wait(() => Boot.Tutorial.IsOpen))
+                throw new InvalidOperationException("No tutorial invitation.");
+            SelroFen.Host.SerializedFields.Get<UnityEngine.UI.Button>(Boot.Tutorial, "secondary").onClick.Invoke();
+        }
+
+        /// <summary>A new tamer's first steps in a world: the look is chosen, then the guide's invitation is put off.</summary>
+        public void FirstVisit()
+        {
+            ChooseFirstTamer();
+            SkipGuide();
+        }
+
         /// <summary>
         /// Leaves the hosted world to the world menu (saving it) and hosts it again from its row, as a
         /// returning player does; waits until the world plays again with the loading screen down.
