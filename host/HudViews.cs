@@ -79,6 +79,14 @@ namespace SelroFen.Host
             return button;
         }
 
+        /// <summary>A blank placeholder sprite of that name, for art the prefab holds and the host does not.</summary>
+        public static Sprite Blank(string name)
+        {
+            Sprite sprite = Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f), 100f);
+            sprite.name = name;
+            return sprite;
+        }
+
         /// <summary>A text field with its "Text" and "Placeholder", at path under root.</summary>
         public static TMP_InputField Input(Transform root, string path)
         {

@@ -73,7 +73,7 @@ namespace SelroFen.Host
         /// "Team": the Feralis manager, with the names FeralisTeamPanelController binds on it (its
         /// nickname field is "NicknameInput" and its close button "Volver"), the companion's name
         /// and species, the step buttons and "Leader" to bring the selected Feralis out. A page
-        /// holds ten Feralis.
+        /// holds ten Feralis; a nickname holds at most 24 characters, as the server takes it.
         /// </summary>
         private static void BuildTeam(Transform hud, BootObjects boot)
         {
@@ -82,6 +82,7 @@ namespace SelroFen.Host
                 view.gameObject.name = "Team";
                 HudViews.FillArray(view, "rows", 10);
                 view.nickname.gameObject.name = "NicknameInput";
+                view.nickname.characterLimit = 24;
                 view.close.gameObject.name = "Volver";
                 HudViews.Add<TextMeshProUGUI>(view.transform, "NickNameText");
                 HudViews.Add<TextMeshProUGUI>(view.transform, "SpecieText");
@@ -184,7 +185,8 @@ namespace SelroFen.Host
         /// <summary>
         /// The challenge boards at the sizes the challenges deal: sixteen memory cards (eight
         /// pairs), sixteen puzzle tiles (the treasure grid) with four answer choices, and the three
-        /// rock-paper-scissors signs.
+        /// rock-paper-scissors signs; the boards' own art (a face-down tile, a beacon, the treasure,
+        /// the keeper's hidden sign) is blank placeholders.
         /// </summary>
         private static void BoardsAtFullSize(NpcChallengeView view)
         {
@@ -195,6 +197,10 @@ namespace SelroFen.Host
             HudViews.Keep(view.puzzleBoard, "choices", 4);
             HudViews.Keep(view.rpsBoard, "choices", 3);
             HudViews.Keep(view.rpsBoard, "choiceLabels", 3);
+            view.puzzleBoard.hidden = HudViews.Blank("Puzzle_Hidden");
+            view.puzzleBoard.beacon = HudViews.Blank("Puzzle_Beacon");
+            view.puzzleBoard.treasure = HudViews.Blank("Puzzle_Treasure");
+            view.rpsBoard.hidden = HudViews.Blank("Rps_Hidden");
         }
 
         /// <summary>

@@ -18,16 +18,6 @@ namespace SelroFen.Tests
     /// <summary>Issue 16, second part: NPC challenges (job 15) and the domain arena (job 16).</summary>
     public sealed class ChallengesAndDomainTests
     {
-        static Sprite Blank() => Sprite.Create(new Texture2D(2, 2, TextureFormat.RGBA32, false), new Rect(0, 0, 2, 2), Vector2.one * .5f, 100);
-
-        /// <summary>Species with ids and distinct portraits, as the challenge assets hold them.</summary>
-        static FeralisDefinition[] Species(params int[] ids) => ids.Select(id =>
-        {
-            var d = ScriptableObject.CreateInstance<FeralisDefinition>();
-            d.id = id; d.portraitSprite = Blank();
-            return d;
-        }).ToArray();
-
         static void Frames(int count) { for (int i = 0; i < count; i++) PlayerLoop.Frame(); }
 
         static void Click(Button button)
@@ -105,9 +95,8 @@ namespace SelroFen.Tests
                 npc.gameObject.SetActive(false);
             }
 
-            var puzzle = ScriptableObject.CreateInstance<PuzzleChallengeDefinition>();
-            puzzle.challengeId = "keeper-intruder"; puzzle.kind = PuzzleKind.Intruder; puzzle.rounds = 2; puzzle.gems = 20;
-            puzzle.species = Species(1, 2, 5, 9);
+            var puzzle = Resources.Load<PuzzleChallengeDefinition>("Challenges/PuzzleChallenge");
+            Assert.Equal(("keeper-intruder", PuzzleKind.Intruder, 2, 20L), (puzzle.challengeId, puzzle.kind, puzzle.rounds, puzzle.gems));
             Play(puzzle, claimed =>
             {
                 // The odd portrait out on the board is the intruder.
@@ -116,9 +105,8 @@ namespace SelroFen.Tests
                 Frames(60);
             });
 
-            var rps = ScriptableObject.CreateInstance<RpsChallengeDefinition>();
-            rps.challengeId = "keeper-signs"; rps.winsRequired = 1; rps.maximumRounds = 3;
-            rps.rock = Blank(); rps.paper = Blank(); rps.scissors = Blank();
+            var rps = Resources.Load<RpsChallengeDefinition>("Challenges/RpsChallenge");
+            Assert.Equal(("keeper-signs", 1, 3), (rps.challengeId, rps.winsRequired, rps.maximumRounds));
             Play(rps, claimed =>
             {
                 // Rock every time; a lost game is tried again from the result screen.
@@ -130,9 +118,8 @@ namespace SelroFen.Tests
                 }
             });
 
-            var memory = ScriptableObject.CreateInstance<MemoryChallengeDefinition>();
-            memory.challengeId = "keeper-memory"; memory.pairs = 2; memory.turns = 4; memory.mismatchSeconds = .6f;
-            memory.species = Species(10, 11);
+            var memory = Resources.Load<MemoryChallengeDefinition>("Challenges/MemoryChallenge");
+            Assert.Equal(("keeper-memory", 2, 4), (memory.challengeId, memory.pairs, memory.turns));
             Play(memory, claimed =>
             {
                 // Remembers every face seen and turns a known pair whenever it can.
@@ -166,8 +153,7 @@ namespace SelroFen.Tests
             SelroFen.Localization.LocalizationService.SetSpanish();
             var view = game.Boot.NpcChallenge;
             var player = EnterWorld(game, "Challenge World");
-            var memory = ScriptableObject.CreateInstance<MemoryChallengeDefinition>();
-            memory.challengeId = "keeper-memory"; memory.pairs = 2; memory.turns = 4; memory.species = Species(10, 11);
+            var memory = Resources.Load<MemoryChallengeDefinition>("Challenges/MemoryChallenge");
             PlaceNpc("npc_keeper", memory, player.transform.position + Vector3.right * 1.5f);
             Press(Key.T);
             Click(view.action);
@@ -280,7 +266,8 @@ namespace SelroFen.Tests
         static PuzzleChallengeDefinition Puzzle(PuzzleKind kind, int moves)
         {
             var puzzle = ScriptableObject.CreateInstance<PuzzleChallengeDefinition>();
-            puzzle.challengeId = "puzzle"; puzzle.kind = kind; puzzle.moves = moves; puzzle.species = Species(1, 2, 5, 9);
+            puzzle.challengeId = "puzzle"; puzzle.kind = kind; puzzle.moves = moves;
+            puzzle.species = new[] { 1, 2, 5, 9 }.Select(id => Resources.Load<FeralisDefinition>($"MonsterBases/Definitions/Feralis_{id:000}")).ToArray();
             return puzzle;
         }
 
@@ -320,13 +307,7 @@ namespace SelroFen.Tests
             return arena;
         }
 
-        static DomainDefinition ArenaRules()
-        {
-            var rules = ScriptableObject.CreateInstance<DomainDefinition>();
-            rules.rewardSeconds = 30; rules.intermissionSeconds = 20; rules.roundSeconds = 120; rules.minimumLevel = 1; rules.species = new[] { 2 };
-            rules.rewards = new[] { new DomainReward { spanishName = "Gemas", englishName = "Gems", gems = 10 } };
-            return rules;
-        }
+        static DomainDefinition ArenaRules() => Resources.Load<DomainDefinition>("Domains/TownDomain");
 
         [Fact]
         public void DomainArenaIsHeldFoughtRewardedAndLeft()
@@ -417,7 +398,8 @@ namespace SelroFen.Tests
         [Fact]
         public void DomainRewardsCycleWithAMultiplierAndPayOncePerRunAndStep()
         {
-            var rules = ArenaRules();
+            // A copy of the town's rules with a second reward; the shipped asset stays as it is.
+            var rules = UnityEngine.Object.Instantiate(ArenaRules());
             rules.rewards = new[] { rules.rewards[0], new DomainReward { spanishName = "Bayas", englishName = "Berries", items = new[] { new RewardItem {
                 item = Resources.Load<SelroFen.Items.WorldItemCatalog>(SelroFen.Items.WorldItemCatalog.ResourcePath).definitions.First(i => i.itemId == "berry_snack"), quantity = 3 } } } };
             Assert.Equal(new long[] { 1, 1, 2, 2, 3 }, Enumerable.Range(0, 5).Select(rules.Multiplier).ToArray());
