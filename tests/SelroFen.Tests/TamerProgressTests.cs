@@ -71,10 +71,8 @@ namespace SelroFen.Tests
             Assert.Equal("", view.message.text);
             view.tabs[2].onClick.Invoke();
             Idle();
-            // The post tab opens asking for meat, an item the market trades.
+            // The post tab opens asking for meat, an item the market trades; that offer is posted.
             Assert.Equal("Trozo de carne", view.wantLabel.text);
-            view.wantPick.onClick.Invoke();
-            view.rows.First(r => r.button.gameObject.activeSelf && r.give.text == "Bocado de bayas").button.onClick.Invoke();
             view.giveQuantity.text = "5";
             view.wantQuantity.text = "1";
             Idle();
@@ -90,7 +88,7 @@ namespace SelroFen.Tests
             // Another player pays the asking price and receives the escrowed gems.
             TestGame.SecondPlayer rival = game.JoinSecondPlayer();
             PlayerProgressProfile buyer = ServerProfile(rival.Controller);
-            buyer.inventory.stacks.Add(new InventoryStack { itemId = "berry_snack", quantity = 1 });
+            buyer.inventory.stacks.Add(new InventoryStack { itemId = "food_meat", quantity = 1 });
             // The second client's controller is not the local player, so its view cannot send; its
             // request reaches the server RPC as the client's would.
             MethodInfo send = typeof(PlayerShardController).GetMethod("MarketServerRpc", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -98,7 +96,7 @@ namespace SelroFen.Tests
                 send.Invoke(rival.Controller, new object[] { 1, "npc_trader", MarketAction.Buy, offer, "", 0L, "", 0L,
                     buyer.inventory.revision, buyer.rewards.revision, 0, false, "" });
             Assert.Equal(5, buyer.rewards.gems);
-            Assert.Equal(0, Count(buyer, "berry_snack"));
+            Assert.Equal(0, Count(buyer, "food_meat"));
 
             Assert.True(TestGame.Wait(() => view.rows[0].state.text == "Para recoger"));
             Assert.True(TestGame.Wait(() => sold.number.text == "1"), "the sold listing is not counted as claimable");
@@ -106,7 +104,7 @@ namespace SelroFen.Tests
             view.rows[0].button.onClick.Invoke();
             view.action.onClick.Invoke();
             view.confirm.onClick.Invoke();
-            Assert.True(TestGame.Wait(() => InventoryState.Entries.Any(e => e.ItemId == "berry_snack" && e.Quantity == 1)));
+            Assert.True(TestGame.Wait(() => InventoryState.Entries.Any(e => e.ItemId == "food_meat" && e.Quantity == 1)));
             Assert.True(TestGame.Wait(() => !view.rows[0].button.gameObject.activeSelf));
             Assert.True(TestGame.Wait(() => sold.number.text == "0"));
 
