@@ -323,21 +323,11 @@ namespace SelroFen.Host
             return go;
         }
 
-        private static Button NewButton(Transform parent, string name, string label)
-        {
-            GameObject go = NewChild(parent, name);
-            go.AddComponent<Image>();
-            Button button = go.AddComponent<Button>();
-            NewChild(go.transform, "Label").AddComponent<TextMeshProUGUI>().text = label;
-            return button;
-        }
+        private static Button NewButton(Transform parent, string name, string label) => HudViews.Button(parent, name, label);
 
         private static TMP_InputField NewInput(Transform parent, string name, string text)
         {
-            GameObject go = NewChild(parent, name);
-            go.AddComponent<Image>();
-            TMP_InputField input = go.AddComponent<TMP_InputField>();
-            input.textComponent = NewChild(go.transform, "Text").AddComponent<TextMeshProUGUI>();
+            TMP_InputField input = HudViews.Input(parent, name);
             input.SetTextWithoutNotify(text);
             return input;
         }

@@ -110,8 +110,8 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Art an asset names by a string is a blank placeholder of that name (or the prefab at that
-        /// Resources path); anything else in its place leaves the field empty.
+        /// Art an asset names by a string is a blank placeholder of that name; anything else in its
+        /// place leaves the field empty.
         /// </summary>
         sealed class ArtReference : JsonConverter
         {

@@ -15,8 +15,8 @@ namespace UnityEngine
     /// inline objects; "$type": "Full.Type.Name" picks a subclass (at the top level too); a string
     /// in their place is another asset's Resources path, shared as a Unity reference is. A string
     /// in a field holding art (GameObject, Sprite, Material, AudioClip, ...) names a blank
-    /// placeholder of that type, one per name (a model has a renderer, so it has bounds), or the
-    /// prefab at that Resources path where there is one. A prefab, loaded as a GameObject or one
+    /// placeholder of that type, one per name (a model has a renderer, so it has bounds). A
+    /// prefab, loaded as a GameObject or one
     /// of its components, is a UI object tree (see PrefabJson).
     /// </summary>
     public static class Resources
@@ -37,7 +37,6 @@ namespace UnityEngine
             return asset != null && systemTypeInstance.IsInstanceOfType(asset) ? asset : null;
         }
 
-        internal static bool Exists(string path) => !string.IsNullOrEmpty(path) && File.Exists(Path.Combine(Root, Normalize(path) + ".json"));
 
         public static T[] LoadAll<T>(string path) where T : Object
         {
@@ -219,8 +218,6 @@ namespace UnityEngine
 
         internal static Object Get(Type type, string name)
         {
-            if ((type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type)) && Resources.Exists(name))
-                return Resources.Load(name, type);
             if (s_Made.TryGetValue((type, name), out Object made) && made != null) return made;
             made = Make(type, name);
             if (made != null) made.name = name;
@@ -235,15 +232,15 @@ namespace UnityEngine
                 return Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f), 100f);
             if (type == typeof(Texture2D) || type == typeof(Texture)) return new Texture2D(4, 4, TextureFormat.RGBA32, false);
             if (type == typeof(Material)) return new Material((Shader)null);
-            if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
+            if (type == typeof(GameObject))
             {
                 // A model: a prefab with a renderer, so an instance has bounds on screen.
                 GameObject model = PlayerLoop.CreatePrefab(name);
                 model.AddComponent<MeshFilter>();
                 model.AddComponent<MeshRenderer>();
-                return type == typeof(GameObject) ? model : model.GetComponent(type) ?? model.AddComponent(type);
+                return model;
             }
-            return type.IsAbstract ? null : (Object)Activator.CreateInstance(type, true);
+            return type.IsAbstract || typeof(Component).IsAssignableFrom(type) ? null : (Object)Activator.CreateInstance(type, true);
         }
     }
 }
