@@ -31,6 +31,9 @@ namespace SelroFen.Host
         /// <summary>Rows of saved worlds the local world menu shows per page.</summary>
         public const int WorldRowCount = 3;
 
+        /// <summary>The LoginController's place in the project's script execution order.</summary>
+        public const int LoginOrder = 1000;
+
         /// <summary>
         /// Makes the boot scene the active scene and builds its objects in it. The world config
         /// is the one shipped in StreamingAssets (GameHost.ReadShippedWorldConfig); it gives the
@@ -39,6 +42,9 @@ namespace SelroFen.Host
         public static BootObjects Build(WorldConfig shippedWorld)
         {
             OpenBootScene();
+            // The project orders the login flow after the scene's other scripts, so the views
+            // on GameplayHud (saved active) wake with the scene before the LoginController hides it.
+            PlayerLoop.SetExecutionOrder(typeof(LoginController), LoginOrder);
 
             BootObjects boot = new BootObjects();
 

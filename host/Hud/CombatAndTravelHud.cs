@@ -123,6 +123,7 @@ namespace SelroFen.Host
             banner.heading = HudViews.Add<TextMeshProUGUI>(panel, "Heading");
             banner.level = HudViews.Add<TextMeshProUGUI>(panel, "Level");
             banner.hint = HudViews.Add<TextMeshProUGUI>(panel, "Hint");
+            banner.halo = (RectTransform)HudViews.Add<Image>(panel, "Halo").transform;
             boot.LevelUpBanner = banner;
         }
 
@@ -170,7 +171,8 @@ namespace SelroFen.Host
 
         /// <summary>
         /// "LoadingScreen" on the canvas (not in the HUD), as LoadingScreenController binds it: the
-        /// progress slider with its percentage "Text", the status and the tip. Hidden until a load.
+        /// progress slider with its percentage "Text", the status, the tip and the spinner. Hidden
+        /// until a load.
         /// </summary>
         private static void BuildLoadingScreen(Transform canvas, BootObjects boot)
         {
@@ -178,6 +180,8 @@ namespace SelroFen.Host
             HudViews.Add<TextMeshProUGUI>(HudViews.Add<Slider>(screen, "LoadingSlider").transform, "Text");
             boot.LoadingStatus = HudViews.Add<TextMeshProUGUI>(screen, "LoadingStatus");
             HudViews.Add<TextMeshProUGUI>(screen, "LoadingTip");
+            HudViews.Add<Image>(screen, "LoadingFrame");
+            HudViews.Add<Animation>(screen, "LoadingFrame");
             boot.LoadingScreen = screen.gameObject;
             boot.LoadingScreen.SetActive(false);
         }

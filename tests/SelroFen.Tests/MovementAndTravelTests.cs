@@ -12,6 +12,7 @@ using SelroFen.Localization;
 using SelroFen.Networking;
 using SelroFen.Progression;
 using SelroFen.UI;
+using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
@@ -208,6 +209,10 @@ namespace SelroFen.Tests
             PlayerShardController player = StartInWorld(out TestGame game);
             using (game)
             {
+                // The first entry shows the area and the local world in place of the channel.
+                Transform areaAndChannel = game.Boot.GameplayHud.transform.Find("MiniMap/AreaAndChannel");
+                Assert.Equal(LocalizationService.GetAreaName("town"), areaAndChannel.Find("AreaName").GetComponent<TMP_Text>().text);
+                Assert.Equal(LocalizationService.IsSpanish ? "Partida local" : "Local world", areaAndChannel.Find("ChannelText").GetComponent<TMP_Text>().text);
                 Assert.False(game.Boot.TravelPrompt.activeSelf);
                 ClickGround(TownPortal + new Vector3(0f, 0f, -2f));
                 Assert.True(TestGame.Wait(() => game.Boot.TravelPrompt.activeSelf), "the travel prompt did not show by the portal");

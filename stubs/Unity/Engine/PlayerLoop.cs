@@ -120,6 +120,15 @@ namespace UnityEngine
             return prefab;
         }
 
+        /// <summary>
+        /// Sets a script's execution order as the project's Script Execution Order settings do, where
+        /// the project orders a script that carries no DefaultExecutionOrder.
+        /// </summary>
+        public static void SetExecutionOrder(Type type, int order)
+        {
+            Lifecycle.Info(type).Order = order;
+        }
+
         /// <summary>Queues an action for the loop's thread; it runs at the start of the next frame.</summary>
         internal static void RunOnMainThread(Action action)
         {
