@@ -96,6 +96,7 @@ namespace SelroFen.Host
         public Button TalkPrompt;
         public GameObject NpcPanel;
         public Button NpcNext;
+        public Button NpcSkip;
         public Button NpcClose;
         public FeralisConverterPanel Converter;
         public NpcChallengeView NpcChallenge;

@@ -319,11 +319,18 @@ namespace SelroFen.Tests
             var arena = PlaceArena(ArenaRules(), out var audience);
             Frames(30);
             Assert.True(view.entryPrompt.activeSelf);
+            Assert.Equal("Zona de dominio", view.entryPrompt.GetComponentInChildren<TMPro.TMP_Text>().text);
             Assert.Equal(0, audience.VisibleCount);
 
             Press(Key.E);
             Assert.True(view.panel.activeSelf);
             Assert.Equal("Ocupar dominio", view.actionLabel.text);
+            // Hovering the third reward card previews that reward at its multiplier.
+            var card = view.rewardCards[2].GetComponent<DomainRewardCard>();
+            card.OnPointerEnter(null);
+            Frames(1);
+            Assert.Equal("Gemas x30", view.hint.text);
+            card.OnPointerExit(null);
             Click(view.action);
             Assert.Equal(DomainRole.Defender, player.ClientDomain.Role);
             Assert.Equal(arena.defender.position, player.transform.position);

@@ -217,6 +217,8 @@ namespace SelroFen.Tests
             Transform team = game.Boot.TeamPanel.transform;
             TMP_Text nickname = team.Find("NickNameText").GetComponent<TMP_Text>();
             TMP_Text species = team.Find("SpecieText").GetComponent<TMP_Text>();
+            TMP_Text health = team.Find("StatsPanel/Hp/Value").GetComponent<TMP_Text>();
+            TMP_Text level = team.Find("StatsPanel/Level&MunbudActive/LeveltText").GetComponent<TMP_Text>();
             Slider firstSlot = game.Boot.FeralisSlotHealth[0];
             game.LogIn();
             PlayerShardController player = game.HostNewWorld("Companion");
@@ -240,6 +242,8 @@ namespace SelroFen.Tests
             Assert.True(team.gameObject.activeSelf);
             Assert.True(TestGame.Wait(() => manager.HasResponse && !manager.Pending), "the team panel got no answer");
             Assert.Equal("Sproutling", species.text);
+            Assert.Equal($"{Active.CurrentHealth}/{Active.MaximumHealth}", health.text);
+            Assert.Equal($"{SelroFen.Localization.LocalizationService.Get("common.level_short")} {Active.Level}", level.text);
             foreach (string name in new[] { "  ", "Leafy" })
             {
                 manager.nickname.text = name;
@@ -252,6 +256,7 @@ namespace SelroFen.Tests
             // The other member (listed first: same level, lower species id) is brought out.
             team.Find("Anterior").GetComponent<Button>().onClick.Invoke();
             Assert.Equal("Rippletail", species.text);
+            Assert.Equal($"{rippletail.currentHealth}/{rippletail.currentHealth}", health.text);
             team.Find("Leader").GetComponent<Button>().onClick.Invoke();
             Assert.True(manager.confirmRoot.activeSelf);
             Answered(manager, () => manager.confirm.onClick.Invoke());
@@ -277,10 +282,28 @@ namespace SelroFen.Tests
             Assert.True(firstSlot.value < 1f);
             player.RequestInventoryAction("berry_snack", 1, profile.inventory.revision, true);
             Assert.True(player.HasReservedFood("berry_snack"));
+            // While it eats, the offered food lies beside it, whole and then bitten.
+            Transform food = null;
+            Assert.True(PlayerLoop.RunUntil(() => (food = player.transform.Find("OfferedFeralisFood")) != null && food.GetChild(0).gameObject.activeSelf, 60), "no food shown when offered");
+            Assert.True(PlayerLoop.RunUntil(() => food != null && food.GetChild(1).gameObject.activeSelf
+                && Vector3.Distance(food.position, companion.PresentationTransform.position) < 1.5f, 60 * 20), "the food was not shown bitten beside the eating companion");
             Assert.True(PlayerLoop.RunUntil(() => Active.CurrentHealth > hurt, 60 * 20), "the companion did not eat");
             Assert.Equal(hurt + 20, Active.CurrentHealth);
             Assert.Equal(1, profile.inventory.stacks.Single(stack => stack.itemId == "berry_snack").quantity);
             Assert.Equal(Active.CurrentHealth / (float)Active.MaximumHealth, firstSlot.value, 3);
+
+            // Hurt again, it is fed the last snack from the team panel's Items tab.
+            Assert.True(service.TryDamageActiveFeralis(player.Owner, 30, out _));
+            PlayerLoop.RunUntil(() => false, 5);
+            hurt = Active.CurrentHealth;
+            game.Boot.FeralisSlots[0].onClick.Invoke();
+            Assert.True(TestGame.Wait(() => manager.HasResponse && !manager.Pending), "the team panel got no answer");
+            manager.tabs[3].onClick.Invoke();
+            Assert.Equal(SelroFen.Localization.LocalizationService.Select("Alimentar", "Feed"), manager.itemUseLabel.text);
+            Answered(manager, () => manager.itemUse.onClick.Invoke());
+            Assert.False(team.gameObject.activeSelf);
+            Assert.True(PlayerLoop.RunUntil(() => Active.CurrentHealth > hurt, 60 * 20), "the companion did not eat from the team panel");
+            Assert.DoesNotContain(profile.inventory.stacks, stack => stack.itemId == "berry_snack");
         }
     
         // ---- The rules the jobs rest on ----

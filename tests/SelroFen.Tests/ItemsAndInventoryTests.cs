@@ -202,10 +202,14 @@ namespace SelroFen.Tests
             Press(Key.I);
             Assert.False(window.activeSelf);
             // In a window sized down to a viewport of two columns and one row, the rarest item
-            // is on a later page until the list is scrolled.
+            // comes first; ordered lowest rarity first, it is on a later page until the list is
+            // scrolled.
             inventory.scroll.viewport.sizeDelta = new Vector2(230f, 100f);
             Press(Key.I);
             Assert.True(window.activeSelf);
+            Assert.Contains("portal_compass", Shown(inventory));
+            Assert.DoesNotContain("lost_letter", Shown(inventory));
+            inventory.rarityOrder.value = 1;
             Assert.DoesNotContain("portal_compass", Shown(inventory));
             Assert.Contains("lost_letter", Shown(inventory));
             inventory.scroll.content.anchoredPosition = new Vector2(0f, 200f);

@@ -45,9 +45,15 @@ namespace SelroFen.Tests
             PlaceLocation(town, "forest_lookout", player.transform.position + new Vector3(0f, 0f, 3f));
             MissionService missions = MissionService.Instance;
 
-            // The guide offers its missions in catalog order: the Emberpups first, then the lookout.
+            // The guide offers its missions in catalog order: the Emberpups first, then the lookout
+            // (its dialogue skipped: Skip ends it and the mission is taken all the same).
             TalkThrough(game.Boot);
-            TalkThrough(game.Boot);
+            PlayerLoop.Frame();
+            game.Boot.TalkPrompt.onClick.Invoke();
+            Assert.True(game.Boot.NpcPanel.activeSelf, "the NPC dialogue did not open");
+            game.Boot.NpcSkip.onClick.Invoke();
+            Assert.False(game.Boot.NpcPanel.activeSelf, "Skip did not end the dialogue");
+            PlayerLoop.Frame();
             Assert.Equal(MissionState.Active, missions.GetClientMissionState("mission_defeat_emberpups"));
             Assert.Equal(MissionState.Active, missions.GetClientMissionState("mission_visit_lookout"));
             Assert.Equal("forest_lookout", missions.ClientMissions["mission_visit_lookout"].TargetId);

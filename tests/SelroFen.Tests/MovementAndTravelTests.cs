@@ -135,6 +135,11 @@ namespace SelroFen.Tests
 
                 Vector3 target = player.transform.position + new Vector3(3f, 0f, 2f);
                 ClickGround(target);
+                // The click leaves a marker at the destination, and the player's indicator stands at its feet.
+                var marker = UnityEngine.Object.FindAnyObjectByType<SelroFen.Visuals.MoveDestinationMarkerView>();
+                Assert.True(marker != null && Flat(marker.transform.position, target) < 0.1f, "no marker at the click destination");
+                Transform indicator = player.transform.Find("Local Player Indicator");
+                Assert.True(indicator != null && Flat(indicator.position, player.transform.position) < 0.01f, "no indicator at the player's feet");
                 Assert.True(TestGame.Wait(() => Flat(player.transform.position, target) < 0.3f), "the click move did not arrive");
                 Frames(30);
                 Vector3 arrived = player.transform.position;
