@@ -117,9 +117,10 @@ namespace SelroFen.Host
                 HudViews.Add<TextMeshProUGUI>(view.transform, "NickNameText");
                 HudViews.Add<TextMeshProUGUI>(view.transform, "SpecieText");
                 HudViews.Add<TextMeshProUGUI>(view.transform, "InstanceId");
-                HudViews.Button(view.transform, "Anterior", "Anterior");
-                HudViews.Button(view.transform, "Siguiente", "Siguiente");
-                HudViews.Button(view.transform, "Leader", "Sacar");
+                Button[] steps = { view.close, HudViews.Button(view.transform, "Anterior", "Anterior"),
+                    HudViews.Button(view.transform, "Siguiente", "Siguiente"), HudViews.Button(view.transform, "Leader", "Sacar") };
+                // The panel writes its step buttons' wording into their "Text" child.
+                foreach (Button step in steps) step.transform.Find("Label").name = "Text";
             });
             boot.TeamPanel = boot.FeralisManager.gameObject;
         }

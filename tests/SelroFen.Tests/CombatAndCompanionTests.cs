@@ -242,6 +242,8 @@ namespace SelroFen.Tests
             Assert.True(team.gameObject.activeSelf);
             Assert.True(TestGame.Wait(() => manager.HasResponse && !manager.Pending), "the team panel got no answer");
             Assert.Equal("Sproutling", species.text);
+            Assert.Equal(new[] { "Anterior", "Siguiente", "Volver", "Sacar" },
+                new[] { "Anterior", "Siguiente", "Volver", "Leader" }.Select(button => team.Find(button + "/Text")?.GetComponent<TMP_Text>().text));
             Assert.Equal($"{Active.CurrentHealth}/{Active.MaximumHealth}", health.text);
             Assert.Equal($"{SelroFen.Localization.LocalizationService.Get("common.level_short")} {Active.Level}", level.text);
             foreach (string name in new[] { "  ", "Leafy" })
