@@ -141,8 +141,10 @@ namespace SelroFen.Tests
             // Once the first basic attack lands, the skill key orders the skill.
             var hits = new List<int>();
             int last = enemy.CurrentHealth;
+            bool dashes = false;
             bool Fight()
             {
+                dashes |= GameObject.Find("CompanionAttackDashes") != null;
                 if (enemy.CurrentHealth != last) { hits.Add(last - enemy.CurrentHealth); last = enemy.CurrentHealth; }
                 companionHealth = Math.Min(companionHealth, Active.CurrentHealth);
                 return !enemy.IsAlive;
@@ -152,6 +154,8 @@ namespace SelroFen.Tests
             bool defeated = PlayerLoop.RunUntil(Fight, 60 * 60);
 
             Assert.True(defeated, "the enemy was not defeated: " + string.Join(",", hits));
+            Assert.True(dashes, "no route to the attacked enemy");
+            Assert.NotNull(GameObject.Find("Feralis hit effects (pooled)")?.GetComponentInChildren<SelroFen.Visuals.FeralisHitVfx>(true));
             // The last hit is cut to the health left; before it one hit was the stronger skill.
             Assert.True(hits.Count > 2 && hits.Take(hits.Count - 1).Max() > hits[0], "no skill hit harder than the basic attack: " + string.Join(",", hits));
             Assert.True(companionHealth < Active.MaximumHealth, "the enemy never fought back");
@@ -204,6 +208,7 @@ namespace SelroFen.Tests
             int revived = Active.CurrentHealth;
             PlayerLoop.RunUntil(() => false, 120);
             Assert.InRange(Active.CurrentHealth, revived + 1, Active.MaximumHealth - 1);
+            Assert.NotNull(player.GetComponent<SelroFen.Visuals.FeralisCompanionView>().Avatar.GetComponentInChildren<SelroFen.Visuals.FeralisHealingVfx>());
             Assert.True(PlayerLoop.RunUntil(() => Active.CurrentHealth == Active.MaximumHealth, 60 * 30), "the healing area did not heal");
         }
     

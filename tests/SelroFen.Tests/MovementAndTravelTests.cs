@@ -140,6 +140,7 @@ namespace SelroFen.Tests
                 Assert.True(marker != null && Flat(marker.transform.position, target) < 0.1f, "no marker at the click destination");
                 Transform indicator = player.transform.Find("Local Player Indicator");
                 Assert.True(indicator != null && Flat(indicator.position, player.transform.position) < 0.01f, "no indicator at the player's feet");
+                Assert.True(GameObject.Find("MovementRouteArrows") != null, "no route to the marker");
                 Assert.True(TestGame.Wait(() => Flat(player.transform.position, target) < 0.3f), "the click move did not arrive");
                 Frames(30);
                 Vector3 arrived = player.transform.position;

@@ -17,7 +17,8 @@ namespace UnityEngine
     /// in a field holding art (GameObject, Sprite, Material, AudioClip, ...) names a blank
     /// placeholder of that type, one per name (a model has a renderer, so it has bounds). A
     /// prefab, loaded as a GameObject or one
-    /// of its components, is a UI object tree (see PrefabJson).
+    /// of its components, is a UI object tree (see PrefabJson). A file loaded as other art (a
+    /// Material) is a blank placeholder of that type.
     /// </summary>
     public static class Resources
     {
@@ -84,6 +85,8 @@ namespace UnityEngine
             if (!File.Exists(file)) return null;
             if (requested == typeof(GameObject) || typeof(Component).IsAssignableFrom(requested))
                 return s_Cache[key] = PrefabJson.Read(File.ReadAllText(file), Path.GetFileName(key));
+            if (requested != typeof(Object) && !typeof(ScriptableObject).IsAssignableFrom(requested))
+                return s_Cache[key] = Placeholders.Get(requested, Path.GetFileName(key));
             ScriptableObject asset = AssetJson.Read(File.ReadAllText(file), requested, file);
             if (asset == null) return null;
             asset.name = Path.GetFileName(key);
@@ -165,7 +168,8 @@ namespace UnityEngine
     /// "children": [ the same, each with its "name" ] }. Every object has a RectTransform. A
     /// component's plain fields are read as JsonUtility reads them; a string in a field holding an
     /// object is the path of an object of the tree from the root ("" for the root), and the field
-    /// gets that object, or its component of the field's type.
+    /// gets that object, or its component of the field's type; an array of such strings fills an
+    /// array field. A string in a field holding art (a Material) names a blank placeholder.
     /// </summary>
     internal static class PrefabJson
     {
@@ -185,6 +189,12 @@ namespace UnityEngine
                 {
                     if (fields[field.Name] is JValue { Type: JTokenType.String } path && typeof(Object).IsAssignableFrom(field.FieldType))
                         field.SetValue(component, Find(prefab.transform, (string)path, field.FieldType));
+                    else if (fields[field.Name] is JArray paths && field.FieldType.IsArray && typeof(Object).IsAssignableFrom(field.FieldType.GetElementType()))
+                    {
+                        Array array = Array.CreateInstance(field.FieldType.GetElementType(), paths.Count);
+                        for (int i = 0; i < paths.Count; i++) array.SetValue(Find(prefab.transform, (string)paths[i], array.GetType().GetElementType()), i);
+                        field.SetValue(component, array);
+                    }
                 }
             }
             return prefab;
@@ -204,6 +214,7 @@ namespace UnityEngine
 
         static Object Find(Transform root, string path, Type type)
         {
+            if (type != typeof(GameObject) && !typeof(Component).IsAssignableFrom(type)) return Placeholders.Get(type, path);
             Transform found = path.Length == 0 ? root : root.Find(path);
             if (found == null) return null;
             if (type == typeof(GameObject)) return found.gameObject;
