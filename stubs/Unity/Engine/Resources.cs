@@ -189,10 +189,10 @@ namespace UnityEngine
                 {
                     if (fields[field.Name] is JValue { Type: JTokenType.String } path && typeof(Object).IsAssignableFrom(field.FieldType))
                         field.SetValue(component, Find(prefab.transform, (string)path, field.FieldType));
-                    else if (fields[field.Name] is JArray paths && field.FieldType.IsArray && typeof(Object).IsAssignableFrom(field.FieldType.GetElementType()))
+                    else if (fields[field.Name] is JArray paths && field.FieldType.GetElementType() is Type element && typeof(Object).IsAssignableFrom(element))
                     {
-                        Array array = Array.CreateInstance(field.FieldType.GetElementType(), paths.Count);
-                        for (int i = 0; i < paths.Count; i++) array.SetValue(Find(prefab.transform, (string)paths[i], array.GetType().GetElementType()), i);
+                        Array array = Array.CreateInstance(element, paths.Count);
+                        for (int i = 0; i < paths.Count; i++) array.SetValue(Find(prefab.transform, (string)paths[i], element), i);
                         field.SetValue(component, array);
                     }
                 }
