@@ -89,6 +89,7 @@ namespace SelroFen.Auth
             if (_heartbeatLoop != null)
             {
                 StopCoroutine(_heartbeatLoop);
+                _requestInProgress = false;
             }
             _heartbeatLoop = null;
         }
@@ -129,8 +130,8 @@ namespace SelroFen.Auth
                 yield break;
             }
 
-            // Guards against the loop and the focus handler sending at the same time; it only
-            // stays stuck if the coroutine is stopped mid-request.
+            // Guards against the loop and the focus handler sending at the same time; it is
+            // reset when the loop is stopped.
             _requestInProgress = true;
             AuthApiResult result = null;
             yield return _apiClient.Heartbeat(token, value => result = value);
