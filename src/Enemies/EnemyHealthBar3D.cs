@@ -143,7 +143,7 @@ namespace SelroFen.Enemies
             if (_fallbackSprite != null) return _fallbackSprite;
             _fallbackSprite = Sprite.Create(Texture2D.whiteTexture,
                 new Rect(0f, 0f, Texture2D.whiteTexture.width, Texture2D.whiteTexture.height),
-                new Vector2(0.5f, 0.5f), 1f);
+                new Vector2(0.5f, 0.5f), Texture2D.whiteTexture.width);
             _fallbackSprite.name = "EnemyHealthBarFallback";
             _fallbackSprite.hideFlags = HideFlags.DontSaveInEditor | HideFlags.DontSaveInBuild
                 | HideFlags.HideAndDontSave;
