@@ -22,7 +22,8 @@ namespace SelroFen.Gameplay
             if (destination == null) return;
 
             // Reuses an existing icon so a second one is never added.
-            var icon = GetComponent<MinimapIcon>() ?? gameObject.AddComponent<MinimapIcon>();
+            var icon = GetComponent<MinimapIcon>();
+            if (icon == null) icon = gameObject.AddComponent<MinimapIcon>();
             icon.Configure(MinimapIconKind.Portal, destination.icon, new Color(1f, 0.85f, .32f),
                 .8f, false, false, destination.spanishName, destination.englishName,
                 "Viaje con brujula. Nivel " + destination.minimumLevel,
