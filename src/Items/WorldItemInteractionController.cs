@@ -264,11 +264,12 @@ namespace SelroFen.Items
                 Renderers = renderers, Enabled = Array.ConvertAll(renderers, r => r.enabled),
                 Particles = particles, Playing = Array.ConvertAll(particles, p => p.isPlaying),
                 Chests = chestViews,
-                ChestEnabled = Array.ConvertAll(chestViews, c => c.enabled)
+                ChestEnabled = Array.ConvertAll(chestViews, c => c != null && c.enabled)
             };
             _hidden.Add(item, state);
             foreach (TreasureChestView chest in chestViews)
             {
+                if (chest == null) continue;
                 chest.StopEffects();
                 chest.enabled = false;
             }
