@@ -268,9 +268,9 @@ namespace SelroFen.Missions
             _tabFocus = tabFocus as RectTransform;
             if (_tabFocus != null) _tabFocusOffset = _tabFocus.anchoredPosition;
 
-            _mainButton?.onClick.AddListener(ShowMain);
-            _sideButton?.onClick.AddListener(ShowSide);
-            _eventButton?.onClick.AddListener(ShowEvent);
+            BindAccordionButton(_mainButton, ShowMain);
+            BindAccordionButton(_sideButton, ShowSide);
+            BindAccordionButton(_eventButton, ShowEvent);
 
             if (_mainTemplate != null) _mainTemplate.SetActive(false);
             if (_sideTemplate != null) _sideTemplate.SetActive(false);
@@ -361,7 +361,7 @@ namespace SelroFen.Missions
                 ? FindDirectChild(progress, "Text")?.GetComponent<TMP_Text>()
                 : null;
             _guideButton = GetOrAddButton(actions != null ? FindDirectChild(actions, "Guide") : null);
-            _guideButton?.onClick.AddListener(OpenTrackedMissionGuide);
+            BindAccordionButton(_guideButton, OpenTrackedMissionGuide);
         }
 
         private void BindMissionDetailsPanel(Transform rightPanel)
@@ -397,7 +397,7 @@ namespace SelroFen.Missions
             _missionDetailsImage = image?.GetComponent<Image>();
             _missionDetailsMapButton = GetOrAddButton(
                 title != null ? FindDirectChild(title, "MapButton") : null);
-            _missionDetailsMapButton?.onClick.AddListener(OpenSelectedMissionGuide);
+            BindAccordionButton(_missionDetailsMapButton, OpenSelectedMissionGuide);
 
             if (_missionDetailsObjectiveSlider != null)
             {
@@ -1010,8 +1010,8 @@ namespace SelroFen.Missions
             }
 
             CleanupTemporaryGuideMarker();
-            MinimapIcon marker = target.GetComponent<MinimapIcon>()
-                ?? target.GetComponentInChildren<MinimapIcon>(true)
+            MinimapIcon marker = target.TryGetComponent(out MinimapIcon own) ? own
+                : target.GetComponentInChildren<MinimapIcon>(true)
                 ?? target.GetComponentInParent<MinimapIcon>(true);
             // If the target has no map-visible icon of its own, a temporary one is made at the
             // destination. Only one temporary marker can exist, because the previous one is
