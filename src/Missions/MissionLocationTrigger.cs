@@ -66,6 +66,8 @@ namespace SelroFen.Missions
             PlayerShardController player = other.GetComponentInParent<PlayerShardController>();
             if (!InstanceFinder.IsServerStarted || string.IsNullOrWhiteSpace(locationId) || player == null || player.Owner == null)
                 return;
+            if (!MatchesArea(player.Shard.Area) || !Contains(player.transform.position, player.Shard.Channel))
+                return;
             MissionService.Instance?.ReportVisit(player.Owner, locationId);
         }
 

@@ -109,6 +109,16 @@ namespace SelroFen.Tests
             TalkThrough(game.Boot);
             Assert.Equal(1, missions.ClientMissions["mission_visit_lookout"].ObjectiveIndex);
 
+            // The lookout of another area's scene is no visit, even where it overlaps the player's spot in town.
+            PlaceLocation(SceneManager.CreateScene("Area_Forest"), "forest_lookout", start + new Vector3(3f, 0f, 0f));
+            Keyboard.current.dKey.Press();
+            TestGame.Wait(() => player.transform.position.x > start.x + 3f, 5);
+            Keyboard.current.dKey.Release();
+            Keyboard.current.aKey.Press();
+            TestGame.Wait(() => player.transform.position.x <= start.x + 0.5f, 5);
+            Keyboard.current.aKey.Release();
+            Assert.Equal(1, missions.ClientMissions["mission_visit_lookout"].ObjectiveIndex);
+
             // The guide takes nothing unfinished.
             player.RequestNpcMissionCompletion("npc_guide", "mission_defeat_emberpups");
             player.RequestNpcMissionCompletion("npc_guide", "mission_visit_lookout");
