@@ -91,7 +91,7 @@ namespace SelroFen.Navigation
                     destinationSampleRadius, agent.areaMask))
                 agent.Warp(spawnHit.position);
 
-            Visuals.FeralisAvatarView avatar = GetComponent<Visuals.FeralisAvatarView>() ?? gameObject.AddComponent<Visuals.FeralisAvatarView>();
+            if (!TryGetComponent(out Visuals.FeralisAvatarView avatar)) avatar = gameObject.AddComponent<Visuals.FeralisAvatarView>();
             avatar.SetDefinition(previewMonbudDefinitionId);
         }
 
