@@ -29,7 +29,7 @@ namespace SelroFen.Networking
             }
 
             // Falls back to a loader on the same object when none is assigned in the inspector.
-            if (configLoader is null)
+            if (configLoader == null)
             {
                 configLoader = GetComponent<WorldConfigLoader>();
             }
