@@ -43,8 +43,12 @@ namespace SelroFen
             if (_avatarView == null)
                 _avatarView = gameObject.AddComponent<FeralisAvatarView>();
             DisableLegacyPlayerFeralisVisual();
-            _companionView = GetComponent<FeralisCompanionView>() ?? gameObject.AddComponent<FeralisCompanionView>();
-            _tamerView = GetComponent<TamerAvatarView>() ?? gameObject.AddComponent<TamerAvatarView>();
+            _companionView = GetComponent<FeralisCompanionView>();
+            if (_companionView == null)
+                _companionView = gameObject.AddComponent<FeralisCompanionView>();
+            _tamerView = GetComponent<TamerAvatarView>();
+            if (_tamerView == null)
+                _tamerView = gameObject.AddComponent<TamerAvatarView>();
             ConfigureMoveAction();
             ConfigureAttackAction();
             ConfigureRunAction();
