@@ -1194,7 +1194,11 @@ namespace SelroFen.UI
                 return null;
             }
 
-            Button button = target.GetComponent<Button>() ?? target.gameObject.AddComponent<Button>();
+            Button button = target.GetComponent<Button>();
+            if (button == null)
+            {
+                button = target.gameObject.AddComponent<Button>();
+            }
             button.targetGraphic = target.GetComponent<Graphic>();
             // With no transition and no navigation, tabs have no hover tint and cannot be reached
             // by keyboard or gamepad navigation.
