@@ -135,8 +135,8 @@ namespace SelroFen.UI
                 // When there is no Button child, the lock icon is searched under the whole slot
                 // root.
                 var lockIcon = button ? (FindDirectChild(button, "Icon") ?? FindDescendant(button, "Icon"))?.gameObject : FindDescendant(root, "Icon")?.gameObject;
-                var hp = FindDescendant(root, "HpSlider")?.GetComponent<Slider>()
-                    ?? root.GetComponentInChildren<Slider>(true);
+                var hp = FindDescendant(root, "HpSlider")?.GetComponent<Slider>();
+                if (hp == null) hp = root.GetComponentInChildren<Slider>(true);
                 // Incomplete slots are skipped, so display indices count only valid slots and can
                 // differ from child order.
                 if (buttonComponent == null || portrait == null || lockIcon == null || hp == null)
@@ -153,7 +153,8 @@ namespace SelroFen.UI
                 // The lock icon's scene-authored visibility seeds the initial locked state until
                 // RefreshRoster overrides it.
                 bool initiallyLocked = lockIcon.activeSelf;
-                var slot = root.GetComponent<FeralisHudSlot>() ?? root.gameObject.AddComponent<FeralisHudSlot>();
+                var slot = root.GetComponent<FeralisHudSlot>();
+                if (slot == null) slot = root.gameObject.AddComponent<FeralisHudSlot>();
                 slot.Configure(buttonComponent, portrait, lockIcon, hp, initiallyLocked);
                 // Captured per slot so the click maps to a display position; the roster index is
                 // looked up at click time because the order changes.
