@@ -105,8 +105,8 @@ namespace SelroFen.UI
                 portraitImage.preserveAspect = true;
                 portraitImage.maskable = true;
             }
-            lockIcon?.SetActive(locked);
-            hpRoot?.SetActive(!locked && hasMonbud);
+            if (lockIcon != null) lockIcon.SetActive(locked);
+            if (hpRoot != null) hpRoot.SetActive(!locked && hasMonbud);
             if (slotButton != null) slotButton.interactable = !locked && hasMonbud;
             if (hpSlider != null)
             {
@@ -149,9 +149,9 @@ namespace SelroFen.UI
         {
             // Fills only fields left unassigned in the Inspector; portrait and lock icon are never
             // auto-resolved.
-            slotButton ??= GetComponentInChildren<Button>(true);
-            hpSlider ??= GetComponentInChildren<Slider>(true);
-            hpRoot ??= hpSlider != null ? hpSlider.gameObject : null;
+            if (slotButton == null) slotButton = GetComponentInChildren<Button>(true);
+            if (hpSlider == null) hpSlider = GetComponentInChildren<Slider>(true);
+            if (hpRoot == null) hpRoot = hpSlider != null ? hpSlider.gameObject : null;
         }
     }
 }
