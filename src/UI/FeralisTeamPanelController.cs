@@ -291,7 +291,7 @@ namespace SelroFen.UI
             if (!TryGetSelected(out MonbudRosterMemberSnapshot snapshot))
             {
                 if (_previewImage != null) _previewImage.enabled = false;
-                _activeIndicator?.SetActive(false);
+                if (_activeIndicator != null) _activeIndicator.SetActive(false);
                 RefreshButtonStates(0, false);
                 return;
             }
@@ -340,7 +340,7 @@ namespace SelroFen.UI
             bool selectedIsActive = _manager != null && _manager.HasResponse
                 ? _manager.SelectedIsActive
                 : _selectedRosterIndex == FeralisRosterState.ActiveIndex;
-            _activeIndicator?.SetActive(selectedIsActive);
+            if (_activeIndicator != null) _activeIndicator.SetActive(selectedIsActive);
             SetText(_activeText, LocalizationService.Select("Activo", "Active"));
             RefreshButtonStates(FeralisRosterState.Members.Length, selectedIsActive);
             SetSlider(_experienceSlider, snapshot.CurrentExperience, snapshot.RequiredExperience);
@@ -739,8 +739,8 @@ namespace SelroFen.UI
             Image image;
             if (existing != null)
             {
-                image = existing.GetComponent<Image>() ??
-                    existing.gameObject.AddComponent<Image>();
+                if (!existing.TryGetComponent(out image))
+                    image = existing.gameObject.AddComponent<Image>();
             }
             else
             {
@@ -901,12 +901,15 @@ namespace SelroFen.UI
         private static Button GetOrAddButton(Transform root)
         {
             if (root == null) return null;
-            Button button = root.GetComponent<Button>() ??
-                root.GetComponentInChildren<Button>(true) ??
-                root.gameObject.AddComponent<Button>();
+            Button button = root.GetComponent<Button>();
+            if (button == null) button = root.GetComponentInChildren<Button>(true);
+            if (button == null) button = root.gameObject.AddComponent<Button>();
             if (button.targetGraphic == null)
-                button.targetGraphic = root.GetComponent<Graphic>() ??
-                    root.GetComponentInChildren<Graphic>(true);
+            {
+                Graphic graphic = root.GetComponent<Graphic>();
+                if (graphic == null) graphic = root.GetComponentInChildren<Graphic>(true);
+                button.targetGraphic = graphic;
+            }
             return button;
         }
 
