@@ -101,7 +101,7 @@ namespace SelroFen.UI {
         public void NotifyAreaReady() {
             // A login backdrop completes through its own readiness calls;
             // portal continuity must never consume its readiness flag.
-            if (!_isLoading || _loginBackdropLoading) return;
+            if (!_isLoading || _loginBackdropLoading || _portalTransfer) return;
             _areaReady = true;
             if (!_preparingContent && !_contentPrepared)
                 StartCoroutine(PrepareLoadedAreaContent(System.Array.Empty<Scene>(), _generation));
