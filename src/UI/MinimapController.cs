@@ -283,15 +283,15 @@ namespace SelroFen.UI
 
             Transform render = EnsureStretchChild(surface, "MinimapRenderSurface", true);
             // The RawImage is reused if present, so rebinding never stacks components.
-            _minimapImage = render.GetComponent<RawImage>() ?? render.gameObject.AddComponent<RawImage>();
+            _minimapImage = render.TryGetComponent(out RawImage existingImage) ? existingImage : render.gameObject.AddComponent<RawImage>();
             _minimapImage.raycastTarget = true;
-            MapScrollZoom scrollZoom = surface.GetComponent<MapScrollZoom>() ?? surface.gameObject.AddComponent<MapScrollZoom>();
+            MapScrollZoom scrollZoom = surface.TryGetComponent(out MapScrollZoom existingZoom) ? existingZoom : surface.gameObject.AddComponent<MapScrollZoom>();
             scrollZoom.fullMap = false;
             EnsureMinimapCamera();
             _minimapImage.texture = _minimapTexture;
 
             Transform overlay = EnsureStretchChild(surface, "MinimapIconOverlay", false);
-            _minimapOverlay = overlay.GetComponent<MapIconOverlay>() ?? overlay.gameObject.AddComponent<MapIconOverlay>();
+            _minimapOverlay = overlay.TryGetComponent(out MapIconOverlay existingOverlay) ? existingOverlay : overlay.gameObject.AddComponent<MapIconOverlay>();
             // The overlay is configured only once both the camera and the tooltip exist; without
             // the HUD canvas it stays unconfigured.
             if (_minimapCamera != null && _tooltip != null) _minimapOverlay.Configure(_minimapCamera, _tooltip, _visualSettings != null ? _visualSettings.minimapIconPixels : 28f);
@@ -317,14 +317,14 @@ namespace SelroFen.UI
             Transform surface = FindDirectChild(mapPanel, "Map");
             if (surface != null)
             {
-                _fullMapImage = surface.GetComponent<RawImage>() ?? surface.gameObject.AddComponent<RawImage>();
+                _fullMapImage = surface.TryGetComponent(out RawImage existingImage) ? existingImage : surface.gameObject.AddComponent<RawImage>();
                 _fullMapImage.raycastTarget = true;
-                MapScrollZoom scrollZoom = surface.GetComponent<MapScrollZoom>() ?? surface.gameObject.AddComponent<MapScrollZoom>();
+                MapScrollZoom scrollZoom = surface.TryGetComponent(out MapScrollZoom existingZoom) ? existingZoom : surface.gameObject.AddComponent<MapScrollZoom>();
                 scrollZoom.fullMap = true;
                 EnsureFullMapCamera();
                 _fullMapImage.texture = _fullMapTexture;
                 Transform overlay = EnsureStretchChild(surface, "FullMapIconOverlay", false);
-                _fullMapOverlay = overlay.GetComponent<MapIconOverlay>() ?? overlay.gameObject.AddComponent<MapIconOverlay>();
+                _fullMapOverlay = overlay.TryGetComponent(out MapIconOverlay existingOverlay) ? existingOverlay : overlay.gameObject.AddComponent<MapIconOverlay>();
                 if (_fullMapCamera != null && _tooltip != null)
                 {
                     _fullMapOverlay.Configure(_fullMapCamera, _tooltip, _visualSettings != null ? _visualSettings.fullMapIconPixels : 42f);
@@ -489,7 +489,7 @@ namespace SelroFen.UI
 
             HideIconsFromGameplayCameras();
             // The player always gets a MinimapIcon, added if absent.
-            MinimapIcon icon = _target.GetComponent<MinimapIcon>() ?? _target.gameObject.AddComponent<MinimapIcon>();
+            MinimapIcon icon = _target.TryGetComponent(out MinimapIcon existingIcon) ? existingIcon : _target.gameObject.AddComponent<MinimapIcon>();
             icon.ConfigureAsPlayer(_visualSettings);
         }
 
@@ -911,13 +911,13 @@ namespace SelroFen.UI
         {
             // A Button on the node itself wins; otherwise the first one below it is used, inactive
             // ones included.
-            return root == null ? null : root.GetComponent<Button>() ?? root.GetComponentInChildren<Button>(true);
+            return root == null ? null : root.TryGetComponent(out Button own) ? own : root.GetComponentInChildren<Button>(true);
         }
 
         private static Button GetOrAddButton(Transform root)
         {
             if (root == null) return null;
-            Button button = root.GetComponent<Button>() ?? root.GetComponentInChildren<Button>(true);
+            Button button = root.TryGetComponent(out Button own) ? own : root.GetComponentInChildren<Button>(true);
             if (button != null) return button;
             button = root.gameObject.AddComponent<Button>();
             // The added button takes the node's own Graphic, if any, for its transitions.
