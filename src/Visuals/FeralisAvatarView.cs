@@ -231,17 +231,17 @@ namespace SelroFen.Visuals
             }
 
             // Reuses components so repeated definition changes do not stack duplicates.
-            _modelAnimator = _visualObject.GetComponent<FeralisModel3DAnimator>() ?? _visualObject.AddComponent<FeralisModel3DAnimator>();
+            _modelAnimator = _visualObject.TryGetComponent(out FeralisModel3DAnimator existingAnimator) ? existingAnimator : _visualObject.AddComponent<FeralisModel3DAnimator>();
             var configured3D = _modelAnimator.Configure(definition, authoredModel);
             // Voice and motion audio are added only in play mode with a working 3D model.
             if (configured3D && Application.isPlaying)
             {
-                var voice = _visualObject.GetComponent<FeralisVoice>() ?? _visualObject.AddComponent<FeralisVoice>();
+                var voice = _visualObject.TryGetComponent(out FeralisVoice existingVoice) ? existingVoice : _visualObject.AddComponent<FeralisVoice>();
                 voice.Configure(definition.audioProfile, _modelAnimator);
                 _modelAnimator.BindVoice(voice);
 
-                var motionAudio = _visualObject.GetComponent<SelroFen.Audio.FeralisMotionAudio>()
-                    ?? _visualObject.AddComponent<SelroFen.Audio.FeralisMotionAudio>();
+                var motionAudio = _visualObject.TryGetComponent(out SelroFen.Audio.FeralisMotionAudio existingMotionAudio)
+                    ? existingMotionAudio : _visualObject.AddComponent<SelroFen.Audio.FeralisMotionAudio>();
                 motionAudio.Configure(definition, _modelAnimator);
                 _modelAnimator.BindMotionAudio(motionAudio);
             }
