@@ -607,10 +607,8 @@ namespace SelroFen
                 var member = roster[Mathf.Clamp(
                         FeralisRosterState.ActiveIndex, 0, roster.Length - 1)];
                 var avatar = EnsureCompanionView().Avatar;
-                // The ?? on GetComponent can miss Unity's destroyed-object null, so a destroyed
-                // effect would be reused rather than added again.
-                var effect = avatar.GetComponent<FeralisHealingShaderEffect>()
-                        ?? avatar.gameObject.AddComponent<FeralisHealingShaderEffect>();
+                var effect = avatar.TryGetComponent(out FeralisHealingShaderEffect existingEffect)
+                        ? existingEffect : avatar.gameObject.AddComponent<FeralisHealingShaderEffect>();
                 effect.ObserveHealth(member.InstanceId, member.DefinitionId,
                         member.CurrentHealth, member.MaximumHealth);
             }
@@ -620,8 +618,8 @@ namespace SelroFen
         {
             // The component is looked up or added once and then cached. In a later call, ??= also
             // checks the reference with plain C# null rules.
-            _companionView ??= GetComponent<FeralisCompanionView>()
-                    ?? gameObject.AddComponent<FeralisCompanionView>();
+            _companionView ??= TryGetComponent(out FeralisCompanionView existingView)
+                    ? existingView : gameObject.AddComponent<FeralisCompanionView>();
             return _companionView;
         }
 

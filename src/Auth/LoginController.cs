@@ -60,8 +60,8 @@ namespace SelroFen.Auth
             ResolveMissingReferences();
             // Reuses an existing component if one is already attached, so only one quit hook and
             // one local session exist per object.
-            _logoutService = GetComponent<LogoutOnQuit>() ?? gameObject.AddComponent<LogoutOnQuit>();
-            _localGame = GetComponent<LocalGameSession>() ?? gameObject.AddComponent<LocalGameSession>();
+            _logoutService = TryGetComponent(out LogoutOnQuit existingLogout) ? existingLogout : gameObject.AddComponent<LogoutOnQuit>();
+            _localGame = TryGetComponent(out LocalGameSession existingSession) ? existingSession : gameObject.AddComponent<LocalGameSession>();
             _worldMenu = transform.Find("LocalWorldMenu")?.gameObject;
             _localGame.Changed += RefreshGameFlow;
             logoutButton?.onClick.AddListener(_localGame.Leave);

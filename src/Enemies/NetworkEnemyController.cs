@@ -1075,7 +1075,7 @@ namespace SelroFen.Enemies
             RefreshRuntimeName(definitionId);
             if (Application.isBatchMode) return;
             if (_avatar == null)
-                _avatar = GetComponent<FeralisAvatarView>() ?? gameObject.AddComponent<FeralisAvatarView>();
+                _avatar = TryGetComponent(out FeralisAvatarView existingAvatar) ? existingAvatar : gameObject.AddComponent<FeralisAvatarView>();
             _avatar.SetDefinition(definitionId);
             _avatar.SetEncounterScale(visualScale);
             // The status UI is raised above the scaled model only when the enemy is enlarged.
@@ -1091,7 +1091,7 @@ namespace SelroFen.Enemies
                 }
             }
             if (_missionHighlight == null)
-                _missionHighlight = GetComponent<EnemyMissionHighlight>() ?? gameObject.AddComponent<EnemyMissionHighlight>();
+                _missionHighlight = TryGetComponent(out EnemyMissionHighlight existingHighlight) ? existingHighlight : gameObject.AddComponent<EnemyMissionHighlight>();
             _missionHighlight.Configure(_avatar.ModelRenderers, habitatId, definitionId, temperament);
             _presentationTemperament = temperament;
             if (_statusUi == null)
@@ -1127,7 +1127,7 @@ namespace SelroFen.Enemies
         {
             if (Application.isBatchMode) return;
             if (_avatar == null)
-                _avatar = GetComponent<FeralisAvatarView>() ?? gameObject.AddComponent<FeralisAvatarView>();
+                _avatar = TryGetComponent(out FeralisAvatarView existingAvatar) ? existingAvatar : gameObject.AddComponent<FeralisAvatarView>();
             _avatar.SetLocomotionState(moving, false);
         }
 
@@ -1138,7 +1138,7 @@ namespace SelroFen.Enemies
             if (Application.isBatchMode || _presentationDead) return;
 
             if (_avatar == null)
-                _avatar = GetComponent<FeralisAvatarView>() ?? gameObject.AddComponent<FeralisAvatarView>();
+                _avatar = TryGetComponent(out FeralisAvatarView existingAvatar) ? existingAvatar : gameObject.AddComponent<FeralisAvatarView>();
             _avatar.PlayAttack(attackDurationSeconds, targetObject != null ? targetObject.transform : null, impactWorldPoint);
 
             FeralisSkillVisualPlayer.Play(
@@ -1157,7 +1157,7 @@ namespace SelroFen.Enemies
         {
             if (Application.isBatchMode || _presentationDead) return;
             if (_avatar == null)
-                _avatar = GetComponent<FeralisAvatarView>() ?? gameObject.AddComponent<FeralisAvatarView>();
+                _avatar = TryGetComponent(out FeralisAvatarView existingAvatar) ? existingAvatar : gameObject.AddComponent<FeralisAvatarView>();
             _avatar.PlayHit();
         }
 

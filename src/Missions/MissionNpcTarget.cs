@@ -155,7 +155,7 @@ namespace SelroFen.Missions
             }
 
             if (avatarView == null)
-                avatarView = GetComponent<FeralisAvatarView>() ?? gameObject.AddComponent<FeralisAvatarView>();
+                avatarView = TryGetComponent(out FeralisAvatarView existingAvatar) ? existingAvatar : gameObject.AddComponent<FeralisAvatarView>();
 
             Transform activeVisualRoot = transform.Find("ActiveMonbudRoot/ActiveMonbudVisual");
             // The authored model is reused only if it was made for the current definition and

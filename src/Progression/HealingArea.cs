@@ -143,8 +143,8 @@ namespace SelroFen.Progression
 
             // Reuses an existing effect component so several areas can register sources on one
             // avatar.
-            _clientHealingEffect = avatar.GetComponent<FeralisHealingShaderEffect>()
-                ?? avatar.gameObject.AddComponent<FeralisHealingShaderEffect>();
+            _clientHealingEffect = avatar.TryGetComponent(out FeralisHealingShaderEffect existingEffect)
+                ? existingEffect : avatar.gameObject.AddComponent<FeralisHealingShaderEffect>();
             _clientHealingEffect.SetSource(GetEntityId(), active, healingGlowColor, minimumHealingGlow,
                 maximumHealingGlow, healingPulseSpeed);
         }

@@ -12,7 +12,7 @@ namespace SelroFen.Skills
             // the root.
             if (target.TryGetComponent(out FeralisCompanionView trainedCompanion))
                 return trainedCompanion.CombatImpactPoint;
-            FeralisAvatarView avatar = target.GetComponent<FeralisAvatarView>() ??
+            FeralisAvatarView avatar = target.TryGetComponent(out FeralisAvatarView ownAvatar) ? ownAvatar :
                                        target.GetComponentInChildren<FeralisAvatarView>();
             if (avatar != null && avatar.IsUsing3DModel)
                 return avatar.transform.position + Vector3.up * (avatar.CombatHeight * 0.7f);

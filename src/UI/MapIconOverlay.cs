@@ -28,7 +28,7 @@ namespace SelroFen.UI
         {
             _rectTransform = transform as RectTransform;
             // Clips markers to the overlay bounds; the images are created maskable for this.
-            RectMask2D mask=GetComponent<RectMask2D>()??gameObject.AddComponent<RectMask2D>();mask.enabled=true;
+            RectMask2D mask=TryGetComponent(out RectMask2D existingMask)?existingMask:gameObject.AddComponent<RectMask2D>();mask.enabled=true;
             _mapCamera = mapCamera;
             _tooltip = tooltip;
             // Marker sizes never go below 12 pixels.

@@ -407,14 +407,14 @@ namespace SelroFen.UI
             _dialogueText = chat?.Find("Text")?.GetComponent<TMPro.TMP_Text>();
             if (_dialogueText != null)
             {
-                _dialogueReveal = _dialogueText.GetComponent<TmpDialogueRevealEffect>() ?? _dialogueText.gameObject.AddComponent<TmpDialogueRevealEffect>();
+                _dialogueReveal = _dialogueText.TryGetComponent(out TmpDialogueRevealEffect existingReveal) ? existingReveal : _dialogueText.gameObject.AddComponent<TmpDialogueRevealEffect>();
             }
             _inlineNextButton = chat?.Find("Button_Next")?.GetComponent<Button>();
             _nextButton = panel.Find("Buttons/Next")?.GetComponent<Button>();
             _skipButton = panel.Find("Buttons/Skip")?.GetComponent<Button>();
             _closeButton = panel.Find("Buttons/Close")?.GetComponent<Button>();
             var portrait = normal.Find("Image_Character")?.GetComponent<UnityEngine.UI.Image>();
-            if (portrait != null) _portraitAnimator = portrait.GetComponent<AnimatedFeralisImage>() ?? portrait.gameObject.AddComponent<AnimatedFeralisImage>();
+            if (portrait != null) _portraitAnimator = portrait.TryGetComponent(out AnimatedFeralisImage existingAnimator) ? existingAnimator : portrait.gameObject.AddComponent<AnimatedFeralisImage>();
 
             BindButton(_inlineNextButton, ContinueDialogue);
             BindButton(_nextButton, ContinueDialogue);

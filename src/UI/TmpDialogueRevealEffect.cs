@@ -97,9 +97,9 @@ namespace SelroFen.UI
             if (_text == null || !isActiveAndEnabled || !gameObject.activeInHierarchy) return false;
 
             if (_writer == null)
-                _writer = GetComponent<TMPWriter>() ?? gameObject.AddComponent<TMPWriter>();
+                _writer = TryGetComponent(out TMPWriter existingWriter) ? existingWriter : gameObject.AddComponent<TMPWriter>();
             if (_animator == null)
-                _animator = GetComponent<TMPAnimator>() ?? gameObject.AddComponent<TMPAnimator>();
+                _animator = TryGetComponent(out TMPAnimator existingAnimator) ? existingAnimator : gameObject.AddComponent<TMPAnimator>();
             if (!_writer.enabled) _writer.enabled = true;
             if (!_animator.enabled) _animator.enabled = true;
 

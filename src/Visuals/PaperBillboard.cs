@@ -27,7 +27,7 @@ namespace SelroFen.Visuals {
         public bool TryGetVisualBounds(out Bounds bounds) {
             // Uses "is null" so the lookup runs only once, even if the renderer found is later
             // destroyed.
-            if (_visibilityRenderer is null) _visibilityRenderer = GetComponent<Renderer>() ?? GetComponentInChildren<Renderer>(true);
+            if (_visibilityRenderer is null) _visibilityRenderer = TryGetComponent(out Renderer own) ? own : GetComponentInChildren<Renderer>(true);
             if (_visibilityRenderer == null) { bounds = default; return false; }
             bounds = _visibilityRenderer.bounds;
             return true;

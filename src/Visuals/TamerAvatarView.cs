@@ -555,7 +555,7 @@ namespace SelroFen.Visuals
 
         public bool TryGetVisualBounds(out Bounds bounds)
         {
-            _visibilityRenderer ??= GetComponent<Renderer>() ?? GetComponentInChildren<Renderer>(true);
+            _visibilityRenderer ??= TryGetComponent(out Renderer own) ? own : GetComponentInChildren<Renderer>(true);
             if (_visibilityRenderer == null) { bounds = default; return false; }
             bounds = _visibilityRenderer.bounds;
             return true;
