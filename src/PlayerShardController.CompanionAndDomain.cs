@@ -130,9 +130,8 @@ namespace SelroFen
                     return false;
                 }
 
-                FeralisCompanionOrder order = FeralisCompanionOrder.Chase;
                 // 0.0064 is a speed of 0.08 squared; slower drift is shown as standing still.
-                SetServerCompanionMotion(order, companionAgent.velocity.sqrMagnitude > 0.0064f, ResolveCompanionVisualDirection(companionAgent, delta));
+                SetServerCompanionMotion(FeralisCompanionOrder.Chase, companionAgent.velocity.sqrMagnitude > 0.0064f, ResolveCompanionVisualDirection(companionAgent, delta));
                 return true;
             }
 
@@ -171,11 +170,11 @@ namespace SelroFen
                 _serverQueuedSkillSlot = -1;
                 _nextServerSkillTimes[queuedSlot] =
                     Time.time + FeralisCombatCalculator.CalculateSkillCooldown(queuedSkill.cooldownSeconds);
-                // A skill pushes the next basic attack at least AgentHeight seconds out and never
+                // A skill pushes the next basic attack at least one attack cycle out and never
                 // pulls an existing later time earlier.
                 _nextServerBasicAttackTime = Mathf.Max(
                     _nextServerBasicAttackTime,
-                    Time.time + AgentHeight);
+                    Time.time + FeralisCombatCalculator.AttackCycleSeconds);
 
                 Vector3 impactPoint = SkillVfxTargeting.ResolveImpactPoint(attackableTarget.transform);
                 PlaySkillAttackObserversRpc(
@@ -615,8 +614,7 @@ namespace SelroFen
                 _serverCompanionAgent.radius = 0.4f;
                 _serverCompanionAgent.height = 1.2f;
                 _serverCompanionAgent.baseOffset = 0f;
-                // Acceleration reuses the FoodOwnerLeash value as it stands.
-                _serverCompanionAgent.acceleration = FoodOwnerLeash;
+                _serverCompanionAgent.acceleration = 12f;
                 _serverCompanionAgent.angularSpeed = rotationSpeed;
                 _serverCompanionAgent.autoBraking = true;
                 _serverCompanionAgent.autoRepath = true;
@@ -849,10 +847,10 @@ namespace SelroFen
             // The companion is forced onto the follow point first, then warped to its arena spot
             // and held still.
             if (companion != null && companion.isOnNavMesh) { companion.Warp(animal); companion.ResetPath(); companion.isStopped = true; }
-            SelroFen.Feralis.FeralisInstanceData _d; PlayerProgressProfile _p2; FeralisDefinition _df; FeralisStats _ds;
-            PlayerProgressionService.Instance.TryGetActiveCombatant(Owner, out _df, out _d, out _ds);
-            PlayerProgressionService.Instance.TryGetProfile(Owner, out _p2);
-            _domainFighter = new DomainRun.Fighter { Player = this, Definition = _duelDefinition, Stats = _duelStats, Health = _duelHealth, Level = _d.level, Agent = companion, CharacterId = _p2 != null ? _p2.tamer.characterId : null, TrainerLevel = _p2 != null ? _p2.rewards.characterLevel : 1 };
+            SelroFen.Feralis.FeralisInstanceData activeFeralis; PlayerProgressProfile profile; FeralisDefinition activeDefinition; FeralisStats activeStats;
+            PlayerProgressionService.Instance.TryGetActiveCombatant(Owner, out activeDefinition, out activeFeralis, out activeStats);
+            PlayerProgressionService.Instance.TryGetProfile(Owner, out profile);
+            _domainFighter = new DomainRun.Fighter { Player = this, Definition = _duelDefinition, Stats = _duelStats, Health = _duelHealth, Level = activeFeralis.level, Agent = companion, CharacterId = profile != null ? profile.tamer.characterId : null, TrainerLevel = profile != null ? profile.rewards.characterLevel : 1 };
             ResetDomainVisualObserversRpc();
             SendCompanionSnapshot(true);
             return _domainFighter;

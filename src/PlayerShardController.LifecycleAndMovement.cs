@@ -368,19 +368,19 @@ namespace SelroFen {
 
             NetworkEnemyController enemy =
                 EnemyRegistry.Client.Find(enemyObjectId);
-            FeralisAvatarView writhara =
+            FeralisAvatarView enemyAvatar =
                 enemy != null && enemy.Shard.Equals(Shard)
                     ? enemy.GetComponent<FeralisAvatarView>()
                     : null;
             FeralisAudioDirector.Combat(
-                writhara != null &&
-                writhara.CombatHeight > 4f);
-            if (magicalImpact && writhara != null)
+                enemyAvatar != null &&
+                enemyAvatar.CombatHeight > 4f);
+            if (magicalImpact && enemyAvatar != null)
             {
                 FeralisAudioService.At(
                     "Combat_MagicImpact_Medium",
                     enemy.transform.position +
-                        Vector3.up * (writhara.CombatHeight * 0.7f),
+                        Vector3.up * (enemyAvatar.CombatHeight * 0.7f),
                     0.7f);
             }
         }

@@ -53,25 +53,25 @@ namespace SelroFen.Audio
             Instance = this;
             DontDestroyOnLoad(gameObject);
             if (!catalog) catalog = Resources.Load<FeralisAudioCatalog>("Audio/FeralisAudioCatalog");
-            for (var receipt = 0; receipt < _volumes.Length; receipt++)
+            for (var bus = 0; bus < _volumes.Length; bus++)
             {
                 const string Root = "Feralis.Audio.";
-                var saved = PlayerPrefs.GetFloat(Root + (FeralisAudioBus)receipt, _volumes[receipt]);
+                var saved = PlayerPrefs.GetFloat(Root + (FeralisAudioBus)bus, _volumes[bus]);
                 // A NaN or infinite saved value falls back to the default, and any other value is
                 // clamped to 0-1.
-                _volumes[receipt] = float.IsFinite(saved) ? Mathf.Clamp01(saved) : _volumes[receipt];
+                _volumes[bus] = float.IsFinite(saved) ? Mathf.Clamp01(saved) : _volumes[bus];
             }
             _pool = new Slot[PoolSize];
-            for (var receipt = 0; receipt < PoolSize; receipt++) _pool[receipt] = new() { source = Source("Cue " + receipt) };
+            for (var index = 0; index < PoolSize; index++) _pool[index] = new() { source = Source("Cue " + index) };
             foreach (var loop in _music) loop.source = Source("Music");
             foreach (var loop in _ambience) loop.source = Source("Ambience");
         }
 
         AudioSource Source(string label)
         {
-            var receipt = new GameObject(label);
-            receipt.transform.SetParent(transform, false);
-            var source = receipt.AddComponent<AudioSource>();
+            var holder = new GameObject(label);
+            holder.transform.SetParent(transform, false);
+            var source = holder.AddComponent<AudioSource>();
             source.playOnAwake = false;
             source.dopplerLevel = 0; source.spatialBlend = 0;
             source.rolloffMode = AudioRolloffMode.Linear;
@@ -132,8 +132,8 @@ namespace SelroFen.Audio
             // Non-positional cues search only slots 0-5 and positional cues only slots 6-23, so a
             // burst of world sounds can never take a slot from UI or 2D cues. If the range is
             // full, the cue is dropped rather than stealing a playing slot.
-            for (var receipt = point.HasValue ? 6 : 0; receipt < (point.HasValue ? PoolSize : 6); receipt++)
-                if (_pool[receipt].cue == null) { slot = _pool[receipt]; break; }
+            for (var index = point.HasValue ? 6 : 0; index < (point.HasValue ? PoolSize : 6); index++)
+                if (_pool[index].cue == null) { slot = _pool[index]; break; }
             if (slot == null) return;
             var variation = UnityEngine.Random.Range(0, cue.variations.Length);
             // With two or more variations, an immediate repeat is avoided by stepping to the next

@@ -112,11 +112,11 @@ namespace SelroFen.Optimization
             Scene scene = item.gameObject.scene;
             if (!scene.IsValid() || string.IsNullOrEmpty(scene.name) || !scene.name.StartsWith("Area_", System.StringComparison.Ordinal)) return null;
 
-            CameraOcclusionObstacle midi = item.GetComponentInParent<CameraOcclusionObstacle>(true);
-            if (midi != null)
+            CameraOcclusionObstacle obstacle = item.GetComponentInParent<CameraOcclusionObstacle>(true);
+            if (obstacle != null)
             {
                 // The nearest authored obstacle component decides and may veto automatic detection.
-                return midi.HideWhenObstructing ? midi.transform : null;
+                return obstacle.HideWhenObstructing ? obstacle.transform : null;
             }
             Transform found = null;
             for (Transform scan = item; scan != null; scan = scan.parent)

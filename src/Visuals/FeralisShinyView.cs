@@ -81,7 +81,7 @@ namespace SelroFen.Visuals {
     /// </summary>
     [DisallowMultipleComponent]
     public sealed class FeralisShinyView : MonoBehaviour {
-        FeralisShinyPreview _palette;
+        FeralisShinyPreview _preview;
         FeralisAppearanceData _appearance;
         Renderer _firstRenderer;
         bool _configured;
@@ -93,25 +93,25 @@ namespace SelroFen.Visuals {
             _configured = true; _appearance = appearance; _firstRenderer = firstRenderer;
             // Disabling restores the original palette before any new tint, including when the
             // creature is no longer shiny.
-            if (_palette != null) _palette.enabled = false;
+            if (_preview != null) _preview.enabled = false;
             if (!appearance.isShiny || !appearance.IsValid) return;
-            if (_palette == null) {
-                _palette = gameObject.AddComponent<FeralisShinyPreview>();
-                _palette.previewParticlesInEditor = false;
+            if (_preview == null) {
+                _preview = gameObject.AddComponent<FeralisShinyPreview>();
+                _preview.previewParticlesInEditor = false;
                 var prefab = Resources.Load<GameObject>("Feralis/ShinySparkles");
-                if (prefab != null) _palette.sparkles = Instantiate(prefab, transform).GetComponent<ParticleSystem>();
+                if (prefab != null) _preview.sparkles = Instantiate(prefab, transform).GetComponent<ParticleSystem>();
             }
-            _palette.targets = avatar.ModelRenderers.ToArray();
-            _palette.hueShift = appearance.hueShift; _palette.saturation = appearance.saturation; _palette.brightness = appearance.brightness;
-            _palette.minimumSaturation = .4f; _palette.shadowLift = .08f; _palette.shiny = true;
-            if (_palette.sparkles != null) {
+            _preview.targets = avatar.ModelRenderers.ToArray();
+            _preview.hueShift = appearance.hueShift; _preview.saturation = appearance.saturation; _preview.brightness = appearance.brightness;
+            _preview.minimumSaturation = .4f; _preview.shadowLift = .08f; _preview.shiny = true;
+            if (_preview.sparkles != null) {
                 var skinned = avatar.ModelRenderers.OfType<SkinnedMeshRenderer>().FirstOrDefault(r => r.gameObject.activeInHierarchy);
                 // Emits sparkles from the first active skinned mesh; without one the shape module
                 // is turned off.
-                var shape = _palette.sparkles.shape; shape.enabled = skinned != null;
+                var shape = _preview.sparkles.shape; shape.enabled = skinned != null;
                 if (skinned != null) { shape.shapeType = ParticleSystemShapeType.SkinnedMeshRenderer; shape.skinnedMeshRenderer = skinned; }
             }
-            _palette.enabled = true; _palette.ApplyPreview();
+            _preview.enabled = true; _preview.ApplyPreview();
         }
     }
 }
