@@ -284,7 +284,7 @@ namespace SelroFen
             _duelSkillSlot = -1;
             if (skill != null) _nextDuelSkill = Time.time + SelroFen.Feralis.FeralisCombatCalculator.CalculateSkillCooldown(skill.cooldownSeconds);
             float duration = SelroFen.Feralis.FeralisCombatCalculator.CalculateAttackDuration(_duelStats.Speed);
-            _nextDuelAttack = Time.time + AgentHeight;
+            _nextDuelAttack = Time.time + SelroFen.Feralis.FeralisCombatCalculator.AttackCycleSeconds;
             DuelAttackObserversRpc(other.NetworkObject, duration, skill != null,
                 _duelDefinition.id, animal.level, _duelDefinition.evolutionStage);
             // Damage is applied after the animation duration by the coroutine, and only one strike
@@ -455,9 +455,8 @@ namespace SelroFen
             PlayerProgressionService progression = PlayerProgressionService.Instance;
             bool alive = progression != null && progression.TryGetActiveCombatant(Owner, out _,
                 out FeralisInstanceData animal, out _) && animal.currentHealth > 0 && animal.instanceId == _meal.AnimalId;
-            // 144 is 12 squared: the player walking more than 12 units from the food cancels the
-            // meal.
-            bool interrupted = (transform.position - _meal.Position).sqrMagnitude > 144f;
+            // The player walking more than FoodOwnerLeash units from the food cancels the meal.
+            bool interrupted = (transform.position - _meal.Position).sqrMagnitude > FoodOwnerLeash * FoodOwnerLeash;
             if (!alive || interrupted || Time.time - _meal.OfferedAt >= FoodLifetimeSeconds)
             {
                 CancelServerFeeding(true); return false;

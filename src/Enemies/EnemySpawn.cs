@@ -561,7 +561,7 @@ namespace SelroFen.Enemies
 
         public void SetConfiguration(int level, EnemyTemperament temperament, bool isBoss = false)
         {
-            _level = Mathf.Clamp(level, 1, 200);
+            _level = Mathf.Clamp(level, Progression.ExperienceCurve.MinimumLevel, Progression.ExperienceCurve.MaximumLevel);
             _temperament = temperament;
             _isBoss = isBoss;
             ApplyState();

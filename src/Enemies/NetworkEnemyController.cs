@@ -231,7 +231,7 @@ namespace SelroFen.Enemies
             _settings = settings;
             _presentationIsBoss = settings.isBoss;
             _presentationDefinitionId = settings.definitionId;
-            _presentationLevel = Mathf.Clamp(settings.level, 1, 200);
+            _presentationLevel = Mathf.Clamp(settings.level, ExperienceCurve.MinimumLevel, ExperienceCurve.MaximumLevel);
             Shard = shard;
             _home = home;
             _lastInsidePosition = home;
@@ -870,7 +870,7 @@ namespace SelroFen.Enemies
             _maximumHealth = _combatStats.MaximumHealth;
             _health = _maximumHealth;
             _presentationDefinitionId = _settings.definitionId;
-            _presentationLevel = Mathf.Clamp(_settings.level, 1, 200);
+            _presentationLevel = Mathf.Clamp(_settings.level, ExperienceCurve.MinimumLevel, ExperienceCurve.MaximumLevel);
             _presentationMaximumHealth = _maximumHealth;
             _presentationHealth = _health;
         }
@@ -1069,7 +1069,7 @@ namespace SelroFen.Enemies
             Shard = new ShardId(area, channel);
             _presentationDefinitionId = definitionId;
             _presentationIsBoss = isBoss;
-            _presentationLevel = Mathf.Clamp(level, 1, 200);
+            _presentationLevel = Mathf.Clamp(level, ExperienceCurve.MinimumLevel, ExperienceCurve.MaximumLevel);
             _presentationDead = false;
             _presentationTargetable = false;
             RefreshRuntimeName(definitionId);
@@ -1102,7 +1102,7 @@ namespace SelroFen.Enemies
         [ObserversRpc(BufferLast = true)]
         private void ApplyStatusConfigurationObserversRpc(int level, EnemyTemperament temperament)
         {
-            _presentationLevel = Mathf.Clamp(level, 1, 200);
+            _presentationLevel = Mathf.Clamp(level, ExperienceCurve.MinimumLevel, ExperienceCurve.MaximumLevel);
             _presentationTemperament = temperament;
             if (Application.isBatchMode) return;
             if (_statusUi == null)

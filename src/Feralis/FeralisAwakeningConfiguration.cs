@@ -40,7 +40,7 @@ namespace SelroFen.Feralis
                     source.evolutionTargetIds.Contains(target.id) &&
                     source.evolutionLineId == target.evolutionLineId &&
                     minimumLevel >= 1 &&
-                    minimumLevel <= 200 &&
+                    minimumLevel <= Progression.ExperienceCurve.MaximumLevel &&
                     costs != null &&
                     costs.Length > 0 &&
                     costs.All(c => c != null && c.item != null && !string.IsNullOrWhiteSpace(c.item.itemId) && c.quantity > 0);

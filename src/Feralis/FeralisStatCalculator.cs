@@ -57,7 +57,7 @@ namespace SelroFen.Feralis
         {
             // Levels are clamped to the range 1 to 200, and level 1 uses the base values. For
             // example, with no definition, level 11 gives 220 health before genetics.
-            int levelOffset = Math.Clamp(level, 1, 200) - 1;
+            int levelOffset = Math.Clamp(level, Progression.ExperienceCurve.MinimumLevel, Progression.ExperienceCurve.MaximumLevel) - 1;
 
             if (definition == null)
             {

@@ -44,7 +44,7 @@ namespace SelroFen.Gameplay
         /// </summary>
         public bool IsValid => !string.IsNullOrWhiteSpace(id) && !string.IsNullOrWhiteSpace(area) && rewardSeconds >= 30f && !float.IsInfinity(rewardSeconds)
             && intermissionSeconds >= 3f && !float.IsInfinity(intermissionSeconds) && roundSeconds >= 30f && !float.IsInfinity(roundSeconds)
-            && minimumLevel >= 1 && minimumLevel <= 200 && levelsPerMinute >= 1
+            && minimumLevel >= ExperienceCurve.MinimumLevel && minimumLevel <= ExperienceCurve.MaximumLevel && levelsPerMinute >= 1
             && species != null && species.Length > 0 && species.All(id => id > 0) && trainerNames != null && trainerNames.Length > 0 && trainerNames.All(n => !string.IsNullOrWhiteSpace(n))
             && rewards != null && rewards.Length > 0 && rewards.All(r => r != null && r.gems >= 0 && r.items != null && (r.gems > 0 || r.items.Length > 0) && r.items.All(i => i != null && i.item != null && i.quantity > 0));
 

@@ -119,7 +119,7 @@ namespace SelroFen.Gameplay
             {
                 // Rival level grows by levelsPerMinute per full minute held plus one per win,
                 // capped at 200; base 10, 3 minutes at 2 per minute and 4 wins gives 20.
-                var level = Math.Min(200, _baseLevel + (int)(HeldSeconds / 60) * Rules.levelsPerMinute + Wins);
+                var level = Math.Min(ExperienceCurve.MaximumLevel, _baseLevel + (int)(HeldSeconds / 60) * Rules.levelsPerMinute + Wins);
                 // Species and trainer name cycle through their arrays by round number, starting at
                 // index 0 for round 1.
                 var def = FeralisCatalog.LoadDefault().LoadById(Rules.species[(_round - 1) % Rules.species.Length]);
@@ -138,7 +138,7 @@ namespace SelroFen.Gameplay
                 B = new Fighter { Definition = def, Level = level, Agent = agent, Stats = new FeralisStats(Scale(stats.MaximumHealth), Scale(stats.Attack), Scale(stats.Defense), stats.Speed) };
                 B.Health = B.Stats.MaximumHealth; _npcName = Rules.trainerNames[(_round - 1) % Rules.trainerNames.Length];
             }
-            Phase = DomainPhase.Countdown; _phaseUntil = Time.unscaledTime + 3;
+            Phase = DomainPhase.Countdown; _phaseUntil = Time.unscaledTime + DomainDefinition.PreparationSeconds;
         }
 
         public void TickFighter(Fighter actor, NavMeshAgent agent)
@@ -179,7 +179,7 @@ namespace SelroFen.Gameplay
                         B.Pending = false;
                         _holderWonRound = actor == A;
                         Phase = DomainPhase.Result;
-                        _phaseUntil = Time.unscaledTime + 1.5f;
+                        _phaseUntil = Time.unscaledTime + DomainDefinition.ResultSeconds;
                         target.Player?.DomainKnockout();
                         actor.Player?.DomainVictory();
                         return;
@@ -215,8 +215,8 @@ namespace SelroFen.Gameplay
                 actor.UsedSkill = skill != null;
                 if (skill != null) actor.SkillReady = Time.time + FeralisCombatCalculator.CalculateSkillCooldown(skill.cooldownSeconds);
                 actor.Duration = FeralisCombatCalculator.CalculateAttackDuration(actor.Stats.Speed);
-                // Attacks start at most every 1.75 seconds, apart from the attack's own duration.
-                actor.NextAttack = Time.time + 1.75f;
+                // Attacks start at most once an attack cycle, apart from the attack's own duration.
+                actor.NextAttack = Time.time + FeralisCombatCalculator.AttackCycleSeconds;
                 actor.ImpactAt = Time.time + actor.Duration;
                 actor.Pending = true; actor.AttackSequence++;
                 actor.Player?.DomainAttack(target.Player, target.Position, actor.Duration, skill != null);
@@ -290,7 +290,7 @@ namespace SelroFen.Gameplay
                 DefenderMax = A?.Stats.MaximumHealth ?? 0,
                 OpponentHealth = B?.Health ?? 0,
                 OpponentMax = B?.Stats.MaximumHealth ?? 0,
-                NpcLevel = B?.Level ?? Math.Min(200, _baseLevel + (int)(HeldSeconds / 60) * Rules.levelsPerMinute + Wins),
+                NpcLevel = B?.Level ?? Math.Min(ExperienceCurve.MaximumLevel, _baseLevel + (int)(HeldSeconds / 60) * Rules.levelsPerMinute + Wins),
                 HasNpc = B != null && B.Player == null,
                 NpcSpecies = B?.Definition.id ?? 0,
                 NpcRound = _round,

@@ -207,7 +207,7 @@ namespace SelroFen.Networking
         public bool StartLocalWorld(LocalWorldInfo world, string storagePath)
         {
             if (Application.isBatchMode || InstanceFinder.IsServerStarted || world == null) return false;
-            if (world.maxPlayers is < 1 or > 20) return false;
+            if (world.maxPlayers is < 1 or > LocalWorldStore.MaximumPlayers) return false;
             _localWorld = world;
             // The round trip through JSON deep-copies the world config, so the overrides below
             // never change world.config itself.

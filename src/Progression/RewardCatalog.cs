@@ -18,7 +18,7 @@ namespace SelroFen.Progression
         /// Levels run from 1 to 200. A reward needs positive experience, at most 8 items and some
         /// gems or items, and each item needs an ID and a positive quantity.
         /// </summary>
-        public bool IsValid => RewardCatalog.ValidId(id) && requiredLevel is >=1 and <=200 &&
+        public bool IsValid => RewardCatalog.ValidId(id) && requiredLevel is >=ExperienceCurve.MinimumLevel and <=ExperienceCurve.MaximumLevel &&
             requiredExperience > 0 && gems >= 0 && items != null && items.Length <= 8 &&
             (gems > 0 || items.Length > 0) && items.All(i => i != null && i.item != null &&
             !string.IsNullOrWhiteSpace(i.item.itemId) && i.quantity > 0);
@@ -88,8 +88,8 @@ namespace SelroFen.Progression
         /// Lifetime experience can never be below current experience, and claims and season IDs
         /// must be non-blank and unique.
         /// </summary>
-        public bool IsValid() => revision >= 0 && gems >= 0 && characterLevel is >=1 and <=200 &&
-            highestFeralisLevel is >=1 and <=200 && characterExperience >= 0 &&
+        public bool IsValid() => revision >= 0 && gems >= 0 && characterLevel is >=ExperienceCurve.MinimumLevel and <=ExperienceCurve.MaximumLevel &&
+            highestFeralisLevel is >=ExperienceCurve.MinimumLevel and <=ExperienceCurve.MaximumLevel && characterExperience >= 0 &&
             characterLifetimeExperience >= characterExperience && claims != null && claims.All(s => !string.IsNullOrWhiteSpace(s)) &&
             claims.Distinct(StringComparer.Ordinal).Count() == claims.Count && seasons != null &&
             seasons.All(s => s != null && !string.IsNullOrWhiteSpace(s.id) && s.experience >= 0) &&
@@ -130,13 +130,13 @@ namespace SelroFen.Progression
             // stops at level 200 and is reset to 0 there.
             if (amount <= 0) return;
             characterLifetimeExperience = Add(characterLifetimeExperience, amount);
-            if (characterLevel < 200)
+            if (characterLevel < ExperienceCurve.MaximumLevel)
             {
                 characterExperience = Add(characterExperience, amount);
-                while (characterLevel < 200 &&
+                while (characterLevel < ExperienceCurve.MaximumLevel &&
                     characterExperience >= curve.RequiredForNextLevel(characterLevel))
                     characterExperience -= curve.RequiredForNextLevel(characterLevel++);
-                if (characterLevel == 200) characterExperience = 0;
+                if (characterLevel == ExperienceCurve.MaximumLevel) characterExperience = 0;
             }
             // Season experience is added only while the catalogued season is running.
             if (catalog != null && catalog.IsValid && catalog.SeasonActive(now))

@@ -149,7 +149,7 @@ namespace SelroFen.UI
             var backward = _awakening?.recipes.FirstOrDefault(r => r != null && r.IsValid && r.target.id == d.id);
             FeralisDataRecipe recipe = null;
             _acquisition?.TryGet(d.id, out recipe);
-            var skill = Skills.FeralisSkillCatalog.FindSkill(d.id, 200, d.evolutionStage);
+            var skill = Skills.FeralisSkillCatalog.FindSkill(d.id, Progression.ExperienceCurve.MaximumLevel, d.evolutionStage);
             var details = new GlossaryDetails {
                 Meta = $"#{d.id:000}  /  {Category(entry)}  /  {Element(d.elementType)}",
                 Description = L("Familia: ", "Family: ") + d.familyName,

@@ -542,7 +542,7 @@ namespace SelroFen.UI
             // silently, and the time is recorded only for shouts that are accepted.
             float now = Time.realtimeSinceStartup;
             if (_lastMessageTimes.TryGetValue(sender.ClientId, out float lastTime)
-                && now - lastTime < 0.5f)
+                && now - lastTime < MinimumSendInterval)
             {
                 return;
             }

@@ -294,14 +294,14 @@ namespace SelroFen.UI
             timer.text = L("Dominio  ", "Hold  ") + Clock(Mathf.Floor(held));
             if (phaseProgress != null)
             {
-                // The countdown and result lengths are fixed here at 3 and 1.5 seconds, not taken
+                // The countdown and result lengths are the fixed ones every domain shares, not taken
                 // from the rules.
                 float total = s.Phase switch
                 {
                     DomainPhase.Rest => rules.intermissionSeconds,
-                    DomainPhase.Countdown => 3,
+                    DomainPhase.Countdown => DomainDefinition.PreparationSeconds,
                     DomainPhase.Fighting => rules.roundSeconds,
-                    DomainPhase.Result => 1.5f,
+                    DomainPhase.Result => DomainDefinition.ResultSeconds,
                     _ => 0
                 };
                 float left = Mathf.Max(0, s.PhaseSeconds - age);

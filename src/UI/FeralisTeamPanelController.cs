@@ -321,17 +321,17 @@ namespace SelroFen.UI
             SetText(_attackText, snapshot.Attack.ToString());
             SetText(_defenseText, snapshot.Defense.ToString());
             SetText(_speedText, snapshot.Speed.ToString());
-            SetText(_healthIvText, $"{snapshot.HealthIv}/{100}");
-            SetText(_attackIvText, $"{snapshot.AttackIv}/{100}");
-            SetText(_defenseIvText, $"{snapshot.DefenseIv}/{100}");
-            SetText(_speedIvText, $"{snapshot.SpeedIv}/{100}");
+            SetText(_healthIvText, $"{snapshot.HealthIv}/{FeralisStatCalculator.MaximumIv}");
+            SetText(_attackIvText, $"{snapshot.AttackIv}/{FeralisStatCalculator.MaximumIv}");
+            SetText(_defenseIvText, $"{snapshot.DefenseIv}/{FeralisStatCalculator.MaximumIv}");
+            SetText(_speedIvText, $"{snapshot.SpeedIv}/{FeralisStatCalculator.MaximumIv}");
             // Quality is the plain mean of the four IVs, each shown out of 100. For example, 80,
             // 60, 90 and 70 give 75, shown as "75/100"; 81, 60, 90 and 70 give 75.25.
             float quality = (snapshot.HealthIv + snapshot.AttackIv +
                 snapshot.DefenseIv + snapshot.SpeedIv) / 4f;
             SetText(
                 _qualityText,
-                $"{quality:0.##}/{100}" +
+                $"{quality:0.##}/{FeralisStatCalculator.MaximumIv}" +
                 (snapshot.Appearance.isShiny
                     ? LocalizationService.Select("  Prismatico +5%", "  Prismatic +5%")
                     : string.Empty));
@@ -829,10 +829,10 @@ namespace SelroFen.UI
         {
             if (slider == null) return;
             slider.minValue = 0f;
-            slider.maxValue = 100f;
+            slider.maxValue = FeralisStatCalculator.MaximumIv;
             slider.wholeNumbers = true;
             slider.interactable = false;
-            slider.SetValueWithoutNotify(Mathf.Clamp(value, 0, 100));
+            slider.SetValueWithoutNotify(Mathf.Clamp(value, 0, FeralisStatCalculator.MaximumIv));
         }
 
         private static TMP_Text FindChildText(

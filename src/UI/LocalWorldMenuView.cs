@@ -44,7 +44,7 @@ namespace SelroFen.UI
             if (playerName != null)
             {
                 // Matches the 1-16 limit in the name message and the "/ 16" counter below.
-                playerName.characterLimit = 16;
+                playerName.characterLimit = LocalPlayerIdentity.MaximumNameLength;
                 playerName.onValueChanged.AddListener(_ => UpdateNameCount());
             }
             create.onClick.AddListener(() => Run(() =>
@@ -129,7 +129,7 @@ namespace SelroFen.UI
         private void UpdateNameCount()
         {
             if (nameCount != null)
-                nameCount.text = (playerName != null ? playerName.text.Length : 0) + " / " + 16;
+                nameCount.text = (playerName != null ? playerName.text.Length : 0) + " / " + LocalPlayerIdentity.MaximumNameLength;
         }
 
         private bool ReadPlayerName()
@@ -163,7 +163,7 @@ namespace SelroFen.UI
             if (!allowGuests.isOn) return true;
             // A failed parse leaves value at 0, which is still returned through out alongside
             // false.
-            if (int.TryParse(capacity.text, out value) && value >= 1 && value <= 20) return true;
+            if (int.TryParse(capacity.text, out value) && value >= 1 && value <= SelroFen.Networking.LocalWorldStore.MaximumPlayers) return true;
             InvalidField(capacity, L("Elige entre 1 y 20 jugadores.", "Choose between 1 and 20 players."));
             return false;
         }

@@ -143,7 +143,7 @@ namespace SelroFen.UI
                 _levelText.text =
                     $"{Localization.LocalizationService.Get("common.level_short")} {TamerProgressState.Level}";
             if (_experienceValueText != null)
-                _experienceValueText.text = TamerProgressState.Level >= 200
+                _experienceValueText.text = TamerProgressState.Level >= Progression.ExperienceCurve.MaximumLevel
                     ? "MAX"
                     : FormatNumber(TamerProgressState.CurrentExperience) +
                     "/" +
@@ -183,7 +183,7 @@ namespace SelroFen.UI
             int selectedIndex = Mathf.Clamp(Feralis.FeralisRosterState.ActiveIndex, 0, roster.Length - 1);
             var monbud = roster[selectedIndex];
             var definition = _catalog?.LoadById(monbud.DefinitionId);
-            var maximumLevel = monbud.Level >= 200;
+            var maximumLevel = monbud.Level >= Progression.ExperienceCurve.MaximumLevel;
             // Zero required experience below the cap shows 0% rather than dividing by zero; at the
             // cap the bar is full.
             float monbudExperience = maximumLevel ? 1f :

@@ -35,10 +35,10 @@ namespace SelroFen.UI
             // level-up.
             bool notifyLevelUp = _initialized;
             _initialized = true;
-            Level = Mathf.Clamp(level, 1, 200);
+            Level = Mathf.Clamp(level, Progression.ExperienceCurve.MinimumLevel, Progression.ExperienceCurve.MaximumLevel);
             // Level 200 has no next level, so the requirement becomes 0 and NormalizedExperience
             // reports 1.
-            RequiredExperience = Level >= 200 ? 0L : Math.Max(1L, requiredExperience);
+            RequiredExperience = Level >= Progression.ExperienceCurve.MaximumLevel ? 0L : Math.Max(1L, requiredExperience);
             CurrentExperience = Math.Clamp(currentExperience, 0L, RequiredExperience);
             Changed?.Invoke();
             if (notifyLevelUp && Level > previousLevel)
