@@ -68,7 +68,7 @@ namespace SelroFen.Items
             {
                 // The first effect that fails stops preparation, and its own message is passed on
                 // to the caller.
-                if (!((IItemEffect)effect).TryPrepare(context, out IPreparedItemEffect preparedEffect,
+                if (!effect.TryPrepare(context, out IPreparedItemEffect preparedEffect,
                         out message) || preparedEffect == null) return false;
                 prepared.Add(preparedEffect);
             }

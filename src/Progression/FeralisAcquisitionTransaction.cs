@@ -37,13 +37,12 @@ namespace SelroFen.Progression
             instance.currentHealth = FeralisStatCalculator.Calculate(definition, instance).MaximumHealth;
             var previous = profile.inventory;
             var previousAchievements = profile.achievements;
-            var expected = profile.achievements;
             // Checked before mutation, and MaxValue is refused so the increment cannot overflow.
-            if (expected?.IsValid != true || expected.conversions == long.MaxValue)
+            if (previousAchievements?.IsValid != true || previousAchievements.conversions == long.MaxValue)
                 return FeralisConversionStatus.InvalidRequest;
             // Replaces the achievements object with a copy instead of editing it, so restoring the
             // old reference undoes the change.
-            profile.achievements = expected.Copy();
+            profile.achievements = previousAchievements.Copy();
             profile.achievements.conversions++;
             // save may stamp savedAtUtc, so it is captured for restore on failure.
             var previousSave = profile.savedAtUtc;

@@ -1307,7 +1307,7 @@ namespace SelroFen.Progression
             }
 
             SocialParties.Party party = _parties.Find(self);
-            var snapshot = new SocialSnapshot
+            return new SocialSnapshot
             {
                 SelfCode = self,
                 LeaderCode = party?.Leader ?? 0,
@@ -1321,7 +1321,6 @@ namespace SelroFen.Progression
                 Members = party == null ? Array.Empty<SocialRow>() : party.members.Select(c => Row(c, self, online, party, now)).ToArray(),
                 Found = code > 0 && code != self && _social.Book.people.Any(p => p.code == code) ? Row(code, self, online, party, now) : default
             };
-            return snapshot;
         }
 
         private SocialRow Row(int code, int self, HashSet<int> online, SocialParties.Party party, double now)

@@ -177,7 +177,7 @@ namespace SelroFen.UI
             // The icon is shown only while the local player is in this region.
             bool inside = local != null && local.Shard.Area == _region.id;
             _player.gameObject.SetActive(inside); if (!inside) return;
-            var rect = (RectTransform)_player.rectTransform;
+            var rect = _player.rectTransform;
             rect.anchorMin = rect.anchorMax = _region.Project(local.transform.position); rect.anchoredPosition = Vector2.zero;
             rect.sizeDelta = Vector2.one * (_settings != null ? _settings.fullMapIconPixels * _settings.playerSize : 32f);
             // Yaw is negated because UI z rotation runs opposite to world heading.

@@ -111,8 +111,7 @@ namespace SelroFen.UI
                 System.Linq.Enumerable.FirstOrDefault(
                     DomainArena.Active.Values,
                     a => a != null && a.rules != null && a.rules.area == player.Shard.Area);
-            var arena = player == null ? null : active;
-            var activeRules = arena != null ? arena.rules : null;
+            var activeRules = active != null ? active.rules : null;
             int activeChannel = player != null ? player.Shard.Channel : -1;
             // Switching arena or channel drops all per-arena state (open flag, reward hover, clock
             // cache, confirm window) so nothing from the old arena carries into the new one, and

@@ -1,4 +1,4 @@
-using STT=TMPro.TMP_Text;
+using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using SelroFen.Localization;
@@ -6,7 +6,7 @@ namespace SelroFen.UI
 {
 	public sealed class RewardCardView : MonoBehaviour, UnityEngine.EventSystems.IPointerEnterHandler, UnityEngine.EventSystems.IPointerExitHandler
 	{
-		public STT level,title,quantity,actionLabel;
+		public TMP_Text level,title,quantity,actionLabel;
 		public Image icon,border;
 		public Button claim;
 		public CanvasGroup group;
