@@ -396,8 +396,8 @@ namespace SelroFen.Audio
         {
             var rare = false;
             _items ??= Resources.Load<Items.WorldItemCatalog>("Items/WorldItemCatalog");
-            // Rarity values of 2 or more count as rare loot.
-            if (_items) foreach (var entry in result.Entries) if (_items.TryGet(entry.ItemId, out var item) && (byte)item.rarity >= 2) { rare = true; break; }
+            // Rare items and rarer count as rare loot.
+            if (_items) foreach (var entry in result.Entries) if (_items.TryGet(entry.ItemId, out var item) && item.rarity >= Items.ItemRarity.Rare) { rare = true; break; }
             FeralisAudioService.Play(result.Entries.Length == 0 ? "Game_ChestEmpty" : rare ? "Game_RareLoot" : "Game_ChestLoot");
         }
         void Missions()

@@ -21,7 +21,7 @@ namespace SelroFen.Items
             // raises the event only once.
             if (Application.isBatchMode || string.IsNullOrWhiteSpace(result.Receipt) ||
                 result.Receipt.Length > 128 || result.Entries == null ||
-                result.Entries.Length > 128 || Receipts.Contains(result.Receipt)) return false;
+                result.Entries.Length > ItemBundle.MaximumEntries || Receipts.Contains(result.Receipt)) return false;
             // One entry per item id with a positive quantity; any bad entry rejects the whole
             // result before its receipt is recorded.
             HashSet<string> seen = new(StringComparer.Ordinal);

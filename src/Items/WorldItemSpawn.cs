@@ -65,7 +65,7 @@ namespace SelroFen.Items
             // Rejects empty sources and sources with more than 128 entries. Any null entry,
             // non-positive quantity or definition not matching the catalog rejects the whole
             // bundle.
-            if (source == null || source.Count == 0 || source.Count > 128) return false;
+            if (source == null || source.Count == 0 || source.Count > ItemBundle.MaximumEntries) return false;
             var stacks = new List<InventoryStack>(source.Count);
             foreach (WorldItemStack entry in source)
             {

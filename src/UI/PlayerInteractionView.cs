@@ -340,7 +340,7 @@ namespace SelroFen.UI
                 // The local player's own plate floats higher (1.4) than others' (0.35), above the
                 // avatar's bounds top or, without bounds, above a default 1.75 height.
                 float yOffset = player == local ? 1.4f : .35f;
-                Vector3 top = player.transform.position + Vector3.up * (1.75f + yOffset);
+                Vector3 top = player.transform.position + Vector3.up * (TamerCatalog.VisualHeight + yOffset);
                 if (plate.Avatar != null && plate.Avatar.TryGetVisualBounds(out Bounds bounds)) top = new Vector3(bounds.center.x, bounds.max.y + yOffset, bounds.center.z);
                 Vector3 screen = camera.WorldToScreenPoint(top);
                 // A plate shows only when its anchor is in front of the camera, inside the screen,

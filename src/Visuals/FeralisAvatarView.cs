@@ -129,7 +129,7 @@ namespace SelroFen.Visuals
             ApplyMovementVisual(hasDirection ? direction : Vector3.zero, moving, running);
         }
 
-        public void PlayAttack() => PlayAttack(1.5f);
+        public void PlayAttack() => PlayAttack(FeralisCombatCalculator.BaseAttackDurationSeconds);
 
         public void PlayAttack(float durationSeconds)
         {

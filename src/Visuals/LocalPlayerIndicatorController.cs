@@ -7,7 +7,7 @@ namespace SelroFen.Visuals {
     public sealed class LocalPlayerIndicatorController : MonoBehaviour {
         PlayerShardController _owner; TamerAvatarView _tamer; FeralisCompanionView _companion;
         OwnedCharacterIndicatorView _playerMarker; OwnedCharacterIndicatorView _companionMarker; Camera _camera;
-        float _playerRadius = .8f, _playerHeight = 1.75f, _companionRadius = 1f, _companionHeight = 1.5f;
+        float _playerRadius = .8f, _playerHeight = TamerCatalog.VisualHeight, _companionRadius = 1f, _companionHeight = 1.5f;
         bool _playerMeasured; int _measuredDefinition;
         /// <summary>
         /// Only the local player gets markers; repeated calls return the existing controller.
