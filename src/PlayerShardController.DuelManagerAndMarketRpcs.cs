@@ -27,47 +27,47 @@ namespace SelroFen
         [ServerRpc]
         private void AnswerDuelServerRpc(string invitationId, bool accept)
         {
-            Duel a = _serverDuel;
+            Duel duel = _serverDuel;
             // Only the invited player (B) of a still-pending duel may answer, and the id must
             // match so a reply to an older invitation cannot settle the current one.
-            if (a == null || a.Accepted || a.B != this || invitationId != a.Id) return;
+            if (duel == null || duel.Accepted || duel.B != this || invitationId != duel.Id) return;
             // The deadline is checked before the answer is looked at, so a late accept or decline
             // is recorded as Expired.
-            if (Time.unscaledTime >= a.Deadline)
+            if (Time.unscaledTime >= duel.Deadline)
             {
-                FinishDuel(a, null, PlayerDuelResult.Expired);
+                FinishDuel(duel, null, PlayerDuelResult.Expired);
                 return;
             }
             if (!accept)
             {
-                FinishDuel(a, null, PlayerDuelResult.Declined);
+                FinishDuel(duel, null, PlayerDuelResult.Declined);
                 return;
             }
             // Both players are checked again at accept time, since either may have moved, changed
             // shard or become busy after the invitation went out; 20 units is the largest allowed
             // gap.
-            if (!a.A.DuelReady() || !DuelReady() || !a.A.Shard.Equals(Shard) || Vector3.Distance(a.A.transform.position, transform.position) > 20f)
+            if (!duel.A.DuelReady() || !DuelReady() || !duel.A.Shard.Equals(Shard) || Vector3.Distance(duel.A.transform.position, transform.position) > 20f)
             {
-                FinishDuel(a, null, PlayerDuelResult.Cancelled);
+                FinishDuel(duel, null, PlayerDuelResult.Cancelled);
                 return;
             }
             // A complete navmesh path between the two combat positions is required, so companions
             // can reach each other; a partial or failed path ends the duel as Unavailable.
             NavMeshPath p = new NavMeshPath();
-            if (!NavMesh.CalculatePath(a.A.ServerCombatPosition, ServerCombatPosition, NavMesh.AllAreas, p) || p.status != NavMeshPathStatus.PathComplete)
+            if (!NavMesh.CalculatePath(duel.A.ServerCombatPosition, ServerCombatPosition, NavMesh.AllAreas, p) || p.status != NavMeshPathStatus.PathComplete)
             {
-                FinishDuel(a, null, PlayerDuelResult.Unavailable);
+                FinishDuel(duel, null, PlayerDuelResult.Unavailable);
                 return;
             }
             // Once accepted, the reused Deadline becomes the duel's end time: with a reply at
             // t=100, the fight starts at 103 and times out at 283.
-            a.Accepted = true;
-            a.StartsAt = Time.unscaledTime + 3f;
-            a.Deadline = a.StartsAt + 180f;
-            a.Center = (a.A.transform.position + transform.position) * .5f;
-            PrepareDuelFeralis(a.A);
+            duel.Accepted = true;
+            duel.StartsAt = Time.unscaledTime + 3f;
+            duel.Deadline = duel.StartsAt + 180f;
+            duel.Center = (duel.A.transform.position + transform.position) * .5f;
+            PrepareDuelFeralis(duel.A);
             PrepareDuelFeralis(this);
-            SendDuelState(a);
+            SendDuelState(duel);
         }
 
         [ServerRpc]

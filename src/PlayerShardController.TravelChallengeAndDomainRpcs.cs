@@ -33,8 +33,8 @@ namespace SelroFen
             int page,
             int feedDefinitionId,
             string withdrawInstanceId,
-            long minimumId,
-            long maximumId)
+            long inventoryRevision,
+            long collectionRevision)
         {
             // Requests arriving within 0.2 seconds of the last accepted one are dropped with no
             // reply, so the client gets no response for them.
@@ -87,8 +87,8 @@ namespace SelroFen
                         status = service.ConvertFeralis(
                             Owner,
                             feedDefinitionId,
-                            minimumId,
-                            maximumId,
+                            inventoryRevision,
+                            collectionRevision,
                             out created,
                             recipes);
                     }
@@ -97,7 +97,7 @@ namespace SelroFen
                         status = service.WithdrawFeralis(
                             Owner,
                             withdrawInstanceId,
-                            maximumId);
+                            collectionRevision);
                     }
                     else
                     {
@@ -293,22 +293,22 @@ namespace SelroFen
             {
                 return;
             }
-            PlayerShardController ownerController =
+            PlayerShardController targetController =
                 target != null ? target.GetComponent<PlayerShardController>() : null;
-            Transform ownerPart =
-                ownerController != null ? ownerController.EnsureCompanionView().PresentationTransform : null;
+            Transform targetPart =
+                targetController != null ? targetController.EnsureCompanionView().PresentationTransform : null;
             // If the target has no companion presentation, the first active arena's client animal
             // is used as the attack target instead.
-            if (ownerPart == null)
+            if (targetPart == null)
             {
                 foreach (DomainArena arena in DomainArena.Active.Values)
                 {
-                    if (arena.ClientAnimal != null) { ownerPart = arena.ClientAnimal.transform; break; }
+                    if (arena.ClientAnimal != null) { targetPart = arena.ClientAnimal.transform; break; }
                 }
             }
             FeralisCompanionView companionView = EnsureCompanionView();
             // Attack and skill visuals aim half a unit above the reported position.
-            companionView.PlayAttack(duration, ownerPart, position + Vector3.up * 0.5f);
+            companionView.PlayAttack(duration, targetPart, position + Vector3.up * 0.5f);
             if (skill)
             {
                 FeralisSkillVisualPlayer.Play(
@@ -316,7 +316,7 @@ namespace SelroFen
                     level,
                     stage,
                     companionView.PresentationTransform,
-                    ownerPart,
+                    targetPart,
                     position + Vector3.up * 0.5f,
                     duration,
                     false);

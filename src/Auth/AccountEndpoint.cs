@@ -2,7 +2,7 @@ using System; using System.IO; using UnityEngine;
 namespace SelroFen.Auth {
  public static class AccountEndpoint {
   public const string EnvironmentKey="FERALIS_AUTH_BASE_URL";
-  private const string ExistingEndpoint="https://api.game-accounts.example";
+  private const string DefaultBaseUrl="https://api.game-accounts.example";
   [Serializable] private sealed class Settings { public string authBaseUrl=string.Empty; }
   private static string _configured;
   /// <summary>
@@ -14,7 +14,7 @@ namespace SelroFen.Auth {
     if(string.IsNullOrWhiteSpace(value)) {
      if(_configured==null) {
       string path=Path.Combine(Application.streamingAssetsPath,"config","account-service.json");
-      _configured=File.Exists(path)?JsonUtility.FromJson<Settings>(File.ReadAllText(path))?.authBaseUrl:ExistingEndpoint;
+      _configured=File.Exists(path)?JsonUtility.FromJson<Settings>(File.ReadAllText(path))?.authBaseUrl:DefaultBaseUrl;
      }
      value=_configured;
     }

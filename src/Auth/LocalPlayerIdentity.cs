@@ -62,7 +62,7 @@ namespace SelroFen.Auth
                 {
                     // A new 2048-bit key is validated by the constructor before anything is
                     // written.
-                    var d = new Data { privateKey = rsa.ToXmlString(true) }; var id = new LocalPlayerIdentity(path, d); id.Write(); return id;
+                    var d = new Data { privateKey = rsa.ToXmlString(true) }; var identity = new LocalPlayerIdentity(path, d); identity.Write(); return identity;
                 }
             }
         }

@@ -389,10 +389,10 @@ namespace SelroFen.Enemies
 
             // Hits from the current chase target do not re-enter Chase, because EnterChase would
             // cancel the attack in progress.
-            bool retargeting = _state == BrainState.Chase && _target == attacker;
+            bool alreadyChasingAttacker = _state == BrainState.Chase && _target == attacker;
             _target = attacker;
             FaceTarget(attacker.ServerCombatPosition);
-            if (!retargeting) EnterChase();
+            if (!alreadyChasingAttacker) EnterChase();
             return new PlayerAttackResult(damage, false, 0L, false, 0);
         }
 
@@ -484,10 +484,10 @@ namespace SelroFen.Enemies
                 if (IsMovementStuck()) _nextPathRefreshTime = 0f;
                 if (Time.time >= _nextPathRefreshTime || HasInvalidPath())
                 {
-                    Vector3 towardEnemy = Vector3.ProjectOnPlane(
+                    Vector3 towardTarget = Vector3.ProjectOnPlane(
                         _target.ServerCombatPosition - transform.position,
                         Vector3.up).normalized;
-                    Vector3 combatDestination = _target.ServerCombatPosition - towardEnemy * attackContactDistance;
+                    Vector3 combatDestination = _target.ServerCombatPosition - towardTarget * attackContactDistance;
                     // A single failed path does not end the chase. Only MaximumPathFailures
                     // failures in a row send the enemy home.
                     if (!TryStartMovement(combatDestination, _settings.chaseSpeed, false) &&

@@ -160,15 +160,15 @@ namespace SelroFen.Gameplay
 
         private bool TryDetour(NavMeshAgent agent, Vector3 anchor)
         {
-            // Despite its name this points toward the anchor, so the three tries go sideways (90,
-            // -90) and then straight back (180).
-            Vector3 away = Vector3.ProjectOnPlane(anchor - agent.transform.position, Vector3.up).normalized;
-            if (away.sqrMagnitude < 0.01f) away = agent.transform.forward;
+            // This points toward the anchor, so the three tries go sideways (90, -90) and then
+            // straight back (180).
+            Vector3 towardAnchor = Vector3.ProjectOnPlane(anchor - agent.transform.position, Vector3.up).normalized;
+            if (towardAnchor.sqrMagnitude < 0.01f) towardAnchor = agent.transform.forward;
             var filter = new NavMeshQueryFilter { agentTypeID = agent.agentTypeID, areaMask = agent.areaMask };
             for (int i = 0; i < 3; i++)
             {
                 float angle = i == 0 ? 90f : i == 1 ? -90f : 180f;
-                if (!NavMesh.SamplePosition(agent.transform.position + Quaternion.Euler(0f, angle, 0f) * away * 1.2f,
+                if (!NavMesh.SamplePosition(agent.transform.position + Quaternion.Euler(0f, angle, 0f) * towardAnchor * 1.2f,
                     out NavMeshHit hit, 0.4f, filter)) continue;
                 // A detour must move the agent at least 0.6 units and be reachable in a straight,
                 // complete path.

@@ -15,10 +15,10 @@ namespace SelroFen.Interest
         public override bool ConditionMet(NetworkConnection connection, bool currentlyAdded, out bool notProcessed)
         {
             notProcessed = false;
-            NetworkObject conn = ResolvePlayerObject(connection);
+            NetworkObject playerObject = ResolvePlayerObject(connection);
             // With no player object resolved yet, returns notProcessed and keeps the current
             // visibility so the object does not flicker while the connection spawns.
-            if (conn == null) { notProcessed = true; return currentlyAdded; }
+            if (playerObject == null) { notProcessed = true; return currentlyAdded; }
             if (NetworkObject == null) return false;
 
             // Enemies also need permission from the server bootstrap and are hidden when no
@@ -28,7 +28,7 @@ namespace SelroFen.Interest
                 if (ServerBootstrap.Instance == null ||
                     !ServerBootstrap.Instance.IsEnemyObservationPermitted(connection, NetworkObject)) return false;
             }
-            IShardEntity observer = conn.GetComponent<IShardEntity>();
+            IShardEntity observer = playerObject.GetComponent<IShardEntity>();
             IShardEntity candidate = NetworkObject.GetComponent<IShardEntity>();
             if (observer == null || candidate == null) return false;
             if (!observer.Shard.Equals(candidate.Shard)) return false;
@@ -36,7 +36,7 @@ namespace SelroFen.Interest
             // The radius is clamped to at least 1, so a zero or negative inspector value still
             // sees objects within 1 unit.
             float range = Mathf.Max(1f, radius);
-            return Vector3.SqrMagnitude(conn.transform.position - NetworkObject.transform.position) <= range * range;
+            return Vector3.SqrMagnitude(playerObject.transform.position - NetworkObject.transform.position) <= range * range;
         }
 
         /// <summary>

@@ -32,11 +32,11 @@ namespace SelroFen.Items
             // reapplying refreshes instead of stacking.
             for (int i = _effects.Count - 1; i >= 0; i--)
                 if (_effects[i].EndsAt <= now
-                    || (_effects[i].ItemId == sourceId
+                    || (_effects[i].SourceId == sourceId
                         && _effects[i].AnimalId == storedAnimal)) _effects.RemoveAt(i);
             _effects.Add(new Effect
             {
-                ItemId = sourceId,
+                SourceId = sourceId,
                 AnimalId = storedAnimal,
                 Target = target,
                 Multiplier = 1f + percent / 100f,
@@ -70,7 +70,7 @@ namespace SelroFen.Items
 
         private struct Effect
         {
-            public string ItemId;
+            public string SourceId;
             public string AnimalId;
             public MovementEffectTarget Target;
             public float Multiplier;

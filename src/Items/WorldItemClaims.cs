@@ -155,7 +155,7 @@ namespace SelroFen.Items
             }
             // The generation cannot advance past long.MaxValue, so the spawn stays claimed.
             if (current != null && current.generation == long.MaxValue) return false;
-            var candidatePath = new WorldItemClaim
+            var candidate = new WorldItemClaim
             {
                 area = shard.Area.ToLowerInvariant(),
                 channel = shard.Channel,
@@ -168,10 +168,10 @@ namespace SelroFen.Items
                 respawnAtUtcMilliseconds = respawnAtUtcMilliseconds,
                 receipt = "world_item:" + Guid.NewGuid().ToString("N")
             };
-            string path = Path.Combine(_directory, FileName(key, candidatePath));
+            string path = Path.Combine(_directory, FileName(key, candidate));
             // If another writer already published this generation, Publish does nothing and the
             // read below returns their claim.
-            Publish(path, candidatePath);
+            Publish(path, candidate);
             claim = Read(path);
             Remember(path, claim);
             return claim.accountId == accountId;

@@ -1245,8 +1245,8 @@ namespace SelroFen.Missions
             ScrollRect[] scrollRects = _missionRoot.GetComponentsInChildren<ScrollRect>(true);
             foreach (ScrollRect scrollRect in scrollRects)
             {
-                Graphic content = scrollRect.GetComponent<Graphic>();
-                if (content != null) raycastGraphics.Add(content);
+                Graphic scrollRectGraphic = scrollRect.GetComponent<Graphic>();
+                if (scrollRectGraphic != null) raycastGraphics.Add(scrollRectGraphic);
                 if (scrollRect.viewport != null)
                 {
                     Graphic viewport = scrollRect.viewport.GetComponent<Graphic>();

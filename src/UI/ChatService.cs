@@ -741,7 +741,7 @@ namespace SelroFen.UI
                 _sendButton.onClick.RemoveListener(SendCurrentMessage);
             }
             _chatTabButton?.onClick.RemoveListener(ShowAllMessages);
-            _socialTabButton?.onClick.RemoveListener(ShowShoutMessages);
+            _socialTabButton?.onClick.RemoveListener(ShowFriendMessages);
             _recipientButton?.onClick.RemoveListener(ChooseRecipient);
             _partyButton?.onClick.RemoveListener(OpenPartyChat);
             _eventsTabButton?.onClick.RemoveListener(ShowSystemMessages);
@@ -940,7 +940,7 @@ namespace SelroFen.UI
             }
 
             _chatTabButton?.onClick.AddListener(ShowAllMessages);
-            _socialTabButton?.onClick.AddListener(ShowShoutMessages);
+            _socialTabButton?.onClick.AddListener(ShowFriendMessages);
             _eventsTabButton?.onClick.AddListener(ShowSystemMessages);
             _actionsTabButton?.onClick.AddListener(ShowBattleMessages);
             _chestTabButton?.onClick.AddListener(ShowChestMessages);
@@ -961,7 +961,7 @@ namespace SelroFen.UI
             SelectView(ChatView.All, _chatTabButton);
         }
 
-        private void ShowShoutMessages()
+        private void ShowFriendMessages()
         {
             // The social tab opens the friend view.
             SelectView(ChatView.Friend, _socialTabButton);

@@ -71,7 +71,7 @@ namespace SelroFen.UI
 
         public void SetNpc(MissionNpcTarget npc)
         {
-            bool valid = npc != null && npc.TryGetComponent<FeralisConverterNpc>(out var exchange) && exchange.enabled;
+            bool valid = npc != null && npc.TryGetComponent<FeralisConverterNpc>(out var converter) && converter.enabled;
             _npc = valid ? npc : null;
             if (backdrop != null) backdrop.SetActive(valid);
             if (!valid)
@@ -84,9 +84,9 @@ namespace SelroFen.UI
                 _waiting = _ready = false;
                 return;
             }
-            exchange = npc.GetComponent<FeralisConverterNpc>();
-            _presentation = exchange.exchange != null ? exchange.exchange : defaultPresentation;
-            _catalog = exchange.RecipeCatalog != null ? exchange.RecipeCatalog : Resources.Load<FeralisAcquisitionCatalog>("Feralis/FeralisAcquisition");
+            converter = npc.GetComponent<FeralisConverterNpc>();
+            _presentation = converter.exchange != null ? converter.exchange : defaultPresentation;
+            _catalog = converter.RecipeCatalog != null ? converter.RecipeCatalog : Resources.Load<FeralisAcquisitionCatalog>("Feralis/FeralisAcquisition");
             // Each dialogue object's active state is recorded only once and then hidden; a
             // repeated SetNpc does not overwrite the saved state with the hidden one.
             foreach (var item in dialogueObjects)
@@ -183,10 +183,10 @@ namespace SelroFen.UI
             if (closeLabel != null) closeLabel.text = L("Cerrar - T", "Close - T");
             // Page count is a ceiling division with at least one page; 9 recipes over 4 rows give
             // 3 pages, and zero recipes still shows "1 / 1".
-            int page = Math.Max(1, rows.Length), pages = Math.Max(1, (_recipes.Length + page - 1) / page);
+            int pageSize = Math.Max(1, rows.Length), pages = Math.Max(1, (_recipes.Length + pageSize - 1) / pageSize);
             // Clamping keeps the page valid when the recipe list shrinks; visible counts the rows
             // filled on the current page, 1 on the last of 9 recipes over 4 rows.
-            _recipePage = Mathf.Clamp(_recipePage, 0, pages - 1); int visible = Math.Max(0, Math.Min(rows.Length, _recipes.Length - _recipePage * page));
+            _recipePage = Mathf.Clamp(_recipePage, 0, pages - 1); int visible = Math.Max(0, Math.Min(rows.Length, _recipes.Length - _recipePage * pageSize));
             _selected = Mathf.Clamp(_selected, 0, Math.Max(0, visible - 1)); pageLabel.text = $"{_recipePage + 1} / {pages}";
             previous.interactable = _ready && !_waiting && _recipePage > 0; next.interactable = _ready && !_waiting && _recipePage + 1 < pages;
             for (int i = 0; i < rows.Length; i++)

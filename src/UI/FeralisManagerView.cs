@@ -235,14 +235,14 @@ namespace SelroFen.UI
             magicPortrait.sprite=recipe!=null?recipe.target.portraitSprite:definition!=null?definition.portraitSprite:null;
             magicPortrait.enabled=magicPortrait.sprite!=null;
             if(recipe!=null){
-                bool level=member.Level>=recipe.minimumLevel;requirements.text=L("Nivel requerido: ","Required level: ")+recipe.minimumLevel;
+                bool requirementsMet=member.Level>=recipe.minimumLevel;requirements.text=L("Nivel requerido: ","Required level: ")+recipe.minimumLevel;
                 // Costs listing the same item more than once are summed per item, in long to avoid
                 // overflow, before comparing with the inventory count, so one stack cannot count
                 // twice.
-                foreach(var group in recipe.costs.GroupBy(c=>c.item.itemId)){long amount=Quantity(group.Key);long needed=group.Sum(c=>(long)c.quantity);level&=amount>=needed;requirements.text+="\n"+group.First().item.LocalizedDisplayName+$"  {amount}/{needed}";}
+                foreach(var group in recipe.costs.GroupBy(c=>c.item.itemId)){long amount=Quantity(group.Key);long needed=group.Sum(c=>(long)c.quantity);requirementsMet&=amount>=needed;requirements.text+="\n"+group.First().item.LocalizedDisplayName+$"  {amount}/{needed}";}
                 // Awakening also needs the creature to be alive; the server still checks level and
                 // materials, as the LevelRequired and MissingItems statuses show.
-                awaken.interactable=!_pending&&level&&member.CurrentHealth>0;
+                awaken.interactable=!_pending&&requirementsMet&&member.CurrentHealth>0;
             }else requirements.text=definition!=null&&definition.evolutionStage==1?L("Forma magica alcanzada","Magical form attained"):L("Esta forma no tiene un despertar disponible.","No awakening is available for this form.");
             awaken.GetComponentInChildren<TMP_Text>().text=L("Despertar magico","Magical awakening");
             auxiliaryIcon.enabled=false;

@@ -279,7 +279,7 @@ namespace SelroFen.UI
             timer.text = IsRunning ? System.TimeSpan.FromSeconds(left).ToString(@"mm\:ss") : _definition.seconds + " s";
             timerFill.fillAmount = IsRunning ? left / _definition.seconds : 1f;
             if (rpsBoard != null) { rpsBoard.gameObject.SetActive(rps && !showResult); if (rps) rpsBoard.Render(_definition as RpsChallengeDefinition, _snapshot, (!_pending || !_foreground) && !_exitConfirm && _ready); }
-            if (puzzleBoard != null) { puzzleBoard.gameObject.SetActive(_definition is PuzzleChallengeDefinition && !showResult); if (_definition is PuzzleChallengeDefinition render) puzzleBoard.Render(render, _snapshot, (!_pending || !_foreground) && !_exitConfirm && _ready); }
+            if (puzzleBoard != null) { puzzleBoard.gameObject.SetActive(_definition is PuzzleChallengeDefinition && !showResult); if (_definition is PuzzleChallengeDefinition puzzleDefinition) puzzleBoard.Render(puzzleDefinition, _snapshot, (!_pending || !_foreground) && !_exitConfirm && _ready); }
             if (rps || _definition is PuzzleChallengeDefinition) { foreach (var card in cards) card.gameObject.SetActive(false); return; }
             // Cards are laid out four per row. Example: 6 pairs give 12 cards and 3 rows.
             var memory = _definition as MemoryChallengeDefinition; int cardCount = memory.pairs * 2; int rows = Mathf.CeilToInt(cardCount / 4f);
