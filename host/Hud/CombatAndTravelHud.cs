@@ -7,7 +7,7 @@ using UnityEngine.UI;
 namespace SelroFen.Host
 {
     /// <summary>
-    /// The gameplay HUD's views and named objects for combat, the companion and travel (jobs 4-9):
+    /// The gameplay HUD's views and named objects for combat, the companion and travel:
     /// the tamer and team corner, the enemy target panel, the respawn panel, the level-up banner,
     /// the portal prompt, the area and channel display with its channel buttons, and the canvas's
     /// loading screen. The controllers that drive them find them by name, as named here.

@@ -8,7 +8,7 @@ using UnityEngine.UI;
 namespace SelroFen.Host
 {
     /// <summary>
-    /// The gameplay HUD's views and named objects for: Items, missions and NPCs (jobs 9-16): the
+    /// The gameplay HUD's views and named objects for: Items, missions and NPCs: the
     /// inventory, the menu shortcut bar, the Feralis team panel with its manager, the open and
     /// talk prompts, the NPC dialogue panel with the converter, the NPC challenge view, the domain
     /// arena view, the mission journal and tracked-mission banner, and the chest reward tooltip.

@@ -7,7 +7,7 @@ using UnityEngine.UI;
 
 namespace SelroFen.Host
 {
-    /// <summary>The gameplay HUD's views and named objects for: Players together, progress, settings and tutorial (jobs 17-27).</summary>
+    /// <summary>The gameplay HUD's views and named objects for: Players together, progress, settings and tutorial.</summary>
     public static class PlayersAndSettingsHud
     {
         public static void Build(Transform canvas, Transform hud, BootObjects boot)

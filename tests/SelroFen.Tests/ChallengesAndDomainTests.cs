@@ -15,7 +15,7 @@ using Xunit;
 
 namespace SelroFen.Tests
 {
-    /// <summary>Issue 16, second part: NPC challenges (job 15) and the domain arena (job 16).</summary>
+    /// <summary>NPC challenges and the domain arena.</summary>
     public sealed class ChallengesAndDomainTests
     {
         static void Frames(int count) { for (int i = 0; i < count; i++) PlayerLoop.Frame(); }

@@ -19,7 +19,7 @@ using Xunit;
 
 namespace SelroFen.Tests
 {
-    /// <summary>Issue 14, jobs 7-9: fight enemies, die and respawn, heal, and the companion.</summary>
+    /// <summary>Fight enemies, die and respawn, heal, and the companion.</summary>
     public sealed class CombatAndCompanionTests
     {
         // ---- Scene pieces, placed as the scenes hold them ----
@@ -113,7 +113,7 @@ namespace SelroFen.Tests
 
         static MonbudRosterMemberSnapshot Active => FeralisRosterState.Members[FeralisRosterState.ActiveIndex];
 
-        // ---- Job 7 ----
+        // ---- Fighting enemies ----
 
         [Fact]
         public void TargetedEnemyFightsBackFallsToBasicAndSkillAttacksAndItsExperienceRaisesTheLevel()
@@ -173,7 +173,7 @@ namespace SelroFen.Tests
                 .Any(e => e != enemy && e.IsTargetable), 60 * 15), "the enemy did not respawn");
         }
 
-        // ---- Job 8 ----
+        // ---- Dying, respawning and healing ----
 
         [Fact]
         public void DefeatedCompanionRespawnsFromTheHudAndAHealingAreaHealsItOverTime()
@@ -212,7 +212,7 @@ namespace SelroFen.Tests
             Assert.True(PlayerLoop.RunUntil(() => Active.CurrentHealth == Active.MaximumHealth, 60 * 30), "the healing area did not heal");
         }
     
-        // ---- Job 9 ----
+        // ---- The companion ----
 
         [Fact]
         public void CompanionIsChosenFromTheTeamRenamedOrderedToRunAndFedFromTheInventory()

@@ -19,10 +19,10 @@ using Xunit;
 
 namespace SelroFen.Tests
 {
-    /// <summary>Jobs 10 and 11: world items and chests with their loot; the inventory and each item effect.</summary>
+    /// <summary>World items and chests with their loot; the inventory and each item effect.</summary>
     public sealed class ItemsAndInventoryTests
     {
-        // ---- Job 10: world items and chests ----
+        // ---- World items and chests ----
 
         [Fact]
         public void ChestOpensOnceByKeyAndShowsItsLoot()
@@ -184,7 +184,7 @@ namespace SelroFen.Tests
             Assert.True(PlayerLoop.RunUntil(() => !tooltip.IsVisible, 400), "the tooltip did not close by itself");
         }
 
-        // ---- Job 11: inventory and item effects ----
+        // ---- Inventory and item effects ----
 
         [Fact]
         public void InventoryBrowsesSearchesUsesAndDiscards()

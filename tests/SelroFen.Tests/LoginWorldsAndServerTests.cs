@@ -19,7 +19,7 @@ using UnitySceneManager = UnityEngine.SceneManagement.SceneManager;
 
 namespace SelroFen.Tests
 {
-    /// <summary>Jobs 1, 2, 3 and 28: logging in, local worlds, the dedicated server and saved profiles.</summary>
+    /// <summary>Logging in, local worlds, the dedicated server and saved profiles.</summary>
     public sealed class LoginWorldsAndServerTests
     {
         private sealed class Requests : MonoBehaviour
@@ -41,7 +41,7 @@ namespace SelroFen.Tests
         private static PlayerShardController PlayerOf(FishNet.Connection.NetworkConnection connection)
             => UnityEngine.Object.FindObjectsByType<PlayerShardController>().FirstOrDefault(p => p.Owner == connection);
 
-        // ---- Job 1: logging in ----
+        // ---- Logging in ----
 
         [Fact]
         public void AnyKeyEntersUnderTheLocalIdentityLoggingOutReturnsAndQuittingLeavesTheWorldFirst()
@@ -99,7 +99,7 @@ namespace SelroFen.Tests
             Assert.Equal("{\"version\":1}", File.ReadAllText(file));
         }
 
-        // ---- Job 2: local worlds ----
+        // ---- Local worlds ----
 
         [Fact]
         public void ACreatedWorldIsHostedListedAndResumed()
@@ -231,7 +231,7 @@ namespace SelroFen.Tests
             Assert.Equal("{\"version\":2}", File.ReadAllText(damaged));
         }
 
-        // ---- Job 3: the dedicated server ----
+        // ---- The dedicated server ----
 
         [Fact]
         public void DedicatedServerAuthenticatesAnAccountTokenAndSpawnsThePlayer()
@@ -286,7 +286,7 @@ namespace SelroFen.Tests
             Assert.Equal(1, game.Boot.ShardManager.GetPlayerCount(new ShardId("town", 0)));
         }
 
-        // ---- Job 28: profiles persist ----
+        // ---- Profiles persist ----
 
         [Fact]
         public void AProfileIsSavedOnChangeAndOnLeavingAndLoadedOnReturn()

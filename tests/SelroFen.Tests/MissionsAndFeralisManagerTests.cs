@@ -13,7 +13,7 @@ using Xunit;
 
 namespace SelroFen.Tests
 {
-    /// <summary>Jobs 12 (missions), 13 (Feralis manager) and 14 (Feralis converter NPC).</summary>
+    /// <summary>Missions, the Feralis manager and the Feralis converter NPC.</summary>
     public sealed class MissionsAndFeralisManagerTests
     {
         /// <summary>Starts the game, logs in, hosts a local world and makes a new tamer's first choices, in English.</summary>

@@ -22,7 +22,7 @@ using Xunit;
 namespace SelroFen.Tests
 {
     /// <summary>
-    /// Jobs 4-6: moving by keys and by click, the saved place, channels, portals and area transfers
+    /// Moving by keys and by click, the saved place, channels, portals and area transfers
     /// with the loading screen, and atlas and map travel.
     /// </summary>
     public sealed class MovementAndTravelTests : IDisposable
@@ -120,7 +120,7 @@ namespace SelroFen.Tests
             profile.inventory = next;
         }
 
-        // ---- Job 4: moving, and the place kept for the return ----
+        // ---- Moving, and the place kept for the return ----
 
         [Fact]
         public void KeysAndClicksMoveThePlayerAndItsPlaceIsRestoredOnReturn()
@@ -207,7 +207,7 @@ namespace SelroFen.Tests
             }
         }
 
-        // ---- Job 5: channels, portals, area transfers and the loading screen ----
+        // ---- Channels, portals, area transfers and the loading screen ----
 
         [Fact]
         public void PortalAndTransferTriggerCarryThePlayerBetweenAreasBehindTheLoadingScreen()
@@ -326,7 +326,7 @@ namespace SelroFen.Tests
             Assert.Equal(new ShardId("town", 1), player.Shard);
         }
 
-        // ---- Job 6: atlas and map travel ----
+        // ---- Atlas and map travel ----
 
         static void PickLandmark(WorldAtlasView view, string id) =>
             view.mapSurface.content.GetComponentsInChildren<Button>(true).Single(b => b.name == "Landmark_" + id).onClick.Invoke();

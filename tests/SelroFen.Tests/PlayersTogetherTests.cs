@@ -49,7 +49,7 @@ namespace SelroFen.Tests
 
         static void Move(PlayerShardController player, Vector3 position) => player.GetComponent<NavMeshAgent>().Warp(position);
 
-        // ---------- Job 17: duel another player ----------
+        // ---------- Duel another player ----------
 
         [Fact]
         public void DuelFromInvitationThroughFightToResult()
@@ -193,7 +193,7 @@ namespace SelroFen.Tests
             Assert.Equal(PlayerDuelResult.Cancelled, t.Host.ClientDuel.Result);
         }
 
-        // ---------- Job 21: friends and party ----------
+        // ---------- Friends and party ----------
 
         [Fact]
         public void FriendsAndPartyThroughTheSocialView()
@@ -422,7 +422,7 @@ namespace SelroFen.Tests
             Assert.False(PartyExperiencePolicy.InRange(new SelroFen.Core.ShardId("town", 1), town, Vector3.zero, Vector3.zero));
         }
 
-        // ---------- Job 22: world chat and system messages ----------
+        // ---------- World chat and system messages ----------
 
         static string Label(Button button) => button.GetComponentInChildren<TMP_Text>(true).text;
 

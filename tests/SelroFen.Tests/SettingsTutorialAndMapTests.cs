@@ -16,10 +16,10 @@ using Xunit;
 
 namespace SelroFen.Tests
 {
-    /// <summary>Jobs 25-27: the settings window and language, the tutorial and glossary, the minimap and map markers.</summary>
+    /// <summary>The settings window and language, the tutorial and glossary, the minimap and map markers.</summary>
     public sealed class SettingsTutorialAndMapTests
     {
-        // ---- Job 25: sound volumes, graphics tier, language ----
+        // ---- Sound volumes, graphics tier, language ----
 
         [Fact]
         public void SettingsKeepVolumesAndTierAndLanguageRelabelsTheScreens()
@@ -81,7 +81,7 @@ namespace SelroFen.Tests
             Assert.True(FeralisGraphicsSettings.Instance.VSync);
         }
 
-        // ---- Job 26: tutorial and glossary ----
+        // ---- Tutorial and glossary ----
 
         [Fact]
         public void TutorialInvitationStepsThroughItsChaptersAndTheGlossaryListsCreaturesAndItems()
@@ -164,7 +164,7 @@ namespace SelroFen.Tests
             Assert.True(settings.View.IsOpen);
         }
 
-        // ---- Job 27: minimap and map markers ----
+        // ---- Minimap and map markers ----
 
         [Fact]
         public void MinimapAndMapMarkThePlayerNpcsPortalsAndMissionTargetsAsTheyAreRegistered()

@@ -17,7 +17,7 @@ using Xunit;
 
 namespace SelroFen.Tests
 {
-    /// <summary>Issue 17, the tamer's own progress: market, reward track, achievements, tamer appearance, badges.</summary>
+    /// <summary>The tamer's own progress: market, reward track, achievements, tamer appearance, badges.</summary>
     public sealed class TamerProgressTests
     {
         static readonly Action<PlayerProgressProfile> Saved = _ => { };
