@@ -847,9 +847,8 @@ namespace SelroFen
             // The companion is forced onto the follow point first, then warped to its arena spot
             // and held still.
             if (companion != null && companion.isOnNavMesh) { companion.Warp(animal); companion.ResetPath(); companion.isStopped = true; }
-            SelroFen.Feralis.FeralisInstanceData activeFeralis; PlayerProgressProfile profile; FeralisDefinition activeDefinition; FeralisStats activeStats;
-            PlayerProgressionService.Instance.TryGetActiveCombatant(Owner, out activeDefinition, out activeFeralis, out activeStats);
-            PlayerProgressionService.Instance.TryGetProfile(Owner, out profile);
+            PlayerProgressionService.Instance.TryGetActiveCombatant(Owner, out _, out SelroFen.Feralis.FeralisInstanceData activeFeralis, out _);
+            PlayerProgressionService.Instance.TryGetProfile(Owner, out PlayerProgressProfile profile);
             _domainFighter = new DomainRun.Fighter { Player = this, Definition = _duelDefinition, Stats = _duelStats, Health = _duelHealth, Level = activeFeralis.level, Agent = companion, CharacterId = profile != null ? profile.tamer.characterId : null, TrainerLevel = profile != null ? profile.rewards.characterLevel : 1 };
             ResetDomainVisualObserversRpc();
             SendCompanionSnapshot(true);

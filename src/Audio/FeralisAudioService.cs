@@ -396,7 +396,7 @@ namespace SelroFen.Audio
         {
             var rare = false;
             _items ??= Resources.Load<Items.WorldItemCatalog>("Items/WorldItemCatalog");
-            // Rare items and rarer count as rare loot.
+            // Items of Rare rarity or higher count as rare loot.
             if (_items) foreach (var entry in result.Entries) if (_items.TryGet(entry.ItemId, out var item) && item.rarity >= Items.ItemRarity.Rare) { rare = true; break; }
             FeralisAudioService.Play(result.Entries.Length == 0 ? "Game_ChestEmpty" : rare ? "Game_RareLoot" : "Game_ChestLoot");
         }

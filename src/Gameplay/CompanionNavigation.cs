@@ -160,7 +160,7 @@ namespace SelroFen.Gameplay
 
         private bool TryDetour(NavMeshAgent agent, Vector3 anchor)
         {
-            // This points toward the anchor, so the three tries go sideways (90, -90) and then
+            // Turned from the way to the anchor, the three tries go sideways (90, -90) and then
             // straight back (180).
             Vector3 towardAnchor = Vector3.ProjectOnPlane(anchor - agent.transform.position, Vector3.up).normalized;
             if (towardAnchor.sqrMagnitude < 0.01f) towardAnchor = agent.transform.forward;
