@@ -64,7 +64,8 @@ namespace SelroFen.Audio
         {
             if (!Available) return;
             _interacted = Time.unscaledTime;
-            // Submit fires before the toggle flips, so isOn here is the value before the change.
+            // Submit reaches the toggle first (this component is added after it), so isOn here is
+            // the value after the change.
             if (_control is Toggle toggle) FeralisAudioService.Play(toggle.isOn ? "UI_ToggleOn" : "UI_ToggleOff");
         }
         void OnDestroy()

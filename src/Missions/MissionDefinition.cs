@@ -152,8 +152,9 @@ namespace SelroFen.Missions
         {
             string accepted = LocalizedMissionDialogue;
             string completed = LocalizedCompletionDialogue;
-            // ReadyToComplete shows the acceptance dialogue; completion text applies only to
-            // Completed, which falls back to acceptance text and then to the caller's fallback.
+            // Available and Active show the acceptance dialogue; completion text applies only to
+            // Completed (ready to turn in), which falls back to acceptance text and then to the
+            // caller's fallback.
             return state switch
             {
                 MissionState.Available or MissionState.Active when !string.IsNullOrWhiteSpace(accepted) => accepted,
